@@ -1,0 +1,19 @@
+using VelveNo.Models.Entities;
+
+namespace VelveNo.Core.Interfaces.Services;
+
+/// <summary>
+/// One row per GameShare that anyone has reported as suspicious (legal-policies.md
+/// §13.1). Carries already-decrypted demo/rank share titles and the attacker-supplied
+/// reasons and notes — this is admin-only data, never returned to the owner.
+/// </summary>
+public sealed record ShareReportSummary(
+    string ShareToken,
+    string Kind,
+    string ModerationState,
+    Guid OwnerUserGuid,
+    int ReportCount,
+    IReadOnlyList<string> Reasons,
+    IReadOnlyList<string> Notes,
+    DateTime FirstReportedAtUtc,
+    DateTime LastReportedAtUtc);

@@ -1,0 +1,14 @@
+namespace VelveNo.WindowsApp.Core.Features.DataSync.Domain.Ports;
+
+/// <summary>
+/// Thrown when an upload stopped mid-transfer with parts still unsent.
+/// </summary>
+public sealed class UploadHeldException : Exception
+{
+    /// <summary>
+    /// Count of parts that went through before the stop; together with TotalParts it shows how far
+    /// the upload got.
+    /// </summary>
+    public int PartsSent { get; }
+    public int TotalParts { get; }
+}

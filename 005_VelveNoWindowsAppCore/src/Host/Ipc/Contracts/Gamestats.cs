@@ -1,0 +1,18 @@
+#pragma warning disable 1591, 0612, 3021, 8981
+#region Designer generated code
+
+using pb = global::Google.Protobuf;
+using pbc = global::Google.Protobuf.Collections;
+using pbr = global::Google.Protobuf.Reflection;
+using scg = global::System.Collections.Generic;
+namespace VelveNo.WindowsApp.Core.Host.Ipc.Contracts {
+
+  #region Messages
+  #endregion
+
+  #region Services
+  #endregion
+
+}
+
+#endregion Designer generated code
