@@ -11,6 +11,8 @@ public enum ParticipantState
     /// Stored as integers in the status snapshot, so the existing values must keep their numbers.
     /// </summary>
     NotStarted = 0,
+    /// <summary>A status recorded before its participant started.</summary>
+    Pending = NotStarted,
     Starting = 1,
     Started = 2,
     WaitingForReady = 3,

@@ -7,6 +7,8 @@ namespace VelveNo.WindowsApp.Core.Host.Startup;
 public enum StartupHealth
 {
     NotStarted = 0,
+    /// <summary>The coordinator's state before StartAsync.</summary>
+    Initializing = NotStarted,
     Starting = 1,
     Healthy = 2,
     Degraded = 3,

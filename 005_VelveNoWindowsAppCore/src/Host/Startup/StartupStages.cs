@@ -8,6 +8,8 @@ public enum StartupStages
     /// </summary>
     Infrastructure = 0,
     DataAccess = 10,
+    /// <summary>The database migration's name for the data-access stage.</summary>
+    Database = DataAccess,
     Messaging = 20,
     Consumers = 30,
     Producers = 40,

@@ -18,6 +18,8 @@ public enum IdentityState
     /// Cached state covers both session modes and still carries an identity.
     /// </summary>
     SignedIn_Cached,      // session in any mode, account context may be stale/unreachable
+    /// <summary>The gate policy's name for the unauthenticated state.</summary>
+    SignedOut = Unauthenticated,
 }
 
 /// <summary>
