@@ -56,6 +56,7 @@ using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc;
 using VelveNo.WindowsApp.Core.Host.Ipc.Auth;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
+using VelveNo.WindowsApp.Core.Host.Logging;
 using VelveNo.WindowsApp.Core.Host.Startup;
 using VelveNo.WindowsApp.Core.Shared;
 using VelveNo.WindowsApp.Core.Shared.Application;
@@ -397,7 +398,30 @@ public static class CompositionRoot
     }
 
     private static IServiceCollection AddHostServices(
-        this IServiceCollection services) => services;
+        this IServiceCollection services)
+    {
+        services.AddSingleton<FlowEventLogger>();
+        services.AddSingleton<IStartupParticipant, FlowEventLoggerBootstrapper>();
+        return services;
+    }
+
+    /// <summary>
+    /// FlowEventLogger subscribes when it is built; this participant builds it at start and
+    /// disposes it at stop, in the Messaging stage.
+    /// </summary>
+    private sealed class FlowEventLoggerBootstrapper(FlowEventLogger flowLogger) : IStartupParticipant
+    {
+        public string Name => "Flow Event Logger";
+        public StartupStages Stage => StartupStages.Messaging;
+        public int Priority => 10;
+
+        public Task StartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken)
+        {
+            flowLogger.Dispose();
+            return Task.CompletedTask;
+        }
+    }
 
     private static IServiceCollection AddMonitoringFeature(
         this IServiceCollection services,

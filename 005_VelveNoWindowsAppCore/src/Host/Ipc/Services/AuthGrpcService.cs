@@ -22,6 +22,7 @@ public sealed class AuthGrpcService : AuthService.AuthServiceBase
     private readonly IAccessTokenSource _tokenSource;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly ILocalUserRepository _localUserRepository;
+    private readonly IConfiguration _configuration;
     private readonly ILogger<AuthGrpcService> _logger;
 
     public AuthGrpcService(
@@ -30,6 +31,7 @@ public sealed class AuthGrpcService : AuthService.AuthServiceBase
         IAccessTokenSource tokenSource,
         IHttpClientFactory httpClientFactory,
         ILocalUserRepository localUserRepository,
+        IConfiguration configuration,
         ILogger<AuthGrpcService> logger)
     {
         _gate = gate;
@@ -37,6 +39,7 @@ public sealed class AuthGrpcService : AuthService.AuthServiceBase
         _tokenSource = tokenSource;
         _httpClientFactory = httpClientFactory;
         _localUserRepository = localUserRepository;
+        _configuration = configuration;
         _logger = logger;
     }
 
@@ -128,7 +131,7 @@ public sealed class AuthGrpcService : AuthService.AuthServiceBase
                 request.UserId,
                 request.AccessToken,
                 refreshToken: null,
-                accessTokenExpiresAt: accessTokenExpiresAt);
+                accessTokenExpiresAtUtc: accessTokenExpiresAt);
 
             _logger.LogInformation("Auth bootstrap completed with outcome {Outcome}", outcome);
 
@@ -189,7 +192,7 @@ public sealed class AuthGrpcService : AuthService.AuthServiceBase
                 request.UserId,
                 accessToken: token,
                 refreshToken: null,
-                accessTokenExpiresAt: tokenExpiresAt);
+                accessTokenExpiresAtUtc: tokenExpiresAt);
 
             // Any outcome other than Authenticated still counts as a committed registration. The
             // reply stays Success=true but sets GateReopenPending, so the UI can wait for the next
@@ -236,7 +239,7 @@ public sealed class AuthGrpcService : AuthService.AuthServiceBase
             var (accessToken, _) = await _tokenSource.GetAsync(ct);
 
             // API base URL
-            var apiBaseUrl = "https://api.profiles.example";
+            var apiBaseUrl = _configuration["ApiBaseUrl"];
             if (string.IsNullOrEmpty(apiBaseUrl))
             {
                 _logger.LogError("ApiBaseUrl not configured - cannot persist user profile to remote SQL Server");

@@ -10,7 +10,6 @@ using VelveNo.WindowsApp.Core.Features.GameSession.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Events;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
-using VelveNo.WindowsApp.Core.Host.Time;
 using VelveNo.WindowsApp.Core.Shared.Application;
 
 namespace VelveNo.WindowsApp.Core.Host.Ipc.Services;
@@ -251,7 +250,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
         {
             GameId = _gameId,
             GameName = _gameName ?? string.Empty,
-            GamePhase = _isRunning ? GamePhase.Playing : GamePhase.Idle
+            GamePhase = _isRunning ? GamePhase.InMenus : GamePhase.NotInGame
         };
 
         // Add match info if available
@@ -266,6 +265,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
                     MapName = _currentMapName ?? string.Empty,
                     Confidence = Math.Max(_mapConfidence, _modeConfidence)
                 };
+                if (_isRunning) state.GamePhase = GamePhase.InMatch;
             }
         }
 

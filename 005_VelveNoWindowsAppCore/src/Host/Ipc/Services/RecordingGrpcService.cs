@@ -16,6 +16,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using RecordingStatus = VelveNo.WindowsApp.Core.Host.Ipc.Contracts.RecordingStatus;
 
 namespace VelveNo.WindowsApp.Core.Host.Ipc.Services;
 

@@ -6,7 +6,7 @@ using VelveNo.WindowsApp.Core.Features.Settings.Infrastructure;
 using VelveNo.WindowsApp.Core.Features.Updates.Application;
 using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
-using VelveNoApp.Data;
+using VelveNo.WindowsApp.Data;
 using VelveNo.Policies;
 
 namespace VelveNo.WindowsApp.Core.Host.Ipc.Services;

@@ -10,9 +10,7 @@ using VelveNo.WindowsApp.Core.Shared.Application;
 using VelveNo.WindowsApp.Core.Features.DataSync.Application.Services;
 using VelveNo.WindowsApp.Core.Host;
 using VelveNo.WindowsApp.Core.Host.Gates;
-using VelveNo.WindowsApp.Core.Features.DataSync.Application.Managers;
 using VelveNo.WindowsApp.Data;
-using VelveNo.WindowsApp.Core.Features.Settings.Application.Services;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Ports;
 using Microsoft.EntityFrameworkCore;
@@ -161,7 +159,7 @@ public sealed class SyncGrpcService : SyncService.SyncServiceBase
             var pacer = scope.ServiceProvider.GetService<IUploadPacer>();
             var response = new SyncStatusResponse
             {
-                IsOnline = _connectivityService.CurrentState == ConnectivityState.Online,
+                IsOnline = _connectivityService.CurrentState == Features.Connectivity.Domain.ConnectivityState.Online,
                 UploadsHeld = pacer?.Current.IsHeld ?? false,
             };
 
