@@ -3,11 +3,8 @@ using System.Collections.Generic;
 
 namespace VelveNo.Models.DTO.Admin;
 
-/// <summary>Today, week, and month counts for one number.</summary>
-public sealed record AdminCountWindow(int Today, int Week, int Month);
-
-/// <summary>One plan's count of subscriptions.</summary>
-public sealed record AdminPlanCount(string Plan, int Count);
+// AdminCountWindow and AdminPlanCount stood here a second time, with other members; the one
+// copy built is in Counts.cs (nothing constructs either, and Counts.cs also holds AdminMonthlyRevenue).
 
 /// <summary>The launch-review numbers - downloads, sign-ins, accounts, usage and paid subscriptions.</summary>
 public sealed record AdminLaunchNumbers(
