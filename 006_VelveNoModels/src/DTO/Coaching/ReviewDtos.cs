@@ -234,3 +234,91 @@ public class PositionHillStackDto
     public int Count { get; set; }
     public double? Share { get; set; }
 }
+
+/// <summary>
+/// The match review page: the summary header, the timeline, the rail and the numbers.
+/// ReviewVersion 0 marks a review built from local data only, with no server content.
+/// </summary>
+public class MatchReviewDto
+{
+    public VelveNo.Models.DTO.GameStats.MatchSummaryDto? Header { get; set; }
+    public ReviewTimelineDto? Timeline { get; set; }
+    public ReviewRailDto? Rail { get; set; }
+    public NumbersDto? Numbers { get; set; }
+    public Dictionary<string, InsightAvailabilityEntryDto>? Availability { get; set; }
+    public bool IsSynthetic { get; set; }
+    public string? Provider { get; set; }
+    public string? PipelineVersion { get; set; }
+    public int ReviewVersion { get; set; }
+    public List<MatchMetricValueDto>? Metrics { get; set; }
+    public Dictionary<string, string>? DegradedMetrics { get; set; }
+    public ScoreboardCheckDto? ScoreboardCheck { get; set; }
+    public ReviewFunFactsDto? FunFacts { get; set; }
+    public MatchRecordsDto? Records { get; set; }
+    public CoachReviewDto? CoachReview { get; set; }
+    public CoachOverviewDto? CoachOverview { get; set; }
+}
+
+public class NumbersDto
+{
+    public List<WeaponBreakdownDto>? Weapons { get; set; }
+}
+
+public class MatchMetricValueDto
+{
+    public string? MetricId { get; set; }
+    public double Value { get; set; }
+    public int? N { get; set; }
+    public double? Confidence { get; set; }
+}
+
+/// <summary>The player's win/loss/draw record on this match's map, mode and map+mode.</summary>
+public class MatchRecordsDto
+{
+    public string? LobbyType { get; set; }
+    public RecordLineDto? Map { get; set; }
+    public RecordLineDto? Mode { get; set; }
+    public RecordLineDto? MapMode { get; set; }
+}
+
+public class RecordLineDto
+{
+    public int Wins { get; set; }
+    public int Losses { get; set; }
+    public int Draws { get; set; }
+}
+
+/// <summary>The written overview of a match; Source "model" unless stated.</summary>
+public class CoachOverviewDto
+{
+    public int V { get; set; }
+    public List<CoachOverviewLineDto>? HowItWent { get; set; }
+    public List<CoachOverviewLineDto>? WentWell { get; set; }
+    public List<CoachOverviewLineDto>? WorkOn { get; set; }
+    public List<CoachOverviewMomentDto>? MomentsToWatch { get; set; }
+    public CoachOverviewLineDto? NextMatch { get; set; }
+    public string? Model { get; set; }
+    public string? PromptVersion { get; set; }
+    public DateTime? GeneratedAtUtc { get; set; }
+    public string? Source { get; set; }
+}
+
+public class CoachOverviewLineDto
+{
+    public string? Text { get; set; }
+    public int? TimeMs { get; set; }
+    public List<CoachOverviewTimeDto>? Times { get; set; }
+}
+
+public class CoachOverviewMomentDto
+{
+    public string? Text { get; set; }
+    public int TimeMs { get; set; }
+    public List<CoachOverviewTimeDto>? Times { get; set; }
+}
+
+public class CoachOverviewTimeDto
+{
+    public string? Text { get; set; }
+    public int Ms { get; set; }
+}
