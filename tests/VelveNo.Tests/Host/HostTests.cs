@@ -10,6 +10,7 @@ using VelveNo.WindowsApp.Core.Host.Startup;
 using VelveNo.WindowsApp.Core.Shared.Application;
 using VelveNo.WindowsApp.Core.Shared.Domain;
 using VelveNo.WindowsApp.Core.Shared.Infrastructure.Eventing;
+using VelveNo.WindowsApp.Core.Shared.Security;
 using VelveNo.WindowsApp.Data;
 using VelveNo.WindowsService;
 
@@ -132,6 +133,24 @@ public sealed class HostTests
         {
             Directory.Delete(dir, recursive: true);
         }
+    }
+
+    [Fact]
+    public void ShippedEntitlementKeys_Load_ButNoEnvelopeVerifies()
+    {
+        using var verifier = new JwsVerifier(NullLogger<JwsVerifier>.Instance);
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var head = B64(System.Text.Encoding.UTF8.GetBytes("""{"alg":"RS256","kid":"velveno-entitlements-prod-001"}"""));
+        var body = B64(System.Text.Encoding.UTF8.GetBytes("""{"iss":"VelveNo","aud":"VelveNo.Agent","plan":"elite"}"""));
+        var sig = rsa.SignData(System.Text.Encoding.UTF8.GetBytes(head + "." + body),
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+
+        var (valid, payload, error) = verifier.Verify($"{head}.{body}.{B64(sig)}", TimeSpan.FromMinutes(2));
+
+        Assert.False(valid);
+        Assert.Null(payload);
+        Assert.Equal("Invalid signature", error);
     }
 
     private sealed class CountingSubscriber : IEventSubscriber
