@@ -28,4 +28,11 @@ public abstract record DomainEvent
     public Guid? CorrelationId { get; init; }
     public Guid? CausationId { get; init; }
     public int Version { get; init; }
+
+    /// <summary>The version of the event's shape; the same value as <see cref="Version"/>.</summary>
+    public int SchemaVersion
+    {
+        get => Version;
+        init => Version = value;
+    }
 }

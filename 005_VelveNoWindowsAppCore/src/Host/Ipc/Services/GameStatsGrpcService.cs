@@ -1,7 +1,6 @@
 using Grpc.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using VelveNo.WindowsApp.Core.Extensions;
 using VelveNo.WindowsApp.Core.Features.GameStats;
 using VelveNo.WindowsApp.Core.Features.GameStats.Application;
 using VelveNo.WindowsApp.Core.Host.Gates;

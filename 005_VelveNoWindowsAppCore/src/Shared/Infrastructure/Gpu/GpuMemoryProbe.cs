@@ -31,7 +31,7 @@ public sealed class GpuMemoryProbe : IGpuMemoryProbe
             if (adapter3 is null) return false;
 
             var info = adapter3.QueryVideoMemoryInfo(0, MemorySegmentGroup.Local);
-            sample = new GpuMemorySample((long)info.CurrentUsage, (long)info.Budget);
+            sample = new GpuMemorySample(info.CurrentUsage, info.Budget);
             return true;
         }
         catch (Exception ex)
