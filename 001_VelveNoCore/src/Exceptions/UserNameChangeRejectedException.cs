@@ -30,7 +30,7 @@ public sealed class UserNameChangeRejectedException : InvalidOperationException
     /// policy refusals (story F.4 maps conflicts to 409, everything else to 429).
     /// </summary>
     public bool IsConflict =>
-        Reason is UserNameChangeRejection.NameTaken or UserNameChangeRejection.NameReserved;
+        Reason is UserNameChangeRejection.Taken or UserNameChangeRejection.Reserved;
 
     /// <summary>
     /// The retry time defaults to null, so a conflict rejection is built without one. The

@@ -22,4 +22,8 @@ public enum UserNameChangeRejection
     /// A handle change made too soon after the previous one.
     /// </summary>
     TooSoon,
+    /// <summary>
+    /// A handle another account holds reserved (the multi-account first-taker lock).
+    /// </summary>
+    Reserved,
 }

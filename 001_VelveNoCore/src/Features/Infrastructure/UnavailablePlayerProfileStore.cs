@@ -1,4 +1,5 @@
 using System.Text.Json;
+using VelveNo.Core.Features.Analysis.Services;
 
 namespace VelveNo.Core.Features.Infrastructure;
 

@@ -3,7 +3,7 @@ namespace VelveNo.Core.Interfaces.Services
     /// <summary>
     /// Missing means no identity account exists for the uid.
     /// </summary>
-    public enum IdentityAccountState
+    public enum IdentityAccountStatus
     {
         Enabled,
         Disabled,
@@ -22,6 +22,6 @@ namespace VelveNo.Core.Interfaces.Services
         /// Changes only the identity-side email; the user row is separate.
         /// </summary>
         Task UpdateEmailAsync(string firebaseUid, string email, CancellationToken cancellationToken);
-        Task<IdentityAccountState> GetAccountStateAsync(string firebaseUid, CancellationToken cancellationToken);
+        Task<IdentityAccountStatus> GetAccountStateAsync(string firebaseUid, CancellationToken cancellationToken);
     }
 }

@@ -1,4 +1,3 @@
-using VelveNo.Models.Entities;
 
 namespace VelveNo.Core.Interfaces.Services;
 

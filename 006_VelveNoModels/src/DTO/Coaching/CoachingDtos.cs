@@ -51,3 +51,19 @@ public class GoalOutcomeDto { }
 public class GoalBoardDto { }
 
 public class ClipDto { }
+
+public class CoachingConfigDto { }
+
+public class CoachHomeDto { }
+
+public class AnalysisResultSummaryDto { }
+
+public class MatchListQuery { }
+
+public class MatchListDto { }
+
+public class MatchStarDto { }
+
+public class CreateClipRequest { }
+
+public class ClipShareUploadResponse { }

@@ -1,4 +1,3 @@
-using VelveNo.Models.Dtos.Profile;
 
 namespace VelveNo.Core.Features.Analysis.Services;
 

@@ -96,7 +96,7 @@ public static class CoachingBaselineBuilder
 
     private static double WeightOf(CoachingBaselineMatch match, string metricId)
         => Pooling.WeightOf(match.MetricSampleCounts is not null
-            && match.MetricSampleCounts.TryGetValue(metricId, out int sampleCount)
+            && match.MetricSampleCounts.TryGetValue(metricId, out int? sampleCount)
                 ? sampleCount
                 : null);
 }

@@ -41,7 +41,7 @@ public static class CoachingLobby
         {
             AnalysisLobbyTypes.RankedPlay => RankedPlay,
             AnalysisLobbyTypes.Multiplayer => Multiplayer,
-            AnalysisLobbyTypes.Private => Private,
+            AnalysisLobbyTypes.PrivateMatch => Private,
             _ => null,
         };
     }

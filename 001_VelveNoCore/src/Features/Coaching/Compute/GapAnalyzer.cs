@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VelveNo.Core.Abstractions;
-using VelveNo.Models.Auth;
-using VelveNo.Models.Coaching;
 
 namespace VelveNo.Core.Features.Coaching.Compute;
 
@@ -15,7 +12,7 @@ namespace VelveNo.Core.Features.Coaching.Compute;
 /// </summary>
 public sealed record MetricPoint(
     Guid MatchGuid, DateTime Date, double Value,
-    string LobbyType, string GoalOutcome)
+    string LobbyType, string? GoalOutcome = null)
 {
     /// <summary>
     /// GoalState sits outside the positional parameters, so the constructor never sets it; it must
@@ -48,7 +45,7 @@ public sealed record GapItem(
     string? EmptyReason,
     int? EmptyHave,
     int? EmptyNeed,
-    double? Distance)
+    double? Distance = null)
 {
     /// <summary>"unadjusted" or "adjusted_to_pro" (provisional only).
     /// Null for non-metric starting targets.</summary>

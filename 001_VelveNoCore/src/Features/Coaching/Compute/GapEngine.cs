@@ -1,4 +1,3 @@
-using VelveNo.Core.Infrastructure.Aggregation;
 using VelveNo.Models;
 
 namespace VelveNo.Core.Features.Coaching.Compute;

@@ -1,5 +1,4 @@
 using VelveNo.Core.Features.Coaching;
-using VelveNo.Core.Features.Coaching.EvaluationWrapper;
 
 namespace VelveNo.Core.Features.Coaching.Compute;
 

@@ -1,4 +1,3 @@
-using VelveNo.Core.Services;
 
 namespace VelveNo.Core.Features.Coaching.Compute
 {

@@ -1,4 +1,3 @@
-using VelveNo.Core.Features.Coaching.Compute.Metrics;
 
 namespace VelveNo.Core.Features.Coaching.Compute;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using VelveNo.Core.Features.Coaching.Compute.Metrics;
 
 namespace VelveNo.Core.Features.Coaching.Compute;
 

@@ -1,4 +1,3 @@
-using VelveNo.Models.Coaching;
 
 namespace VelveNo.Core.Features.Coaching.Compute;
 
@@ -155,13 +154,13 @@ public static class PeerPercentileBuilder
         // exactly as much as someone with three.
         var weighted = userValues.Select(v => new WeightedValue(v, 1)).ToList();
         return new BenchmarkCell(
-            Game: game, Window: "lifetime", MetricId: metricId,
-            CohortId: cohortId, RoleId: "all", PatchId: null,
-            MatchCount: matches, UserCount: userValues.Count,
+            Game: game, SeasonId: "lifetime", MetricId: metricId,
+            CohortBandId: cohortId, LobbyType: "all", MapName: null,
+            N: matches, NPlayers: userValues.Count,
             P10: Pooling.Percentile(weighted, 0.10), P25: Pooling.Percentile(weighted, 0.25),
             P50: Pooling.Percentile(weighted, 0.50), P75: Pooling.Percentile(weighted, 0.75),
             P90: Pooling.Percentile(weighted, 0.90), Mean: userValues.Average(),
-            Provisional: provisional, Stale: false, RuleBundleVersion: null)
+            Provisional: provisional, Smoothed: false, SeededFromSeason: null)
         { CohortLevel = level };
     }
 }

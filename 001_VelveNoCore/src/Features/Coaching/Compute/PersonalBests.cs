@@ -1,4 +1,3 @@
-using VelveNo.Models.Coaching;
 
 namespace VelveNo.Core.Features.Coaching.Compute;
 

@@ -1,9 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Expressions;
 using VelveNo.Core.Domain.Constants;
-using VelveNo.Core.Features.Scouting.Compute;
 using VelveNo.Models.DTO;
-using VelveNo.Models.DTO.DashboardStats;
 using VelveNo.Models.Generated;
 using VelveNo.Models.Mapping;
 

@@ -1,4 +1,3 @@
-using VelveNo.Core.Domain.Reference;
 using VelveNo.Models.DTO;
 using VelveNo.Models.Generated;
 

@@ -10,7 +10,7 @@ namespace VelveNo.Core.Features.Coaching.Compute;
 /// </summary>
 /// <param name="Value">The per-match metric value.</param>
 /// <param name="Weight">Pooling weight; only positive weights contribute.</param>
-public readonly record struct WeightedValue(double Value, double Weight)
+public readonly record struct WeightedValue(double Value, double Weight = 1.0)
 {
     /// <summary>
     /// Exact integer numerator behind a count-weighted ratio's <c>Value</c>.
