@@ -117,10 +117,10 @@ public sealed class BgraToNv12Converter : IDisposable
             string.Equals(_targetResolution, targetResolution, StringComparison.OrdinalIgnoreCase))
             return; // already configured — hot path: no allocations
 
-        // needsEven keeps both output dimensions even, which NV12's half-resolution chroma planes
+        // forceEven keeps both output dimensions even, which NV12's half-resolution chroma planes
         // require.
         var (ow, oh) = VelveNo.WindowsApp.Core.Features.Recording.Infrastructure.Encoding.ResolutionHelper
-            .ComputeEffectiveSize(width, height, targetResolution, needsEven: true);
+            .ComputeEffectiveSize(width, height, targetResolution, forceEven: true);
         InitializeCore(width, height, ow, oh, targetResolution);
     }
 

@@ -154,7 +154,7 @@ internal sealed class CaptureStallWatchdog
 
         // Frames are not expected while another window is in front, so the stall clock restarts
         // instead of counting that time.
-        if (_target.WindowActivity() != CaptureForeground.Game)
+        if (_target.WindowActivity() != CaptureWindowActivity.Foreground)
         {
             _progressAt = now;
             _waitingForGame = false;

@@ -60,7 +60,7 @@ public sealed class FrameBus : IFrameBus
 		}
 
 		// The publisher holds one reference while handing the frame out; each queued copy adds its own
-		var rc = new RefCountedFrame(frame, subscriberCount: 1, disposer: _frameDisposer);
+		var rc = new RefCountedFrame(frame, initialRefCount: 1, releaseCallback: _frameDisposer);
 
 		bool anySuccess = false;
 
@@ -499,13 +499,13 @@ public sealed class FrameBus : IFrameBus
 
 			return new FrameStreamMetrics(
 							Capacity: Options.Capacity,
-							QueueDepth: (int)Math.Min(int.MaxValue, queueDepth),
-							TotalEnqueued: _enqueued,
-							TotalDequeued: _dequeued,
-							TotalDropped: _dropped,
-							OldestTimestamp: oldestRaw < 0 ? null : oldestRaw,
-							NewestTimestamp: newestRaw < 0 ? null : newestRaw,
-							ActualFps: fps);
+							Depth: (int)Math.Min(int.MaxValue, queueDepth),
+							Enqueued: _enqueued,
+							Dequeued: _dequeued,
+							Dropped: _dropped,
+							OldestTimestamp100ns: oldestRaw < 0 ? null : oldestRaw,
+							NewestTimestamp100ns: newestRaw < 0 ? null : newestRaw,
+							ApproxFps: fps);
 		}
 
 		public void Dispose()

@@ -357,7 +357,7 @@ float4 PSMain(float4 pos : SV_Position) : SV_Target
         }
         using var codeBlob = new Blob(code);
         // checked throws rather than wrapping if the bytecode size exceeds int range.
-        var bytecode = new byte[checked((int)codeBlob.BufferSize)];
+        var bytecode = new byte[checked((int)(nuint)codeBlob.BufferSize)];
         Marshal.Copy(codeBlob.BufferPointer, bytecode, 0, bytecode.Length);
         return bytecode;
     }

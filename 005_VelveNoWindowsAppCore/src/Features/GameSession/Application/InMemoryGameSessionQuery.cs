@@ -132,7 +132,7 @@ public sealed class InMemoryGameSessionQuery : IGameSessionQuery, IAsyncDisposab
     }
 
     // Handle runtime unbound event
-    private Task OnRuntimeUnboundAsync(GameSessionRuntimeUnbound e, CancellationToken _)
+    private Task OnRuntimeUnboundAsync(GameSessionRuntimeUnbound e, CancellationToken ct)
     {
         // Ending or failing the session already removes the runtime entry, so a later unbind finds
         // nothing and only logs.

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Logging;
 using VelveNo.Models;
+using VelveNo.WindowsApp.Core.Features.Auth.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Auth.Domain.Ports;
 using VelveNo.WindowsApp.Core.Features.Monitoring.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Monitoring.Domain.Ports;
@@ -408,8 +409,8 @@ public sealed class GameMonitorWorker : IStartupParticipant
     /// </summary>
     private void OnIdentityChanged(object? sender, EventArgs e)
     {
-        // An unknown identity state cannot start sessions yet, so no retry is triggered for it.
-        if (_identity is null || _identity.IdentityState == IdentityState.Unknown)
+        // A signed-out identity cannot start sessions yet, so no retry is triggered for it.
+        if (_identity is null || _identity.IdentityState == IdentityState.Unauthenticated)
             return;
 
         SafeVoid.Run(() => RetrySessionsAsync("sign-in"), _logger, nameof(OnIdentityChanged));

@@ -506,12 +506,12 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
             Resolution: recConfigResult.Config.Resolution,
             Fps: recConfigResult.Config.Fps,
             Mic: recConfigResult.Config.CaptureMic,
-            Input: selectedInputMode.HasValue,
+            Controller: selectedInputMode.HasValue,
             EncoderKind: "auto",
             CodecFamily: recConfigResult.Config.CodecFamily,
             Quality: recConfigResult.Config.QualityPreset,
             Speakers: recConfigResult.Config.RecordAudio,
-            OutputDir: null,
+            OutputPath: null,
             AudioDeviceId: audioDeviceId,
             MicrophoneDeviceId: recConfigResult.Config.MicrophoneDevice != "default"
                 ? recConfigResult.Config.MicrophoneDevice
@@ -526,7 +526,7 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
             GameAudioLevel: recConfigResult.Config.GameAudioVolume / 100f,
             GameProcessId: context.ProcessId > 0 ? context.ProcessId : null,
             AllowEndpointGameAudio: !ProcessAudioIsolationRequirement.IsSatisfied(),
-            QualityTier: recConfigResult.Config.MaxBitrateMbps);
+            MaxBitrateMbps: recConfigResult.Config.MaxBitrateMbps);
 
         _logger.LogInformation(
             "Runtime options: GameProcessId = {GameProcessId}, AudioDeviceId = '{AudioDeviceId}' (endpoint game audio {EndpointState})",
@@ -1230,10 +1230,10 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
                 ControllerName: matchState.ControllerName,
                 DurationMs: matchState.DurationMs,
                 ModeId: matchState.ModeId,
-                EndedTime: matchState.EndedTime,
+                MatchEndedAtUtc: matchState.EndedTime,
                 ScoreTimeline: matchState.ScoreTimeline,
-                StartingSkillRating: matchState.StartingSkillRating,
-                EndingSkillRating: matchState.EndingSkillRating,
+                StartingSR: matchState.StartingSkillRating,
+                EndingSR: matchState.EndingSkillRating,
                 ModeVariant: matchState.ModeVariant,
                 PrivateGameCode: matchState.PrivateGameCode,
                 EndedByHost: matchState.EndedByHost,
@@ -1307,12 +1307,12 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
                     stopResult?.FramesAttempted ?? 0,
                     DateTimeOffset.UtcNow,
                     Guid.NewGuid(),
-                    FinalVideoPath: reason.Discards() || failureReason != null
+                    FinalPath: reason.Discards() || failureReason != null
                         ? null : finalPath ?? stopResult?.FinalPath,
                     RecordingSettingsJson: recording.RecordingSettingsJson,
-                    StartedAt: recording.StartTime,
+                    StartTime: recording.StartTime,
                     // The match facts as captured at the stop, not at publish time.
-                    MatchFacts: factsAtStop)
+                    FactsAtStop: factsAtStop)
                 {
                     Reason = reason,
                     DiscardedPath = reason.Discards()

@@ -169,7 +169,7 @@ public sealed class RecordingGrpcService : RecordingService.RecordingServiceBase
             // Determine stop reason and drain timeout:
             // - discard == false: Normal stop, default drain timeout
             // - discard == true: drain within 2s
-            var stopReason = request.Discard ? StopReason.User : StopReason.Normal;
+            var stopReason = request.Discard ? StopReason.UserCancelledAndDiscard : StopReason.Normal;
             // A discard stop gets a 2 s drain window; passing null leaves the timeout to the
             // orchestrator's default.
             var drainTimeout = request.Discard

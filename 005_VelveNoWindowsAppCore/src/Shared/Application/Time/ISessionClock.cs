@@ -1,5 +1,4 @@
 using VelveNo.WindowsApp.Core.Features.Recording;
-using VelveNo.WindowsApp.Core.Features.Recording.Domain.ValueObjects;
 
 namespace VelveNo.WindowsApp.Core.Shared.Application.Time;
 

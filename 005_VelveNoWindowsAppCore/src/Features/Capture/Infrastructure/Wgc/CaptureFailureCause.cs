@@ -33,4 +33,29 @@ public enum CaptureFailureCause
     /// frames for too long; the monitor's restart attempts all failed.
     /// </summary>
     FrameStall,
+
+    /// <summary>
+    /// A started capture delivered no first frame in time.
+    /// </summary>
+    FirstFrameTimeout,
+
+    /// <summary>
+    /// The capture session could not be created or started.
+    /// </summary>
+    StartFailed,
+
+    /// <summary>
+    /// The frame pool could not be rebuilt after a size or display-mode change.
+    /// </summary>
+    FramePoolRecreationFailed,
+
+    /// <summary>
+    /// A capture operation was cancelled while the session was live.
+    /// </summary>
+    OperationCanceled,
+
+    /// <summary>
+    /// The capture source stopped for good (the watchdog gave up on it).
+    /// </summary>
+    SourceDied,
 }

@@ -572,7 +572,7 @@ public sealed class WgcFrameSource : ICaptureFrameSource, IAsyncDisposable,
 
         // Complete the frame bus for this source so any bus consumers (recorder, detection) terminate
         // gracefully, draining for up to a second first.
-        await _frameBus.CompleteAsync(drain: true, drainTimeout: TimeSpan.FromSeconds(1)).ConfigureAwait(false);
+        await _frameBus.CompleteAsync(waitForDrain: true, timeout: TimeSpan.FromSeconds(1)).ConfigureAwait(false);
 
         _stopCts.Dispose();
         _stopCts = null;
@@ -766,9 +766,11 @@ public sealed class WgcFrameSource : ICaptureFrameSource, IAsyncDisposable,
     public CaptureCounters Snapshot()
     {
         var counters = _captureManager.SnapshotCounters();
-        counters.RingFramesCopied = _frameRing.FramesCopied;
-        counters.RingDroppedNoFreeSlot = _frameRing.FramesDroppedNoFreeSlot;
-        return counters;
+        return counters with
+        {
+            RingFramesCopied = _frameRing.FramesCopied,
+            RingDroppedNoFreeSlot = _frameRing.FramesDroppedNoFreeSlot
+        };
     }
 
     public async ValueTask DisposeAsync()

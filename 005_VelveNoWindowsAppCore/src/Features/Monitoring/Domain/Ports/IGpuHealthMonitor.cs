@@ -1,5 +1,3 @@
-using VelveNo.WindowsApp.Core.Shared.Domain.Health;
-
 namespace VelveNo.WindowsApp.Core.Features.Monitoring.Domain.Ports;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using VelveNo.WindowsApp.Core.Features.Capture.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.Recording.Domain.Ports;
 using VelveNo.WindowsApp.Core.Shared.Domain.Identity;

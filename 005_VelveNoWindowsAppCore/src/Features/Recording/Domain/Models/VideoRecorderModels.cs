@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using OpenCvSharp;
 using VelveNo.Models;
-using VelveNo.WindowsApp.Core.Configuration.Models;
 
 namespace VelveNo.WindowsApp.Core.Features.Recording.Domain.Models;
 

@@ -1,3 +1,5 @@
+using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Events;
+
 namespace VelveNo.WindowsApp.Core.Features.Recording.Domain.Ports;
 
 /// <summary>

@@ -116,9 +116,9 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
 
                 _gameAudioCapture = new SingleTrackCapture(
                     _logger, _clock, trackName: "game",
-                    levelMultiplier: options.GameAudioLevel,
-                    graphOwnedProcessId: gameProcessId,
-                    graphOwnsEndpointSource: gameDevice != null);
+                    volumeLevel: options.GameAudioLevel,
+                    processId: gameProcessId,
+                    deviceTimeline: gameDevice != null);
 
                 // With neither a process ID nor an endpoint device, the game track is still
                 // created and started so the track exists; the user is told it will carry no game
@@ -131,10 +131,10 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
                         : "Game process not identified - recording will have no game audio";
                     _logger.LogWarning("[multitrack.game] {Detail}", warnMode);
                     await _eventBus.PublishAsync(new RuntimeAudioWarningEvent(
-                        Track: "game",
-                        DeviceId: deviceId,
-                        Message: "VelveNo couldn't find the game's audio, so this recording has no game sound.",
-                        OccurredAt: DateTimeOffset.UtcNow), ct);
+                        TrackName: "game",
+                        ConfiguredDeviceId: deviceId,
+                        WarningReason: "VelveNo couldn't find the game's audio, so this recording has no game sound.",
+                        At: DateTimeOffset.UtcNow), ct);
                 }
 
                 // Only the game track reports written byte counts to the encoder; mic and voice
@@ -160,7 +160,7 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
                 }
 
                 _microphoneCapture = new SingleTrackCapture(_logger, _clock, trackName: "microphone",
-                    levelMultiplier: options.MicLevel, graphOwnsEndpointSource: true);
+                    volumeLevel: options.MicLevel, deviceTimeline: true);
 
                 if (micDevice != null)
                 {
@@ -172,10 +172,10 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
                     _logger.LogWarning("[multitrack.mic] No microphone device found, will write silence only");
                     // Surface to user via toast - recording will have silent mic track
                     await _eventBus.PublishAsync(new RuntimeAudioWarningEvent(
-                        Track: "microphone",
-                        DeviceId: deviceId,
-                        Message: "No microphone found, so this recording has no mic audio. Check your mic in Recording settings.",
-                        OccurredAt: DateTimeOffset.UtcNow), ct);
+                        TrackName: "microphone",
+                        ConfiguredDeviceId: deviceId,
+                        WarningReason: "No microphone found, so this recording has no mic audio. Check your mic in Recording settings.",
+                        At: DateTimeOffset.UtcNow), ct);
                 }
 
                 // A null device is still started, so the mic track is written as silence rather
@@ -190,7 +190,7 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
                 MMDevice? voiceDevice = await _deviceManager.GetDeviceByIdAsync(options.VoiceChatDeviceId, ct);
 
                 _voiceChatCapture = new SingleTrackCapture(_logger, _clock, trackName: "voicechat",
-                    levelMultiplier: options.VoiceChatLevel, graphOwnsEndpointSource: true);
+                    volumeLevel: options.VoiceChatLevel, deviceTimeline: true);
 
                 if (voiceDevice != null)
                 {
@@ -202,10 +202,10 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
                     _logger.LogWarning("[multitrack.voice] Voice chat device not found, will write silence only");
                     // Surface to user via toast - recording will have silent voice chat track
                     await _eventBus.PublishAsync(new RuntimeAudioWarningEvent(
-                        Track: "voicechat",
-                        DeviceId: options.VoiceChatDeviceId,
-                        Message: "No voice chat device found, so this recording has no voice chat. Check the device in Recording settings.",
-                        OccurredAt: DateTimeOffset.UtcNow), ct);
+                        TrackName: "voicechat",
+                        ConfiguredDeviceId: options.VoiceChatDeviceId,
+                        WarningReason: "No voice chat device found, so this recording has no voice chat. Check the device in Recording settings.",
+                        At: DateTimeOffset.UtcNow), ct);
                 }
 
                 // As with the mic, a missing voice chat device still starts the track so it is
@@ -232,10 +232,10 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
                 // The device field carries the game PID, or "none" when there is none, because the
                 // game track may not use an endpoint device.
                 await _eventBus.PublishAsync(new RuntimeAudioWarningEvent(
-                    Track: "game",
-                    DeviceId: options.GameProcessId?.ToString() ?? "none",
-                    Message: "VelveNo couldn't find the game's audio, so this recording has no game sound.",
-                    OccurredAt: DateTimeOffset.UtcNow), ct);
+                    TrackName: "game",
+                    ConfiguredDeviceId: options.GameProcessId?.ToString() ?? "none",
+                    WarningReason: "VelveNo couldn't find the game's audio, so this recording has no game sound.",
+                    At: DateTimeOffset.UtcNow), ct);
             }
             // The device ID falls back to "default" under the same rule used when the mic device
             // was chosen, so the warning names the device that was tried.
@@ -412,9 +412,9 @@ public sealed class MultiTrackAudioCapture : IAudioCapture, IAsyncDisposable
         if (track?.StartFailure == null) return null;
 
         return new RuntimeAudioWarningEvent(
-            Track: trackName,
-            DeviceId: configuredDeviceId,
-            Message: trackName == "microphone" ? MicNotRecordingWarning : VoiceChatNotRecordingWarning,
-            OccurredAt: DateTimeOffset.UtcNow);
+            TrackName: trackName,
+            ConfiguredDeviceId: configuredDeviceId,
+            WarningReason: trackName == "microphone" ? MicNotRecordingWarning : VoiceChatNotRecordingWarning,
+            At: DateTimeOffset.UtcNow);
     }
 }
