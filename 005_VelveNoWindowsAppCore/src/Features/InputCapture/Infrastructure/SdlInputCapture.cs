@@ -16,7 +16,7 @@ namespace VelveNo.WindowsApp.Core.Features.InputCapture.Infrastructure;
 /// publishes them with the session header, the connection changes and the closing summary. In
 /// keyboard-and-mouse mode (forced, or Auto with no gamepad) no pad rows are written.
 /// </summary>
-public sealed unsafe class SdlInputCapture : IInputCapture
+public sealed class SdlInputCapture : IInputCapture
 {
     private const int PollHz = 120;
     private const string KeyboardMouse = "keyboard+mouse";
@@ -58,7 +58,7 @@ public sealed unsafe class SdlInputCapture : IInputCapture
         return _sessionId;
     }
 
-    private void PollLoop(InputCaptureMode mode, TaskCompletionSource ready)
+    private unsafe void PollLoop(InputCaptureMode mode, TaskCompletionSource ready)
     {
         SDL_Gamepad* pad = null;
         var initialized = false;
@@ -131,7 +131,7 @@ public sealed unsafe class SdlInputCapture : IInputCapture
         }
     }
 
-    private void OnConnected(SDL_Gamepad* pad, long poll)
+    private unsafe void OnConnected(SDL_Gamepad* pad, long poll)
     {
         _controllerName = SDL3.SDL_GetGamepadName(pad) ?? "gamepad";
         _inputType = Controller;
@@ -141,14 +141,14 @@ public sealed unsafe class SdlInputCapture : IInputCapture
         _ = _eventBus.PublishAsync(new ControllerConnectedEvent(_sessionId, _controllerName, DateTimeOffset.UtcNow));
     }
 
-    private static SDL_Gamepad* OpenFirstGamepad()
+    private static unsafe SDL_Gamepad* OpenFirstGamepad()
     {
         using var pads = SDL3.SDL_GetGamepads();
         if (pads is null || pads.Count == 0) return null;
         return SDL3.SDL_OpenGamepad(pads[0]);
     }
 
-    private static ControllerState Read(SDL_Gamepad* pad)
+    private static unsafe ControllerState Read(SDL_Gamepad* pad)
     {
         static float Axis(short v) => v / 32767f;
         var pressed = new List<int>();
