@@ -16,6 +16,7 @@ public enum ServerMatchDeleteOutcome
 {
     Deleted,
     NotFound,
+    AlreadyDeleted,
     ShareCleanupPending,
     Unreachable,
     Failed,

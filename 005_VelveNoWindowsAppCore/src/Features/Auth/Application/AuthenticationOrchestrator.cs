@@ -202,7 +202,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Application
             _agentGate.SetAuthStatus(
                 isAuthenticated: isAuthenticated,
                 userId: _currentUser?.UserId,
-                accessToken: _currentUser?.AccessToken?.Value);
+                token: _currentUser?.AccessToken?.Value);
         }
 
         /// <summary>
@@ -214,20 +214,19 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Application
             bool hasValidAccessToken = true)
         {
             // When no event args are given (interactive login or refresh), every Api* field is
-            // null. ExternalUserId is copied only when the access token is reported as valid.
+            // null. HomeAccountId is copied only when the access token is reported as valid.
             var evt = new UserAuthenticatedEvent(
                 UserId: user.UserId,
                 Username: user.Username,
                 Email: user.Email,
-                AuthenticatedAt: user.AuthenticatedAtUtc,
+                AuthenticatedAtUtc: user.AuthenticatedAtUtc,
                 ApiUserGuid: eventArgs?.ApiUserGuid,
                 ApiFirebaseUid: eventArgs?.ApiFirebaseUid,
                 ApiUserName: eventArgs?.ApiUserName,
                 ApiEmail: eventArgs?.ApiEmail,
                 ApiDisplayName: eventArgs?.ApiDisplayName,
-                ExternalUserId: hasValidAccessToken ? user.UserId : null,
-                ExternalFirebaseUid: null,
-                ExternalProjectName: null,
+                HomeAccountId: hasValidAccessToken ? user.UserId : null,
+                TenantId: null,
                 HasValidAccessToken: hasValidAccessToken
             );
 

@@ -241,7 +241,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
 
                         _loginCompletionSource?.TrySetException(new InvalidOperationException("Access token expired before registration could be verified"));
                         _agentGate.SetAuthStatus(false, null, null);
-                        AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(false, null, null, null, IndeterminateAuthStatus: true));
+                        AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(false, null, null, null, isDegraded: true));
 
                         return AuthStatusUpdateOutcome.Degraded;
                     }
@@ -280,7 +280,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                         // IndeterminateAuthStatus marks that the user may still be valid and only
                         // the check could not finish, which differs from a plain signed-out event.
                         AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(
-                            false, null, null, null, IndeterminateAuthStatus: true));
+                            false, null, null, null, isDegraded: true));
                         return AuthStatusUpdateOutcome.TokenRejected;
                     }
 
@@ -292,7 +292,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                         _loginCompletionSource?.TrySetException(new InvalidOperationException("Unable to verify user registration - network unavailable (degraded mode)"));
                         _agentGate.SetAuthStatus(false, null, null);
                         AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(
-                            false, null, null, null, IndeterminateAuthStatus: true));
+                            false, null, null, null, isDegraded: true));
                         return AuthStatusUpdateOutcome.Degraded;
                     }
 
@@ -304,7 +304,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                         _loginCompletionSource?.TrySetException(new InvalidOperationException("Unexpected error verifying user registration"));
                         _agentGate.SetAuthStatus(false, null, null);
                         AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(
-                            false, null, null, null, IndeterminateAuthStatus: true));
+                            false, null, null, null, isDegraded: true));
                         return AuthStatusUpdateOutcome.RegistrationCheckFailed;
                     }
 
@@ -341,12 +341,12 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                         refreshToken,
                         expiresAtUtc,
                         // Pass the API's own UserGuid (when returned) instead of relying on a derivation from FirebaseUid
-                        UserGuid: userProfile?.UserGuid,
-                        FirebaseUid: userProfile?.FirebaseUid,
+                        apiUserGuid: userProfile?.UserGuid,
+                        apiFirebaseUid: userProfile?.FirebaseUid,
                         // Avoids later lookups to the local db to potentially hydrate the user info
-                        UserName: userProfile?.UserName,
-                        Email: userProfile?.Email,
-                        DisplayName: userProfile?.DisplayName));
+                        apiUserName: userProfile?.UserName,
+                        apiEmail: userProfile?.Email,
+                        apiDisplayName: userProfile?.DisplayName));
 
                     return AuthStatusUpdateOutcome.Authenticated;
                 }

@@ -615,7 +615,7 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
             var modeDisplayName = catalog?.GetDisplayName(match.GameMode ?? "", CatalogEntityKind.Mode) ?? match.GameMode ?? "Unknown";
             // Prepends the catalog's prefix for the mode variant, if the catalog has one, to the
             // mode display name.
-            modeDisplayName = (catalog?.GetModeVariantPrefix(match.ModeVariant)).WithPrefix(modeDisplayName);
+            modeDisplayName = GameMetadataNormalizerExtensions.WithPrefix(catalog?.GetModeVariantPrefix(match.ModeVariant), modeDisplayName);
             var thumbnailUrl = catalog?.GetMapImageUrl(match.MapName ?? "");
             var modeIconUrl = catalog?.GetModeIconUrl(match.GameMode ?? "");
             
@@ -1292,7 +1292,7 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
                     : "N/A",
                 match.StartingSR,
                 match.EndingSR,
-                HasRecording: ExistingLocalPath(match, RawVideoRole) is not null,
+                HasLocalVideo: ExistingLocalPath(match, RawVideoRole) is not null,
                 PrivateMatchClasses.ClassifyUnanalysed(
                     match.LobbyType, match.ModeVariant, match.LobbyBots, match.MatchResult));
         }

@@ -50,14 +50,14 @@ public static class EntitlementsCapsMapper
         var allowAutoDelete = capsElement.TryGetProperty("allowAutoDelete", out var autoDeleteElement) && autoDeleteElement.GetBoolean();
 
         return new EntitlementCaps(
-            maxResolution: maxResolution,
-            maxFps: maxFps,
-            allowMic: allowMic,
-            allowControllerInput: allowControllerInput,
-            maxBitrateMbps: maxBitrateMbps,
-            cloudStorageGB: cloudStorageGB,
-            allowAutoDelete: allowAutoDelete,
-            schemaVersion: 1
+            MaxResolution: maxResolution,
+            MaxFps: maxFps,
+            AllowMic: allowMic,
+            AllowControllerInput: allowControllerInput,
+            MaxBitrateMbps: maxBitrateMbps,
+            MaxStorageGB: cloudStorageGB,
+            AllowAutoDelete: allowAutoDelete,
+            PolicyVersion: 1
         );
     }
 

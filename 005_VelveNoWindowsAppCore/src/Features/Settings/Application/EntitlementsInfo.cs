@@ -11,14 +11,14 @@ public class EntitlementsInfo
     /// Entitlement caps (limits)
     /// </summary>
     public EntitlementCaps Caps { get; set; } = new(
-        maxResolution: "1080p",
-        maxFps: 60,
-        allowMic: true,
-        allowControllerInput: true,
-        cloudStorageGB: 5,
-        maxBitrateMbps: 20,
-        allowAutoDelete: true,
-        schemaVersion: 1);
+        MaxResolution: "1080p",
+        MaxFps: 60,
+        AllowMic: true,
+        AllowControllerInput: true,
+        MaxStorageGB: 5,
+        MaxBitrateMbps: 20,
+        AllowAutoDelete: true,
+        PolicyVersion: 1);
 
     /// <summary>
     /// Envelope expiration timestamp in Unix seconds

@@ -10,5 +10,5 @@ namespace VelveNo.WindowsApp.Core.Features.Settings.Application;
 public interface IEffectiveSettingsProvider
 {
     (VelveNoAppSettings effective, string[] clampedKeys) Compute(VelveNoAppSettings user, EntitlementCaps caps);
-    (EffectiveRecordingConfig effective, string[] clampedKeys) ComputeRecording(RecordingSettings user, EntitlementCaps caps);
+    (EffectiveRecordingConfig config, string[] clampedKeys) ComputeRecording(RecordingSettings user, EntitlementCaps caps);
 }

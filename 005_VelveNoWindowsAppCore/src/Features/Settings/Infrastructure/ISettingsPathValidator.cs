@@ -32,7 +32,7 @@ public interface ISettingsPathValidator
     /// before save/import to bail early on a bad batch.
     /// </summary>
     bool ValidateBatch(
-        IEnumerable<(string pointer, object value)> operations,
+        IEnumerable<(string Path, object? Value)> operations,
         out Dictionary<string, string> errors);
 
     /// <summary>

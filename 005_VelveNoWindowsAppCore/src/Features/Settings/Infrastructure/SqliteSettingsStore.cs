@@ -1,3 +1,4 @@
+using VelveNo.WindowsApp.Core.Features.Settings.Application;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Ports;
 using VelveNo.WindowsApp.Core.Shared.Application;

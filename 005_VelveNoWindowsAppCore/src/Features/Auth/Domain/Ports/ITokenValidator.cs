@@ -17,5 +17,5 @@ public interface ITokenValidator
     /// Extracts basic user information from validated claims.
     /// </summary>
     /// <param name="principal">Claims principal from validated token.</param>
-    (string UserId, string Email, string DisplayName) ExtractUserInfo(ClaimsPrincipal principal);
+    (string? Username, string? Email, string? Uid) ExtractUserInfo(ClaimsPrincipal? principal);
 }

@@ -258,11 +258,12 @@ public sealed class MatchSyncService : IMatchSyncService
 
         await using var dbContext = await _dbContextFactory.CreateDbContextAsync(ct);
         
-        // Guid.Parse throws on a malformed UserId. PullFromCloudAsync logs that and rethrows it.
-        var userGuid = Guid.Parse(_currentUser.CurrentUser.UserId);
+        // The signed-in user's row, found by the Firebase UID the token carries.
+        var userGuid = CurrentLocalUser.KeyOf(_currentUser.CurrentUser, null)!;
         var user = await dbContext.Users
             .AsNoTracking()
-            .FirstOrDefaultAsync(u => u.UserGuid == userGuid, ct);
+            .WhereKey(userGuid)
+            .FirstOrDefaultAsync(ct);
 
         if (user == null || string.IsNullOrWhiteSpace(user.LastMatchSyncCursor))
         {
@@ -300,11 +301,12 @@ public sealed class MatchSyncService : IMatchSyncService
 
         await using var dbContext = await _dbContextFactory.CreateDbContextAsync(ct);
         
-        var userGuid = Guid.Parse(_currentUser.CurrentUser.UserId);
+        var userGuid = CurrentLocalUser.KeyOf(_currentUser.CurrentUser, null)!;
         // A tracked query is needed here, unlike the read path, so that SaveChangesAsync persists
         // the change to the cursor.
         var user = await dbContext.Users
-            .FirstOrDefaultAsync(u => u.UserGuid == userGuid, ct);
+            .WhereKey(userGuid)
+            .FirstOrDefaultAsync(ct);
 
         if (user == null)
         {

@@ -15,5 +15,7 @@ public enum OutboxStatus
     Failed,
     QuotaBlocked,
     AuthBlocked,
-    Rejected
+    Rejected,
+    /// <summary>Read only, never stored: a Processing entry whose lease ran out, so its worker is gone.</summary>
+    Stuck
 }

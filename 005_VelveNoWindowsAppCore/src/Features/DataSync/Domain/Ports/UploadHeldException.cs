@@ -5,6 +5,13 @@ namespace VelveNo.WindowsApp.Core.Features.DataSync.Domain.Ports;
 /// </summary>
 public sealed class UploadHeldException : Exception
 {
+    public UploadHeldException(int partsSent, int totalParts)
+        : base($"Upload held after {partsSent} of {totalParts} part(s)")
+    {
+        PartsSent = partsSent;
+        TotalParts = totalParts;
+    }
+
     /// <summary>
     /// Count of parts that went through before the stop; together with TotalParts it shows how far
     /// the upload got.

@@ -810,7 +810,90 @@ public sealed class OutboxRepository : IOutboxRepository
             .OrderByDescending(o => o.CreatedAt)
             .FirstOrDefaultAsync(ct);
 
-        return op is null ? null : MapToDomain(op);
+        if (op is null) return null;
+        var entry = MapToDomain(op);
+        if (entry.Status == OutboxStatus.Processing && op.LeaseUntil is { } leaseUntil && leaseUntil <= _clock.UtcNow.UtcDateTime)
+        {
+            entry.Status = OutboxStatus.Stuck;
+        }
+        return entry;
+    }
+
+    /// <summary>
+    /// Counts this owner's unfinished entries that reach the server (match metadata, files, rank
+    /// observations): what Sync status reports as waiting to upload.
+    /// </summary>
+    public async Task<int> CountQueuedAsync(int ownerLocalUserId, CancellationToken ct = default)
+    {
+        await using var db = await _dbContextFactory.CreateDbContextAsync(ct);
+        return await db.SyncQueue.AsNoTracking()
+            .CountAsync(o => o.OwnerLocalUserId == ownerLocalUserId
+                          && ServerBoundEntryTypes.Contains(o.Type)
+                          && ActiveStatuses.Contains(o.Status), ct);
+    }
+
+    /// <summary>
+    /// True when an entry of this type and correlation is still unfinished (Pending, Processing or
+    /// blocked on quota or sign-in).
+    /// </summary>
+    public async Task<bool> HasActiveEntryAsync(string type, Guid correlationGuid, CancellationToken ct = default)
+    {
+        await using var db = await _dbContextFactory.CreateDbContextAsync(ct);
+        return await db.SyncQueue.AsNoTracking()
+            .AnyAsync(o => o.Type == type
+                        && o.CorrelationGuid == correlationGuid
+                        && ActiveStatuses.Contains(o.Status), ct);
+    }
+
+    /// <summary>
+    /// Deletes Succeeded entries whose last attempt (or, never attempted, creation) is older than
+    /// <paramref name="olderThan"/>. Returns the count deleted.
+    /// </summary>
+    public async Task<int> PruneSucceededAsync(TimeSpan olderThan, CancellationToken ct = default)
+    {
+        var cutoff = _clock.UtcNow.UtcDateTime - olderThan;
+        await using var db = await _dbContextFactory.CreateDbContextAsync(ct);
+        var pruned = await db.SyncQueue
+            .Where(o => o.Status == "Succeeded" && (o.LastAttemptAt ?? o.CreatedAt) < cutoff)
+            .ExecuteDeleteAsync(ct);
+        if (pruned > 0)
+        {
+            _logger.LogInformation("Pruned {Count} succeeded outbox entr(ies) older than {Cutoff:O}", pruned, cutoff);
+        }
+        return pruned;
+    }
+
+    /// <summary>
+    /// Gives this owner's server-bound entries that ran out of retry budget (Failed) at least
+    /// <paramref name="failedFor"/> ago a fresh attempt: back to Pending with the budget reset,
+    /// oldest first, at most <paramref name="maxEntries"/>. Returns the count re-planned.
+    /// </summary>
+    public async Task<int> ReplanFailedAsync(TimeSpan failedFor, int maxEntries, int ownerLocalUserId, CancellationToken ct = default)
+    {
+        if (maxEntries <= 0) return 0;
+        var cutoff = _clock.UtcNow.UtcDateTime - failedFor;
+        await using var db = await _dbContextFactory.CreateDbContextAsync(ct);
+        var ids = await db.SyncQueue.AsNoTracking()
+            .Where(o => o.OwnerLocalUserId == ownerLocalUserId
+                     && o.Status == "Failed"
+                     && ServerBoundEntryTypes.Contains(o.Type)
+                     && (o.LastAttemptAt ?? o.CreatedAt) <= cutoff)
+            .OrderBy(o => o.CreatedAt)
+            .Select(o => o.Id)
+            .Take(maxEntries)
+            .ToListAsync(ct);
+        if (ids.Count == 0) return 0;
+
+        // Conditional on Failed, so a row another pass re-planned meanwhile is not counted twice.
+        return await db.SyncQueue
+            .Where(o => ids.Contains(o.Id) && o.Status == "Failed")
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(o => o.Status, "Pending")
+                .SetProperty(o => o.RetryCount, 0)
+                .SetProperty(o => o.NextAttemptAt, (DateTime?)null)
+                .SetProperty(o => o.LeaseOwner, (string?)null)
+                .SetProperty(o => o.LeaseUntil, (DateTime?)null),
+                ct);
     }
 
     /// <summary>

@@ -556,7 +556,7 @@ public sealed partial class S3MultipartUploadAdapter : IBlobStorage
             {
                 // A fresh read-only stream over the same buffer on each attempt. Each retry starts
                 // at offset 0.
-                return await _gateway.PutAsync(url, headers: null, new MemoryStream(buffer, 0, length, writable: false), length, ct);
+                return await _gateway.PutAsync(url, contentType: null, new MemoryStream(buffer, 0, length, writable: false), length, ct);
             }
             // Transient store hiccups: back off and retry the part.
             catch (HttpRequestException ex) when (attempt < _maxPartRetries)

@@ -17,7 +17,7 @@ public sealed class AccountSettings
     [DisplayMetadata("Display Name", "Your display name shown to others")]
     public string DisplayName { get; set; } = "";
 
-    [Url(validateScheme: true)]
+    [Url(allowEmpty: true)]
     [OptionalSetting]
     [RemovableSetting]
     [DisplayMetadata("Avatar", "URL to your profile avatar image")]
