@@ -6,7 +6,6 @@ using VelveNo.WindowsApp.Core.Features.Auth.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Auth.Domain.Ports;
 using VelveNo.WindowsApp.Core.Features.Connectivity.Domain;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Ports;
-using VelveNo.WindowsApp.Core.Features.Settings.Domain.ValueObjects;
 using VelveNo.WindowsApp.Core.Shared;
 using VelveNo.WindowsApp.Core.Shared.Security;
 using VelveNo.WindowsApp.Core.Features.Settings.Infrastructure;

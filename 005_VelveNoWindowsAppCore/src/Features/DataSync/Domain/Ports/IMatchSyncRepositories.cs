@@ -1,4 +1,3 @@
-using VelveNo.Models.Dtos.Match;
 using VelveNo.WindowsApp.Core.Features.DataSync.Domain.Models;
 
 namespace VelveNo.WindowsApp.Core.Features.DataSync.Domain.Ports;

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using VelveNo.Models.DTO;
 using VelveNo.WindowsApp.Core.Features.DataSync.Domain.Ports;
+using VelveNo.WindowsApp.Core.Shared.Application.Http;
 
 namespace VelveNo.WindowsApp.Core.Features.DataSync.Infrastructure.Http;
 
