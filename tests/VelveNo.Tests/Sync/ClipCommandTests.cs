@@ -51,6 +51,7 @@ public sealed class ClipCommandTests : IDisposable
         Assert.Contains("-g 120", render);
         Assert.Contains("-n \"b.mp4\"", render);
         Assert.Equal((1920, 1080), ClipCommands.OutputSize("16x9", false, 2560, 1440));
+        using (var logo = ReelBrandAssets.OpenLogo()) Assert.True(logo.Length > 0);
 
         await Assert.ThrowsAsync<FfmpegNotFoundException>(() => Runner(Path.Combine(_dir, "no-ffmpeg")).ProbeAsync("x.mp4", CancellationToken.None));
     }
