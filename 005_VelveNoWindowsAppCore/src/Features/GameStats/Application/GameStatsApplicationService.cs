@@ -17,6 +17,15 @@ using VelveNo.WindowsApp.Core.Features.Auth.Domain.Models;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using PrivateMatchClasses = VelveNo.Core.Features.Coaching.Compute.PrivateMatchClasses;
 using MatchFileInfo = VelveNo.Models.DTO.MatchFileInfo;
+// The IPC contracts hold messages of the same names; these are the API's.
+using EngagementDto = VelveNo.Models.DTO.GameStats.EngagementDto;
+using MapStatsDto = VelveNo.Models.DTO.GameStats.MapStatsDto;
+using MatchReviewDto = VelveNo.Models.DTO.Coaching.MatchReviewDto;
+using MatchSummaryDto = VelveNo.Models.DTO.GameStats.MatchSummaryDto;
+using ModeStatsDto = VelveNo.Models.DTO.GameStats.ModeStatsDto;
+using TrendDataPointDto = VelveNo.Models.DTO.GameStats.TrendDataPointDto;
+using WeaponCoverageDto = VelveNo.Models.DTO.GameStats.WeaponCoverageDto;
+using WeaponStatsDto = VelveNo.Models.DTO.GameStats.WeaponStatsDto;
 
 namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
 {

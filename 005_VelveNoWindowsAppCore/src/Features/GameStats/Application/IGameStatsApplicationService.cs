@@ -5,6 +5,15 @@ using System.Threading.Tasks;
 using VelveNo.Models.DTO.Coaching;
 using VelveNo.Models.DTO.GameStats;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
+// The IPC contracts hold messages of the same names; these are the API's.
+using EngagementDto = VelveNo.Models.DTO.GameStats.EngagementDto;
+using MapStatsDto = VelveNo.Models.DTO.GameStats.MapStatsDto;
+using MatchReviewDto = VelveNo.Models.DTO.Coaching.MatchReviewDto;
+using MatchSummaryDto = VelveNo.Models.DTO.GameStats.MatchSummaryDto;
+using ModeStatsDto = VelveNo.Models.DTO.GameStats.ModeStatsDto;
+using TrendDataPointDto = VelveNo.Models.DTO.GameStats.TrendDataPointDto;
+using WeaponCoverageDto = VelveNo.Models.DTO.GameStats.WeaponCoverageDto;
+using WeaponStatsDto = VelveNo.Models.DTO.GameStats.WeaponStatsDto;
 
 namespace VelveNo.WindowsApp.Core.Features.GameStats.Application;
 

@@ -6,6 +6,7 @@ using VelveNo.WindowsApp.Core.Features.DataSync.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.DataSync.Domain.Ports;
 using VelveNo.WindowsApp.Data;
 using VelveNo.WindowsApp.Data.Models;
+using MatchFileInfo = VelveNo.WindowsApp.Core.Features.DataSync.Domain.Models.MatchFileInfo;
 
 namespace VelveNo.WindowsApp.Core.Features.DataSync.Infrastructure.Persistence;
 

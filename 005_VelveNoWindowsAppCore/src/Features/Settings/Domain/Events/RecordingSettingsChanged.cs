@@ -33,7 +33,7 @@ public sealed record RecordingSettingsChanged : DomainEvent
         // checks.
         OldSettings = oldSettings ?? throw new ArgumentNullException(nameof(oldSettings));
         NewSettings = newSettings ?? throw new ArgumentNullException(nameof(newSettings));
-        SchemaVersion = 1;
+        Version = 1;
     }
 
     /// <summary>
