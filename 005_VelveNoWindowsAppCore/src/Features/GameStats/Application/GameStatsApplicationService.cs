@@ -17,6 +17,15 @@ using VelveNo.WindowsApp.Core.Features.Auth.Domain.Models;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using PrivateMatchClasses = VelveNo.Core.Features.Coaching.Compute.PrivateMatchClasses;
 using MatchFileInfo = VelveNo.Models.DTO.MatchFileInfo;
+// The IPC contracts hold messages of the same names; these are the API's.
+using EngagementDto = VelveNo.Models.DTO.GameStats.EngagementDto;
+using MapStatsDto = VelveNo.Models.DTO.GameStats.MapStatsDto;
+using MatchReviewDto = VelveNo.Models.DTO.Coaching.MatchReviewDto;
+using MatchSummaryDto = VelveNo.Models.DTO.GameStats.MatchSummaryDto;
+using ModeStatsDto = VelveNo.Models.DTO.GameStats.ModeStatsDto;
+using TrendDataPointDto = VelveNo.Models.DTO.GameStats.TrendDataPointDto;
+using WeaponCoverageDto = VelveNo.Models.DTO.GameStats.WeaponCoverageDto;
+using WeaponStatsDto = VelveNo.Models.DTO.GameStats.WeaponStatsDto;
 
 namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
 {
@@ -615,7 +624,7 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
             var modeDisplayName = catalog?.GetDisplayName(match.GameMode ?? "", CatalogEntityKind.Mode) ?? match.GameMode ?? "Unknown";
             // Prepends the catalog's prefix for the mode variant, if the catalog has one, to the
             // mode display name.
-            modeDisplayName = (catalog?.GetModeVariantPrefix(match.ModeVariant)).WithPrefix(modeDisplayName);
+            modeDisplayName = GameMetadataNormalizerExtensions.WithPrefix(catalog?.GetModeVariantPrefix(match.ModeVariant), modeDisplayName);
             var thumbnailUrl = catalog?.GetMapImageUrl(match.MapName ?? "");
             var modeIconUrl = catalog?.GetModeIconUrl(match.GameMode ?? "");
             
@@ -1292,7 +1301,7 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
                     : "N/A",
                 match.StartingSR,
                 match.EndingSR,
-                HasRecording: ExistingLocalPath(match, RawVideoRole) is not null,
+                HasLocalVideo: ExistingLocalPath(match, RawVideoRole) is not null,
                 PrivateMatchClasses.ClassifyUnanalysed(
                     match.LobbyType, match.ModeVariant, match.LobbyBots, match.MatchResult));
         }
