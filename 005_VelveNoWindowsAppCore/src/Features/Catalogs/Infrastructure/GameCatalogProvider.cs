@@ -188,7 +188,7 @@ public sealed class GameCatalogProvider : ContentProvider<GameCatalog>, ICatalog
         return GetVersion(contentKey);
     }
 
-    public (int Min, int Max) GetSupportedSchemaRange()
+    public (int MinSchemaVersion, int MaxSchemaVersion) GetSupportedSchemaRange()
     {
         return (_catalogOptions.Value.MinSchemaVersion, _catalogOptions.Value.MaxSchemaVersion);
     }

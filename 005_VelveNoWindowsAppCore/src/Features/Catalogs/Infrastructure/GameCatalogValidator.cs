@@ -382,7 +382,7 @@ public sealed class GameCatalogValidator : IContentValidator<GameCatalog>
     /// </summary>
     public int GetMinimumSchemaVersion() => 1;
     public int GetMaximumSchemaVersion() => 2;
-    public (int min, int max) GetSupportedSchemaRange() => (GetMinimumSchemaVersion(), GetMaximumSchemaVersion());
+    public (int MinSchemaVersion, int MaxSchemaVersion) GetSupportedSchemaRange() => (GetMinimumSchemaVersion(), GetMaximumSchemaVersion());
 
     /// <summary>
     /// Accepts "2", "v2" or "V2"; any other text, or empty input, is incompatible. Leading or

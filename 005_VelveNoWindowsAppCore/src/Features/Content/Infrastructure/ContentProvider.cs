@@ -126,7 +126,7 @@ public abstract class ContentProvider<T> : IContentProvider<T>, IDisposable wher
                 // Removing the task when it finishes keeps a failed or null result from being
                 // cached here. The next call retries the load instead of getting a completed task
                 // back.
-                _loadingTasks.TryRemove(cacheKey, out _);
+                _loadingTasks.TryRemove(cacheKey, out var _);
             }
         });
     }
@@ -299,7 +299,7 @@ public abstract class ContentProvider<T> : IContentProvider<T>, IDisposable wher
                     var validationResult = _validator.Validate(overrideContent);
                     if (validationResult.IsValid)
                     {
-                        var overrideProvenance = CreateProvenance(key, overrideContent, overrideHash, ContentSource.LocalOverride);
+                        var overrideProvenance = CreateProvenance(key, overrideContent, overrideHash, ContentSource.Override);
                         UpdateContent(cacheKey, overrideContent, overrideProvenance);
                         _logger.LogInformation("Loaded override content for {Key}", key);
                         return overrideContent;
@@ -316,7 +316,7 @@ public abstract class ContentProvider<T> : IContentProvider<T>, IDisposable wher
             var (embeddedContent, embeddedHash) = await LoadValidEmbeddedAsync(key, ct);
             if (embeddedContent != null)
             {
-                var storedProvenance = CreateProvenance(key, embeddedContent, embeddedHash, ContentSource.PackagedActive);
+                var storedProvenance = CreateProvenance(key, embeddedContent, embeddedHash, ContentSource.Embedded);
                 UpdateContent(cacheKey, embeddedContent, storedProvenance);
                 _logger.LogInformation("Using packaged content for {Key}, version {Version}", key, storedProvenance.Version);
                 return embeddedContent;
@@ -599,7 +599,7 @@ public abstract class ContentProvider<T> : IContentProvider<T>, IDisposable wher
         var oldProvenance = GetProvenance(key);
 
         // Update cache
-        var newProvenance = CreateProvenance(key, overrideContent, overrideHash, ContentSource.LocalOverride);
+        var newProvenance = CreateProvenance(key, overrideContent, overrideHash, ContentSource.Override);
         UpdateContent(cacheKey, overrideContent, newProvenance);
 
         // Raise change event

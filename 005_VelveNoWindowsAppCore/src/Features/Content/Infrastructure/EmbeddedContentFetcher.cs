@@ -23,7 +23,7 @@ public sealed class EmbeddedContentFetcher : IContentFetcher
         _resourceMap = BuildResourceMap();
     }
 
-    public ContentType[] SupportedTypes => [ContentType.GameCatalog, ContentType.Policy, ContentType.LanguagePackEN];
+    public ContentType[] SupportedTypes => [ContentType.Catalog, ContentType.DetectionPolicy, ContentType.TransitionTable];
 
     public async Task<ContentFetchResult> FetchAsync(ContentKey key, CancellationToken ct)
     {

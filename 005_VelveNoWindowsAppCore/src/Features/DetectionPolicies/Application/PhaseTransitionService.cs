@@ -257,7 +257,7 @@ public class PhaseTransitionService : IDisposable
                 var (_, transitionSucceeded) = await _sessionCoordinator.SetPhaseAsync(
                     canonicalSessionId,
                     nextPhase,
-                    expectedCurrentPhase: currentPhase,
+                    expectedPhase: currentPhase,
                     reason: $"Transition triggered by {evt.SemanticType}");
 
                 if (transitionSucceeded)

@@ -122,7 +122,7 @@ internal static class PolicyEventAdapters
         /// <param name="source">Source expression — <c>keywords.&lt;category&gt;</c>, <c>text.&lt;region&gt;</c>, <c>ocr.&lt;region&gt;</c>, <c>patterns.&lt;name&gt;</c>, <c>pattern.&lt;name&gt;</c>, <c>entities.&lt;type&gt;</c>, <c>entity.&lt;type&gt;</c>, <c>session.&lt;key&gt;</c>, or <c>data.&lt;key&gt;</c> — validated upstream.</param>
         /// <param name="region">Optional region id; when omitted the prefix doubles as the region for keyword-style sources.</param>
         /// <returns>Zero or more evidence samples, in frame order.</returns>
-        public IEnumerable<EvidenceSample> GetEvidence(string source, string? region)
+        public IEnumerable<EvidenceSample> GetEvidence(string source, string? region = null)
         {
             // Splits at the first dot only, so "pattern.a.b" keeps "a.b" as the identifier; a
             // source with no dot yields nothing.
@@ -470,6 +470,44 @@ internal static class PolicyEventAdapters
             if (state.Timeout is TimeSpan to && (now - _stateEnteredAt) >= to)
                 return (true, state.TimeoutTarget);
             return (false, null);
+        }
+
+        /// <summary>
+        /// Number of times the current state has been entered in this session.
+        /// </summary>
+        public int CurrentStateEntryCount => _stateEntryCounts.TryGetValue(_currentState, out var count) ? count : 0;
+
+        /// <summary>
+        /// Moves to <paramref name="target"/>: the left state's on_exit and the entered state's
+        /// on_entry events are returned, in that order. An unknown target changes nothing.
+        /// </summary>
+        public (bool success, List<string> events) Transition(string target, DateTimeOffset now)
+        {
+            var key = target.ToLowerInvariant();
+            if (!_machine.States.TryGetValue(key, out var next))
+            {
+                _logger.LogWarning("State machine has no state '{Target}'; staying in {State}", target, _currentState);
+                return (false, new List<string>());
+            }
+
+            var events = new List<string>();
+            if (_machine.States.TryGetValue(_currentState, out var left))
+            {
+                events.AddRange(left.OnExit);
+            }
+
+            _currentState = key;
+            _stateEnteredAt = now;
+            _stateEntryCounts[key] = _stateEntryCounts.TryGetValue(key, out var count) ? count + 1 : 1;
+            _history.Add(key);
+            if (_history.Count > _machine.MaxHistory)
+            {
+                _history.RemoveAt(0);
+            }
+
+            events.AddRange(next.OnEntry);
+            _logger.LogDebug("State machine entered {State}", key);
+            return (true, events);
         }
 
         /// <summary>

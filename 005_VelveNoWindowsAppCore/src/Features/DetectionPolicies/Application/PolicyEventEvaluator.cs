@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using VelveNo.WindowsApp.Core.Features.DetectionPolicies.Application.Validation;
 using VelveNo.WindowsApp.Core.Features.DetectionPolicies.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.DetectionPolicies.Infrastructure;
 using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Events;

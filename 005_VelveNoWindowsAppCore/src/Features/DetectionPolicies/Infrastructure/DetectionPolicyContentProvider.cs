@@ -229,11 +229,11 @@ public sealed class DetectionPolicyContentProvider
         {
             return new CompiledPolicyInfo(
                 PolicyVersion: compiled.PolicyVersion,
-                NormalizationPolicyVersion: compiled.NormalizationPolicyVersion,
+                NormalizationVersion: compiled.NormalizationPolicyVersion,
                 ContentHash: compiled.ContentHash,
                 CompiledAtUtc: compiled.CompiledAtUtc,
                 TimeToLive: compiled.TimeToLive,
-                StalenessSeconds: compiled.Staleness.TotalSeconds);
+                Staleness: compiled.Staleness.TotalSeconds);
         }
         return null;
     }

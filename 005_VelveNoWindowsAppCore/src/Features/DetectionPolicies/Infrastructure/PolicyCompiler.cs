@@ -80,22 +80,22 @@ public sealed class PolicyCompiler
             var compiledStateMachine = CompileStateMachine(policy.StateMachine);
 
             return new CompiledDetectionPolicy(
-                PolicyVersion: policy.PolicyVersion,
-                SchemaVersion: policy.SchemaVersion,
-                ContentHash: contentHash,
-                Context: context,
-                MinConfidence: resolved.MinConfidence,
-                MaxResultAge: TimeSpan.FromMilliseconds(resolved.MaxResultAgeMs),
-                CompiledKeywords: compiledKeywords,
-                CompiledPatterns: compiledPatterns,
-                CompiledRoiSets: compiledRoiSets,
-                CompiledSamplingRates: compiledSamplingRates,
-                CompiledMinEvidenceCount: compiledEvidenceCounts,
-                SemanticEvents: compiledSemanticEvents,
-                StateMachine: compiledStateMachine,
-                Guards: policy.Guards,
-                FallbackLobbyType: AnalysisLobbyTypes.Normalize(policy.Defaults.FallbackLobbyType),
-                MinMatchDuration: policy.Defaults.MinMatchDurationMs is { } minMatch
+                policyVersion: policy.PolicyVersion,
+                schemaVersion: policy.SchemaVersion,
+                contentHash: contentHash,
+                context: context,
+                minConfidence: resolved.MinConfidence,
+                maxResultAge: TimeSpan.FromMilliseconds(resolved.MaxResultAgeMs),
+                keywords: compiledKeywords,
+                patterns: compiledPatterns,
+                roiSets: compiledRoiSets,
+                samplingRates: compiledSamplingRates,
+                minEvidenceCount: compiledEvidenceCounts,
+                semanticEvents: compiledSemanticEvents,
+                stateMachine: compiledStateMachine,
+                guards: policy.Guards,
+                fallbackLobbyType: AnalysisLobbyTypes.Normalize(policy.Defaults.FallbackLobbyType),
+                minMatchDuration: policy.Defaults.MinMatchDurationMs is { } minMatch
                     ? TimeSpan.FromMilliseconds(minMatch)
                     : null);
         }
@@ -702,17 +702,17 @@ public sealed class PolicyCompiler
                     : null;
 
                 var compiledEvent = new CompiledSemanticEvent(
-                    EventId: eventDef.EventId,
-                    Name: eventDef.Name,
-                    Category: eventDef.Category,
-                    Priority: eventDef.Priority,
-                    Triggers: compiledTriggers,
-                    DataExtractions: compiledExtractions,
-                    MinConfidence: eventDef.MinConfidence ?? 0.75f,
-                    Immediate: eventDef.Immediate,
-                    TimeToLive: eventDef.TtlMs.HasValue ? TimeSpan.FromMilliseconds(eventDef.TtlMs.Value) : null,
-                    OncePerPhase: eventDef.OncePerPhase,
-                    EmitOnChange: eventDef.EmitOnChange
+                    eventId: eventDef.EventId,
+                    name: eventDef.Name,
+                    category: eventDef.Category,
+                    priority: eventDef.Priority,
+                    triggers: compiledTriggers,
+                    extractors: compiledExtractions,
+                    minConfidence: eventDef.MinConfidence ?? 0.75f,
+                    immediate: eventDef.Immediate,
+                    ttl: eventDef.TtlMs.HasValue ? TimeSpan.FromMilliseconds(eventDef.TtlMs.Value) : null,
+                    oncePerPhase: eventDef.OncePerPhase,
+                    emitOnChange: eventDef.EmitOnChange
                 );
 
                 result.Add(compiledEvent);
@@ -756,15 +756,15 @@ public sealed class PolicyCompiler
             .ToList();
 
         return new CompiledEventTrigger(
-            Type: trigger.Type,
-            TriggerIndex: triggerIndex,
-            Rule: rulePredicate,
-            RoiSets: effectiveRoiSets,
-            Phases: phasesSorted,
-            Cooldown: TimeSpan.FromMilliseconds(trigger.CooldownMs),
-            SameFrame: trigger.SameFrame,
-            TimeWindow: TimeSpan.FromMilliseconds(trigger.TimeWindowMs),
-            Boost: boost);
+            type: trigger.Type,
+            triggerIndex: triggerIndex,
+            predicate: rulePredicate,
+            roiSets: effectiveRoiSets,
+            phases: phasesSorted,
+            cooldown: TimeSpan.FromMilliseconds(trigger.CooldownMs),
+            sameFrame: trigger.SameFrame,
+            timeWindow: TimeSpan.FromMilliseconds(trigger.TimeWindowMs),
+            boost: boost);
     }
 
     /// <summary>
@@ -899,20 +899,20 @@ public sealed class PolicyCompiler
             }
 
             result.Add(new KeyValuePair<string, CompiledDataExtraction>(key, new CompiledDataExtraction(
-                Source: extraction.Source,
+                source: extraction.Source,
                 // The pattern is expanded per language.
-                Pattern: expander.Expand(extraction.Pattern),
-                Transform: extraction.Transform,
-                Default: extraction.Default,
-                Required: extraction.Required,
-                ValueMap: valueMap,
-                AlternativeSources: extraction.AlternativeSources,
-                FuzzyMatch: extraction.FuzzyMatch,
-                FuzzyThreshold: extraction.FuzzyThreshold,
-                StaticValue: extraction.Value,
-                ResolveValue: extraction.Resolve?.ValueRef,
-                ResolveLiteral: extraction.Resolve?.Value,
-                ResolveThreshold: extraction.Resolve?.FuzzyThreshold
+                pattern: expander.Expand(extraction.Pattern),
+                transformType: extraction.Transform,
+                defaultValue: extraction.Default,
+                required: extraction.Required,
+                valueMap: valueMap,
+                alternativeSources: extraction.AlternativeSources,
+                fuzzyMatch: extraction.FuzzyMatch,
+                fuzzyThreshold: extraction.FuzzyThreshold,
+                fixedValue: extraction.Value,
+                catalogRef: extraction.Resolve?.ValueRef,
+                catalogIds: extraction.Resolve?.Value,
+                catalogThreshold: extraction.Resolve?.FuzzyThreshold
             )));
         }
 
@@ -990,17 +990,17 @@ public sealed class PolicyCompiler
             // States are stored under the lowercased key, while Name keeps the key's original
             // casing.
             compiledStates[stateName.ToLowerInvariant()] = new CompiledState(
-                Name: stateName, // Use key as canonical name
-                Type: state.Type,
-                OnEntry: state.OnEntry,
-                OnExit: state.OnExit,
-                Transitions: compiledTransitions,
-                Timeout: state.TimeoutMs.HasValue ? TimeSpan.FromMilliseconds(state.TimeoutMs.Value) : null,
-                TimeoutTarget: state.TimeoutTarget,
-                TimeoutEmit: state.TimeoutEmit,
-                SamplingRate: state.SamplingRateMs.HasValue ? TimeSpan.FromMilliseconds(state.SamplingRateMs.Value) : null,
-                ConsecutiveLobbyThreshold: state.ConsecutiveLobbyThreshold,
-                SuspendDetection: state.SuspendDetection
+                name: stateName, // Use key as canonical name
+                type: state.Type,
+                onEntry: state.OnEntry,
+                onExit: state.OnExit,
+                transitions: compiledTransitions,
+                timeout: state.TimeoutMs.HasValue ? TimeSpan.FromMilliseconds(state.TimeoutMs.Value) : null,
+                timeoutTarget: state.TimeoutTarget,
+                timeoutEmit: state.TimeoutEmit,
+                samplingRate: state.SamplingRateMs.HasValue ? TimeSpan.FromMilliseconds(state.SamplingRateMs.Value) : null,
+                consecutiveLobbyThreshold: state.ConsecutiveLobbyThreshold,
+                suspendDetection: state.SuspendDetection
             );
         }
 
@@ -1045,11 +1045,11 @@ public sealed class PolicyCompiler
         }
 
         return new CompiledStateMachine(
-            InitialState: definition.Initial,
-            States: compiledStates,
-            GlobalTransitions: globalTransitions,
-            TrackHistory: definition.TrackHistory,
-            MaxHistory: definition.MaxHistory);
+            initialState: definition.Initial,
+            states: compiledStates,
+            globalTransitions: globalTransitions,
+            trackHistory: definition.TrackHistory,
+            maxHistory: definition.MaxHistory);
     }
 
     /// <summary>
@@ -1065,12 +1065,12 @@ public sealed class PolicyCompiler
         }
 
         var compiled = new CompiledStateTransition(
-            Target: transition.Target,
-            Event: transition.Event,
-            ConditionEvaluator: conditionEvaluator,
-            Priority: transition.Priority,
-            Emit: transition.Emit,
-            Action: transition.Action);
+            target: transition.Target,
+            eventId: transition.Event,
+            condition: conditionEvaluator,
+            priority: transition.Priority,
+            emit: transition.Emit,
+            action: transition.Action);
 
         // Any action other than one that aborts the match fails the compile. A transition with no
         // action is allowed.

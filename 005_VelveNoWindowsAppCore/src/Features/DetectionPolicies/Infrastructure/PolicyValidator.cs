@@ -149,7 +149,7 @@ public sealed class PolicyValidator : IContentValidator<DetectionPolicyJson>
         return ContentValidationResult.Success();
     }
     
-    public (int MinVersion, int MaxVersion) GetSupportedSchemaRange()
+    public (int MinSchemaVersion, int MaxSchemaVersion) GetSupportedSchemaRange()
     {
         return (_options.MinSchemaVersion, _options.MaxSchemaVersion);
     }

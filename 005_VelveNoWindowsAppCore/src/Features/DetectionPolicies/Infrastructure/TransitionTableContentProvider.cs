@@ -120,7 +120,7 @@ public sealed class TransitionTableContentProvider : ContentProvider<TransitionT
         {
             // ContentKey.Create throws ArgumentException for identifiers it will not accept. That
             // is treated as "no table for this game" so lookups never throw for odd game names.
-            contentKey = ContentKey.Create(ContentType.TransitionTables, canonical);
+            contentKey = ContentKey.Create(ContentType.TransitionTable, canonical);
             return true;
         }
         catch (ArgumentException ex)
@@ -223,7 +223,7 @@ public sealed class TransitionTableContentProvider : ContentProvider<TransitionT
     /// </summary>
     protected override ContentType GetContentType()
     {
-        return ContentType.TransitionTables;
+        return ContentType.TransitionTable;
     }
 
     #endregion

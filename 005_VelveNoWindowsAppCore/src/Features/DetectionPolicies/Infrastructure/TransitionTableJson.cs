@@ -92,7 +92,7 @@ public class TransitionTableValidator : IContentValidator<TransitionTableJson>
         return ContentValidationResult.Success();
     }
 
-    public (int MinVersion, int MaxVersion) GetSupportedSchemaRange()
+    public (int MinSchemaVersion, int MaxSchemaVersion) GetSupportedSchemaRange()
     {
         // The wide range together with the always-true version check means schema and version
         // never reject a transition table.

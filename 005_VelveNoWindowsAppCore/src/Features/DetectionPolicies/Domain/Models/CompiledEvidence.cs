@@ -19,7 +19,7 @@ public sealed class OrPredicate : IEvidencePredicate
 
     public IEnumerable<IEvidencePredicate> Predicates => _predicates;
 
-    public (float score, float threshold, float strength, Dictionary<string, object> extracted) Evaluate(
+    public (float requiredMatched, float requiredTotal, float optionalMatched, Dictionary<string, object> evidenceData) Evaluate(
         IEvidenceContext context, Func<EvidenceSample, bool> temporalFilter)
     {
         // Start at 0 with no winner; the first passing child replaces these even when its score is

@@ -13,7 +13,7 @@ public interface IEvidenceContext
     string CurrentRoiSet { get; }
 
     /// <summary>Get all evidence for a specific source and region</summary>
-    IEnumerable<EvidenceSample> GetEvidence(string source, string? region);
+    IEnumerable<EvidenceSample> GetEvidence(string source, string? region = null);
 
     /// <summary>Timestamp of current frame/detection cycle</summary>
     DateTimeOffset Timestamp { get; }

@@ -13,6 +13,6 @@ public interface IEvidencePredicate
     /// </summary>
     /// <param name="context">The context.</param>
     /// <param name="temporalFilter">The temporal filter.</param>
-    /// <returns>A tuple of (score, confidence, matchCount, details).</returns>
-    (float Score, float Confidence, float MatchCount, Dictionary<string, object> Details) Evaluate(IEvidenceContext context, Func<EvidenceSample, bool>? temporalFilter);
+    /// <returns>A tuple of (requiredMatched, requiredTotal, optionalMatched, evidenceData).</returns>
+    (float requiredMatched, float requiredTotal, float optionalMatched, Dictionary<string, object> evidenceData) Evaluate(IEvidenceContext context, Func<EvidenceSample, bool> temporalFilter);
 }

@@ -81,7 +81,7 @@ public interface IDetectionPolicyProvider
     /// <summary>
     /// Gets the supported strategy version range.
     /// </summary>
-    (string, string) GetSupportedStrategyVersions();
+    (string MinVersion, string MaxVersion) GetSupportedStrategyVersions();
 
     /// <summary>
     /// Gets whether the given strategy version is supported.
