@@ -18,6 +18,8 @@ using VelveNo.WindowsApp.Core.Shared.Application;
 using VelveNo.WindowsApp.Core.Shared.Application.Time;
 using VelveNo.WindowsApp.Core.Shared.Domain.Identity;
 using OpenCvSharp;
+using VelveNo.WindowsApp.Core.Host.Ipc;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 namespace VelveNo.WindowsApp.Core.Features.MatchDetection.Application;
 
@@ -275,10 +277,10 @@ public sealed class OcrFrameConsumer : IDisposable
         var frameOptions = new FrameStreamOptions(
             Capacity: 1, // Single item capacity
             DropPolicy: DropPolicy.DropOldest, // Drop older items
-            DropOldestEnabled: false, // Use DropPolicy.DropOldest instead
-            MaxPendingItems: null, // No token pool limit
-            MaxPendingBytes: null, // No memory limit
-            PublishFramesPerSecond: OcrFramesPerSecond // Match sampler target
+            BlockOnFull: false, // Use DropPolicy.DropOldest instead
+            HighWatermark: null, // No token pool limit
+            LowWatermark: null, // No memory limit
+            FramesPerSecond: OcrFramesPerSecond // Match sampler target
         );
 
         // Start consuming frames

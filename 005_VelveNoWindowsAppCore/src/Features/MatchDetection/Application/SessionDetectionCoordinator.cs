@@ -168,9 +168,9 @@ namespace VelveNo.WindowsApp.Core.Features.MatchDetection.Application
                     MatchId: matchId,
                     GameMode: e.GameMode ?? "Unknown",
                     MapName: e.MapName,
-                    RoundNumber: null,
-                    DetectionDelay: debounceDelay,
-                    StartedAt: now,
+                    PlayerCount: null,
+                    DebounceDelay: debounceDelay,
+                    Timestamp: now,
                     Guid.NewGuid());
 
                 await _eventBus.PublishAsync(started, ct);
@@ -278,8 +278,8 @@ namespace VelveNo.WindowsApp.Core.Features.MatchDetection.Application
                     SessionId: e.SessionId,
                     MatchId: matchIdEnd,
                     Outcome: MatchOutcome.Completed,
-                    Winner: e.EndReason.ToString(),
-                    EndedAt: now,
+                    EndReason: e.EndReason.ToString(),
+                    Timestamp: now,
                     Guid.NewGuid());
 
                 await _eventBus.PublishAsync(ended, ct);

@@ -78,7 +78,7 @@ public static class MatchDetectionServiceCollectionExtensions
             var logger = provider.GetRequiredService<ILogger<PaddleOcrAdapter>>();
             var options = provider.GetRequiredService<IOptions<PaddleOcrOptions>>().Value;
             return new PaddleOcrAdapter(logger, options,
-                performanceSummary: provider.GetRequiredService<OcrPerformanceSummary>());
+                summary: provider.GetRequiredService<OcrPerformanceSummary>());
         });
 
         services.TryAddSingleton<ISurfaceConverter, WgcSurfaceConverter>();
@@ -205,7 +205,7 @@ internal sealed class OcrEngineHealthCheck : IHealthCheck
 
             if (_ocrEngine.Model.HasValue)
             {
-                data["model"] = _ocrEngine.Model.Value.Id;
+                data["model"] = _ocrEngine.Model.Value.Name;
             }
 
             var description = (_ocrEngine as PaddleOcrAdapter)?.IsInitialized == true

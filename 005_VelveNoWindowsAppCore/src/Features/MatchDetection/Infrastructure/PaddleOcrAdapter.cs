@@ -297,7 +297,7 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
     {
         // IntraThreads=1 keeps ONNX Runtime itself single-threaded inside the
         // kernels; concurrency comes from the engine pool.
-        return new OnnxOcrEngine(model, intraThreads: 1, enableCpuMemArena: _options.EnableCpuMemArena)
+        return new OnnxOcrEngine(model, intraOpThreads: 1, enableCpuMemArena: _options.EnableCpuMemArena)
         {
             AllowRotateDetection = allowRotation
         };
@@ -343,7 +343,7 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
 
     public string EngineId => "paddleocr";
     public string EngineVersion => "PP-OCRv5-en (ONNX Runtime CPU)";
-    public (string Name, string? Digest)? Model => ("VelveNo.PP-OCRv5-English-ONNX-v1", "394163F531AA02DE3A6AFA31096ED789B0C874407924EC25A330A290D779D7A3");
+    public (string Name, string Version)? Model => ("VelveNo.PP-OCRv5-English-ONNX-v1", "394163F531AA02DE3A6AFA31096ED789B0C874407924EC25A330A290D779D7A3");
 
     /// <summary>
     /// Order matters. The disposed check comes first, then any backoff wait, then lazy
@@ -699,7 +699,7 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
                 snapshot.Width,
                 type,
                 (IntPtr)ptr,
-                stepBytes: snapshot.RowPitch).Clone();
+                step: snapshot.RowPitch).Clone();
         }
     }
 

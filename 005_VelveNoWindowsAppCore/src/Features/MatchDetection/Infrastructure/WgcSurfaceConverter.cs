@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Ports;
+using VelveNo.WindowsApp.Core.Features.MatchDetection.Application;
 using VelveNo.WindowsApp.Core.Shared.Gpu;
 using VelveNo.WindowsApp.Core.Shared.Infrastructure.Interop;
 using System;
@@ -240,28 +241,28 @@ public sealed class WgcSurfaceConverter : ISurfaceConverter, IDisposable
                         var owner = new PooledOwner(pooled, bufferSize, _memoryPool);
 
                         var surfaceInfo = new SurfaceInfo(
-                            FrameWidth: frameWidth,
-                            FrameHeight: frameHeight,
-                            RowPitch: 0,
-                            Format: PixelFormat.BGRA8,
-                            ROIWidth: width,
-                            ROIHeight: height,
-                            ROIStride: rowBytes,
-                            ROIFormat: PixelFormat.BGRA8,
-                            IsROI: true,
-                            IsDirtyRegion: false,
-                            RegionId: roiSetId,
+                            SrcWidth: frameWidth,
+                            SrcHeight: frameHeight,
+                            SrcRowPitch: 0,
+                            SrcFormat: PixelFormat.BGRA8,
+                            DstWidth: width,
+                            DstHeight: height,
+                            DstRowPitch: rowBytes,
+                            DstFormat: PixelFormat.BGRA8,
+                            GpuCropped: true,
+                            Downscaled: false,
+                            RoiSetId: roiSetId,
                             ColorSpace: ColorSpace.sRGB,
                             ColorRange: ColorRange.Full);
 
                         var snapshot = new OcrSnapshot(
-                            Owner: owner,
-                            Stride: width * 4,
-                            Height: height,
-                            Width: width,
-                            Format: PixelFormat.BGRA8,
-                            Timestamp100ns: timestamp100ns,
-                            Metadata: surfaceInfo);
+                            data: owner,
+                            width: width,
+                            height: height,
+                            rowPitch: width * 4,
+                            format: PixelFormat.BGRA8,
+                            timestamp100ns: timestamp100ns,
+                            sourceInfo: surfaceInfo);
 
                         snapshots.Add(new RoiSnapshot(region, snapshot));
 
@@ -298,18 +299,18 @@ public sealed class WgcSurfaceConverter : ISurfaceConverter, IDisposable
     public SurfaceConverterMetrics GetMetrics()
     {
         return new SurfaceConverterMetrics(
-            Conversions: 0,
-            Cache_Hits: 0,
-            DirtyRegionPercent: 0.0,
-            AvgLatencyMs: 0.0,
-            P95LatencyMs: 0.0,
-            MemoryBytes: 0,
-            GpuLatencyMs: 0.0,
-            PcieBandwidthMBps: 0.0,
-            SavedBandwidthMBps: 0.0,
-            ConversionCount: 0,
-            BytesConverted: 0,
-            Timestamp: DateTimeOffset.UtcNow
+            TotalConversions: 0,
+            FailedConversions: 0,
+            AverageConversionMs: 0.0,
+            P95ConversionMs: 0.0,
+            MaxConversionMs: 0.0,
+            BytesTransferred: 0,
+            BytesPerSecond: 0.0,
+            GpuTimeMs: 0.0,
+            CpuTimeMs: 0.0,
+            MemoryPoolHits: 0,
+            MemoryPoolMisses: 0,
+            LastReset: DateTimeOffset.UtcNow
         );
     }
 
@@ -417,28 +418,28 @@ public sealed class WgcSurfaceConverter : ISurfaceConverter, IDisposable
                     var owner = new PooledOwner(pooled, bufferSize, _memoryPool);
 
                     var surfaceInfo = new SurfaceInfo(
-                        FrameWidth: width,
-                        FrameHeight: height,
-                        RowPitch: (int)mapped.RowPitch,
-                        Format: PixelFormat.BGRA8,
-                        ROIWidth: width,
-                        ROIHeight: height,
-                        ROIStride: rowBytes,
-                        ROIFormat: PixelFormat.BGRA8,
-                        IsROI: false,
-                        IsDirtyRegion: false,
-                        RegionId: roiSetId,
+                        SrcWidth: width,
+                        SrcHeight: height,
+                        SrcRowPitch: (int)mapped.RowPitch,
+                        SrcFormat: PixelFormat.BGRA8,
+                        DstWidth: width,
+                        DstHeight: height,
+                        DstRowPitch: rowBytes,
+                        DstFormat: PixelFormat.BGRA8,
+                        GpuCropped: false,
+                        Downscaled: false,
+                        RoiSetId: roiSetId,
                         ColorSpace: ColorSpace.sRGB,
                         ColorRange: ColorRange.Full);
 
                     return new OcrSnapshot(
-                        Owner: owner,
-                        Stride: rowBytes,
-                        Height: height,
-                        Width: width,
-                        Format: PixelFormat.BGRA8,
-                        Timestamp100ns: timestamp100ns,
-                        Metadata: surfaceInfo);
+                            data: owner,
+                            width: width,
+                            height: height,
+                            rowPitch: rowBytes,
+                            format: PixelFormat.BGRA8,
+                            timestamp100ns: timestamp100ns,
+                            sourceInfo: surfaceInfo);
                 }
                 finally
                 {

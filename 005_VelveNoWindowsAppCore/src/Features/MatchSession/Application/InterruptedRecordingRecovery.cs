@@ -315,22 +315,30 @@ namespace VelveNo.WindowsApp.Core.Features.MatchSession.Application
             // started 20:00:00, last write 20:31:10 gives 31 min 10 s.
             var matchDuration = lastWrite > start ? lastWrite - start!.Value : TimeSpan.Zero;
             var facts = new MatchFacts(
-                CanonicalGameId: string.IsNullOrWhiteSpace(recording?.Game)
+                Game: string.IsNullOrWhiteSpace(recording?.Game)
                     ? null
                     : GameIdCanonicalizer.Canonicalize(recording!.Game),
                 MapName: recording?.MapName,
-                GameModeRaw: recording?.GameMode);
+                GameMode: recording?.GameMode,
+                MatchResult: null,
+                TeamScore: null,
+                OpposingTeamScore: null,
+                LobbyType: null,
+                ExternalMatchId: null,
+                InputType: null,
+                ControllerName: null,
+                DurationMs: null);
             return new FinalizationContext(
-                SessionGuid: new GameSessionId(row.SessionGuid),
-                MatchGuid: new MatchId(row.MatchGuid),
-                RecordingGuid: new RecordingId(row.RecordingGuid),
-                MatchDuration: matchDuration,
-                FinalVideoPath: finalPath,
-                SignalsJson: null,
-                RecordingSettingsJson: recording?.RecordingSettingsJson,
-                MatchStartTimeUtc: start,
+                SessionId: new GameSessionId(row.SessionGuid),
+                MatchId: new MatchId(row.MatchGuid),
+                RecordingId: new RecordingId(row.RecordingGuid),
+                Duration: matchDuration,
+                FinalPath: finalPath!,
+                InputDataPath: null!,
+                RecordingSettingsJson: recording?.RecordingSettingsJson!,
+                StartTime: start,
                 null,
-                MatchFacts: facts);
+                FactsAtStop: facts);
         }
     }
 }

@@ -127,7 +127,7 @@ public sealed class MatchSessionSaga
                 _logger.LogWarning("[Saga] FinalPath is null for match {MatchId}, cannot finalize", context.MatchId);
                 // This is the only non-terminal failure, so the caller may retry once a path is
                 // supplied.
-                return FinalizationResult.Failed(FinalizationFailureCode.NoFinalPath, terminal: false,
+                return FinalizationResult.Failed(FinalizationFailureCode.NoFinalPath, retryable: true,
                     detail: "FinalPath was null/empty on RecordingStoppedEvent");
             }
 
@@ -173,13 +173,13 @@ public sealed class MatchSessionSaga
                     // A partial-only or missing file is terminal: retrying cannot produce the
                     // final video.
                     return FinalizationResult.Failed(
-                        FinalizationFailureCode.PartialOnly, terminal: true,
+                        FinalizationFailureCode.PartialOnly, retryable: false,
                         detail: "Only partial file present: " + partial);
                 }
 
                 _logger.LogError("[Saga] FinalPath does not exist: {Path}", videoPath);
                 return FinalizationResult.Failed(
-                    FinalizationFailureCode.FileMissing, terminal: true,
+                    FinalizationFailureCode.FileMissing, retryable: false,
                     detail: "Neither final nor partial file found: " + videoPath);
             }
 
@@ -200,7 +200,7 @@ public sealed class MatchSessionSaga
                         "[Saga] The LocalUser {LocalUserId} who recorded match {MatchId} is not in the database",
                         explicitUserId, context.MatchId);
                     return FinalizationResult.Failed(
-                        FinalizationFailureCode.NoLocalUser, terminal: true,
+                        FinalizationFailureCode.NoLocalUser, retryable: false,
                         detail: $"No LocalUser row {explicitUserId} (the user who recorded the match)");
                 }
             }
@@ -211,7 +211,7 @@ public sealed class MatchSessionSaga
                 {
                     _logger.LogError("[Saga] No authenticated user, cannot persist match {MatchId}", context.MatchId);
                     return FinalizationResult.Failed(
-                        FinalizationFailureCode.NoAuthUser, terminal: true,
+                        FinalizationFailureCode.NoAuthUser, retryable: false,
                         detail: "No authenticated user at finalize time");
                 }
 
@@ -223,7 +223,7 @@ public sealed class MatchSessionSaga
                 {
                     _logger.LogError("[Saga] LocalUser not found for {Who}", userKey);
                     return FinalizationResult.Failed(
-                        FinalizationFailureCode.NoLocalUser, terminal: true,
+                        FinalizationFailureCode.NoLocalUser, retryable: false,
                         detail: $"No LocalUser row for {userKey}");
                 }
             }
@@ -425,7 +425,7 @@ public sealed class MatchSessionSaga
             {
                 _logger.LogError("[Saga] Failed to extract file size from {Path}", finalVideoPath);
                 return FinalizationResult.Failed(
-                    FinalizationFailureCode.MetadataExtractionFailed, terminal: true,
+                    FinalizationFailureCode.MetadataExtractionFailed, retryable: false,
                     detail: "Failed to extract file size from " + finalVideoPath);
             }
 
@@ -901,9 +901,9 @@ public sealed class MatchSessionSaga
                 finalVideoPath,
                 fileSize.Value,
                 duration100ns ?? finalDurationMs * 10000L,
-                VideoContainer.MP4,
+                VideoContainer.Mp4,
                 VideoCodec.H264,
-                AudioCodec.AAC,
+                AudioCodec.Aac,
                 videoWidth,
                 videoHeight,
                 framerate,
@@ -937,7 +937,7 @@ public sealed class MatchSessionSaga
             // Any exception after validation is terminal. Files already renamed or compressed stay
             // as they are, and nothing has been saved.
             result = FinalizationResult.Failed(
-                FinalizationFailureCode.Unexpected, terminal: true, detail: ex.Message);
+                FinalizationFailureCode.Unexpected, retryable: false, detail: ex.Message);
         }
 
         return result;

@@ -8,10 +8,9 @@ using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Ports;
 using VelveNo.WindowsApp.Core.Features.Recording.Domain.Events;
 using VelveNo.WindowsApp.Core.Host.Startup;
 using VelveNo.WindowsApp.Core.Shared.Application;
-using VelveNo.WindowsApp.Core.Shared.Application.Events;
 using VelveNo.WindowsApp.Core.Shared.Application.Time;
 using VelveNo.WindowsApp.Core.Shared.Domain.Identity;
-using MatchStateSnapshotRecord = VelveNo.WindowsApp.Core.Features.MatchSession.Domain.MatchStateSnapshot;
+using MatchStateSnapshotRecord = VelveNo.WindowsApp.Core.Features.MatchSession.Application.MatchStateSnapshot;
 
 namespace VelveNo.WindowsApp.Core.Features.MatchSession.Application;
 
@@ -59,13 +58,13 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                 GameMode: _currentMatch.GameMode ?? "unknown",
                 MapName: _currentMatch.MapName,
                 ModeId: _currentMatch.ModeId,
-                MapConfidence: _currentMatch.MapConfidence ?? 0.0,
-                ModeConfidence: _currentMatch.ModeConfidence ?? 0.0,
+                MapConfidence: _currentMatch.MapConfidence ?? 0f,
+                ModeConfidence: _currentMatch.ModeConfidence ?? 0f,
                 PolicyVersion: _currentMatch.PolicyVersion ?? "unknown",
                 ExternalMatchId: _currentMatch.ExternalMatchId,
                 StateVersion: version,
-                CreatedAt: now,
-                QpcTimestamp: qpcNow,
+                CapturedAtUtc: now,
+                CapturedAtQpc: qpcNow,
                 QpcFrequency: qpcFreq,
                 MatchResult: _currentMatch.MatchResult,
                 TeamScore: _currentMatch.TeamScore,
@@ -154,7 +153,7 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
         }
 
         SafeVoid.Run(
-            async () => await OnDebounceElapsedCoreAsync(state).ConfigureAwait(false),
+            async () => await OnDebounceTimerElapsed(state).ConfigureAwait(false),
             _logger,
             "OnDebounceElapsed");
     }

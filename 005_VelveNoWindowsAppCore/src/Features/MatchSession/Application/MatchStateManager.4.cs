@@ -63,7 +63,7 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
         _matchFinalizedSubscription = _eventBus.Subscribe<MatchFinalized>(OnMatchFinalizedAsync);
         _gameSwitchRequestedSubscription = _eventBus.Subscribe<GameSwitchRequested>(OnGameSwitchRequestedAsync);
         _matchAbortSubscription = _eventBus.Subscribe<MatchAbortDetected>(OnMatchAbortDetectedAsync);
-        _recordingStartedSubscription = _eventBus.Subscribe<RecordingStartedEvent>(OnRecordingStartedAsync);
+        _recordingStartedSubscription = _eventBus.Subscribe<RecordingStartedEvent>(HandleRecordingStarted);
         _gameSessionEndedSubscription = _eventBus.Subscribe<GameSessionEnded>(OnGameSessionEndedAsync);
         _started = true;
 
@@ -154,7 +154,7 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
         }
 
         // Best-effort: the held ending rating is applied to the finalized match off the event handler.
-        _ = ApplyEndingSRToPreviousMatchAsync(e.MatchId.Value, held.EndingSR, held.Confidence, CancellationToken.None);
+        _ = ApplyEndingSrToPreviousMatchAsync(e.MatchId.Value, held.EndingSR, held.Confidence, CancellationToken.None);
         return Task.CompletedTask;
     }
 
@@ -222,6 +222,21 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
         // TryAdd keeps the first value stored under a key. A later value for the same key is
         // ignored, not used to overwrite.
         _pendingMatchData.TryAdd(key, value);
+    }
+
+    /// <summary>
+    /// Last-write-wins store into _pendingMatchData: a value replaces the entry, and null removes
+    /// it so that an older buffered value cannot outlive the reading that cleared it.
+    /// </summary>
+    private void SetPendingData(string key, object? value)
+    {
+        if (value is null)
+        {
+            _pendingMatchData.Remove(key);
+            return;
+        }
+
+        _pendingMatchData[key] = value;
     }
 
     /// <summary>

@@ -5,24 +5,13 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using VelveNo.Core.Domain.Constants;
-using VelveNo.Models.Persistence;
-using VelveNo.WindowsApp.Core.Features.AppConfiguration.Domain;
-using VelveNo.WindowsApp.Core.Features.AppConfiguration.Domain.Ports;
-using VelveNo.WindowsApp.Core.Features.GameProcessWatcher.Domain.Events;
-using VelveNo.WindowsApp.Core.Features.History.Domain;
-using VelveNo.WindowsApp.Core.Features.History.Domain.Enums;
-using VelveNo.WindowsApp.Core.Features.History.Domain.Ports;
+using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Ports;
-using VelveNo.WindowsApp.Core.Features.SemanticEvents.Domain.Events;
-using VelveNo.WindowsApp.Core.Features.ServerSync.Domain;
-using VelveNo.WindowsApp.Core.Features.ServerSync.Domain.Events;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using VelveNo.WindowsApp.Core.Host.Startup;
 using VelveNo.WindowsApp.Core.Shared.Domain;
-using VelveNo.WindowsApp.Core.Shared.Domain.Events;
 using VelveNo.WindowsApp.Core.Shared.Domain.Identity;
-using VelveNo.WindowsApp.Core.Shared.Domain.Ports;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -39,7 +28,7 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
     /// holding the lock. Readings that no match can take are parked in _pendingMatchData for the
     /// next match instead of being dropped.
     /// </summary>
-    private async Task ApplySemanticEventAsync(SemanticEvent e, CancellationToken ct)
+    private async Task ApplySemanticEventAsync(SemanticEventDetected e, CancellationToken ct)
     {
         bool shouldPublish = false;
         MatchInfoUpdated? newMatchInfoEvent = null;
@@ -240,7 +229,7 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                 // the call is not awaited, so the lock is not held across an await.
                 if (confirmedCapture != null && e.Data.TryGetValue("sr", out var confirmedSrRead) && int.TryParse(confirmedSrRead?.ToString(), out var confirmedSr))
                 {
-                    ApplyEndingSRToPreviousMatchAsync(confirmedCapture.MatchGuid, confirmedSr, e.Score, ct);
+                    ApplyEndingSrToPreviousMatchAsync(confirmedCapture.MatchGuid, confirmedSr, e.Score, ct);
                 }
 
                 return;
@@ -557,8 +546,10 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                 // LastSemanticUpdate uses the clock at processing time, not e.Timestamp.
                 _currentMatch.LastSemanticUpdate = timestamp;
                 shouldPublish = true;
-                newMatchInfoEvent = new MatchInfoUpdated(_currentMatch.SessionId, _currentMatch.MatchId, _currentMatch.MapName, _currentMatch.MapConfidence, _currentMatch.GameMode, _currentMatch.ModeConfidence, _currentMatch.ExternalMatchId, _currentMatch.PolicyVersion, timestamp, Guid.NewGuid());
-                newMatchInfoEvent.ModeVariant = _currentMatch.ModeVariant;
+                newMatchInfoEvent = new MatchInfoUpdated(_currentMatch.SessionId, _currentMatch.MatchId, _currentMatch.MapName, _currentMatch.MapConfidence, _currentMatch.GameMode, _currentMatch.ModeConfidence, _currentMatch.ExternalMatchId, _currentMatch.PolicyVersion, timestamp, Guid.NewGuid())
+                {
+                    ModeVariant = _currentMatch.ModeVariant,
+                };
             }
         }
 

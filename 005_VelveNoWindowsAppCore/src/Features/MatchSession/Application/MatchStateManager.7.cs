@@ -123,8 +123,8 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                 Confidence: confidence,
                 DetectedSequence: _detectionSequence,
                 Timestamp: now,
-                MessageId: Guid.NewGuid(),
-                SchemaVersion: 1,
+                EventId: Guid.NewGuid(),
+                Version: 1,
                 CorrelationId: _currentMatch.MatchId.Value,
                 CausationId: null);
 
@@ -265,13 +265,13 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                     MatchId: match.MatchId,
                     GameMode: match.GameMode,
                     MapName: match.MapName,
-                    MatchNumber: null,
+                    PlayerCount: null,
                     DebounceDelay: _options.DebounceDelay <= TimeSpan.Zero
                         ? TimeSpan.FromSeconds(3)
                         : _options.DebounceDelay,
                     Timestamp: now,
-                    MessageId: Guid.NewGuid(),
-                    SchemaVersion: 1,
+                    EventId: Guid.NewGuid(),
+                    Version: 1,
                     CorrelationId: match.MatchId.Value,
                     CausationId: null)
                 {

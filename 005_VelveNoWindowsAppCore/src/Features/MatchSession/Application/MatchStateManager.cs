@@ -104,7 +104,7 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
 
     private int _endingSrCandidate;
     private int _endingSrStreak;
-    private (Guid sessionId, int startSr, float confidence)? _heldEndingSr;
+    private (Guid MatchGuid, int EndingSR, float Confidence)? _heldEndingSr;
 
     #region Private Fields - Score Tracking Hysteresis
     private int? _teamScoreCandidate;
@@ -202,12 +202,12 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                     SessionId: matchState.SessionId,
                     MatchId: matchState.MatchId,
                     Reason: MatchAbandonReason.UserExitedGame,
-                    Elapsed: elapsed,
-                    ResumedWithSameIdentity: false,
-                    OccurredAtUtc: now,
+                    ElapsedTime: elapsed,
+                    PartialRecordingSaved: false,
+                    Timestamp: now,
                     EventId: Guid.NewGuid(),
-                    ResultingCacheVersion: 1,
-                    MatchSessionId: matchState.MatchId.Value);
+                    Version: 1,
+                    CorrelationId: matchState.MatchId.Value);
 
                 await _eventBus.PublishAsync(abandonedEvent, ct).ConfigureAwait(false);
                 // The counter is only bumped after a successful publish; a failed publish goes to
@@ -263,10 +263,10 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
         try {
             await _eventBus.PublishAsync(
                 new SealMatchFacts(
-                    sessionId, matchId, OccurredAtUtc: now,
+                    sessionId, matchId, Timestamp: now,
                     EventId: Guid.NewGuid(),
-                    MatchSessionId: matchId.Value,
-                    TransactionId: null),
+                    CorrelationId: matchId.Value,
+                    CausationId: null),
                 ct);
 
             // The window duration is read only after SealMatchFacts has been published, so a slow
@@ -275,10 +275,10 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
 
             await _eventBus.PublishAsync(
                 new OpenFinalizationWindow(
-                    sessionId, matchId, FinalizationDuration: finalizationDuration, OccurredAtUtc: now,
+                    sessionId, matchId, Duration: finalizationDuration, Timestamp: now,
                     EventId: Guid.NewGuid(),
-                    MatchSessionId: matchId.Value,
-                    TransactionId: null),
+                    CorrelationId: matchId.Value,
+                    CausationId: null),
                 ct);
         } catch {
             lock (_stateLock) {
@@ -371,7 +371,7 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
             return;
         }
 
-        await ApplySemanticEvent(e, ct);
+        await ApplySemanticEventAsync(e, ct);
 
         // Ground war guard: only map/mode reads can introduce ground_war.
         if ((e.Data.ContainsKey("map") || e.Data.ContainsKey("mode"))) {

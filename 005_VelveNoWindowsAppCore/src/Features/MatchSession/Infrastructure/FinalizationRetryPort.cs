@@ -114,18 +114,18 @@ public sealed class FinalizationRetryPort : IFinalizationRetryPort
                 ?? throw new InvalidOperationException($"Failed to deserialize finalization context for match {row.MatchGuid}");
         }
 
-        // Fallback context: duration is zero and output, stop time, size and facts are all null,
-        // so later steps get only the ids and the video path.
+        // Fallback context: duration is zero and input data, settings, start time, video QPC and
+        // facts are all null, so later steps get only the ids and the video path.
         return new FinalizationContext(
-            GameSessionId: new GameSessionId(row.SessionGuid),
+            SessionId: new GameSessionId(row.SessionGuid),
             MatchId: new MatchId(row.MatchGuid),
             RecordingId: new RecordingId(row.RecordingGuid),
-            MatchDuration: TimeSpan.Zero,
-            WindowsGsmFile: row.VideoPath,
-            RiffFile: null,
-            OutputFile: null,
-            StopTimestamp: null,
-            FileSize: null,
-            Facts: null);
+            Duration: TimeSpan.Zero,
+            FinalPath: row.VideoPath,
+            InputDataPath: null!,
+            RecordingSettingsJson: null!,
+            StartTime: null,
+            VideoQpc: null,
+            FactsAtStop: null!);
     }
 }

@@ -9,6 +9,13 @@ public enum MatchOutcomeId
     /// move. Unknown = 0 is what a default value carries.
     /// </summary>
     Unknown = 0,
+    /// <summary>
+    /// The game-neutral outcomes OutcomeCandidate carries; None is the same zero as Unknown.
+    /// </summary>
+    None = 0,
+    Victory = 1,
+    Defeat = 2,
+    Draw = 3,
     CodVictory = 100,
     CodDefeat = 101,
     CodDraw = 102,

@@ -36,7 +36,7 @@ public sealed record OcrRegionResult(
     string Text,
     float Confidence,
     IReadOnlyList<string> Tokens,
-    IReadOnlyDictionary<string, float> TokenConfidences);
+    IReadOnlyDictionary<string, float>? TokenConfidences = null);
 
 /// <summary>
 /// OCR error information.

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using VelveNo.WindowsApp.Core.Features.DetectionPolicies.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Models;
+using VelveNo.WindowsApp.Core.Features.MatchDetection.Application;
 
 namespace VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Ports;
 

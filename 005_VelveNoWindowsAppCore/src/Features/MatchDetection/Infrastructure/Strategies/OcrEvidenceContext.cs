@@ -125,14 +125,14 @@ public sealed class OcrEvidenceContext : IEvidenceContext
                     : Math.Clamp(_ocrResults.MeanConfidence, 0f, 1f);
 
                 var sample = new EvidenceSample(
-                    source: $"text.{regionId}",
-                    region: regionId,
-                    value: text,
-                    confidence: confidence,
-                    timestamp: Timestamp,
-                    frameId: CurrentFrameId,
-                    normalized: NormalizeText(text),
-                    locale: locale);
+                    Source: $"text.{regionId}",
+                    Region: regionId,
+                    Value: text,
+                    Confidence: confidence,
+                    WallClockUtc: Timestamp,
+                    FrameTicks100ns: CurrentFrameId,
+                    NormalizedValue: NormalizeText(text),
+                    Locale: locale);
 
                 // Each region sample is filed four ways: by its own source with and without
                 // region, and under the generic "ocr" source with and without region.
@@ -167,14 +167,14 @@ public sealed class OcrEvidenceContext : IEvidenceContext
                 }
 
                 var sample = new EvidenceSample(
-                    source: "ocr_token",
-                    region: tokenRegion,
-                    value: token,
-                    confidence: combinedConfidence,
-                    timestamp: Timestamp,
-                    frameId: CurrentFrameId,
-                    normalized: NormalizeText(token),
-                    locale: locale);
+                    Source: "ocr_token",
+                    Region: tokenRegion,
+                    Value: token,
+                    Confidence: combinedConfidence,
+                    WallClockUtc: Timestamp,
+                    FrameTicks100ns: CurrentFrameId,
+                    NormalizedValue: NormalizeText(token),
+                    Locale: locale);
 
                 AddToLookup(lookup, ("ocr_token", tokenRegion), sample);
                 // Tokens with no region are filed only under the (ocr_token, null) key, through
@@ -204,14 +204,14 @@ public sealed class OcrEvidenceContext : IEvidenceContext
     private EvidenceSample GetAllTokensSample(string? locale)
     {
         return new EvidenceSample(
-            source: "ocr_all",
-            region: null,
-            value: _allTokensText.Value,
-            confidence: Math.Clamp(_ocrResults.MeanConfidence, 0f, 1f),
-            timestamp: Timestamp,
-            frameId: CurrentFrameId,
-            normalized: NormalizeText(_allTokensText.Value),
-            locale: locale);
+            Source: "ocr_all",
+            Region: null,
+            Value: _allTokensText.Value,
+            Confidence: Math.Clamp(_ocrResults.MeanConfidence, 0f, 1f),
+            WallClockUtc: Timestamp,
+            FrameTicks100ns: CurrentFrameId,
+            NormalizedValue: NormalizeText(_allTokensText.Value),
+            Locale: locale);
     }
 
     /// <summary>

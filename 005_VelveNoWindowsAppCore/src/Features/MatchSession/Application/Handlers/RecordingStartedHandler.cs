@@ -84,12 +84,12 @@ public sealed class RecordingStartedHandler : IEventSubscriber
                 Fps: e.Fps > 0 ? e.Fps : e.Options.Fps,
                 RecordingSettingsJson: e.RecordingSettingsJson,
                 StartedAt: e.StartedAt ?? e.Timestamp,
-                GameName: e.GameName,
+                Game: e.GameName,
                 MapName: e.MapName,
                 GameMode: e.GameMode,
-                WriterInstanceId: AgentProcessIdentity.InstanceId,
-                WriterProcessId: AgentProcessIdentity.ProcessId,
-                WriterStartedAtUtc: AgentProcessIdentity.ProcessStartedAtUtc);
+                OwnerInstanceId: AgentProcessIdentity.InstanceId,
+                OwnerProcessId: AgentProcessIdentity.ProcessId,
+                OwnerProcessStartedAtUtc: AgentProcessIdentity.ProcessStartedAtUtc);
 
             // Only a cancellation caused by this token propagates; any other failure, including a
             // cancellation from elsewhere, is logged and swallowed so the bus keeps delivering

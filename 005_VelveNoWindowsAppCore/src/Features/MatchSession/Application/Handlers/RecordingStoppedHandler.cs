@@ -148,7 +148,7 @@ public sealed class RecordingStoppedHandler : IEventSubscriber
     }
 
     /// <summary>
-    /// The stop event carries no temp path or settings size, so both are passed as null and left
+    /// The stop event carries no input data path or video QPC, so both are passed as null and left
     /// for the runner to work out.
     /// </summary>
     private static FinalizationContext BuildContext(RecordingStoppedEvent e) => new(
@@ -157,10 +157,10 @@ public sealed class RecordingStoppedHandler : IEventSubscriber
         RecordingId: e.RecordingId,
         Duration: e.Duration,
         FinalPath: e.FinalPath,
-        TempPath: null,
+        InputDataPath: null,
         RecordingSettingsJson: e.RecordingSettingsJson,
-        RecordingStartedAt: e.StartTime,
-        SettingsFileSize: null,
+        StartTime: e.StartTime,
+        VideoQpc: null,
         FactsAtStop: e.FactsAtStop);
 
     /// <inheritdoc />

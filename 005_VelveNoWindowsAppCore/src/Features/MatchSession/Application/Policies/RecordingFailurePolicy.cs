@@ -49,8 +49,8 @@ public sealed class RecordingFailurePolicy : IAsyncDisposable
         // An encoder failure aborts right away and names the recording; the degradation abort
         // below carries no RecordingId.
         await _eventBus.PublishAsync(new RecordingAbortRequested(
-            Reason: "encoder_failed",
-            Detail: e.Error
+            Code: "encoder_failed",
+            Reason: e.Error
         ) { RecordingId = e.RecordingId }, ct);
     }
 
@@ -76,8 +76,8 @@ public sealed class RecordingFailurePolicy : IAsyncDisposable
             _logger.LogError("Too many encoder degradations, aborting recording");
             
             await _eventBus.PublishAsync(new RecordingAbortRequested(
-                Reason: "excessive_degradation",
-                Detail: $"Encoder degraded {_degradationCount} times"
+                Code: "excessive_degradation",
+                Reason: $"Encoder degraded {_degradationCount} times"
             ), ct);
             
             // Resetting after an abort means a further run needs ten new degradations before
@@ -87,10 +87,10 @@ public sealed class RecordingFailurePolicy : IAsyncDisposable
         else
         {
             await _eventBus.PublishAsync(new RecordingHealthWarning(
-                Issue: "encoder_degraded",
-                Detail: e.Reason,
-                DegradationCount: _degradationCount,
-                MaxBeforeAbort: _maxDegradationsBeforeAbort
+                Type: "encoder_degraded",
+                Message: e.Reason,
+                CurrentCount: _degradationCount,
+                MaxCount: _maxDegradationsBeforeAbort
             ), ct);
         }
     }

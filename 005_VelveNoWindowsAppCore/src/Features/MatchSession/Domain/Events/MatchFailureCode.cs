@@ -33,6 +33,15 @@ public enum MatchAbandonReason
     /// discard-and-clear reaction that deletes the session's salvage artifacts.
     /// </summary>
     PolicyDiscarded,
+
+    /// <summary>The catalog marks the match's mode or map as one that is never recorded (Ground War).</summary>
+    ExcludedMode,
+
+    /// <summary>The policy's discard_match action ended the match; its recording is thrown away.</summary>
+    PolicyAbortDiscarded,
+
+    /// <summary>The policy's abort_match action ended the match before it had an outcome (false start).</summary>
+    PolicyAbortNoOutcome,
 }
 
 /// <summary>
