@@ -343,7 +343,7 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
 
     public string EngineId => "paddleocr";
     public string EngineVersion => "PP-OCRv5-en (ONNX Runtime CPU)";
-    public (string Name, string Version)? Model => ("VelveNo.PP-OCRv5-English-ONNX-v1", "394163F531AA02DE3A6AFA31096ED789B0C874407924EC25A330A290D779D7A3");
+    public (string Name, string Version)? Model => ("VelveNo.PP-OCRv5-English-ONNX-v1", "5F4C4141AFAED07139764C9EC4F0202D8E609175F103D72D58829830EC7F6A70");
 
     /// <summary>
     /// Order matters. The disposed check comes first, then any backoff wait, then lazy

@@ -10,16 +10,16 @@ namespace VelveNo.WindowsApp.Core.Features.MatchDetection.Infrastructure.Onnx;
 internal static class PinnedOnnxOcrModelComponent
 {
     internal const string Name = "VelveNo.PP-OCRv5-English-ONNX-v1";
-    internal const string ManifestSha256 = "394163F531AA02DE3A6AFA31096ED789B0C874407924EC25A330A290D779D7A3";
+    internal const string ManifestSha256 = "5F4C4141AFAED07139764C9EC4F0202D8E609175F103D72D58829830EC7F6A70";
     private const string RelativeComponentDirectory = "ocr-models/pp-ocrv5-english-onnx-v1";
 
     private sealed record ModelAsset(string RelativePath, string Sha256);
 
     private static readonly ModelAsset[] Assets =
     [
-        new("det.onnx", "D5DE5DF358366210D16419B9636A2FC1EFA5D7A20688F38A7869EC7B1A4F4F7D"),
-        new("dict.txt", "E025A66D31F327BA0C232E03F407AE8D105E1E709E7CCB3F408AA778C24E70D6"),
-        new("rec.onnx", "20B6945179E9AA1DABE8770A0E73DBA9A05350431549E58D7E88837F033C2890")
+        new("det.onnx", "4D97C44A20D30A81AAD087D6A396B08F786C4635742AFC391F6621F5C6AE78AE"),
+        new("dict.txt", "7629FFD77277FD4093B556769752EE9F7C881754A8544C79A7C438CD9A93D1E6"),
+        new("rec.onnx", "B20BD37C168A570F583AFBC8CD7925603890EFBCDC000A59E22C269D160B5F5A")
     ];
 
     internal static string Verify(string baseDirectory)
