@@ -9,6 +9,30 @@ public sealed record InputOverlay(string FramesDir, int Fps, string Kind, int Fr
 {
     public const string Pattern = "frame_%05d.png";
 
+    private static ReadOnlySpan<byte> PngSignature => [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
+
+    /// <summary>
+    /// The overlay whose frames sit in <paramref name="framesDir"/>, sized from the first frame's PNG
+    /// header (IHDR width and height); null when that frame is missing or is not a PNG.
+    /// </summary>
+    public static InputOverlay? Open(string framesDir, int fps, string kind)
+    {
+        try
+        {
+            using var file = File.OpenRead(Path.Combine(framesDir, string.Format(CultureInfo.InvariantCulture, "frame_{0:D5}.png", 1)));
+            Span<byte> header = stackalloc byte[24];
+            if (file.ReadAtLeast(header, header.Length, throwOnEndOfStream: false) < header.Length || !header[..8].SequenceEqual(PngSignature))
+                return null;
+            var width = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header[16..]);
+            var height = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header[20..]);
+            return width > 0 && height > 0 ? new InputOverlay(framesDir, fps, kind, width, height) : null;
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            return null;
+        }
+    }
+
     public string InputArgs => $"-framerate {Fps} -start_number 1 -i \"{Path.Combine(FramesDir, Pattern)}\"";
 
     public int WidthFor(int outputWidth, bool portrait)
