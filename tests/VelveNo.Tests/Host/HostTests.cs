@@ -1,3 +1,5 @@
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -5,6 +7,8 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.Internal;
 using Microsoft.Extensions.Logging.Abstractions;
 using VelveNo.WindowsApp.Core.Host.Gates;
+using VelveNo.WindowsApp.Core.Host.Ipc;
+using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using VelveNo.WindowsApp.Core.Host.Ipc.Security;
 using VelveNo.WindowsApp.Core.Host.Startup;
 using VelveNo.WindowsApp.Core.Shared.Application;
@@ -22,29 +26,63 @@ public sealed class HostTests
     private sealed record Ping(int N) : Base;
 
     [Fact]
-    public async Task SessionAuthMiddleware_PassesOnlyTheLaunchToken()
+    public async Task SessionAuthMiddleware_RefusesAWrongToken_AndEverythingWhenTheLaunchGaveNone()
     {
         Environment.SetEnvironmentVariable(SessionTokenProvider.TokenEnvVar, "s3cret");
         var tokens = new SessionTokenProvider(NullLogger<SessionTokenProvider>.Instance);
         Environment.SetEnvironmentVariable(SessionTokenProvider.TokenEnvVar, null);
 
-        async Task<(int Status, bool Passed)> Send(string path, string? token)
-        {
-            var passed = false;
-            var mw = new SessionAuthMiddleware(_ => { passed = true; return Task.CompletedTask; }, tokens,
-                NullLogger<SessionAuthMiddleware>.Instance);
-            var ctx = new DefaultHttpContext();
-            ctx.Request.Path = path;
-            if (token != null) ctx.Request.Headers[SessionTokenProvider.HeaderName] = token;
-            await mw.Invoke(ctx);
-            return (ctx.Response.StatusCode, passed);
-        }
+        var passed = false;
+        var mw = new SessionAuthMiddleware(_ => { passed = true; return Task.CompletedTask; }, tokens,
+            NullLogger<SessionAuthMiddleware>.Instance);
+        var ctx = new DefaultHttpContext();
+        ctx.Request.Headers[SessionTokenProvider.HeaderName] = "s3creT";
+        await mw.Invoke(ctx);
 
-        Assert.Equal((401, false), await Send("/health", null));
-        Assert.Equal((401, false), await Send("/velveno.host.ipc.v1.StatusService/GetStatus", "s3creT"));
-        Assert.Equal((200, true), await Send("/health", "s3cret"));
-        // A launch without a token refuses everything, even an empty header.
+        Assert.Equal((401, false), (ctx.Response.StatusCode, passed));
         Assert.False(new SessionTokenProvider(NullLogger<SessionTokenProvider>.Instance).IsValid(""));
+    }
+
+    [Fact]
+    public async Task Program_ListensBehindTheSessionToken_AndReportsTheMigratedDatabase()
+    {
+        var dir = Directory.CreateTempSubdirectory("velveno-agent-").FullName;
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Environment.SetEnvironmentVariable(GrpcKestrel.IpcPortEnvVar, port.ToString());
+        Environment.SetEnvironmentVariable(SessionTokenProvider.TokenEnvVar, "launch-token");
+        using var host = Program.CreateHostBuilder([$"--ConnectionStrings:LocalDb=Data Source={Path.Combine(dir, "agent.db")}"]).Build();
+        try
+        {
+            await host.StartAsync();
+            using var http = new HttpClient();
+            HttpRequestMessage Health(string? token) => new(HttpMethod.Get, $"http://127.0.0.1:{port}/health")
+            {
+                Version = System.Net.HttpVersion.Version20,
+                VersionPolicy = HttpVersionPolicy.RequestVersionExact,
+                Headers = { { SessionTokenProvider.HeaderName, token } },
+            };
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.SendAsync(Health(null))).StatusCode);
+            Assert.Equal("Healthy", await (await http.SendAsync(Health("launch-token"))).Content.ReadAsStringAsync());
+
+            using var channel = Grpc.Net.Client.GrpcChannel.ForAddress($"http://127.0.0.1:{port}");
+            var status = new StatusService.StatusServiceClient(channel);
+            var refused = await Assert.ThrowsAsync<RpcException>(() => status.GetStatusAsync(new Empty()).ResponseAsync);
+            Assert.Equal(StatusCode.Unauthenticated, refused.StatusCode);
+            var reply = await status.GetStatusAsync(new Empty(), new Metadata { { SessionTokenProvider.HeaderName, "launch-token" } });
+            Assert.Equal(DbState.Ready, reply.DbState);
+            Assert.False(reply.CoreEnabled);
+        }
+        finally
+        {
+            await host.StopAsync();
+            Environment.SetEnvironmentVariable(GrpcKestrel.IpcPortEnvVar, null);
+            Environment.SetEnvironmentVariable(SessionTokenProvider.TokenEnvVar, null);
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            Directory.Delete(dir, recursive: true);
+        }
     }
 
     [Fact]
