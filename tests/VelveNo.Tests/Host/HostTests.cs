@@ -20,6 +20,7 @@ using VelveNo.WindowsService;
 
 namespace VelveNo.Tests.Host;
 
+[Collection(AgentHost.Collection)]
 public sealed class HostTests
 {
     private abstract record Base : DomainEvent;
@@ -46,43 +47,24 @@ public sealed class HostTests
     [Fact]
     public async Task Program_ListensBehindTheSessionToken_AndReportsTheMigratedDatabase()
     {
-        var dir = Directory.CreateTempSubdirectory("velveno-agent-").FullName;
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Environment.SetEnvironmentVariable(GrpcKestrel.IpcPortEnvVar, port.ToString());
-        Environment.SetEnvironmentVariable(SessionTokenProvider.TokenEnvVar, "launch-token");
-        using var host = Program.CreateHostBuilder([$"--ConnectionStrings:LocalDb=Data Source={Path.Combine(dir, "agent.db")}"]).Build();
-        try
+        await using var agent = await AgentHost.StartAsync();
+        using var http = new HttpClient();
+        HttpRequestMessage Health(string? token) => new(HttpMethod.Get, $"http://127.0.0.1:{agent.Port}/health")
         {
-            await host.StartAsync();
-            using var http = new HttpClient();
-            HttpRequestMessage Health(string? token) => new(HttpMethod.Get, $"http://127.0.0.1:{port}/health")
-            {
-                Version = System.Net.HttpVersion.Version20,
-                VersionPolicy = HttpVersionPolicy.RequestVersionExact,
-                Headers = { { SessionTokenProvider.HeaderName, token } },
-            };
-            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.SendAsync(Health(null))).StatusCode);
-            Assert.Equal("Healthy", await (await http.SendAsync(Health("launch-token"))).Content.ReadAsStringAsync());
+            Version = System.Net.HttpVersion.Version20,
+            VersionPolicy = HttpVersionPolicy.RequestVersionExact,
+            Headers = { { SessionTokenProvider.HeaderName, token } },
+        };
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await http.SendAsync(Health(null))).StatusCode);
+        Assert.Equal("Healthy", await (await http.SendAsync(Health(AgentHost.Token))).Content.ReadAsStringAsync());
 
-            using var channel = Grpc.Net.Client.GrpcChannel.ForAddress($"http://127.0.0.1:{port}");
-            var status = new StatusService.StatusServiceClient(channel);
-            var refused = await Assert.ThrowsAsync<RpcException>(() => status.GetStatusAsync(new Empty()).ResponseAsync);
-            Assert.Equal(StatusCode.Unauthenticated, refused.StatusCode);
-            var reply = await status.GetStatusAsync(new Empty(), new Metadata { { SessionTokenProvider.HeaderName, "launch-token" } });
-            Assert.Equal(DbState.Ready, reply.DbState);
-            Assert.False(reply.CoreEnabled);
-        }
-        finally
-        {
-            await host.StopAsync();
-            Environment.SetEnvironmentVariable(GrpcKestrel.IpcPortEnvVar, null);
-            Environment.SetEnvironmentVariable(SessionTokenProvider.TokenEnvVar, null);
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            Directory.Delete(dir, recursive: true);
-        }
+        using var bare = Grpc.Net.Client.GrpcChannel.ForAddress($"http://127.0.0.1:{agent.Port}");
+        var refused = await Assert.ThrowsAsync<RpcException>(
+            () => new StatusService.StatusServiceClient(bare).GetStatusAsync(new Empty()).ResponseAsync);
+        Assert.Equal(StatusCode.Unauthenticated, refused.StatusCode);
+        var reply = await agent.Client<StatusService.StatusServiceClient>().GetStatusAsync(new Empty());
+        Assert.Equal(DbState.Ready, reply.DbState);
+        Assert.False(reply.CoreEnabled);
     }
 
     [Fact]
