@@ -166,7 +166,7 @@ public sealed class OutboxRepository : IOutboxRepository
         // When no match row has this guid, the result is null, and the caller's owner is used.
         return await db.Matches.AsNoTracking()
             .Where(m => m.MatchGuid == guid)
-            .Select(m => m.LocalUserId)
+            .Select(m => (int?)m.LocalUserId)
             .FirstOrDefaultAsync(ct);
     }
 
