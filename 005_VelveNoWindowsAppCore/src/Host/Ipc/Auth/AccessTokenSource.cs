@@ -130,7 +130,7 @@ public sealed class AccessTokenSource : IAccessTokenSource
 
     private static TaskCompletionSource NewPush() => new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    /// <summary>The <c>user_id</c> (Firebase) or <c>sub</c> claim of a JWT, read without a signature check.</summary>
+    /// <summary>The <c>sub</c> claim of a JWT (the Firebase uid the token decoder reads), else <c>user_id</c>; read without a signature check.</summary>
     private static string? SubjectOf(string token)
     {
         var parts = token.Split('.');
@@ -140,7 +140,7 @@ public sealed class AccessTokenSource : IAccessTokenSource
             var payload = parts[1].Replace('-', '+').Replace('_', '/');
             payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
             using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
-            foreach (var claim in new[] { "user_id", "sub" })
+            foreach (var claim in new[] { "sub", "user_id" })
             {
                 if (doc.RootElement.TryGetProperty(claim, out var value) && value.ValueKind == JsonValueKind.String &&
                     !string.IsNullOrEmpty(value.GetString()))
