@@ -1,80 +1,40 @@
 using System.Security.Cryptography;
 using System.Text;
 using Google.Protobuf.WellKnownTypes;
-using Microsoft.AspNetCore.DataProtection;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Hosting;
 using VelveNo.Policies;
-using VelveNo.WindowsApp.Core.Features.Auth.Application;
-using VelveNo.WindowsApp.Core.Features.Auth.Domain.Ports;
-using VelveNo.WindowsApp.Core.Features.Auth.Infrastructure;
-using VelveNo.WindowsApp.Core.Features.Connectivity.Domain;
-using VelveNo.WindowsApp.Core.Features.Connectivity.Infrastructure;
 using VelveNo.WindowsApp.Core.Features.Settings.Application;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Events;
-using VelveNo.WindowsApp.Core.Features.Settings.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Ports;
-using VelveNo.WindowsApp.Core.Features.Settings.Infrastructure;
 using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using VelveNo.WindowsApp.Core.Shared.Application;
-using VelveNo.WindowsApp.Core.Shared.Application.Time;
-using VelveNo.WindowsApp.Core.Shared.Infrastructure.Eventing;
-using VelveNo.WindowsApp.Core.Shared.Security;
 using VelveNo.WindowsApp.Data;
+using VelveNo.WindowsService;
 
 namespace VelveNo.Tests.Sync;
 
-// A4/A5: settings and entitlements as the agent registers them, on the real SQLite file and the shipped keys.
+// A4/A5: settings and entitlements from the agent's own host (Program), on a real SQLite file and the shipped keys.
 public sealed class SettingsAndEntitlementsTests : IDisposable
 {
     private const string User = "uid-settings";
     private readonly string _dir = Directory.CreateTempSubdirectory("velveno-settings-").FullName;
-    private readonly ServiceProvider _services;
+    private readonly IHost _host;
+    private readonly IServiceProvider _services;
 
     public SettingsAndEntitlementsTests()
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["DataSync:ApiBaseAddress"] = "http://127.0.0.1:9/",
-        }).Build();
-        var services = new ServiceCollection().AddLogging();
-        services.AddSingleton<IConfiguration>(configuration);
-        services.AddDbContextFactory<LocalDbContext>(o => o.UseSqlite($"Data Source={Path.Combine(_dir, "local.db")};Pooling=False"));
-        services.AddSingleton<IClock>(new AccessTokenTests.TestClock { UtcNow = DateTimeOffset.UtcNow });
-        services.AddSingleton<IEventBus, InProcessEventBus>();
-        services.AddSingleton<AgentGate>();
-        services.AddSingleton<IAgentGate>(sp => sp.GetRequiredService<AgentGate>());
-        services.AddSingleton<IEntitlementsGate>(sp => sp.GetRequiredService<AgentGate>());
-        services.AddSingleton<IDatabaseGate, DatabaseGate>();
-        services.AddSingleton<ITokenValidator, FirebaseTokenDecoder>();
-        services.AddSingleton<IAuthenticationProvider, GrpcAuthenticationProvider>();
-        services.AddSingleton<IOfflineRevocationLedger>(sp => new FileOfflineRevocationLedger(
-            Path.Combine(_dir, "pending-sign-outs.json"), sp.GetRequiredService<ILogger<FileOfflineRevocationLedger>>()));
-        services.AddSingleton<IIdentityContext, IdentityContext>();
-        services.AddHttpClient();
-        services.AddDataProtection().SetApplicationName("VelveNo.Agent");
-        services.AddSingleton<IConnectivityService, ConnectivityService>();
-        services.AddSingleton<IEntitlementsCache, EntitlementsCache>();
-        services.AddSingleton<IGracePeriodPolicy>(sp => new GracePeriodPolicy(sp.GetRequiredService<ILogger<GracePeriodPolicy>>(), TimeSpan.FromHours(72)));
-        services.AddSingleton<IJwsVerifier, JwsVerifier>();
-        services.AddSingleton<IEntitlementsProvider, OfflineAwareEntitlementsProvider>();
-        services.AddSingleton<ISettingsStore, SqliteSettingsStore>();
-        services.AddSingleton<ISettingsValidator, SettingsValidator>();
-        services.AddSingleton<IDefaultSettingsProvider, DefaultSettingsProvider>();
-        services.AddSingleton<IEffectiveSettingsProvider, EffectiveSettingsProvider>();
-        services.AddSingleton<SettingsChangePublisher>();
-        services.AddSingleton<SettingsApplicationService>();
-        _services = services.BuildServiceProvider();
+        _host = Program.CreateHostBuilder([$"--ConnectionStrings:LocalDb=Data Source={Path.Combine(_dir, "local.db")};Pooling=False"]).Build();
+        _services = _host.Services;
         using var db = _services.GetRequiredService<IDbContextFactory<LocalDbContext>>().CreateDbContext();
         db.Database.Migrate();
     }
 
     public void Dispose()
     {
-        _services.Dispose();
+        _host.Dispose();
         Directory.Delete(_dir, recursive: true);
     }
 
