@@ -3,10 +3,12 @@ using System.Globalization;
 namespace VelveNo.WindowsApp.Core.Shared.Domain;
 
 /// <summary>
-/// How the agent names its recordings: <c>{prefix}_{timestamp}_{rest}</c>, which finalization
-/// renames to <c>{game}_{map}_{mode}_{timestamp}_{rest}</c> (MatchSessionSaga.BuildEnhancedFilename);
-/// the timestamp part starts with the date as <c>yyyyMMdd</c>. A video named otherwise was not
-/// recorded by the agent.
+/// How the agent names its recordings: the storage setting's file-naming pattern joins its parts
+/// with underscores and always holds the start date and time, as <c>{date}_…_{time}</c>
+/// (<c>yyyy-MM-dd</c>, <c>HH-mm-ss</c>) or <c>{timestamp}</c> (<c>yyyyMMdd_HHmmss</c>)
+/// (RecordingFileNames); finalization only puts more parts in front (MatchSessionSaga) and a clash
+/// or a salvage appends one. A video without such a date part and time part was not recorded by
+/// the agent.
 /// </summary>
 public static class RecordingFileGroups
 {
@@ -15,19 +17,13 @@ public static class RecordingFileGroups
     public static bool IsRecordingName(string? fileName)
     {
         if (string.IsNullOrWhiteSpace(fileName)) return false;
-        var extension = Path.GetExtension(fileName);
-        if (!VideoExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase)) return false;
+        if (!VideoExtensions.Contains(Path.GetExtension(fileName), StringComparer.OrdinalIgnoreCase)) return false;
 
         var parts = Path.GetFileNameWithoutExtension(fileName).Split('_');
-        // A timestamp part with a part before it and a part after it.
-        for (var i = 1; i < parts.Length - 1; i++)
-        {
-            if (StartsWithDate(parts[i]) && parts[0].Length > 0 && parts[^1].Length > 0) return true;
-        }
-        return false;
+        var date = Array.FindIndex(parts, p => Is(p, "yyyy-MM-dd") || Is(p, "yyyyMMdd"));
+        return date >= 0 && parts.Skip(date + 1).Any(p => Is(p, "HH-mm-ss") || Is(p, "HHmmss"));
     }
 
-    private static bool StartsWithDate(string part) =>
-        part.Length >= 8 &&
-        DateTime.TryParseExact(part[..8], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
+    private static bool Is(string part, string format) =>
+        DateTime.TryParseExact(part, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
 }
