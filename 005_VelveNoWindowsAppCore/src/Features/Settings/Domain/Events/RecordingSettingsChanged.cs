@@ -33,7 +33,7 @@ public sealed record RecordingSettingsChanged : DomainEvent
         // checks.
         OldSettings = oldSettings ?? throw new ArgumentNullException(nameof(oldSettings));
         NewSettings = newSettings ?? throw new ArgumentNullException(nameof(newSettings));
-        Version = 1;
+        SchemaVersion = 1;
     }
 
     /// <summary>

@@ -45,7 +45,7 @@ public sealed record SettingChanged : DomainEvent
         NewValueJson = newValueJson ?? throw new ArgumentNullException(nameof(newValueJson));
         // No null check, since a missing previous value is valid.
         OldValueJson = oldValueJson;
-        Version = 1;
+        SchemaVersion = 1;
     }
 
     /// <summary>
