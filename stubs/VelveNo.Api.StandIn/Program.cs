@@ -49,6 +49,9 @@ app.Use(async (context, next) =>
     await next(context);
 });
 
+// The agent's connectivity probe (ConnectivityService): GET {DataSync:ApiBaseAddress}/health.
+app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
+
 var api = app.MapGroup("/api");
 
 api.MapGet("/users/me", (Caller caller, FolderStore folder) =>
