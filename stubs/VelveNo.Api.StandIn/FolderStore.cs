@@ -79,6 +79,18 @@ public sealed partial class FolderStore
     [GeneratedRegex("^[A-Za-z0-9_-]{1,128}$")]
     private static partial Regex NameRegex();
 
+    /// <summary>
+    /// A user's GUID, named after the uid the way the agent names its local user (a version-5 GUID: SHA-1 of
+    /// a fixed namespace and the uid), so that the agent's local user and the API's user are one player.
+    /// </summary>
+    public static Guid UserGuidOf(string uid)
+    {
+        var hash = SHA1.HashData([.. new Guid("A7F3E8D4-5C2B-4F1A-9E3D-6B8C7A5F4E2D").ToByteArray(), .. System.Text.Encoding.UTF8.GetBytes(uid)]);
+        hash[6] = (byte)((hash[6] & 0x0F) | 0x50);
+        hash[8] = (byte)((hash[8] & 0x3F) | 0x80);
+        return new Guid(hash.AsSpan(0, 16));
+    }
+
     public string UserDir(string uid) => Path.Combine(Root, "users", uid);
     public string MatchDir(string uid, Guid match) => Path.Combine(UserDir(uid), "matches", match.ToString("D"));
     public string MatchFile(string uid, Guid match) => Path.Combine(MatchDir(uid, match), "match.json");

@@ -70,7 +70,7 @@ api.MapPut("/users/me", (ProfileRequest body, Caller caller, FolderStore folder)
     lock (folder.Gate)
     {
         var path = folder.ProfileFile(caller.Uid);
-        var profile = new Profile(folder.Read<Profile>(path)?.UserGuid ?? Guid.NewGuid(), caller.Email,
+        var profile = new Profile(folder.Read<Profile>(path)?.UserGuid ?? FolderStore.UserGuidOf(caller.Uid), caller.Email,
             body.UserName.Trim(), body.DisplayName, caller.Uid, body.AgeConfirmed);
         folder.Write(path, profile);
         return Results.Ok(profile);

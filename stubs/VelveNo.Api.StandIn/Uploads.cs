@@ -2,8 +2,8 @@
 // upload sessions are kept in the folder, the presigned URLs point back at this app (/blobs/...), a PUT stores
 // the part and answers its hex MD5 as ETag, completion assembles the parts and checks them and the size, and
 // the file record notes the blob. Billing answers unpaid: a free account is over its (zero) library quota, so
-// a library copy (keepInLibrary) gets 402; only a file the server waits for (a shared match's raw recording)
-// may go up, as transient storage, and any other non-library upload is not wanted (409).
+// only a file the server waits for (a shared match's raw recording) may go up, as transient storage; any other
+// library copy (keepInLibrary) gets 402 and any other non-library upload is not wanted (409).
 namespace VelveNo.Api.StandIn;
 
 public sealed record UploadRequest(string Role, long FileSizeBytes, bool KeepInLibrary, bool? Gzip);
@@ -214,8 +214,9 @@ public static class UploadEndpoints
     }
 
     /// <summary>
-    /// Why an upload or file record is refused, or null: an unknown match is 404; a library copy is 402 (the
-    /// free plan's library is full); a non-library file nothing waits for is 409.
+    /// Why an upload or file record is refused, or null: an unknown match is 404; a file the server waits for
+    /// goes up (as transient storage, even when a library copy was asked for); any other library copy is 402
+    /// (the free plan's library is full); a non-library file nothing waits for is 409.
     /// </summary>
     private static IResult? Refusal(FolderStore store, Caller caller, Guid matchGuid, string role, bool keepInLibrary)
     {
@@ -224,13 +225,18 @@ public static class UploadEndpoints
             return Results.Problem(statusCode: 404, title: "Match not found");
         }
 
+        if (store.PendingRoles(caller.Uid, matchGuid).Contains(role))
+        {
+            return null;
+        }
+
         if (keepInLibrary && FolderStore.IsOverQuota(store.StorageUsedBytes(caller.Uid)))
         {
             return Results.Problem(statusCode: 402, title: "Storage quota exceeded",
                 detail: $"The {FreePlan.PlanId} plan holds {FreePlan.StorageQuotaBytes} bytes of library storage.");
         }
 
-        return !keepInLibrary && !store.PendingRoles(caller.Uid, matchGuid).Contains(role)
+        return !keepInLibrary
             ? Results.Problem(statusCode: 409, title: "Upload not wanted", detail: "Nothing is waiting for this file.")
             : null;
     }
