@@ -25,15 +25,15 @@ public static class MatchEndpoints
         // BO7 keeps its own prefix; every other game is under api/games/{game}.
         foreach (var stats in new[] { api.MapGroup("/cod-bo7"), api.MapGroup("/games/{game}") })
         {
-            stats.MapGet("/matches/{matchGuid:guid}", (Guid matchGuid, Caller caller, FolderStore store) =>
+            stats.MapGet("/matches/{matchGuid:guid}", (Guid matchGuid, Caller caller, FolderStore store, HttpRequest http) =>
                 store.Match(caller.Uid, matchGuid) is { } match
-                    ? Results.Json(Summary(match, store.Files(caller.Uid, matchGuid)))
+                    ? Results.Json(Summary(match, store.Files(caller.Uid, matchGuid), MediaBase(http, caller, matchGuid)))
                     : NotFound());
-            stats.MapGet("/matches/{matchGuid:guid}/review", (Guid matchGuid, Caller caller, FolderStore store) =>
+            stats.MapGet("/matches/{matchGuid:guid}/review", (Guid matchGuid, Caller caller, FolderStore store, HttpRequest http) =>
                 store.Match(caller.Uid, matchGuid) is { } match
                     ? Results.Json(new JsonObject
                     {
-                        ["header"] = Summary(match, store.Files(caller.Uid, matchGuid)),
+                        ["header"] = Summary(match, store.Files(caller.Uid, matchGuid), MediaBase(http, caller, matchGuid)),
                         ["reviewVersion"] = 0
                     })
                     : NotFound());
@@ -55,6 +55,29 @@ public static class MatchEndpoints
             });
             stats.MapGet("/practice-private-matches", () => Results.Problem(statusCode: 404, title: "Not counted here"));
         }
+
+        // Deleting a match takes its record, files, share and blobs; a tombstone answers 410 to a second delete.
+        // 202 when a share link was up (the share pages are taken down after the answer).
+        api.MapDelete("/matches/{matchGuid:guid}", (Guid matchGuid, Caller caller, FolderStore store) =>
+        {
+            lock (store.Gate)
+            {
+                var dir = store.MatchDir(caller.Uid, matchGuid);
+                var tombstone = Path.Combine(dir, "deleted");
+                if (store.Match(caller.Uid, matchGuid) is null)
+                {
+                    return File.Exists(tombstone) ? Results.Problem(statusCode: 410, title: "Match already deleted") : NotFound();
+                }
+
+                var shared = File.Exists(store.ShareFile(caller.Uid, matchGuid));
+                var blobs = Path.GetDirectoryName(store.BlobPath(caller.Uid, FolderStore.BlobName(matchGuid, FolderStore.RawRole)))!;
+                if (Directory.Exists(blobs)) Directory.Delete(blobs, recursive: true);
+                Directory.Delete(dir, recursive: true);
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(tombstone, DateTime.UtcNow.ToString("O"));
+                return shared ? Results.Accepted() : Results.NoContent();
+            }
+        });
 
         api.MapPost("/matches/{matchGuid:guid}/share", (Guid matchGuid, Caller caller, FolderStore store, HttpRequest http) =>
         {
@@ -126,8 +149,23 @@ public static class MatchEndpoints
         return answer;
     }
 
+    /// <summary>
+    /// Downloads of stored files for media restore: the URL carries the file's upload session id as its grant
+    /// (no bearer token, as with the presigned upload URLs).
+    /// </summary>
+    public static void MapMediaDownloads(this WebApplication app) =>
+        app.MapGet("/media/{uid}/{matchGuid:guid}/{role}", (string uid, Guid matchGuid, string role, Guid? grant, FolderStore store) =>
+            FolderStore.IsName(uid) && FolderStore.IsName(role)
+            && store.Read<RecordedFile>(store.FileRecord(uid, matchGuid, role)) is { UploadSessionId: { } id } file
+            && id == grant && File.Exists(store.BlobPath(uid, file.BlobName))
+                ? Results.File(store.BlobPath(uid, file.BlobName), "application/octet-stream")
+                : Results.NotFound());
+
+    private static string MediaBase(HttpRequest http, Caller caller, Guid matchGuid) =>
+        $"{http.Scheme}://{http.Host}/media/{caller.Uid}/{matchGuid:D}/";
+
     /// <summary>The stats pages' view of one stored match and its recorded files.</summary>
-    private static JsonObject Summary(JsonObject match, List<RecordedFile> files)
+    private static JsonObject Summary(JsonObject match, List<RecordedFile> files, string mediaBase)
     {
         var team = Int(match, "teamScore");
         var opposing = Int(match, "opposingTeamScore");
@@ -148,6 +186,7 @@ public static class MatchEndpoints
             ["files"] = new JsonArray(files.Select(f => (JsonNode?)new JsonObject
             {
                 ["role"] = f.Role,
+                ["remoteUrl"] = f.UploadSessionId is { } grant ? $"{mediaBase}{f.Role}?grant={grant:D}" : null,
                 ["hasLocal"] = false,
                 ["hasRemote"] = true,
                 ["isUploaded"] = f.IsUploaded,

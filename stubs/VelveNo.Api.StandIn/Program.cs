@@ -136,6 +136,7 @@ api.MapPost("/analysis/enqueue-batch", (AnalysisBatchRequest body) =>
 api.MapMatches();
 api.MapUploads();
 app.MapPresignedUploads();
+app.MapMediaDownloads();
 
 app.Run();
 

@@ -119,6 +119,14 @@ public sealed class CloudStandIn : IAsyncDisposable
         return guid;
     }
 
+    /// <summary>Sync Now through the agent; waits until the stand-in holds the match.</summary>
+    public async Task SyncAsync(AgentHost agent, string uid, Guid match)
+    {
+        Assert.True((await agent.Client<SyncService.SyncServiceClient>().TriggerSyncNowAsync(new Google.Protobuf.WellKnownTypes.Empty())).Success);
+        var stored = PathOf("users", uid, "matches", match.ToString("D"), "match.json");
+        Assert.True(await SignInTests.Eventually(() => Task.FromResult(File.Exists(stored)), x => x));
+    }
+
     /// <summary>A file the stand-in stores, relative to its data folder (see FolderStore).</summary>
     public string PathOf(params string[] parts) => Path.Combine([DataDirectory, .. parts]);
 
