@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using VelveNo.WindowsApp.Core.Host.Ipc.Security;
 using VelveNo.WindowsApp.Core.Host.Ipc.Services;
+using VelveNo.WindowsApp.Core.Host.Startup;
 using System.Net;
 
 namespace VelveNo.WindowsApp.Core.Host.Ipc
@@ -80,6 +81,8 @@ namespace VelveNo.WindowsApp.Core.Host.Ipc
                     services.AddSingleton<AuthGrpcService>();
                     services.AddSingleton<StatusGrpcService>();
                     services.AddSingleton<GameGrpcService>();
+                    // The game service follows the game from bus events, so it is built at start.
+                    services.AddSingleton<IStartupParticipant, GameStateBootstrapper>();
                     services.AddSingleton<RecordingGrpcService>();
                     services.AddSingleton<SettingsGrpcService>();
                     services.AddSingleton<UiEventsGrpcService>();
@@ -138,6 +141,22 @@ namespace VelveNo.WindowsApp.Core.Host.Ipc
             });
 
             return host;
+        }
+
+        /// <summary>
+        /// Builds the game service when the startup coordinator is built, so that a game session that
+        /// begins before the desktop's first call is already in its state.
+        /// </summary>
+        private sealed class GameStateBootstrapper : IStartupParticipant
+        {
+            public GameStateBootstrapper(GameGrpcService game) { }
+
+            public string Name => "Game State";
+            public StartupStages Stage => StartupStages.Messaging;
+            public int Priority => 10;
+
+            public Task StartAsync(CancellationToken ct) => Task.CompletedTask;
+            public Task StopAsync(CancellationToken ct) => Task.CompletedTask;
         }
     }
 }

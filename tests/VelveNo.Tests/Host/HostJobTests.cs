@@ -1,0 +1,264 @@
+using System.Collections.Concurrent;
+using System.Diagnostics.Tracing;
+using System.Reflection;
+using System.Text.Json;
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using VelveNo.Policies;
+using VelveNo.WindowsApp.Core.Features.GameSession.Domain.Events;
+using VelveNo.WindowsApp.Core.Features.MatchSession.Application;
+using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Events;
+using VelveNo.WindowsApp.Core.Features.Recording.Application;
+using VelveNo.WindowsApp.Core.Features.Recording.Domain.Events;
+using VelveNo.WindowsApp.Core.Features.Recording.Domain.Ports;
+using VelveNo.WindowsApp.Core.Features.Settings.Application;
+using VelveNo.WindowsApp.Core.Host.Gates;
+using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
+using VelveNo.WindowsApp.Core.Host.Ipc.Services;
+using VelveNo.WindowsApp.Core.Shared.Application;
+using VelveNo.WindowsApp.Core.Shared.Diagnostics;
+using VelveNo.WindowsApp.Core.Shared.Domain.Identity;
+using RecordingStatus = VelveNo.WindowsApp.Core.Features.Recording.Domain.Ports.RecordingStatus;
+
+namespace VelveNo.Tests.Host;
+
+/// <summary>The agent's status, entitlements, UI events, lifecycle and flow-log jobs, through the started program.</summary>
+[Collection(AgentHost.Collection)]
+public sealed class HostJobTests
+{
+    private static GameSessionStarted GameStarted(Guid session) => new(session, "cod25-cod", 4242, 0, DateTimeOffset.UtcNow);
+
+    private static async Task<T> Next<T>(IAsyncStreamReader<T> stream)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        Assert.True(await stream.MoveNext(timeout.Token));
+        return stream.Current;
+    }
+
+    [Fact]
+    public async Task Status_FollowsTheGatesAndDatabase_AndAVersionBelowTheMinimumClosesTheUpdateGate()
+    {
+        await using var agent = await AgentHost.StartAsync();
+        var status = agent.Client<StatusService.StatusServiceClient>();
+        using var stream = status.StreamStatus(new Empty());
+        var first = await Next(stream.ResponseStream);
+        Assert.Equal((DbState.Ready, true, false, false), (first.DbState, first.UpdateOk, first.AuthOk, first.CoreEnabled));
+
+        // The test opens the gate's inputs itself, through the program's own gate.
+        var gate = agent.Get<IAgentGate>();
+        gate.SetAuthStatus(true, "user-1", "token");
+        gate.SetEntitlementsStatus(true);
+        Assert.True((await Next(stream.ResponseStream)).CoreEnabled);
+
+        await status.UpdateVersionStatusAsync(new VersionStatusUpdate { IsLatest = false, CurrentVersion = "1.0.0", RequiredVersion = "1.2.0" });
+        var closed = await Next(stream.ResponseStream);
+        Assert.Equal((false, false, true, "1.2.0"), (closed.CoreEnabled, closed.UpdateOk, closed.AuthOk, closed.RequiredVersion));
+        Assert.False((await status.GetStatusAsync(new Empty())).UpdateOk);
+
+        agent.Get<IDatabaseGate>().SetFailed(DbFailureCategory.SchemaFromFuture, "applied migrations unknown to this build");
+        var failed = await Next(stream.ResponseStream);
+        Assert.Equal((DbState.FailedSchemaFromFuture, "applied migrations unknown to this build"), (failed.DbState, failed.DbDetail));
+    }
+
+    [Fact]
+    public async Task Entitlements_AnEnvelopeThatDoesNotVerifyIsRefused_AndInfoReportsTheFreePlan()
+    {
+        await using var agent = await AgentHost.StartAsync();
+        var client = agent.Client<EntitlementsService.EntitlementsServiceClient>();
+        var request = new UpdateEntitlementsRequest { UserId = "user-1", Jws = ForgedEnvelope("user-1") };
+        Assert.Equal("no authenticated user", (await client.UpdateEntitlementsAsync(request)).Reason);
+
+        var gate = agent.Get<IAgentGate>();
+        gate.SetAuthStatus(true, "user-1", "token");
+        var ack = await client.UpdateEntitlementsAsync(request);
+
+        Assert.False(ack.Success);
+        Assert.Contains("JWS verification failed: Invalid signature", ack.Reason);
+        Assert.False(gate.EntitlementsOk);
+        var info = await client.GetEntitlementsInfoAsync(new GetEntitlementsInfoRequest { UserId = "user-1" });
+        Assert.Equal((false, 0L, (EntitlementsCaps?)null), (info.HasEntitlements, info.ExpiresAtUnix, info.Caps));
+        Assert.Equal(EntitlementCaps.ForPlan("free"), agent.Get<IEntitlementsProvider>().Current);
+        var status = await agent.Client<StatusService.StatusServiceClient>().GetStatusAsync(new Empty());
+        Assert.Equal((false, EntitlementsSource.Baseline), (status.EntitlementsOk, status.EntitlementsSource));
+    }
+
+    /// <summary>A well-formed envelope for the production key id, signed with a key the agent doesn't hold.</summary>
+    private static string ForgedEnvelope(string userId)
+    {
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var exp = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
+        var head = B64(System.Text.Encoding.UTF8.GetBytes("""{"alg":"RS256","kid":"velveno-entitlements-prod-001"}"""));
+        var body = B64(System.Text.Encoding.UTF8.GetBytes(
+            $$"""{"iss":"VelveNo","aud":"VelveNo.Agent","sub":"{{userId}}","plan":"Elite","exp":{{exp}}}"""));
+        var sig = rsa.SignData(System.Text.Encoding.UTF8.GetBytes(head + "." + body),
+            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        return $"{head}.{body}.{B64(sig)}";
+    }
+
+    [Fact]
+    public async Task UiEvents_GameMatchAndRecordingEventsReachTheStream_AndTheSnapshotShowsTheActiveMatch()
+    {
+        await using var agent = await AgentHost.StartAsync();
+        var ui = agent.Client<UiEventsService.UiEventsServiceClient>();
+        using var stream = ui.StreamGameEvents(new Empty());
+        Assert.Equal(GameEventType.StreamConnected, (await Next(stream.ResponseStream)).Type);
+        await Task.Delay(200); // the server joins the hub right after writing StreamConnected
+
+        var bus = agent.Get<IEventBus>();
+        var session = Guid.NewGuid();
+        var match = MatchId.New();
+        await bus.PublishAsync(GameStarted(session));
+        await bus.PublishAsync(new MatchStarted(new GameSessionId(session), match, "hardpoint", "raid", 12, TimeSpan.Zero,
+            DateTimeOffset.UtcNow, Guid.NewGuid()));
+        await bus.PublishAsync(new RecordingFailedEvent(new GameSessionId(session), match, RecordingFailureCode.EncoderInitFailed,
+            "no encoder", DateTimeOffset.UtcNow, Guid.NewGuid()));
+
+        var seen = new Dictionary<GameEventType, GameEvent>();
+        while (seen.Count < 3)
+        {
+            var e = await Next(stream.ResponseStream);
+            if (e.Type is GameEventType.GameSessionStarted or GameEventType.MatchInfoUpdated or GameEventType.AgentAlert)
+                seen.TryAdd(e.Type, e);
+        }
+        Assert.Equal((session.ToString(), "cod-bo7"),
+            (seen[GameEventType.GameSessionStarted].SessionId, seen[GameEventType.GameSessionStarted].Metadata["game"]));
+        Assert.Equal(match.ToString(), seen[GameEventType.MatchInfoUpdated].Metadata["matchId"]);
+        Assert.Equal("EncoderInitFailed", seen[GameEventType.AgentAlert].Metadata["errorCode"]);
+
+        // The match session orchestrator marks the match started on the program's match state when its recording begins.
+        agent.Get<MatchStateManager>().StartMatch(match, new GameSessionId(session));
+        var snapshot = await ui.GetActiveMatchSnapshotAsync(new GetSnapshotRequest());
+        Assert.Equal((session.ToString(), match.ToString(), "cod-bo7", ActiveMatchSnapshot.Types.State.InMatch),
+            (snapshot.SessionId, snapshot.MatchId, snapshot.Game, snapshot.State));
+    }
+
+    [Fact]
+    public async Task GameService_ReportsASessionThatBeganBeforeItsFirstCall()
+    {
+        await using var agent = await AgentHost.StartAsync();
+        await agent.Get<IEventBus>().PublishAsync(GameStarted(Guid.NewGuid()));
+
+        var state = await agent.Client<GameService.GameServiceClient>().GetGameStateAsync(new Empty());
+
+        Assert.Equal(("cod25-cod", GameId.CallOfDuty, GamePhase.InMenus), (state.GameName, state.GameId, state.GamePhase));
+    }
+
+    [Fact]
+    public async Task Lifecycle_ShutdownStopsTheAgent_AndItsStopStopsTheRecordings()
+    {
+        var log = new LogCapture();
+        var agent = await AgentHost.StartAsync();
+        await using (agent)
+        {
+            agent.Get<ILoggerFactory>().AddProvider(log);
+            var client = agent.Client<LifecycleService.LifecycleServiceClient>();
+            var refused = await Assert.ThrowsAsync<RpcException>(() => client.ShutdownAsync(new ShutdownRequest { Reason = " " }).ResponseAsync);
+            Assert.Equal(StatusCode.InvalidArgument, refused.StatusCode);
+
+            Assert.Equal(0, (await client.ShutdownAsync(new ShutdownRequest { Reason = "desktop quit" })).ActiveRecordings);
+            Assert.True(agent.Get<IHostApplicationLifetime>().ApplicationStopping.IsCancellationRequested);
+        }
+        Assert.Contains(log.Lines, l => l.StartsWith("Shutdown: stopped and finalized 0 active recording(s)"));
+    }
+
+    [Fact]
+    public async Task Shutdown_CountsTheActiveRecordings_StopsEvenWhenCountingFails_AndTheHostStopStopsThemAll()
+    {
+        var one = Recordings.Create(active: 1);
+        var broken = Recordings.Create(active: -1);
+        foreach (var (recordings, expected) in new[] { (one, 1), (broken, 0) })
+        {
+            var lifetime = new ApplicationLifetime(NullLogger<ApplicationLifetime>.Instance);
+            var reply = await new LifecycleGrpcService(lifetime, recordings, NullLogger<LifecycleGrpcService>.Instance)
+                .Shutdown(new ShutdownRequest { Reason = new string('r', 100) }, null!);
+            Assert.Equal((expected, true), (reply.ActiveRecordings, lifetime.ApplicationStopping.IsCancellationRequested));
+            await new RecordingShutdownService(recordings, NullLogger<RecordingShutdownService>.Instance).StopAsync(default);
+        }
+        Assert.Equal([StopReason.Shutdown], ((Recordings)(object)one).Stops);
+    }
+
+    /// <summary>An orchestrator with a given number of active recordings (a negative number: every call fails).</summary>
+    public class Recordings : DispatchProxy
+    {
+        public int Active;
+        public List<StopReason> Stops = [];
+
+        public static IRecordingOrchestrator Create(int active)
+        {
+            var proxy = DispatchProxy.Create<IRecordingOrchestrator, Recordings>();
+            ((Recordings)(object)proxy).Active = active;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (Active < 0) return method!.Name == "ListActiveAsync"
+                ? Task.FromException<IReadOnlyList<RecordingStatus>>(new IOException("store unavailable"))
+                : Task.FromException<int>(new IOException("store unavailable"));
+            if (method!.Name == "StopAllAsync") Stops.Add((StopReason)args![0]!);
+            return method.Name == "ListActiveAsync"
+                ? Task.FromResult<IReadOnlyList<RecordingStatus>>(new RecordingStatus[Active])
+                : Task.FromResult(Active);
+        }
+    }
+
+    [Fact]
+    public async Task FlowEventLogger_WritesBusEventsAsStructuredLines()
+    {
+        await using var agent = await AgentHost.StartAsync();
+        var log = new LogCapture();
+        agent.Get<ILoggerFactory>().AddProvider(log);
+        var session = Guid.NewGuid();
+
+        await agent.Get<IEventBus>().PublishAsync(GameStarted(session));
+
+        const string prefix = "[FLOW_EVENT] GameSessionStarted: ";
+        var line = Assert.Single(log.Lines, l => l.StartsWith(prefix));
+        using var json = JsonDocument.Parse(line[prefix.Length..]);
+        Assert.Equal((session, 4242), (json.RootElement.GetProperty("sessionId").GetGuid(), json.RootElement.GetProperty("processId").GetInt32()));
+    }
+
+    [Fact]
+    public async Task MachineIdentityReporter_ReportsTheInstallAtStart()
+    {
+        using var events = new LoggingEvents();
+        await using var agent = await AgentHost.StartAsync();
+
+        var installId = File.ReadAllText(InstallIdStore.DefaultPath);
+        Assert.Contains(events.Messages, m => m.StartsWith($"[diagnostics] Machine identity: MachineIdentity {{ InstallId = {installId},"));
+    }
+
+    private sealed class LogCapture : ILoggerProvider, ILogger
+    {
+        public readonly ConcurrentQueue<string> Lines = new();
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+            Func<TState, Exception?, string> formatter) => Lines.Enqueue(formatter(state, exception));
+        public void Dispose() { }
+    }
+
+    /// <summary>Reads the program's own EventSource log provider (added by the default host builder) from before the start.</summary>
+    private sealed class LoggingEvents : EventListener
+    {
+        public readonly ConcurrentQueue<string> Messages = new();
+
+        protected override void OnEventSourceCreated(EventSource source)
+        {
+            if (source.Name == "Microsoft-Extensions-Logging")
+                EnableEvents(source, EventLevel.Informational, (EventKeywords)4); // FormattedMessage
+        }
+
+        protected override void OnEventWritten(EventWrittenEventArgs e)
+        {
+            if (e.EventName == "FormattedMessage" && e.PayloadNames!.IndexOf("FormattedMessage") is var i and >= 0)
+                Messages?.Enqueue((string)e.Payload![i]!);
+        }
+    }
+}
