@@ -64,40 +64,20 @@ public sealed class HostJobTests
         Assert.Equal((DbState.FailedSchemaFromFuture, "applied migrations unknown to this build"), (failed.DbState, failed.DbDetail));
     }
 
+    /// <summary>The refused envelope and the free info are in Sync/SettingsAndEntitlementsTests; this is the branch before it.</summary>
     [Fact]
-    public async Task Entitlements_AnEnvelopeThatDoesNotVerifyIsRefused_AndInfoReportsTheFreePlan()
+    public async Task Entitlements_AreBoundOnlyToASignedInUser_AndStatusThenReportsTheFreeBaseline()
     {
         await using var agent = await AgentHost.StartAsync();
         var client = agent.Client<EntitlementsService.EntitlementsServiceClient>();
-        var request = new UpdateEntitlementsRequest { UserId = "user-1", Jws = ForgedEnvelope("user-1") };
-        Assert.Equal("no authenticated user", (await client.UpdateEntitlementsAsync(request)).Reason);
 
-        var gate = agent.Get<IAgentGate>();
-        gate.SetAuthStatus(true, "user-1", "token");
-        var ack = await client.UpdateEntitlementsAsync(request);
-
-        Assert.False(ack.Success);
-        Assert.Contains("JWS verification failed: Invalid signature", ack.Reason);
-        Assert.False(gate.EntitlementsOk);
+        var ack = await client.UpdateEntitlementsAsync(new UpdateEntitlementsRequest { UserId = "user-1", Jws = "a.b.c" });
         var info = await client.GetEntitlementsInfoAsync(new GetEntitlementsInfoRequest { UserId = "user-1" });
-        Assert.Equal((false, 0L, (EntitlementsCaps?)null), (info.HasEntitlements, info.ExpiresAtUnix, info.Caps));
+
+        Assert.Equal((false, "no authenticated user", false), (ack.Success, ack.Reason, info.HasEntitlements));
         Assert.Equal(EntitlementCaps.ForPlan("free"), agent.Get<IEntitlementsProvider>().Current);
         var status = await agent.Client<StatusService.StatusServiceClient>().GetStatusAsync(new Empty());
         Assert.Equal((false, EntitlementsSource.Baseline), (status.EntitlementsOk, status.EntitlementsSource));
-    }
-
-    /// <summary>A well-formed envelope for the production key id, signed with a key the agent doesn't hold.</summary>
-    private static string ForgedEnvelope(string userId)
-    {
-        using var rsa = System.Security.Cryptography.RSA.Create(2048);
-        static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var exp = DateTimeOffset.UtcNow.AddDays(1).ToUnixTimeSeconds();
-        var head = B64(System.Text.Encoding.UTF8.GetBytes("""{"alg":"RS256","kid":"velveno-entitlements-prod-001"}"""));
-        var body = B64(System.Text.Encoding.UTF8.GetBytes(
-            $$"""{"iss":"VelveNo","aud":"VelveNo.Agent","sub":"{{userId}}","plan":"Elite","exp":{{exp}}}"""));
-        var sig = rsa.SignData(System.Text.Encoding.UTF8.GetBytes(head + "." + body),
-            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
-        return $"{head}.{body}.{B64(sig)}";
     }
 
     [Fact]
