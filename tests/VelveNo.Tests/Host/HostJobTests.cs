@@ -16,11 +16,14 @@ using VelveNo.WindowsApp.Core.Features.Recording.Application;
 using VelveNo.WindowsApp.Core.Features.Recording.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.Recording.Domain.Ports;
 using VelveNo.WindowsApp.Core.Features.Settings.Application;
+using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Events;
 using VelveNo.WindowsApp.Core.Host.Gates;
+using VelveNo.WindowsApp.Core.Host.Ipc;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using VelveNo.WindowsApp.Core.Host.Ipc.Services;
 using VelveNo.WindowsApp.Core.Shared.Application;
 using VelveNo.WindowsApp.Core.Shared.Diagnostics;
+using VelveNo.WindowsApp.Core.Shared.Infrastructure.Eventing;
 using VelveNo.WindowsApp.Core.Shared.Domain.Identity;
 using RecordingStatus = VelveNo.WindowsApp.Core.Features.Recording.Domain.Ports.RecordingStatus;
 
@@ -115,6 +118,45 @@ public sealed class HostJobTests
         var snapshot = await ui.GetActiveMatchSnapshotAsync(new GetSnapshotRequest());
         Assert.Equal((session.ToString(), match.ToString(), "cod-bo7", ActiveMatchSnapshot.Types.State.InMatch),
             (snapshot.SessionId, snapshot.MatchId, snapshot.Game, snapshot.State));
+    }
+
+    [Fact]
+    public async Task Projectors_KeepTheRosterReadForTheLobbyAcrossSessionIdForms_ThrottleRepeats_AndReplayItInTheLobby()
+    {
+        var bus = new InProcessEventBus(NullLogger<InProcessEventBus>.Instance);
+        var hub = new UiEventHub(NullLogger<UiEventHub>.Instance);
+        using var projectors = new EventProjectors(bus, hub, null!, NullLogger<EventProjectors>.Instance); // no map or mode: no names to look up
+        var (reader, _) = hub.Subscribe();
+        var session = Guid.NewGuid();
+        SemanticEventDetected Read(string type, string category, Dictionary<string, string> data) => SemanticEventDetected.FromEvaluationResult(
+            session.ToString("N"), type, type, category, 0.9f, data, "p1", DateTimeOffset.UtcNow, 0);
+
+        await bus.PublishAsync(Read("private_lobby_roster_read", "lobby", new() { ["lobby_bots"] = "3", ["lobby_humans"] = "2" }));
+        for (var i = 0; i < 2; i++)
+            await bus.PublishAsync(Read("lobby_detected", "navigation", new() { ["lobby_type"] = "Private Match" }));
+        await bus.PublishAsync(new MatchPhaseChangedEvent(new GameSessionId(session), GamePhase.MatchEnding, GamePhase.InLobby, DateTimeOffset.UtcNow, 2));
+
+        var events = new List<GameEvent>();
+        while (reader.TryRead(out var e)) events.Add(e);
+        Assert.Equal(2, events.Count);
+        Assert.All(events, e => Assert.Equal((session.ToString(), "in_lobby", "private_match", "3"),
+            (e.SessionId, e.Metadata["state"], e.Metadata["lobby"], e.Metadata["lobbyBots"])));
+    }
+
+    [Fact]
+    public async Task UiEventHub_KeepsTheNewest512ForASlowSubscriber_AndStopsFeedingOneThatLeft()
+    {
+        var hub = new UiEventHub(NullLogger<UiEventHub>.Instance);
+        var (slow, _) = hub.Subscribe();
+        var (gone, leave) = hub.Subscribe();
+        leave();
+
+        for (var i = 0; i < 600; i++) await hub.EnqueueAsync(new GameEvent { TsUnixMs = i });
+
+        var kept = new List<long>();
+        while (slow.TryRead(out var e)) kept.Add(e.TsUnixMs);
+        Assert.Equal(Enumerable.Range(88, 512).Select(i => (long)i), kept);
+        Assert.True(gone.Completion.IsCompleted);
     }
 
     [Fact]
