@@ -71,7 +71,7 @@ public class AccessTokenTests
         { BaseAddress = new Uri("http://api.invalid/") };
 
         var call = client.GetAsync("api/matches");
-        await Task.Delay(50);
+        while (api.Sent.Count == 0) await Task.Delay(10); // the stale token has been sent and refused
         tokens.UpdatePushed(fresh, clock.UtcNow.UtcDateTime.AddHours(1), "uid-a");
         Assert.Equal(HttpStatusCode.OK, (await call).StatusCode);
         Assert.Equal([stale, fresh], api.Sent);
