@@ -26,7 +26,8 @@ public sealed class CloudStandIn : IAsyncDisposable
     private CloudStandIn(Process process, int port, string dataDirectory) =>
         (_process, Port, DataDirectory) = (process, port, dataDirectory);
 
-    public static async Task<CloudStandIn> StartAsync()
+    /// <summary>Starts the stand-in; <paramref name="args"/> are extra settings (--StandIn:PartSizeBytes=...).</summary>
+    public static async Task<CloudStandIn> StartAsync(params string[] args)
     {
         var testBin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
         var configuration = testBin.Parent!.Name;
@@ -34,18 +35,15 @@ public sealed class CloudStandIn : IAsyncDisposable
         while (!File.Exists(Path.Combine(repo.FullName, "VelveNo.slnx"))) repo = repo.Parent!;
         var dll = Path.Combine(repo.FullName, "stubs", "VelveNo.Api.StandIn", "bin", configuration, "net10.0", "VelveNo.Api.StandIn.dll");
 
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = FreePort();
         var data = Directory.CreateTempSubdirectory("velveno-api-").FullName;
-        var process = Process.Start(new ProcessStartInfo("dotnet")
+        var start = new ProcessStartInfo("dotnet", [dll, "--urls", $"http://127.0.0.1:{port}", $"--StandIn:DataDirectory={data}", .. args])
         {
-            ArgumentList = { dll, "--urls", $"http://127.0.0.1:{port}", $"--StandIn:DataDirectory={data}" },
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
-        })!;
+        };
+        var process = Process.Start(start)!;
         var output = new StringBuilder();
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
@@ -69,6 +67,16 @@ public sealed class CloudStandIn : IAsyncDisposable
                 lock (output) throw new InvalidOperationException($"The API stand-in did not start ({dll}):\n{output}");
             }
         }
+    }
+
+    /// <summary>A loopback port nothing listens on.</summary>
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     /// <summary>An unsigned JWT naming the user, as the desktop app pushes a Firebase ID token.</summary>

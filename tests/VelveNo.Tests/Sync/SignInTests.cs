@@ -44,6 +44,11 @@ public class SignInTests
             var auth = agent.Client<AuthService.AuthServiceClient>();
             var gate = agent.Get<IAuthGate>();
 
+            // A token the API refuses (expired in its own claims) keeps the gate closed.
+            var stale = Push(uid);
+            stale.AccessToken = CloudStandIn.Token(uid, "x@mail.test", DateTimeOffset.UtcNow.AddMinutes(-5));
+            Assert.Equal("token-rejected", (await auth.UpdateAuthStatusAsync(stale)).Reason);
+
             // Not registered yet: the gate stays closed.
             Assert.Equal("not-registered", (await auth.UpdateAuthStatusAsync(Push(uid))).Reason);
             Assert.False(gate.IsAuthenticated);
@@ -76,13 +81,15 @@ public class SignInTests
             Assert.Null(stored?.LastOnlineAuthAtUtc);
         }
 
-        // After a restart no offline session starts for the signed-out account.
-        await using (var agent = await AgentHost.StartAsync(args))
+        // After a restart no offline session starts for the signed-out account; with the API out of reach a
+        // sign-in cannot be checked and the gate stays closed.
+        await using (var agent = await AgentHost.StartAsync([.. args, $"--ApiBaseUrl=http://127.0.0.1:{CloudStandIn.FreePort()}"]))
         {
             var identity = agent.Get<IIdentityContext>();
             await Eventually(() => Task.FromResult(agent.Get<IDatabaseGate>().Snapshot.State), s => s == DatabaseGateState.Ready);
             await identity.InitializeAsync();
             Assert.Equal(IdentityState.Unauthenticated, identity.IdentityState);
+            Assert.Equal("degraded", (await agent.Client<AuthService.AuthServiceClient>().UpdateAuthStatusAsync(Push(uid))).Reason);
             Assert.False(agent.Get<IAuthGate>().IsAuthenticated);
         }
     }

@@ -11,7 +11,8 @@ public class SyncTests
     public async Task Sync_now_uploads_a_finalized_match_and_the_file_the_server_waits_for()
     {
         const string uid = "uid-sync";
-        await using var api = await CloudStandIn.StartAsync();
+        // Parts of 1 KiB: the 3000-byte video goes up in three parts.
+        await using var api = await CloudStandIn.StartAsync("--StandIn:PartSizeBytes=1024");
         await using var agent = await AgentHost.StartAsync(api.AgentArgs);
         var user = await CloudStandIn.SignInAsync(agent, uid);
         var match = await CloudStandIn.SeedMatchAsync(agent, user);
