@@ -1,4 +1,5 @@
 using Google.Protobuf.WellKnownTypes;
+using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 
 namespace VelveNo.Tests.Sync;
@@ -32,8 +33,34 @@ public class SyncTests
         var raw = Path.Combine(matchDir, "files", "raw.json");
         await SignInTests.Eventually(() => Task.FromResult(File.Exists(raw)), x => x);
         Assert.Equal(3000, new FileInfo(api.PathOf("users", uid, "blobs", match.ToString("D"), "raw")).Length);
-        status = await SignInTests.Eventually(() => sync.GetSyncStatusAsync(new Empty()).ResponseAsync, s => s.LastSyncAtUtc != "");
+        status = await SignInTests.Eventually(() => sync.GetSyncStatusAsync(new Empty()).ResponseAsync, s => s.PendingUploads == 1 && s.LastSyncAtUtc != "");
         Assert.Equal(1, status.PendingUploads);
         Assert.NotEmpty(status.LastSyncAtUtc);
+    }
+
+    [Fact]
+    public async Task Queued_uploads_wait_for_their_own_account()
+    {
+        await using var api = await CloudStandIn.StartAsync();
+        await using var agent = await AgentHost.StartAsync(api.AgentArgs);
+        var auth = agent.Client<AuthService.AuthServiceClient>();
+        var sync = agent.Client<SyncService.SyncServiceClient>();
+        var match = await CloudStandIn.SeedMatchAsync(agent, await CloudStandIn.SignInAsync(agent, "uid-first"));
+        string Stored(string uid, Guid guid) => api.PathOf("users", uid, "matches", guid.ToString("D"), "match.json");
+
+        // Queued behind a closed gate, then the account changes: the second account's sync leaves the first's match.
+        agent.Get<IEntitlementsGate>().SetEntitlementsStatus(false);
+        Assert.True((await sync.TriggerSyncNowAsync(new Empty())).Success);
+        await auth.UpdateAuthStatusAsync(new AuthStatusUpdate { IsAuthenticated = false });
+        var second = await CloudStandIn.SeedMatchAsync(agent, await CloudStandIn.SignInAsync(agent, "uid-second"));
+        await api.SyncAsync(agent, "uid-second", second);
+        Assert.Equal(2, (await SignInTests.Eventually(() => sync.GetSyncStatusAsync(new Empty()).ResponseAsync, s => s.PendingUploads == 2)).PendingUploads);
+        Assert.False(File.Exists(Stored("uid-second", match)) || File.Exists(Stored("uid-first", match)));
+
+        // Back on the first account, its match goes up under it.
+        await auth.UpdateAuthStatusAsync(new AuthStatusUpdate { IsAuthenticated = false });
+        await CloudStandIn.SignInAsync(agent, "uid-first");
+        await api.SyncAsync(agent, "uid-first", match);
+        Assert.False(File.Exists(Stored("uid-second", match)));
     }
 }
