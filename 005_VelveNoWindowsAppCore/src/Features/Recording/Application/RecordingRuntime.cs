@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using VelveNo.WindowsApp.Core.Features.Capture.Domain.Ports;
 using VelveNo.WindowsApp.Core.Features.Capture.Domain.Shared;
 using VelveNo.WindowsApp.Core.Features.Capture.Infrastructure;
+using VelveNo.WindowsApp.Core.Features.DetectionPolicies.Domain;
 using VelveNo.WindowsApp.Core.Features.InputCapture.Domain.Ports;
 using VelveNo.WindowsApp.Core.Features.InputCapture.Infrastructure;
 using VelveNo.WindowsApp.Core.Features.Recording.Application.Events;
@@ -528,7 +529,9 @@ internal static class RecordingFileNames
         var root = string.IsNullOrWhiteSpace(recordingsRoot)
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "VelveNo")
             : recordingsRoot;
-        var game = Sanitize(gameName, "game");
+        // The game's canonical id (cod-bo7), one part of the name: finalization splits the name on '_' and puts the
+        // game, map and mode in front of its parts after the first.
+        var game = Sanitize(GameIdCanonicalizer.Canonicalize(gameName), "game");
         var name = (string.IsNullOrWhiteSpace(pattern) ? "{game}_{mode}_{date}_{time}" : pattern)
             .Replace("{game}", game)
             .Replace("{mode}", Sanitize(mode, "match"))
