@@ -5,6 +5,7 @@
 //   users/<uid>/matches/<guid>/match.json          the upserted match (POST api/matches/<guid>)
 //   users/<uid>/matches/<guid>/files/<role>.json   the recorded files (PUT api/matches/<guid>/files)
 //   users/<uid>/matches/<guid>/share.json          the share token (POST api/matches/<guid>/share)
+//   users/<uid>/matches/<guid>/deleted             the tombstone of a deleted match (DELETE api/matches/<guid>)
 //   users/<uid>/blobs/<guid>/<role>                the uploaded bytes
 //   users/<uid>/rank-observations.jsonl            the rank observations, one a line
 //   uploads/<uploadId>/session.json, parts/<n>     open upload sessions and their parts

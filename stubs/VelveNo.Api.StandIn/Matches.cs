@@ -1,7 +1,8 @@
 // Stand-in for the cloud API's match, match-stats and share endpoints (not the real service): matches are
 // upserted into the folder and read back from it; the stats pages are worked out from the stored matches.
 // The stand-in runs no analysis, so what only analysis yields (engagements, weapon stats, weapon coverage,
-// review content) is empty or absent; a review is the stored match's header alone (reviewVersion 0).
+// review content) is empty or absent; a review is the stored match's header alone (reviewVersion 0). Each
+// stored file carries a download URL (media restore); a deleted match leaves a tombstone.
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;

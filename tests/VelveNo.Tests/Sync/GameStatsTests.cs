@@ -36,7 +36,9 @@ public class GameStatsTests
 
         // Not on the server: the detail answers from the local database.
         var fallback = await stats.GetMatchDetailAsync(new GetMatchDetailRequest { MatchGuid = local.ToString() });
-        Assert.True(fallback.IsLocalOnly);
+        Assert.Equal((true, "defeat", "200-150"), (fallback.IsLocalOnly, fallback.Result, fallback.Score));
+        Assert.Equal("defeat", (await stats.GetMatchReviewAsync(new GetMatchDetailRequest { MatchGuid = local.ToString() })).Header.Result);
+        Assert.Equal("not_synced", (await stats.TriggerMatchAnalysisAsync(new TriggerMatchAnalysisRequest { MatchGuid = local.ToString() })).ErrorCode);
         var list = await stats.ListLocalMatchesAsync(new ListLocalMatchesRequest { Limit = 10 });
         Assert.Equal((2, 1), (list.LocalTotal, list.UnsyncedTotal));
         var states = await stats.GetLocalRecordingStatesAsync(new GetLocalRecordingStatesRequest { MatchGuids = { synced.ToString(), Guid.NewGuid().ToString() } });
