@@ -57,6 +57,7 @@ public sealed class CloudStandIn : IAsyncDisposable
             try
             {
                 if ((await http.GetAsync($"{standIn.BaseUrl}/health")).IsSuccessStatusCode) return standIn;
+                if (DateTime.UtcNow > deadline) throw new HttpRequestException("no /health");
             }
             catch (HttpRequestException) when (!process.HasExited && DateTime.UtcNow < deadline)
             {
