@@ -14,8 +14,10 @@ namespace VelveNo.Tests;
 public sealed class AgentCollection;
 
 /// <summary>
-/// The agent as the program builds it, on a free loopback port, with the session token handed over the way the
-/// launching app does, and a fresh database; reached by the generated gRPC clients.
+/// The agent as the Linux launcher builds it (the program with the device stand-ins), on a free loopback port, with
+/// the session token handed over the way the launching app does, and a fresh database; reached by the generated
+/// gRPC clients. The capture stand-in shows the fixture's picture (a frames folder it fills); a test passes
+/// --StandIns:Frames=its-folder (or any other setting) to StartAsync to change that.
 /// </summary>
 public sealed class AgentHost : IAsyncDisposable
 {
@@ -31,6 +33,10 @@ public sealed class AgentHost : IAsyncDisposable
         Environment.SetEnvironmentVariable(AppPaths.DataRootEnvVar, Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable(AppPaths.ConfigRootEnvVar, Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable(AppPaths.RecordingsRootEnvVar, Path.Combine(Root, "recordings"));
+        // The agent reads the desktop's UI language (match detection refuses an invariant one, as a C/POSIX locale
+        // gives): run it as an English desktop does.
+        if (System.Globalization.CultureInfo.CurrentUICulture.Equals(System.Globalization.CultureInfo.InvariantCulture))
+            System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo("en-US");
     }
 
     public IHost Host { get; }
@@ -48,10 +54,16 @@ public sealed class AgentHost : IAsyncDisposable
     /// <summary>Starts the agent; <paramref name="args"/> are extra command-line settings (--Section:Key=value).</summary>
     public static async Task<AgentHost> StartAsync(params string[] args)
     {
-        foreach (var dir in new[] { "data", "config", "recordings" }.Select(d => Path.Combine(Root, d)))
+        foreach (var dir in new[] { "data", "config", "recordings", "frames" }.Select(d => Path.Combine(Root, d)))
         {
             if (Directory.Exists(dir)) Directory.Delete(dir, recursive: true);
             Directory.CreateDirectory(dir);
+        }
+        using (var picture = new OpenCvSharp.Mat(360, 640, OpenCvSharp.MatType.CV_8UC3, new OpenCvSharp.Scalar(90, 60, 30)))
+        {
+            OpenCvSharp.Cv2.PutText(picture, "VelveNo test frame", new OpenCvSharp.Point(40, 180),
+                OpenCvSharp.HersheyFonts.HersheySimplex, 1.5, OpenCvSharp.Scalar.White, 3);
+            OpenCvSharp.Cv2.ImWrite(Path.Combine(Root, "frames", "frame.png"), picture);
         }
         var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         probe.Start();
@@ -63,14 +75,15 @@ public sealed class AgentHost : IAsyncDisposable
         [
             $"--ConnectionStrings:LocalDb=Data Source={Path.Combine(Root, "data", "agent.db")}",
             "--MediaTools:FfmpegPath=/usr/bin/ffmpeg",
+            $"--StandIns:Frames={Path.Combine(Root, "frames")}",
         ];
         var host = Builder([.. defaults, .. args]).Build();
         await host.StartAsync();
         return new AgentHost(host, port);
     }
 
-    /// <summary>The program's own builder.</summary>
-    private static IHostBuilder Builder(string[] args) => VelveNo.WindowsService.Program.CreateHostBuilder(args);
+    /// <summary>The program's own builder with the device stand-ins, as the Linux launcher starts it.</summary>
+    private static IHostBuilder Builder(string[] args) => VelveNo.Agent.Linux.Program.CreateHostBuilder(args);
 
     public T Client<T>() where T : ClientBase<T> => (T)Activator.CreateInstance(typeof(T), Channel)!;
 
