@@ -33,6 +33,10 @@ public sealed class AgentHost : IAsyncDisposable
         Environment.SetEnvironmentVariable(AppPaths.DataRootEnvVar, Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable(AppPaths.ConfigRootEnvVar, Path.Combine(Root, "config"));
         Environment.SetEnvironmentVariable(AppPaths.RecordingsRootEnvVar, Path.Combine(Root, "recordings"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
+        };
         // The agent reads the desktop's UI language (match detection refuses an invariant one, as a C/POSIX locale
         // gives): run it as an English desktop does.
         if (System.Globalization.CultureInfo.CurrentUICulture.Equals(System.Globalization.CultureInfo.InvariantCulture))

@@ -13,7 +13,8 @@ namespace VelveNo.Tests.Devices;
 [Collection(AgentHost.Collection)]
 public sealed class DeviceJobTests : IDisposable
 {
-    private const string GameProcess = "velveno-game";
+    /// <summary>The watched game's process name, unique to this run (Linux keeps 15 characters of it).</summary>
+    private static readonly string GameProcess = $"vn-game-{Random.Shared.Next(0x10000):x4}";
     private const string GameName = "Call of Duty: Black Ops 6";
     private readonly List<Process> _games = [];
 
