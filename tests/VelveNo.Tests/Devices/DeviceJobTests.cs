@@ -74,6 +74,7 @@ public sealed class DeviceJobTests : IDisposable
         Assert.True(started.Accepted, started.Reason);
         var status = await Until(() => recording.GetRecordingStatusAsync(new Empty()).ResponseAsync, s => s.FramesCaptured >= 20);
         Assert.Equal((true, started.RecordingId), (status.IsRecording, status.RecordingId));
+        Assert.InRange(status.BufferUtilization, 0, 1);
 
         var stopped = await recording.StopRecordingAsync(new StopRecordingRequest());
         Assert.True(stopped.Accepted, stopped.Reason);

@@ -280,6 +280,8 @@ public sealed class RecordingRuntime : IRecordingRuntime
                 if (!more) break;
                 while (reader.TryRead(out var frame))
                 {
+                    // Counted as ReadAll counts, so the stream's depth (live stats) stays the queued frames.
+                    (subscription as FrameBus.FrameSubscription)?.IncrementDequeued();
                     try
                     {
                         await WriteAsync(frame, ct).ConfigureAwait(false);
