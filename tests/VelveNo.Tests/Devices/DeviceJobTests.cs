@@ -3,6 +3,7 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using VelveNo.WindowsApp.Core.Features.Auth.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Auth.Domain.Ports;
+using VelveNo.WindowsApp.Core.Features.GameSession.Domain.Ports;
 using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using VelveNo.WindowsApp.Core.Shared.Application.Time;
@@ -67,8 +68,7 @@ public sealed class DeviceJobTests : IDisposable
 
         await SignInAsync(agent);
         StartGame();
-        await Until(() => agent.Client<GameService.GameServiceClient>().GetGameStateAsync(new Empty()).ResponseAsync,
-            s => s.GamePhase != GamePhase.NotInGame);
+        await Until(() => agent.Get<IGameSessionQuery>().GetCurrentContextAsync(default).AsTask(), s => s is not null);
 
         var started = await recording.StartManualRecordingAsync(new StartManualRecordingRequest());
         Assert.True(started.Accepted, started.Reason);
