@@ -123,8 +123,8 @@ public sealed class MatchGrpcService(
             var totalMatches = gameMatches.Count;
             // Results are compared case-insensitively. A null or unrecognised result counts toward
             // none of wins, losses or draws, so the three can sum to less than the total.
-            var wins = gameMatches.Count(m => m.MatchResult?.Equals("Win", StringComparison.OrdinalIgnoreCase) == true);
-            var losses = gameMatches.Count(m => m.MatchResult?.Equals("Loss", StringComparison.OrdinalIgnoreCase) == true);
+            var wins = gameMatches.Count(m => m.MatchResult?.Equals("victory", StringComparison.OrdinalIgnoreCase) == true);
+            var losses = gameMatches.Count(m => m.MatchResult?.Equals("defeat", StringComparison.OrdinalIgnoreCase) == true);
             var draws = gameMatches.Count(m => m.MatchResult?.Equals("Draw", StringComparison.OrdinalIgnoreCase) == true);
 
             // Analytics coverage from analyzed matches

@@ -285,7 +285,7 @@ public sealed class SettingsGrpcService : SettingsService.SettingsServiceBase
             // Read adapter details and GPU generation from the D3D11 device provider
             if (_deviceProvider is D3D11DeviceProvider d3d11Provider)
             {
-                response.GpuName = d3d11Provider.AdapterName;
+                response.GpuName = d3d11Provider.AdapterName ?? string.Empty;
                 response.VramMb = d3d11Provider.AdapterVramMB;
 
                 var gpuGen = d3d11Provider.GetGpuGeneration();
