@@ -1,6 +1,8 @@
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using VelveNo.WindowsApp.Core.Features.DataSync.Application.Services;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Events;
 using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
@@ -33,6 +35,24 @@ public class LocalJobTests
         await using var db = await agent.Get<IDbContextFactory<LocalDbContext>>().CreateDbContextAsync();
         db.AddRange(rows);
         await db.SaveChangesAsync();
+    }
+
+    private static async Task DeleteAfterSyncAsync(AgentHost agent) =>
+        Assert.True((await agent.Client<SettingsService.SettingsServiceClient>().UpdateSettingsPatchAsync(new UpdateSettingsPatchRequest
+        {
+            Ops = { new SettingsPatchOp { Path = "/storage/deleteAfterSync", Value = Value.ForBool(true) } }
+        }, new Metadata { { "user-id", User } })).Success);
+
+    /// <summary>A synced match: every file uploaded (as library copies unless said otherwise), its raw video on disk.</summary>
+    private static async Task<(Guid Match, string Raw)> SeedSyncedAsync(AgentHost agent, int userId, bool libraryCopy = true)
+    {
+        var match = Guid.NewGuid();
+        var raw = Path.Combine(AgentHost.Root, "recordings", $"{match}.mp4");
+        await File.WriteAllBytesAsync(raw, [1, 2, 3]);
+        await SeedAsync(agent,
+            new LocalMatch { MatchGuid = match, LocalUserId = userId, StartTime = DateTime.UtcNow, Game = "cod-bo7", IsRecordSynced = true, IsDataUploaded = true },
+            new LocalMatchFile { MatchGuid = match, Role = "raw", LocalPath = raw, IsUploaded = true, IsLibraryCopy = libraryCopy });
+        return (match, raw);
     }
 
     [Fact]
@@ -145,5 +165,23 @@ public class LocalJobTests
         Assert.Contains("\"Bytes\":1234", File.ReadAllText(Path.Combine(Path.GetDirectoryName(db)!, "storage-cleanup-dry-run.json")));
         await using (var agent = await AgentHost.StartAsync(args))
             Assert.True((await agent.Client<StorageService.StorageServiceClient>().GetCleanupDryRunStateAsync(new Empty())).Done);
+    }
+
+    [Fact]
+    public async Task Cleanup_keeps_temporary_cloud_copies_and_obeys_the_kill_switch()
+    {
+        await using var agent = await AgentHost.StartAsync("--Storage:Cleanup:DisableDeletion=true");
+        var userId = await SignInAsync(agent);
+        await DeleteAfterSyncAsync(agent);
+        var (kept, raw) = await SeedSyncedAsync(agent, userId);
+        var (temporary, _) = await SeedSyncedAsync(agent, userId, libraryCopy: false);
+        await using var scope = agent.Host.Services.CreateAsyncScope();
+        var cleanup = scope.ServiceProvider.GetRequiredService<ILocalRecordingCleanupService>();
+
+        Assert.Equal(LocalRecordingCleanupOutcome.SkippedNotSynced, (await cleanup.CleanupAsync(temporary)).Outcome);
+        var disabled = await cleanup.CleanupAsync(kept);
+        Assert.Equal(LocalRecordingCleanupOutcome.SkippedDisabled, disabled.Outcome);
+        Assert.Contains("Storage:Cleanup:DisableDeletion", disabled.Note);
+        Assert.True(File.Exists(raw));
     }
 }
