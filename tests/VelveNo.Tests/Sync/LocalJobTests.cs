@@ -3,6 +3,7 @@ using Grpc.Core;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using VelveNo.WindowsApp.Core.Features.DataSync.Application.Services;
+using VelveNo.WindowsApp.Core.Features.DataSync.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Events;
 using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
@@ -127,11 +128,20 @@ public class LocalJobTests
         var raw = Path.Combine(AgentHost.Root, "recordings", $"{match}.mp4");
         using (var make = System.Diagnostics.Process.Start("ffmpeg", $"-hide_banner -loglevel error -f lavfi -i testsrc=size=320x240:rate=30 -t 4 -c:v libx264 -g 30 -pix_fmt yuv420p \"{raw}\""))
             await make.WaitForExitAsync();
+        var foreign = Guid.NewGuid();
         await SeedAsync(agent,
             new LocalMatch { MatchGuid = match, LocalUserId = userId, StartTime = DateTime.UtcNow, Game = "cod-bo7" },
-            new LocalMatchFile { MatchGuid = match, Role = "raw", LocalPath = raw, DurationMs = 4000 });
+            new LocalMatchFile { MatchGuid = match, Role = "raw", LocalPath = raw, DurationMs = 4000 },
+            new LocalMatch { MatchGuid = foreign, LocalUser = new LocalUser { UserGuid = Guid.NewGuid() }, StartTime = DateTime.UtcNow, Game = "cod-bo7" },
+            new LocalMatchFile { MatchGuid = foreign, Role = "raw", LocalPath = raw, DurationMs = 4000 });
         var clips = agent.Client<ClipService.ClipServiceClient>();
-        var request = new CreateClipRequest { MatchGuid = match.ToString(), Game = "cod-bo7", StartMs = 1000, EndMs = 3000, Label = "ace" };
+        var request = new CreateClipRequest { MatchGuid = foreign.ToString(), Game = "cod-bo7", StartMs = 1000, EndMs = 3000, Label = "ace", ShowWatermark = false };
+
+        // Another account's recording and files outside the clips folder are out of reach.
+        Assert.Equal(StatusCode.NotFound, (await Assert.ThrowsAsync<RpcException>(() => clips.CreateClipAsync(request).ResponseAsync)).StatusCode);
+        Assert.Equal(StatusCode.InvalidArgument, (await Assert.ThrowsAsync<RpcException>(() => clips.DeleteLocalClipAsync(new DeleteLocalClipRequest { ClipPath = raw }).ResponseAsync)).StatusCode);
+        request.MatchGuid = match.ToString();
+        request.ClearShowWatermark();
 
         // The watermark (on unless asked off) needs a hardware H.264 encoder, which this machine lacks.
         var styled = await Assert.ThrowsAsync<RpcException>(() => clips.CreateClipAsync(request).ResponseAsync);
