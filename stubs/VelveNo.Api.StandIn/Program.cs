@@ -49,6 +49,9 @@ app.Use(async (context, next) =>
     await next(context);
 });
 
+// The agent's connectivity probe (ConnectivityService): GET {DataSync:ApiBaseAddress}/health.
+app.MapGet("/health", () => Results.Ok(new { status = "ok" }));
+
 var api = app.MapGroup("/api");
 
 api.MapGet("/users/me", (Caller caller, FolderStore folder) =>
@@ -67,7 +70,7 @@ api.MapPut("/users/me", (ProfileRequest body, Caller caller, FolderStore folder)
     lock (folder.Gate)
     {
         var path = folder.ProfileFile(caller.Uid);
-        var profile = new Profile(folder.Read<Profile>(path)?.UserGuid ?? Guid.NewGuid(), caller.Email,
+        var profile = new Profile(folder.Read<Profile>(path)?.UserGuid ?? FolderStore.UserGuidOf(caller.Uid), caller.Email,
             body.UserName.Trim(), body.DisplayName, caller.Uid, body.AgeConfirmed);
         folder.Write(path, profile);
         return Results.Ok(profile);
@@ -133,6 +136,7 @@ api.MapPost("/analysis/enqueue-batch", (AnalysisBatchRequest body) =>
 api.MapMatches();
 api.MapUploads();
 app.MapPresignedUploads();
+app.MapMediaDownloads();
 
 app.Run();
 
