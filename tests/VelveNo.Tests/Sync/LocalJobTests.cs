@@ -194,4 +194,22 @@ public class LocalJobTests
         Assert.Contains("Storage:Cleanup:DisableDeletion", disabled.Note);
         Assert.True(File.Exists(raw));
     }
+
+    [Fact]
+    public async Task Synced_recordings_are_deleted_when_the_setting_allows()
+    {
+        await using var api = await CloudStandIn.StartAsync();
+        await using var agent = await AgentHost.StartAsync(api.AgentArgs);
+        var userId = await CloudStandIn.SignInAsync(agent, User);
+        var bus = agent.Get<IEventBus>();
+        // The outbox raises MatchFilesSynced once every file of a match is confirmed uploaded.
+        var (off, offRaw) = await SeedSyncedAsync(agent, userId);
+        await bus.PublishAsync(new MatchFilesSynced(off));
+        await DeleteAfterSyncAsync(agent);
+        var (on, raw) = await SeedSyncedAsync(agent, userId);
+        await bus.PublishAsync(new MatchFilesSynced(on));
+
+        Assert.False(await SignInTests.Eventually(() => Task.FromResult(File.Exists(raw)), exists => !exists, 60));
+        Assert.True(File.Exists(offRaw));
+    }
 }
