@@ -71,7 +71,7 @@ public class LocalJobTests
         var framerate = (await settings.GetSettingsSchemaAsync(new Empty())).Fields.Single(f => f.Path == "/recording/framerate");
         Assert.True(framerate.EntitlementGated);
         Assert.Contains("60", framerate.EnumValues.Values);
-        // No graphics adapter here: the answer says so instead of failing.
+        // Answers also where no graphics adapter is found.
         await settings.GetGpuCapabilitiesAsync(new Empty());
 
         var patched = await settings.UpdateSettingsPatchAsync(new UpdateSettingsPatchRequest
@@ -152,6 +152,9 @@ public class LocalJobTests
         request.ShowWatermark = false;
         var clip = await clips.CreateClipAsync(request);
         Assert.Equal(("ace.mp4", "h264"), (Path.GetFileName(clip.ClipPath), clip.VideoCodec));
+        // Without the watermark the visible file is rewritten from the clean copy, no encoder needed.
+        var rewritten = await clips.SetClipWatermarkAsync(new SetClipWatermarkRequest { ClipPath = clip.ClipPath, ShowWatermark = false });
+        Assert.Equal((clip.ClipPath, "h264", false), (rewritten.ClipPath, rewritten.VideoCodec, rewritten.ShowWatermark));
         var listed = Assert.Single((await clips.ListLocalClipsAsync(new ListLocalClipsRequest())).Clips);
         Assert.Equal((clip.ClipPath, "ace", match.ToString(), 1000), (listed.ClipPath, listed.Label, listed.MatchGuid, listed.StartMs));
         var share = await clips.ResolveShareSourceAsync(new ResolveShareSourceRequest { ClipPath = clip.ClipPath });
