@@ -73,7 +73,7 @@ public sealed class MatchRecord
     public string? ModeVariant { get; private set; }
 
     /// <summary>
-    /// Resultado da partida (ex: "win", "loss", "draw").
+    /// Resultado da partida (ex: "victory", "defeat", "draw").
     /// </summary>
     public string? MatchResult { get; private set; }
 
