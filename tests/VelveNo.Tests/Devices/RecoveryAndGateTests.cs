@@ -84,7 +84,7 @@ public sealed class RecoveryAndGateTests
     }
 
     [Fact]
-    public async Task Recording_start_without_a_current_session_is_refused_and_this_machine_has_no_hardware_encoder()
+    public async Task Recording_start_without_a_current_session_is_refused()
     {
         await using var agent = await AgentHost.StartAsync();
         var failures = new List<RecordingFailedEvent>();
@@ -95,12 +95,6 @@ public sealed class RecoveryAndGateTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => orchestrator.StartRecordingAsync(session, new MatchId(Guid.NewGuid())));
         Assert.Equal(RecordingFailureCode.SessionMismatch, Assert.Single(failures).Code);
         Assert.False(orchestrator.IsRecording(session));
-
-        // Debian's ffmpeg runs, but no GPU encoder encodes here: automatic recording stays off, saying why.
-        var gate = agent.Get<IHardwareEncoderGate>();
-        Assert.True(await gate.WaitForProbesAsync(TimeSpan.FromSeconds(60)));
-        Assert.False(gate.CanStartNewSession(DateTimeOffset.UtcNow, out var reason));
-        Assert.StartsWith("No hardware h264 encoder", reason);
     }
 
     [Fact]

@@ -71,8 +71,8 @@ public class LocalJobTests
         var framerate = (await settings.GetSettingsSchemaAsync(new Empty())).Fields.Single(f => f.Path == "/recording/framerate");
         Assert.True(framerate.EntitlementGated);
         Assert.Contains("60", framerate.EnumValues.Values);
-        // Answers also where no graphics adapter is found.
         await settings.GetGpuCapabilitiesAsync(new Empty());
+        Assert.Equal(19041, (await settings.GetCaptureCapabilitiesAsync(new Empty())).MinimumOsBuild);
 
         var patched = await settings.UpdateSettingsPatchAsync(new UpdateSettingsPatchRequest
         {
