@@ -12,7 +12,6 @@ public sealed class MatchFactsTests
     [Fact]
     public async Task The_match_end_seals_the_facts_read_before_it_and_opens_the_finalization_window()
     {
-        DetectionRig.EnglishUi();
         await using var agent = await AgentHost.StartAsync();
         var bus = agent.Get<IEventBus>();
         var matches = agent.Get<IMatchStateManager>();
