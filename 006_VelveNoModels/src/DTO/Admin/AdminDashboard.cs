@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 namespace VelveNo.Models.DTO.Admin;
 
-// AdminCountWindow and AdminPlanCount stood here a second time, with other members; the one
-// copy built is in Counts.cs (nothing constructs either, and Counts.cs also holds AdminMonthlyRevenue).
-
 /// <summary>The launch-review numbers - downloads, sign-ins, accounts, usage and paid subscriptions.</summary>
 public sealed record AdminLaunchNumbers(
     DateTime GeneratedAtUtc,
