@@ -53,6 +53,13 @@ public sealed class ClipCommandTests : IDisposable
         Assert.Equal((1920, 1080), ClipCommands.OutputSize("16x9", false, 2560, 1440));
         using (var logo = ReelBrandAssets.OpenLogo()) Assert.True(logo.Length > 0);
 
-        await Assert.ThrowsAsync<FfmpegNotFoundException>(() => Runner(Path.Combine(_dir, "no-ffmpeg")).ProbeAsync("x.mp4", CancellationToken.None));
+        var missing = Path.Combine(_dir, "no-ffmpeg");
+        var runner = Runner(missing);
+        await Assert.ThrowsAsync<FfmpegNotFoundException>(() => runner.ProbeAsync("x.mp4", CancellationToken.None));
+        // The failed decoder listing is not kept: once ffmpeg is there, the next call finds it.
+        await Assert.ThrowsAsync<FfmpegNotFoundException>(() => runner.HasDecoderAsync("h264", CancellationToken.None));
+        File.WriteAllText(missing, "#!/bin/sh\nexec ffmpeg \"$@\"\n");
+        File.SetUnixFileMode(missing, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Assert.True(await runner.HasDecoderAsync("h264", CancellationToken.None));
     }
 }
