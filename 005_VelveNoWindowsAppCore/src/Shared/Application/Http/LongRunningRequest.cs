@@ -3,7 +3,7 @@ namespace VelveNo.WindowsApp.Core.Shared.Application.Http;
 /// <summary>
 /// Per-request attempt timeout for calls whose server work grows with the file they confirm. A
 /// request carrying <see cref="AttemptTimeoutKey"/> gets that timeout per attempt in place of the
-/// client's default (see DataSyncServiceConfiguration.AddDataSyncHttpClients).
+/// client's default (see DataSyncHttpClientConfiguration.AddDataSyncHttpClients).
 /// </summary>
 public static class LongRunningRequest
 {
