@@ -277,7 +277,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                         _logger.LogWarning("API rejected the access token for {UserId} (401) - auth gate stays closed until Electron pushes a refreshed token", userGuid);
                         _loginCompletionSource?.TrySetException(new UnauthorizedAccessException("Access token rejected by the API"));
                         _agentGate.SetAuthStatus(false, null, null);
-                        // IndeterminateAuthStatus marks that the user may still be valid and only
+                        // isDegraded marks that the user may still be valid and only
                         // the check could not finish, which differs from a plain signed-out event.
                         AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(
                             false, null, null, null, isDegraded: true));
