@@ -205,7 +205,7 @@ public class OfflineAwareEntitlementsProvider : IEntitlementsProvider, IEntitlem
             }
 
             // Issue #125/#285: Real entitlements acknowledged — clear any licensing preflight lock.
-            // ExpiresAt forwarded as LicenseExpiresAt so the lock state holds it as license expiry (Issue #256).
+            // ExpiresAt forwarded so the gate holds it as license expiry (Issue #256).
             _entitlementsGate.SetEntitlementsStatus(isValid: true, expiresAt: expiresAt);
 
             _logger.LogInformation(
