@@ -25,23 +25,18 @@ internal sealed class WavFileWriter : IDisposable
         SampleRate = sampleRate;
         Channels = channels;
         BitsPerSample = bitsPerSample;
-        Path = path;
 
-        var directory = System.IO.Path.GetDirectoryName(path);
+        var directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
         // Readers may open the file while it grows; no other writer may.
         _stream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read, 64 * 1024, useAsync: true);
         _stream.Write(BuildHeader(0));
     }
 
-    public string Path { get; }
     public int SampleRate { get; }
     public int Channels { get; }
     public int BitsPerSample { get; }
     public int BlockAlign => Channels * BitsPerSample / 8;
-
-    /// <summary>PCM bytes written so far.</summary>
-    public long DataBytes => Interlocked.Read(ref _dataBytes);
 
     public async Task WriteAsync(ReadOnlyMemory<byte> pcm, CancellationToken ct)
     {
@@ -50,8 +45,6 @@ internal sealed class WavFileWriter : IDisposable
         await _stream.WriteAsync(pcm, ct).ConfigureAwait(false);
         Interlocked.Add(ref _dataBytes, pcm.Length);
     }
-
-    public void Flush() => _stream.Flush();
 
     /// <summary>Patches the RIFF and data sizes, then closes the file.</summary>
     public void Dispose()
