@@ -59,11 +59,7 @@ public readonly record struct NvEncBitField(int WordOffset, uint Mask);
 
 /// <summary>A failed NVENC call.</summary>
 public sealed class NvEncException(string call, NvEncStatus status, string? detail)
-    : Exception($"{call} failed: {status}{(string.IsNullOrEmpty(detail) ? string.Empty : $" ({detail})")}")
-{
-    public string Call { get; } = call;
-    public NvEncStatus Status { get; } = status;
-}
+    : Exception($"{call} failed: {status}{(string.IsNullOrEmpty(detail) ? string.Empty : $" ({detail})")}");
 
 /// <summary>The native encoder cannot be used on this machine (no driver, no codec, no device).</summary>
 public sealed class NvencUnavailableException(string message, Exception? innerException)
