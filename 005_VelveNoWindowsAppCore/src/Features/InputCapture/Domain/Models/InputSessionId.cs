@@ -15,7 +15,6 @@ namespace VelveNo.WindowsApp.Core.Features.InputCapture.Domain.Models;
 public readonly record struct InputSessionId(Guid Value)
 {
     public static InputSessionId New() => new(Guid.NewGuid());
-    public static InputSessionId Empty => new(Guid.Empty);
     public override string ToString() => Value.ToString("N", CultureInfo.InvariantCulture);
 
     public static bool TryParse(string? s, out InputSessionId id)
