@@ -10,7 +10,7 @@ using VelveNo.WindowsApp.Core.Shared.Infrastructure;
 namespace VelveNo.WindowsApp.Core.Features.Recording.Infrastructure;
 
 /// <summary>The outcome of a finalization: where the playable video is.</summary>
-public sealed record RecordingFinalizationResult(string FinalVideoPath, bool GameAudioMuxed, double GameAudioOffsetSec);
+public sealed record RecordingFinalizationResult(string FinalVideoPath);
 
 /// <summary>
 /// Turns a stopped recording's temp files into the final clip: muxes the game-audio WAV into the
@@ -87,7 +87,7 @@ public class RecordingFinalizationService
             TryDelete(leftover);
         }
         FinalizationMuxJournal.Delete(tempPath, _logger);
-        return new RecordingFinalizationResult(finalPath, muxed, offset);
+        return new RecordingFinalizationResult(finalPath);
     }
 
     /// <summary>
