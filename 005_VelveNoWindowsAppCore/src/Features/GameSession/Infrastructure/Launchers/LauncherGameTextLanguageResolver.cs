@@ -67,7 +67,7 @@ public sealed class LauncherGameTextLanguageResolver(ILogger<LauncherGameTextLan
         {
             var buildInfo = Path.Combine(d.FullName, ".build.info");
             if (!File.Exists(buildInfo)) continue;
-            var match = TextTag().Match(File.ReadAllText(buildInfo));
+            var match = TextTag.Match(File.ReadAllText(buildInfo));
             if (!match.Success) return GameTextLanguage.Unknown("battle.net build info has no text language");
             var raw = match.Groups[1].Value;
             return new GameTextLanguage(raw[..2].ToLowerInvariant(), raw, GameLanguageSource.BattleNet);
@@ -81,7 +81,5 @@ public sealed class LauncherGameTextLanguageResolver(ILogger<LauncherGameTextLan
         return match.Success ? match.Groups[1].Value : null;
     }
 
-    private static readonly Regex TextTagPattern = new(@"\b([a-z]{2}[A-Z]{2}) text\?", RegexOptions.CultureInvariant);
-
-    private static Regex TextTag() => TextTagPattern;
+    private static readonly Regex TextTag = new(@"\b([a-z]{2}[A-Z]{2}) text\?", RegexOptions.CultureInvariant);
 }
