@@ -1,4 +1,3 @@
-using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 using VelveNo.WindowsApp.Core.Features.Capture.Domain.Shared;
@@ -16,8 +15,7 @@ namespace VelveNo.WindowsApp.Core.Features.Recording.Infrastructure.Encoding;
 /// <summary>
 /// The ffmpeg encoder: each frame is read back from the GPU as BGRA and piped into an ffmpeg child
 /// that encodes with the machine's hardware encoder (h264/av1 on nvenc, amf or qsv) into a
-/// fragmented MP4. Audio stays in the WAV sidecars, muxed at finalization; a legacy named audio pipe
-/// into ffmpeg is opened only when <see cref="EnableAudioPipe"/> is set.
+/// fragmented MP4. Audio stays in the WAV sidecars, muxed at finalization.
 /// </summary>
 public sealed class FFmpegEncoder : IEncoder2
 {
@@ -29,7 +27,6 @@ public sealed class FFmpegEncoder : IEncoder2
     private readonly object _writeLock = new();
 
     private NvencMuxProcess? _pipe;
-    private NamedPipeServerStream? _audioPipe;
     private ID3D11Texture2D? _staging;
     private ID3D11Multithread? _multithread;
     private byte[] _frame = [];
@@ -53,13 +50,10 @@ public sealed class FFmpegEncoder : IEncoder2
         _sidecars = new RecordingSidecarState(logger, "[ffmpeg]");
     }
 
-    /// <summary>Opens a named pipe that ffmpeg reads the game audio from (48 kHz stereo s16le).</summary>
-    public bool EnableAudioPipe { get; init; }
-
-    /// <summary>Raised when ffmpeg connected to the audio pipe; the stream takes 48 kHz stereo s16le.</summary>
+    /// <summary>The audio-pipe hooks WasapiAudioCapture subscribes to; this encoder opens no audio pipe, so neither fires.</summary>
     public event Action<Stream>? AudioPipeReady;
 
-    /// <summary>Raised when the audio pipe was replaced by a new one.</summary>
+    /// <inheritdoc cref="AudioPipeReady"/>
     public event Action<Stream>? AudioPipeRotated;
 
     /// <summary>True when the video timeline waits on the audio pipe before it starts (never: video paces itself).</summary>
@@ -95,15 +89,7 @@ public sealed class FFmpegEncoder : IEncoder2
         var codec = options.CodecFamily.Equals("av1", StringComparison.OrdinalIgnoreCase) ? "av1" : "h264";
         var encoder = EncoderArgSets.EncoderFor(_kind, codec);
         EncoderKind = encoder;
-        string? audioInput = null;
-        if (EnableAudioPipe)
-        {
-            var name = "velveno-audio-" + Guid.NewGuid().ToString("N");
-            _audioPipe = new NamedPipeServerStream(name, PipeDirection.Out, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            audioInput = $"-f s16le -ar 48000 -ac 2 -i \\\\.\\pipe\\{name} ";
-        }
-
-        var arguments = BuildArguments(options, encoder, srcWidth, srcHeight, audioInput, outputPath);
+        var arguments = BuildArguments(options, encoder, srcWidth, srcHeight, outputPath);
         _logger.LogInformation("[ffmpeg] ffmpeg {Args}", arguments);
 
         if (BeforeEncoderLaunch is not null)
@@ -113,18 +99,11 @@ public sealed class FFmpegEncoder : IEncoder2
         }
 
         _pipe = NvencMuxProcess.StartForTest(_logger, _mediaTools.FfmpegPath, arguments, NvencMuxProcess.DefaultStallTimeout, ivf: false);
-        if (_audioPipe is { } audioPipe)
-        {
-            using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            wait.CancelAfter(startupTimeout);
-            await audioPipe.WaitForConnectionAsync(wait.Token).ConfigureAwait(false);
-            AudioPipeReady?.Invoke(audioPipe);
-        }
         _ready.TrySetResult();
     }
 
     internal static string BuildArguments(EffectiveRecordingOptions options, string encoder, int srcWidth, int srcHeight,
-        string? audioInput, string outputPath)
+        string outputPath)
     {
         var codec = encoder.StartsWith("av1", StringComparison.Ordinal) ? "av1" : "h264";
         var kind = encoder[(encoder.IndexOf('_') + 1)..];
@@ -139,11 +118,9 @@ public sealed class FFmpegEncoder : IEncoder2
             _ => $"-preset p5 -tune hq -rc vbr -cq {cq} -b:v 0 -maxrate {maxRate}k -bufsize {maxRate * 2}k",
         };
         var scale = w != srcWidth || h != srcHeight ? $"-vf scale={w}:{h} " : string.Empty;
-        var audio = audioInput is null ? "-map 0:v " : "-map 0:v -map 1:a -c:a aac -b:a 192k ";
         return "-hide_banner -loglevel warning "
                + $"-f rawvideo -pix_fmt bgra -s {srcWidth}x{srcHeight} -framerate {options.Fps} -i pipe:0 "
-               + (audioInput ?? string.Empty)
-               + audio + scale
+               + "-map 0:v " + scale
                + $"-c:v {encoder} {rate} -g {EncoderArgSets.GopFor(options.Fps)} -pix_fmt nv12 "
                + "-color_primaries bt709 -colorspace bt709 -color_trc bt709 -color_range tv "
                + $"-movflags +frag_keyframe+empty_moov -y \"{outputPath.Replace("\"", string.Empty)}\"";
@@ -244,17 +221,12 @@ public sealed class FFmpegEncoder : IEncoder2
         }
     }
 
-    public Task WriteAudioAsync(ReadOnlyMemory<byte> pcm, long sampleTicks, CancellationToken ct)
-        => _audioPipe is { IsConnected: true } pipe ? pipe.WriteAsync(pcm, ct).AsTask() : Task.CompletedTask;
+    public Task WriteAudioAsync(ReadOnlyMemory<byte> pcm, long sampleTicks, CancellationToken ct) => Task.CompletedTask;
 
     public async Task StopAsync(CancellationToken ct)
     {
         if (Interlocked.Exchange(ref _stopping, 1) != 0) return;
         await _sidecars.FlushMetadataAsync().ConfigureAwait(false);
-        if (_audioPipe is { } audioPipe)
-        {
-            try { audioPipe.Dispose(); } catch (IOException) { }
-        }
         if (_pipe is { } pipe)
         {
             _exitCode = await pipe.FinishAsync(TimeSpan.FromSeconds(15), CancellationToken.None).ConfigureAwait(false);
