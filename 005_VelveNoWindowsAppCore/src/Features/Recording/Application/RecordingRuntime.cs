@@ -11,6 +11,7 @@ using VelveNo.WindowsApp.Core.Features.Recording.Domain.Models;
 using VelveNo.WindowsApp.Core.Features.Recording.Domain.Ports;
 using VelveNo.WindowsApp.Core.Features.Recording.Infrastructure.Encoding.Nvenc;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Ports;
+using VelveNo.WindowsApp.Core.Shared;
 using VelveNo.WindowsApp.Core.Shared.Application;
 using VelveNo.WindowsApp.Core.Shared.Application.Time;
 using VelveNo.WindowsApp.Core.Shared.Domain.Identity;
@@ -528,9 +529,7 @@ internal static class RecordingFileNames
     public static RecordingPaths For(string recordingsRoot, string? pattern, bool autoOrganize, string gameName,
         string? mode, Guid matchId, DateTimeOffset startedLocal)
     {
-        var root = string.IsNullOrWhiteSpace(recordingsRoot)
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "VelveNo")
-            : recordingsRoot;
+        var root = string.IsNullOrWhiteSpace(recordingsRoot) ? AppPaths.DefaultRecordingsRoot : recordingsRoot;
         // The game's canonical id (cod-bo7), one part of the name: finalization splits the name on '_' and puts the
         // game, map and mode in front of its parts after the first.
         var game = Sanitize(GameIdCanonicalizer.Canonicalize(gameName), "game");
