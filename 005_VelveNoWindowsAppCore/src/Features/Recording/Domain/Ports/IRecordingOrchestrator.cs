@@ -29,13 +29,7 @@ public interface IRecordingOrchestrator
 
     RecordingStatus? GetStatus(RecordingId recordingId);
 
-    IAsyncEnumerable<RecordingStatus> StreamStatusAsync(RecordingId recordingId, CancellationToken cancellationToken = default);
-
     Task<IReadOnlyList<RecordingStatus>> ListActiveAsync(CancellationToken cancellationToken = default);
-
-    Task<bool> PauseRecordingAsync(RecordingId recordingId, CancellationToken cancellationToken = default);
-
-    Task<bool> ResumeRecordingAsync(RecordingId recordingId, CancellationToken cancellationToken = default);
 
     /// <summary>Stops every active recording and waits for their finalizations; returns how many were stopped.</summary>
     Task<int> StopAllAsync(StopReason reason = StopReason.Shutdown, CancellationToken cancellationToken = default);
