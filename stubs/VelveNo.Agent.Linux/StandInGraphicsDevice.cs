@@ -1,7 +1,7 @@
 // Stands in for the graphics adapter and its D3D11 device (D3D11DeviceProvider: d3d11, dxgi, WinRT), which Linux
-// lacks: the graphics device status reports "available" on an adapter named as this stand-in, so sessions may
-// start; no D3D11 device is ever created (IsValid stays false and asking for the device throws), since the
-// capture, OCR and encoder stand-ins work on CPU memory.
+// lacks: the graphics device status reports "available", so sessions may start; no D3D11 device is ever created
+// (IsValid stays false and asking for the device throws), since the capture, OCR and encoder stand-ins work on CPU
+// memory.
 using VelveNo.WindowsApp.Core.Shared.Gpu;
 using Vortice.Direct3D11;
 using Windows.Graphics.DirectX.Direct3D11;
@@ -11,8 +11,6 @@ namespace VelveNo.Agent.Linux;
 public sealed class StandInGraphicsDevice : ID3D11DeviceProvider, IGraphicsDeviceStatus
 {
     public const string Name = "VelveNo Linux stand-in adapter (CPU frames, no GPU)";
-
-    public string AdapterName => Name;
 
     public bool IsAvailable => true;
 
