@@ -13,16 +13,22 @@ public sealed class ImageFolderFrames(IOptions<StandInOptions> options)
 
     public TimeSpan PerImage => TimeSpan.FromSeconds(options.Value.SecondsPerImage > 0 ? options.Value.SecondsPerImage : 1.0);
 
-    /// <summary>Reads the folder now; throws when it holds no image, as a capture that sees no window fails.</summary>
-    public IReadOnlyList<CpuSurface> Load()
+    /// <summary>The folder's images in file-name order; none when the folder is unset or missing.</summary>
+    public List<string> Files()
     {
         var folder = options.Value.Frames;
-        var files = string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)
+        return string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)
             ? []
             : Directory.EnumerateFiles(folder)
                 .Where(f => Extensions.Contains(Path.GetExtension(f), StringComparer.OrdinalIgnoreCase))
                 .Order(StringComparer.Ordinal)
                 .ToList();
+    }
+
+    /// <summary>Reads the folder now; throws when it holds no image, as a capture that sees no window fails.</summary>
+    public IReadOnlyList<CpuSurface> Load()
+    {
+        var files = Files();
         var frames = new List<CpuSurface>(files.Count);
         foreach (var file in files)
         {
@@ -38,6 +44,6 @@ public sealed class ImageFolderFrames(IOptions<StandInOptions> options)
         }
         return frames.Count > 0
             ? frames
-            : throw new InvalidOperationException($"{StandInOptions.Section}:Frames ('{folder}') holds no PNG or JPG image to capture");
+            : throw new InvalidOperationException($"{StandInOptions.Section}:Frames ('{options.Value.Frames}') holds no PNG or JPG image to capture");
     }
 }
