@@ -1,5 +1,4 @@
-using System.Text;
-using System.Text.Json;
+using System.IdentityModel.Tokens.Jwt;
 using VelveNo.WindowsApp.Core.Shared.Application.Time;
 
 namespace VelveNo.WindowsApp.Core.Host.Ipc.Auth;
@@ -133,25 +132,18 @@ public sealed class AccessTokenSource : IAccessTokenSource
     /// <summary>The <c>sub</c> claim of a JWT (the Firebase uid the token decoder reads), else <c>user_id</c>; read without a signature check.</summary>
     private static string? SubjectOf(string token)
     {
-        var parts = token.Split('.');
-        if (parts.Length < 2) return null;
+        var handler = new JwtSecurityTokenHandler();
+        if (!handler.CanReadToken(token)) return null;
         try
         {
-            var payload = parts[1].Replace('-', '+').Replace('_', '/');
-            payload = payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=');
-            using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(payload)));
-            foreach (var claim in new[] { "sub", "user_id" })
-            {
-                if (doc.RootElement.TryGetProperty(claim, out var value) && value.ValueKind == JsonValueKind.String &&
-                    !string.IsNullOrEmpty(value.GetString()))
-                {
-                    return value.GetString();
-                }
-            }
+            var payload = handler.ReadJwtToken(token).Payload;
+            return new[] { "sub", "user_id" }
+                .Select(claim => payload.TryGetValue(claim, out var value) ? value as string : null)
+                .FirstOrDefault(value => !string.IsNullOrEmpty(value));
         }
-        catch (Exception ex) when (ex is FormatException or JsonException or InvalidOperationException)
+        catch (ArgumentException)
         {
+            return null;
         }
-        return null;
     }
 }
