@@ -150,6 +150,11 @@ public class LocalJobTests
         Assert.Empty((await clips.ListLocalClipsAsync(new ListLocalClipsRequest())).Clips);
 
         request.ShowWatermark = false;
+        // A range past the recording's end is refused, and nothing is listed.
+        request.EndMs = 5000;
+        Assert.Equal(StatusCode.InvalidArgument, (await Assert.ThrowsAsync<RpcException>(() => clips.CreateClipAsync(request).ResponseAsync)).StatusCode);
+        Assert.Empty((await clips.ListLocalClipsAsync(new ListLocalClipsRequest())).Clips);
+        request.EndMs = 3000;
         var clip = await clips.CreateClipAsync(request);
         Assert.Equal(("ace.mp4", "h264"), (Path.GetFileName(clip.ClipPath), clip.VideoCodec));
         // Without the watermark the visible file is rewritten from the clean copy, no encoder needed.

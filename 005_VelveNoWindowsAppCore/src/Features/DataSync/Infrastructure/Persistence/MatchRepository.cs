@@ -615,7 +615,8 @@ public sealed class MatchRepository : IMatchRepository
             isUploaded: f.IsUploaded)
         {
             CreatedAt = f.CreatedAtUtc,
-            IsLibraryCopy = f.IsLibraryCopy
+            IsLibraryCopy = f.IsLibraryCopy,
+            DurationMs = f.DurationMs
         }).ToList();
 
         MatchStats? stats = null;
