@@ -87,17 +87,17 @@ public class DetectionChainTests
     {
         DetectionRig.EnglishUi();
         Assert.True(await _evaluator.InitializeAsync("cod-bo7"));
-        Task<GamePhase> PhaseAsync(GamePhase phase) =>
-            Sync.SignInTests.Eventually(() => Task.FromResult(_coordinator.GetCurrentPhase(_session)), p => p == phase, seconds: 5);
+        async Task PhaseAsync(GamePhase phase) => Assert.Equal(phase,
+            await Sync.SignInTests.Eventually(() => Task.FromResult(_coordinator.GetCurrentPhase(_session)), p => p == phase, seconds: 5));
 
         Assert.Equal("match_about_to_begin", (await ReadAsync(("lobby_status", "MATCH STARTING")))!.SemanticType);
         // No readable map or mode for 60 s: the match is taken as started without them.
         for (var i = 0; i < 4; i++) await ReadAsync();
-        Assert.Equal(GamePhase.InMatch, await PhaseAsync(GamePhase.InMatch));
+        await PhaseAsync(GamePhase.InMatch);
         Assert.Equal("match_ended", (await ReadAsync(("result_banner", "VICTORY")))!.SemanticType);
         // No readable lobby for 15 s after the result: back in the lobby, where the next match start is read.
         await ReadAsync(("lobby_header", "SETTINGS"));
-        Assert.Equal(GamePhase.InLobby, await PhaseAsync(GamePhase.InLobby));
+        await PhaseAsync(GamePhase.InLobby);
         Assert.Equal("match_about_to_begin", (await ReadAsync(("lobby_status", "MATCH STARTING")))!.SemanticType);
     }
 
