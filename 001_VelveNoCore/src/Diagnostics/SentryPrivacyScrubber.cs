@@ -252,6 +252,12 @@ public sealed class SentryPrivacyScrubber
                 ScrubValue(null, context);
         }
 
+        var user = sentryEvent.User;
+        if (!string.IsNullOrWhiteSpace(user.Id))
+            user.Id = HashUserId(user.Id);
+        user.Email = ScrubOrNull(user.Email);
+        user.Username = ScrubOrNull(user.Username);
+
         return sentryEvent;
     }
 
