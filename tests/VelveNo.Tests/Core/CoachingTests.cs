@@ -73,7 +73,7 @@ public class CoachingTests
             MatchAnalysisSummary = end is null ? null : new MatchAnalysisSummary { MatchEndReason = end },
         };
         var rows = new[] { Row("multiplayer", null, null), Row("multiplayer", null, "host_ended"), Row("private_match", null, "score_limit"),
-            Row("private_match", "competitive", "time_limit"), Row("hardcore", null, null) };
+            Row("private_match", "competitive", "time_limit"), new() { LobbyType = "multiplayer", ModeVariant = "hardcore" } };
 
         var query = CombinedNumbers.CountsQuery.Compile();
         var expanded = CombinedNumbers.CountsQuery.Expand();

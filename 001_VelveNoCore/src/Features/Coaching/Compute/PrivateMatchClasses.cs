@@ -224,7 +224,7 @@ public static class CombinedNumbers
     public static Expression<Func<Match, bool>> CountsQuery { get; } =
         m => (m.LobbyType == null || m.LobbyType.ToLower() != AnalysisLobbyTypes.PrivateMatch ||
               m.PrivateMatchClass == PrivateMatchClasses.Competitive) &&
-             m.LobbyType != "hardcore" &&
+             m.ModeVariant != "hardcore" &&
              StatisticsMatchResults.CountsAsCompleteQuery.Compose(m);
 }
 
