@@ -73,14 +73,15 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Application
         {
             // Without a refresh token nothing is sent to the provider, so an offline or
             // never-signed-in state fails here straight away.
-            if (_currentUser?.RefreshToken == null)
+            var refreshToken = _currentUser?.RefreshToken;
+            if (refreshToken == null)
             {
                 return Result.Failure("No refresh token available");
             }
 
             _logger.LogInformation("Refreshing access token");
 
-            var refreshResult = await _authProvider.RefreshTokenAsync(_currentUser.RefreshToken, cancellationToken);
+            var refreshResult = await _authProvider.RefreshTokenAsync(refreshToken, cancellationToken);
             if (refreshResult.IsFailure) {
                 _logger.LogError("Token refresh failed: {Error}", refreshResult.Error);
                 return Result.Failure(refreshResult.Error);
@@ -139,19 +140,24 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Application
         public async Task<Result<string>> GetAccessTokenAsync(CancellationToken cancellationToken = default)
         {
             // Check if we have a current user
-            if (_currentUser == null) {
+            var user = _currentUser;
+            if (user == null) {
                 return Result.Failure<string>("User not authenticated");
             }
 
             // Check if token needs refresh (within 2 minutes of expiry)
-            if (_currentUser.ShouldRefreshToken(_clock, 120)) {
+            if (user.ShouldRefreshToken(_clock, 120)) {
                 // This is the same refresh that RefreshTokenAsync performs, so on success
                 // _currentUser already holds the new token when line 146 reads it.
                 var refreshResult = await RefreshTokenAsync(cancellationToken);
+                user = _currentUser;
+                if (user == null) {
+                    return Result.Failure<string>("User not authenticated");
+                }
                 if (refreshResult.IsFailure) {
                     // If refresh fails but token is still valid, return it
-                    if (!_currentUser.IsTokenExpired(_clock))
-                        return Result.Success(_currentUser.AccessToken.Value);
+                    if (!user.IsTokenExpired(_clock))
+                        return Result.Success(user.AccessToken.Value);
 
                     // The refresh failed and the token has expired, so no token is returned and
                     // the caller has to sign in again.
@@ -159,7 +165,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Application
                 }
             }
 
-            return Result.Success(_currentUser.AccessToken.Value);
+            return Result.Success(user.AccessToken.Value);
         }
 
         /// <summary>
