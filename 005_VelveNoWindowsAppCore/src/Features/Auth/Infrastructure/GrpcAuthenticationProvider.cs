@@ -142,6 +142,11 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                 _logger.LogWarning("Login cancelled or timed out");
                 return Result.Failure<AuthenticatedUser>("Login cancelled or timed out");
             }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Login failed");
+                return Result.Failure<AuthenticatedUser>(ex.Message);
+            }
             finally
             {
                 // Cleared in finally, so later status pushes no longer try to complete a login
