@@ -25,7 +25,7 @@ namespace VelveNo.WindowsApp.Core.Features.Capture.Domain.Ports;
 public sealed record FrameStreamOptions(
     int Capacity = 8,
     DropPolicy DropPolicy = DropPolicy.DropOldest,
-    bool BlockOnFull = true,
+    bool BlockOnFull = false,
     int? HighWatermark = null,
     int? LowWatermark = null,
     int? FramesPerSecond = null);
