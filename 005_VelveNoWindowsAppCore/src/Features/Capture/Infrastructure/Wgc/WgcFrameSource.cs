@@ -530,7 +530,8 @@ public sealed class WgcFrameSource : ICaptureFrameSource, IAsyncDisposable,
 
         // Cancelling first makes the frame, failure and watchdog paths ignore anything that
         // arrives from here on, and cuts short any start retry that is waiting on the token.
-        _stopCts.Cancel();
+        var stopCts = _stopCts;
+        stopCts.Cancel();
         _captureManager.StopCapture();
         // StopCapture runs a second time under the re-target lock: a re-target or stall restart
         // that held the lock when the token was cancelled may have started capture again after the
@@ -574,8 +575,8 @@ public sealed class WgcFrameSource : ICaptureFrameSource, IAsyncDisposable,
         // gracefully, draining for up to a second first.
         await _frameBus.CompleteAsync(waitForDrain: true, timeout: TimeSpan.FromSeconds(1)).ConfigureAwait(false);
 
-        _stopCts.Dispose();
-        _stopCts = null;
+        stopCts.Dispose();
+        Interlocked.CompareExchange(ref _stopCts, null, stopCts);
     }
 
     private void OnFrameArrived(IDirect3DSurface frameSurface, long wgcTimestamp100ns)
