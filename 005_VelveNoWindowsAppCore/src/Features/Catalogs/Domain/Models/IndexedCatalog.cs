@@ -450,7 +450,7 @@ public sealed class IndexedCatalog
         var lowerInput = input.ToLowerInvariant();
 
         // 1. Try the normalized alias index first
-        if (NormalizedToId.TryGetValue(lowerInput, out var id))
+        if (NormalizedToId.TryGetValue(lowerInput, out var id) || NormalizedToId.TryGetValue(lowerInput.Replace(" ", ""), out id))
         {
             if (PlaylistsById.TryGetValue(id, out var playlist))
             {
