@@ -533,7 +533,12 @@ public sealed class GameCatalogValidator : IContentValidator<GameCatalog>
 
         // Bands are checked in Order sequence, not list sequence; the reported index is the
         // position after sorting.
-        var orderedBands = ladder.Bands.OrderBy(b => b.Order).ToList();
+        if (ladder.Bands.Any(b => b == null))
+        {
+            AddViolation(violations, "rank_ladder.bands: null entry");
+        }
+
+        var orderedBands = ladder.Bands.Where(b => b != null).OrderBy(b => b.Order).ToList();
 
         for (int i = 0; i < orderedBands.Count && violations.Count < MaxViolations; i++)
         {
