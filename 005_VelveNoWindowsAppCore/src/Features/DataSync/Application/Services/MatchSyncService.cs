@@ -133,6 +133,7 @@ public sealed class MatchSyncService : IMatchSyncService
 
             // Track max updated_at to update cursor
             var maxUpdatedAt = cursor;
+            var mergeFailed = false;
 
             // Merge cloud matches into local storage
             foreach (var cloudMatch in cloudMatches)
@@ -146,9 +147,8 @@ public sealed class MatchSyncService : IMatchSyncService
                 {
                     await MergeCloudMatchAsync(cloudMatch, ct);
                     
-                    // The cursor only moves forward past matches that merged without error, but a
-                    // later successful match with a newer timestamp still moves it past a failed
-                    // one. The failed one is then not fetched again by cursor.
+                    // The cursor only moves forward past matches that merged without error. If any
+                    // match in the page fails, the cursor is kept so the page is fetched again.
                     if (cloudMatch.UpdatedAtUtc.HasValue && cloudMatch.UpdatedAtUtc.Value > maxUpdatedAt)
                     {
                         maxUpdatedAt = cloudMatch.UpdatedAtUtc.Value;
@@ -158,10 +158,13 @@ public sealed class MatchSyncService : IMatchSyncService
                 {
                     // One bad match is logged and skipped so the rest of the page still merges.
                     _logger.LogError(ex, "Failed to merge cloud match {MatchGuid}", cloudMatch.MatchGuid);
+                    mergeFailed = true;
                 }
             }
 
             // Update cursor for next pull
+            if (mergeFailed)
+                maxUpdatedAt = cursor;
             await SaveLastPullTimestampAsync(maxUpdatedAt, ct);
 
             _logger.LogInformation("Pull sync completed. Updated cursor to {Cursor}", maxUpdatedAt);
