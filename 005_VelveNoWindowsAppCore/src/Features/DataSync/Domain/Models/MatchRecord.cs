@@ -477,8 +477,7 @@ public sealed class MatchRecord
         // Arquivos precisam ser adicionados separadamente após criação
         var files = new List<MatchFileInfo>();
 
-        // UserGuid is Guid.Empty, statistics are null and the file list is empty. Team scores,
-        // PrivateGameCode, EndedByHost and LobbyBots are not carried over from the DTO.
+        // UserGuid is Guid.Empty, statistics are null and the file list is empty.
         return Reconstitute(
             dto.MatchGuid,
             Guid.Empty, // Será preenchido pelo caller
@@ -497,15 +496,15 @@ public sealed class MatchRecord
             null,       // ExternalMatchId: populado via metadata
             null,       // FirstFrameWgc: populado via metadata
             null,       // FirstFrameController: populado via metadata
-            null,       // TeamScore
-            null,       // OpposingTeamScore
+            dto.TeamScore,
+            dto.OpposingTeamScore,
             metadata,
             dto.ModeId,
             dto.TelemetryJson,
             MatchModeVariants.FromDto(dto.ModeVariant, dto.IsHardcore),
-            null,       // PrivateGameCode
-            null,       // EndedByHost
-            null        // LobbyBots
+            dto.PrivateGameCode,
+            dto.EndedByHost,
+            dto.LobbyBots
         );
     }
 }
