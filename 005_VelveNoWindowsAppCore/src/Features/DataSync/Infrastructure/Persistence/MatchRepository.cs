@@ -338,6 +338,10 @@ public sealed class MatchRepository : IMatchRepository
                     LocalPath = file.LocalPath,
                     SizeBytes = file.SizeBytes,
                     ChecksumSha256 = file.Checksum,
+                    IsUploaded = file.IsUploaded,
+                    BlobName = string.IsNullOrEmpty(file.BlobName) ? null : file.BlobName,
+                    IsLibraryCopy = file.IsLibraryCopy,
+                    DurationMs = file.DurationMs,
                     CreatedAtUtc = file.CreatedAt != default ? file.CreatedAt : DateTime.UtcNow,
                     UpdatedAtUtc = DateTime.UtcNow
                 };
