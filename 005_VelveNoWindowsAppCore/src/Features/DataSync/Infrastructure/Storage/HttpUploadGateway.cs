@@ -26,7 +26,8 @@ public sealed class HttpUploadGateway : IUploadGateway
     public async Task<string> PutAsync(Uri presignedUrl, string contentType, Stream content, long length, CancellationToken ct)
     {
         var httpClient = _httpClientFactory.CreateClient(HttpClientName);
-        using var request = new HttpRequestMessage(HttpMethod.Put, presignedUrl);
+        // The request is not disposed, since disposing it would also dispose the caller's stream.
+        var request = new HttpRequestMessage(HttpMethod.Put, presignedUrl);
         // The stream is not disposed here; the caller keeps ownership of content.
         var streamContent = new StreamContent(content);
         // Length is set explicitly so the body is sent with a fixed length rather than chunked.
