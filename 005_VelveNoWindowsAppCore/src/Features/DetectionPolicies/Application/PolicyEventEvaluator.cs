@@ -123,6 +123,7 @@ public sealed partial class PolicyEventEvaluator : IDisposable
 
         var now = _clock.UtcNow;
         var detectedEvents = new List<SemanticEventResult>();
+        var replacedFingerprints = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
 
         // Create frame context early so we can inspect current ROI/Phase when tracing
         var context = new PolicyEventAdapters.FrameEvidenceContext(
@@ -262,6 +263,7 @@ public sealed partial class PolicyEventEvaluator : IDisposable
                             continue;
                         }
 
+                        replacedFingerprints[semanticEvent.EventId] = previousFingerprint;
                         session.LastEmittedFingerprints[semanticEvent.EventId] = fingerprint;
                     }
 
@@ -371,6 +373,12 @@ public sealed partial class PolicyEventEvaluator : IDisposable
                     "Detection suspended in state {State} for session {SessionId}: not publishing {Events}",
                     session.StateMachine!.CurrentState, sessionId,
                     string.Join(", ", suppressedLifecycleEvents));
+                foreach (var suppressedId in suppressedLifecycleEvents)
+                {
+                    if (!replacedFingerprints.TryGetValue(suppressedId, out var priorFingerprint)) continue;
+                    if (priorFingerprint is null) session.LastEmittedFingerprints.Remove(suppressedId);
+                    else session.LastEmittedFingerprints[suppressedId] = priorFingerprint;
+                }
                 // Only events whose category is "transition" survive suspension; the rest are
                 // dropped and are neither published nor batched. They have already been merged
                 // into session.Data and fed to the state machine.
