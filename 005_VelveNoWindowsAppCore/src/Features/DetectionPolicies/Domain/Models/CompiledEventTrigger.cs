@@ -11,15 +11,15 @@ public sealed class CompiledEventTrigger
     /// Trailing variant suffix appended to ROI set IDs at runtime.
     /// </summary>
     private static readonly System.Text.RegularExpressions.Regex VariantSuffix =
-        new(@"_[A-Za-z0-9\-_]{6,}$", System.Text.RegularExpressions.RegexOptions.Compiled);
+        new(@"_[A-Za-z0-9\-_]{8}$", System.Text.RegularExpressions.RegexOptions.Compiled);
 
     /// <summary>
     /// Lowercased canonical ID with the variant suffix removed.
     /// </summary>
     private static string CanonicalizeRoiSetId(string id)
     {
-        // Lowercasing precedes the replacement, and the suffix must be at least six characters
-        // after an underscore, e.g. "hud_ab12cd34" becomes "hud".
+        // Lowercasing precedes the replacement, and the suffix is the eight-character URL-safe hash
+        // after an underscore, which may itself hold '-' or '_', e.g. "match_hud_ab12cd34" becomes "match_hud".
         return VariantSuffix.Replace(id.ToLowerInvariant(), string.Empty);
     }
 
