@@ -117,16 +117,19 @@ public sealed record DetectionContext
 
         // Check platform (exact match)
         if (!string.IsNullOrWhiteSpace(match.Platform) &&
+            match.Platform != "*" &&
             !Platform.Equals(match.Platform.ToLowerInvariant()))
             return false;
 
         // Check renderer (exact match)
         if (!string.IsNullOrWhiteSpace(match.Renderer) &&
+            match.Renderer != "*" &&
             !Renderer.Equals(match.Renderer.ToLowerInvariant()))
             return false;
 
         // Check aspect ratio (exact match after normalization)
         if (!string.IsNullOrWhiteSpace(match.AspectRatio) &&
+            NormalizeAspectRatio(match.AspectRatio) != "*" &&
             !AspectRatio.Equals(NormalizeAspectRatio(match.AspectRatio)))
             return false;
 
@@ -142,11 +145,13 @@ public sealed record DetectionContext
 
         // Check theme (exact match)
         if (!string.IsNullOrWhiteSpace(match.Theme) &&
+            match.Theme != "*" &&
             !Theme.Equals(match.Theme.ToLowerInvariant()))
             return false;
 
         // Check display profile (exact match)
         if (!string.IsNullOrWhiteSpace(match.DisplayProfile) &&
+            match.DisplayProfile != "*" &&
             !DisplayProfile.Equals(match.DisplayProfile.ToLowerInvariant()))
             return false;
 
