@@ -157,13 +157,13 @@ public sealed class PolicyCompiler
         if (overrides.SamplingRatesMs is not null)
         {
             resolved.SamplingRatesMs = MergeDictionaries(
-                resolved.SamplingRatesMs, overrides.SamplingRatesMs, MergeMode.Replace);
+                resolved.SamplingRatesMs, overrides.SamplingRatesMs, MergeMode.Append);
         }
 
         if (overrides.MinEvidenceCount is not null)
         {
             resolved.MinEvidenceCount = MergeDictionaries(
-                resolved.MinEvidenceCount, overrides.MinEvidenceCount, MergeMode.Replace);
+                resolved.MinEvidenceCount, overrides.MinEvidenceCount, MergeMode.Append);
         }
 
         if (overrides.Keywords is not null)
@@ -173,7 +173,7 @@ public sealed class PolicyCompiler
             // rules out.
             if (converted is not null)
             {
-                resolved.Keywords = MergeDictionaries(resolved.Keywords, converted, MergeMode.Replace);
+                resolved.Keywords = MergeDictionaries(resolved.Keywords, converted, MergeMode.Append);
             }
         }
 
@@ -182,13 +182,13 @@ public sealed class PolicyCompiler
             var converted = ConvertPatternSets(overrides.Patterns);
             if (converted is not null)
             {
-                resolved.Patterns = MergeDictionaries(resolved.Patterns, converted, MergeMode.Replace);
+                resolved.Patterns = MergeDictionaries(resolved.Patterns, converted, MergeMode.Append);
             }
         }
 
         if (overrides.RoiSets is not null)
         {
-            resolved.RoiSets = MergeDictionaries(resolved.RoiSets, overrides.RoiSets, MergeMode.Replace);
+            resolved.RoiSets = MergeDictionaries(resolved.RoiSets, overrides.RoiSets, MergeMode.Append);
         }
     }
 
@@ -1197,11 +1197,10 @@ public sealed class PolicyCompiler
         Dictionary<TKey, TValue>? source,
         MergeMode mode) where TKey : notnull
     {
-        // Replace ignores the target entirely and returns a copy of the source, so a rule override
-        // swaps the whole dictionary instead of merging key by key. For example, defaults
-        // {in_match: 500, in_lobby: 2000} with an override {in_match: 250} leave only {in_match:
-        // 250}, and in_lobby then has no sampling rate. Append copies the target and lets source
-        // keys overwrite it.
+        // Replace ignores the target entirely and returns a copy of the source. Append copies the
+        // target and lets source keys overwrite it, so a rule override merges key by key. For
+        // example, defaults {in_match: 500, in_lobby: 2000} with an override {in_match: 250}
+        // give {in_match: 250, in_lobby: 2000}.
         if (mode == MergeMode.Replace || target is null)
         {
             return source is null ? null : new Dictionary<TKey, TValue>(source);
