@@ -87,11 +87,12 @@ public sealed class GameSession : Entity, IAggregateRoot, IAsyncDisposable
         if (_disposed) return;
         
         // An active session disposed without End is closed here using the system clock instead of
-        // an injected one, and without MarkAsModified or cancelling the token.
+        // an injected one, and without MarkAsModified; the token is still cancelled.
         if (Status == GameSessionStatus.Active)
         {
             EndedUtc = DateTimeOffset.UtcNow;
             Status = GameSessionStatus.Ended;
+            _sessionCts.Cancel();
         }
         
         // After this, reading SessionToken is no longer valid.
