@@ -1070,6 +1070,7 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
                     {
                         // The analysis is reserved; start whatever the server asked for that
                         // this device hasn't already — durably, surviving a restart.
+                        var uploadsScheduled = true;
                         try
                         {
                             await _uploadRecovery.RequestUploadsAsync(guid, enqueued.UploadRoles, ct);
@@ -1078,13 +1079,16 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
                         {
                             _logger.LogError(recoveryEx,
                                 "Could not plan the uploads analysis is waiting for (match {MatchGuid})", guid);
+                            uploadsScheduled = false;
                         }
 
                         return new TriggerMatchAnalysisResponse
                         {
-                            Success = true,
+                            Success = uploadsScheduled,
                             AwaitingUpload = true,
-                            Message = "Analysis requested. It starts as soon as this match finishes uploading."
+                            Message = uploadsScheduled
+                                ? "Analysis requested. It starts as soon as this match finishes uploading."
+                                : "Analysis is reserved, but uploads could not start. Try analyzing this match again."
                         };
                     }
 
