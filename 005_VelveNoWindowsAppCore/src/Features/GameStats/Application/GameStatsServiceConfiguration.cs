@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using VelveNo.WindowsApp.Core.Shared.Application.Http;
@@ -21,7 +22,7 @@ public static class GameStatsServiceConfiguration
             client.BaseAddress = new Uri(apiBaseAddress);
             // Kept above the two-minute total resilience timeout, so the policy timeouts decide
             // when a request gives up rather than this one.
-            client.Timeout = TimeSpan.FromSeconds(60);
+            client.Timeout = Timeout.InfiniteTimeSpan;
         })
         .AddHttpMessageHandler<BearerTokenHandler>()
         .AddStandardResilienceHandler(options =>

@@ -16,9 +16,8 @@ public static class MatchShareServiceConfiguration
                     var baseAddress = configuration.GetValue<string>("DataSync:ApiBaseAddress")
                         ?? "https://api.velveno.example";
                     client.BaseAddress = new Uri(baseAddress);
-                    // HttpClient.Timeout bounds the whole send, every retry included, so a call
-                    // ends after 60 seconds even though the total budget below is 2 minutes.
-                    client.Timeout = TimeSpan.FromSeconds(60);
+                    // Left infinite, so the resilience timeouts below decide when a call gives up.
+                    client.Timeout = Timeout.InfiniteTimeSpan;
                 });
 
         // Reuse the shared auth-header handler.
