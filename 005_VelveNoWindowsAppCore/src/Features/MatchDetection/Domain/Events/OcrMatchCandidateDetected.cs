@@ -57,6 +57,7 @@ public sealed record OcrMatchCandidateDetected : DomainEvent
     public System.Collections.Generic.IReadOnlyDictionary<string, string>? Metadata { get; init; }
 
     /// <summary>Creates an event with every field given explicitly.</summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
     public OcrMatchCandidateDetected(
         System.DateTimeOffset occurredAt,
         System.Guid eventId,
