@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Text;
 
 using VelveNo.WindowsApp.Core.Shared.Domain;
@@ -42,6 +43,7 @@ public sealed record OcrMatchEndCandidateDetected : DomainEvent
     /// Rehydration constructor: the schema version and identifiers come from the caller, and no
     /// field is clamped or validated here.
     /// </summary>
+    [SetsRequiredMembers]
     public OcrMatchEndCandidateDetected(
         DateTimeOffset occurredAt,
         Guid eventId,
