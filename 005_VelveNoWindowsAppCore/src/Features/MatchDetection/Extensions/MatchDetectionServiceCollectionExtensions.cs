@@ -40,10 +40,10 @@ public static class MatchDetectionServiceCollectionExtensions
             .Bind(configuration.GetSection("MatchDetection:OcrConsumer"))
             .ValidateDataAnnotations()
             .ValidateOnStart();
-        // TryAdd keeps an earlier validator registration for this options type instead of adding a
-        // second one.
-        services.TryAddSingleton<IValidateOptions<OcrConsumerOptions>,
-            OcrConsumerOptionsValidator>();
+        // TryAddEnumerable adds this validator alongside other validators for this options type and
+        // skips it only if this same validator is already registered.
+        services.TryAddEnumerable(ServiceDescriptor.Singleton<IValidateOptions<OcrConsumerOptions>,
+            OcrConsumerOptionsValidator>());
 
         services.AddOptions<MatchDetectionOptions>()
             .Bind(configuration.GetSection("MatchDetection"));
