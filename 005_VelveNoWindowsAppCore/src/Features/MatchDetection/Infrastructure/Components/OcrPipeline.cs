@@ -173,12 +173,24 @@ public sealed class OcrPipeline : IOcrPipeline, IAsyncDisposable
 
             async Task<(string RegionId, OcrDetectionResult? Result, long Queue, long Excess)> GateThenRecognizeAsync(
                 OcrRegion region, OcrSnapshot snapshot,
-                Task<(string RegionId, OcrDetectionResult? Result, long Queue, long Excess)> gateTask)
+                Task<(string RegionId, OcrDetectionResult? Result, long Queue, long Excess)>? gateTask)
             {
                 // The gate task is awaited before the gate is consulted, so a gated region never
                 // decides on a half-finished read. Its result is a single-region detection, so
                 // only the condition's region id is looked up in it.
-                var (_, gateResult, _, _) = await gateTask.ConfigureAwait(false);
+                // A condition naming itself or a gated region not yet started has no task here,
+                // and the gate then receives null as for a region that produced no detection.
+                (string RegionId, OcrDetectionResult? Result, long Queue, long Excess) gated;
+                try
+                {
+                    gated = gateTask is null ? default : await gateTask.ConfigureAwait(false);
+                }
+                catch
+                {
+                    snapshot.Dispose();
+                    throw;
+                }
+                var gateResult = gated.Result;
                 // When the bound region produced no detection, was skipped, or has no entry for
                 // its id, the gate receives null instead of text and decides what that means.
                 var bound = gateResult?.RegionResults.TryGetValue(region.ReadIf!.RegionId, out var r) == true ? r.Text : null;
@@ -231,6 +243,7 @@ public sealed class OcrPipeline : IOcrPipeline, IAsyncDisposable
                     var regionSw = System.Diagnostics.Stopwatch.StartNew();
                     try
                     {
+                        ct.ThrowIfCancellationRequested();
                         var singleRegionList = new List<OcrRegion> { region };
                         var detection = await _ocrEngine.DetectAsync(snapshot, singleRegionList, ct);
                         regionSw.Stop();
@@ -261,7 +274,7 @@ public sealed class OcrPipeline : IOcrPipeline, IAsyncDisposable
                     {
                         snapshot.Dispose();
                     }
-                }, ct);
+                });
             }
 
             // WhenAll rethrows the first fault. Cancellation then reaches the
