@@ -102,7 +102,7 @@ public sealed class RegionPlanner : IRegionPlanner, IDisposable
         {
             // Empty strategy plans are cached too, so a phase without regions does not ask the
             // strategy again on every tick.
-            lock (_lock) { _planCache[cacheKey] = OcrRegionPlan.Empty; }
+            lock (_lock) { if (_lastStrategyVersion == strategyVersion) _planCache[cacheKey] = OcrRegionPlan.Empty; }
             return OcrRegionPlan.Empty;
         }
 
@@ -158,10 +158,9 @@ public sealed class RegionPlanner : IRegionPlanner, IDisposable
         // Cache the plan
         lock (_lock)
         {
-            // Plans are stored only after the strategy snapshot was taken; a cache clear in
-            // between can still let a plan from the older strategy be stored under the new
-            // version.
-            if (!_planCache.ContainsKey(cacheKey))
+            // Plans are stored only after the strategy snapshot was taken; a plan built from a
+            // strategy version that is no longer current is returned but not stored.
+            if (_lastStrategyVersion == strategyVersion && !_planCache.ContainsKey(cacheKey))
                 _planCache[cacheKey] = finalPlan;
         }
 
