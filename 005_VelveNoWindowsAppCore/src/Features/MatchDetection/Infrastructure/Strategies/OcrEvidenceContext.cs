@@ -222,6 +222,7 @@ public sealed class OcrEvidenceContext : IEvidenceContext
         (string source, string? region) key,
         EvidenceSample sample)
     {
+        key = (key.source.ToLowerInvariant(), key.region?.ToLowerInvariant());
         // Keeps insertion order within each key's list, so samples come back in the order the
         // dictionaries enumerated them.
         if (!lookup.TryGetValue(key, out var list))
