@@ -176,6 +176,14 @@ public sealed class WgcSurfaceConverter : ISurfaceConverter, IDisposable
                 // Phase 1: queue every region's copy into its own staging texture
                 // back to back, with no per-region readback stall in between.
                 var pending = new List<(OcrRegion Region, ID3D11Texture2D Staging, int X, int Y, int Width, int Height)>(regions.Count);
+                // The cache is trimmed here, before any copy is queued, so no texture used by this
+                // call is disposed while it is pending.
+                if (_roiStaging.Count + regions.Count > MaxCachedRoiStaging)
+                {
+                    foreach (var staged in _roiStaging.Values)
+                        staged.Dispose();
+                    _roiStaging.Clear();
+                }
                 foreach (var region in regions)
                 {
                     var (x, y, width, height) = region.ToFramePixels(frameWidth, frameHeight);
@@ -578,7 +586,7 @@ public sealed class WgcSurfaceConverter : ISurfaceConverter, IDisposable
 
     /// <summary>
     /// Returns a cached per-region staging texture, creating one on first use.
-    /// The cache is cleared once it holds <see cref="MaxCachedRoiStaging"/> textures.
+    /// The caller clears the cache before a call that would exceed <see cref="MaxCachedRoiStaging"/> textures.
     /// </summary>
     private ID3D11Texture2D RoiStagingFor(string regionId, int width, int height)
     {
@@ -587,16 +595,8 @@ public sealed class WgcSurfaceConverter : ISurfaceConverter, IDisposable
             return existing;
 
         // Key includes the region id and size, so a source whose regions keep changing size would
-        // add entries without end. At 128 the whole cache is disposed at once rather than evicting
-        // one entry; the textures pending in the current call were already fetched, but a later
-        // region in the same loop can trigger this and dispose a texture an earlier region queued.
-        if (_roiStaging.Count >= MaxCachedRoiStaging)
-        {
-            foreach (var texture in _roiStaging.Values)
-                texture.Dispose();
-            _roiStaging.Clear();
-        }
-
+        // add entries without end; the extraction clears the whole cache before queuing copies
+        // when the set would pass 128, so textures queued in the current call stay alive.
         var created = CreateStagingTexture(width, height);
         _roiStaging[key] = created;
         return created;
