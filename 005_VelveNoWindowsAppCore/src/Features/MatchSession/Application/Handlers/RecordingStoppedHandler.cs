@@ -73,9 +73,9 @@ public sealed class RecordingStoppedHandler : IEventSubscriber
         // the match is not lost, recording why there is no video.
         if (string.IsNullOrWhiteSpace(e.FinalPath))
         {
-            // A null reason fails this test and drops to the discard branch, where it is only
-            // logged and nothing is journaled.
-            if (e.Reason is { } stopReason && !stopReason.Discards())
+            // A null reason is not a discard, so it is journaled here as a match with no playable
+            // video.
+            if (e.Reason is not { } stopReason || !stopReason.Discards())
             {
                 try
                 {
@@ -96,8 +96,8 @@ public sealed class RecordingStoppedHandler : IEventSubscriber
             _logger.LogInformation(
                 "[Finalization] Recording {RecordingId} was discarded, skipping finalization for match {MatchId}",
                 e.RecordingId, e.MatchId);
-            // Repeats the discard test because this branch is also reached with a null reason,
-            // which must not be journaled as aborted.
+            // Repeats the discard test; a null reason is journaled above and must not be
+            // journaled as aborted.
             if (e.Reason is { } discardReason && discardReason.Discards())
             {
                 try
