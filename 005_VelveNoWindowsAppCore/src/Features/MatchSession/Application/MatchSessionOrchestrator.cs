@@ -102,11 +102,11 @@ public sealed class MatchSessionOrchestrator : IMatchSessionOrchestrator, IDispo
         return Task.CompletedTask;
     }
 
-    // A recording failed: forget the active recording so the next match's recording
-    // can start.
+    // A recording failed: when it is the active match's recording, forget it so the
+    // next match's recording can start.
     private Task OnRecordingFailedAsync(RecordingFailedEvent e, CancellationToken ct)
     {
-        if (_activeRecordingId is not null)
+        if (_activeRecordingId is not null && _activeMatchId == e.MatchId)
         {
             logger.LogDebug(
                 "Recording failed event for match {MatchId}; forgetting active recording {RecordingId}",
