@@ -121,8 +121,14 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                 return;
             }
 
-            // The flag is set even when the id differs from the live match, because it is what
-            // lets the next StartMatch replace this match rather than be ignored.
+            // A notice for a different match leaves a live match with its own recording untouched;
+            // one with no recording is still flagged, so the next StartMatch can replace it.
+            if (_currentMatch.MatchId != recordingMatchId && _currentMatch.RecordingStarted)
+            {
+                return;
+            }
+
+            // The flag is what lets the next StartMatch replace this match rather than be ignored.
             _currentMatch = _currentMatch with { RecordingStopped = true };
             // Arm the ending-SR capture against the recording's last moment, unless finalization already
             // sealed this match.
