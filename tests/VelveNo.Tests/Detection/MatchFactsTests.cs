@@ -1,6 +1,7 @@
 using VelveNo.WindowsApp.Core.Features.MatchDetection.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Events;
 using VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Ports;
+using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
 using VelveNo.WindowsApp.Core.Shared.Application;
 using VelveNo.WindowsApp.Core.Shared.Domain.Identity;
 
@@ -39,6 +40,29 @@ public sealed class MatchFactsTests
         Assert.Equal(("cod-bo6", "nuketown", "tdm", "victory", "ranked_play", 3450),
             (facts.Game, facts.MapName, facts.GameMode, facts.MatchResult, facts.LobbyType, facts.StartingSkillRating));
         Assert.Null(matches.SealAndGetFacts(new MatchId(Guid.NewGuid()), 0, 1));
+    }
+
+    [Fact]
+    public async Task A_match_left_for_the_menus_ends_once_and_is_sealed_when_the_game_reaches_the_lobby()
+    {
+        await using var agent = await AgentHost.StartAsync();
+        var bus = agent.Get<IEventBus>();
+        var matches = agent.Get<IMatchStateManager>();
+        var ended = 0;
+        var intents = new List<DomainEventName>();
+        bus.Subscribe<MatchEnded>((_, _) => { Interlocked.Increment(ref ended); return Task.CompletedTask; });
+        bus.Subscribe<SealMatchFacts>((e, _) => { intents.Add(new("seal", e.MatchId)); return Task.CompletedTask; });
+        var session = GameSessionId.New();
+        var matchId = new MatchId(Guid.NewGuid());
+        matches.StartMatch(matchId, session);
+        Task Phase(GamePhase from, GamePhase to) => bus.PublishAsync(new MatchPhaseChangedEvent(session, from, to, DateTimeOffset.UtcNow, 1));
+
+        await Phase(GamePhase.InMatch, GamePhase.InMenus);
+        await Phase(GamePhase.InMenus, GamePhase.InMatch);
+        await Phase(GamePhase.InMatch, GamePhase.InLobby);
+
+        Assert.Equal(1, ended);
+        Assert.Equal([new("seal", matchId)], intents);
     }
 
     private sealed record DomainEventName(string Kind, MatchId MatchId);

@@ -365,11 +365,23 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
         MatchEnded? endedEvent = null;
         string? gameName = null;
 
+        // A match an earlier transition or timeout already ended is not ended again, but a return
+        // to the lobby still emits its end-of-match intents, which seal it and stop its recording.
+        MatchState? endedBefore;
         lock (_stateLock)
         {
-            // Any current match is ended here whatever its lifecycle state, including Pending or
-            // Ending.
-            if (_currentMatch == null)
+            endedBefore = _currentMatch?.State == MatchLifecycleState.Ending ? _currentMatch : null;
+        }
+        if (stopRecording && endedBefore != null)
+        {
+            await EmitEndOfMatchIntentsAsync(endedBefore.SessionId, endedBefore.MatchId, endedBefore.Game, EarlyExitFinalizationWindow, ct);
+            return;
+        }
+
+        lock (_stateLock)
+        {
+            // Any current match not already Ending is ended here, including a Pending one.
+            if (_currentMatch == null || _currentMatch.State == MatchLifecycleState.Ending)
             {
                 _logger.LogDebug("No active match to end for phase change");
                 return;
@@ -396,7 +408,10 @@ public sealed partial class MatchStateManager : IStartupParticipant, IAsyncDispo
                 CorrelationId: _currentMatch.MatchId.Value);
 
             // An earlier EndedTime is preserved; only a missing one is filled with now.
-            _currentMatch = _currentMatch with { EndedTime = _currentMatch.EndedTime ?? now };
+            _currentMatch = _currentMatch with { State = MatchLifecycleState.Ending, EndedTime = _currentMatch.EndedTime ?? now };
+            _debounceTimer?.Dispose();
+            _timeoutTimer?.Dispose();
+            _timeoutTimer = null;
 
             _logger.LogInformation("Match ended for phase transition: {MatchId}", _currentMatch.MatchId);
 
