@@ -205,7 +205,7 @@ public sealed class GameMonitorWorker : IStartupParticipant
                 try
                 {
                     if (tracked.Handle is not null)
-                        await _sessionOrchestrator.EndSessionAsync(tracked.Handle, stoppingToken);
+                        await _sessionOrchestrator.EndSessionAsync(tracked.Handle, CancellationToken.None);
                     tracked.CancelAndDispose();
                 }
                 catch (Exception ex)
