@@ -65,7 +65,8 @@ public static class ImageSaveHelper
         string targetDir = folder ?? VelveNo.WindowsApp.Core.Shared.AppPaths.Combine("debug");
         Directory.CreateDirectory(targetDir);
         // Use continuous Mat directly when possible (zero copy path, cheap flag check). Clone only for non-contiguous.
-        using var contiguous = mat.IsContinuous() ? mat : mat.Clone();
+        using Mat? ownedCopy = mat.IsContinuous() ? null : mat.Clone();
+        Mat contiguous = ownedCopy ?? mat;
         Mat bgr;
         // Four channels drop alpha, one channel expands gray to BGR, three pass through, and other
         // counts are encoded from a clone.
@@ -95,7 +96,7 @@ public static class ImageSaveHelper
         }
         finally
         {
-            bgr.Dispose();
+            if (!ReferenceEquals(bgr, contiguous)) bgr.Dispose();
         }
     }
 
