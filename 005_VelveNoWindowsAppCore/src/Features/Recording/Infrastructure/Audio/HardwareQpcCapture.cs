@@ -213,6 +213,8 @@ internal sealed class HardwareQpcCapture : IDisposable
             CoUninitialize();
             eventHandle.Dispose();
             _eventHandle = null;
+            // A stop before any audible packet leaves the task cancelled rather than pending.
+            _qpcTcs.TrySetCanceled();
         }
     }
 
