@@ -456,7 +456,7 @@ public class SettingsPathValidator : ISettingsPathValidator
                 return false;
             }
             // The pattern is evaluated on every call with no timeout.
-            if (!System.Text.RegularExpressions.Regex.IsMatch(strValue, _pattern))
+            if (!System.Text.RegularExpressions.Regex.IsMatch(strValue, "^(?:" + _pattern + @")\z"))
             {
                 error = $"Value does not match pattern: {_pattern}";
                 return false;
