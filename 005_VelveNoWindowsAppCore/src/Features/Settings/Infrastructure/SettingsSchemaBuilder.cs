@@ -83,9 +83,9 @@ public sealed class SettingsSchemaBuilder
             {
                 fields.Add(fieldDescriptor);
 
-                // Dictionaries also map to Object, so their public properties such as Count and
-                // Keys are walked as if they were settings.
-                if (fieldDescriptor.Kind == FieldKind.Object && !IsLeafType(prop.PropertyType))
+                // Dictionaries also map to Object, but their public properties such as Count and
+                // Keys are not walked as settings.
+                if (fieldDescriptor.Kind == FieldKind.Object && !IsLeafType(prop.PropertyType) && !IsDictionaryType(prop.PropertyType))
                 {
                     ProcessType(prop.PropertyType, propPath, fields);
                 }
@@ -287,8 +287,11 @@ public sealed class SettingsSchemaBuilder
         if (type == typeof(bool))
             return FieldKind.Boolean;
 
-        if (IsNumericType(type))
+        if (IsNumericType(type) || type.IsEnum)
             return FieldKind.Number;
+
+        if (IsLeafType(type))
+            return FieldKind.String;
 
         // Checked before the sequence test so dictionaries are reported as objects, not arrays.
         if (IsDictionaryType(type))
