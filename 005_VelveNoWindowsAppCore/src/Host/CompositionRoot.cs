@@ -154,7 +154,9 @@ public static class CompositionRoot
         var dbFilePath = connectionString.Replace("Data Source=", "");
         // This creates the database's folder before SQLite opens the file. It is safe to repeat on
         // every start, because CreateDirectory does nothing when the folder already exists.
-        Directory.CreateDirectory(Path.GetDirectoryName(dbFilePath)!);
+        var dbDirectory = Path.GetDirectoryName(dbFilePath);
+        if (!string.IsNullOrEmpty(dbDirectory))
+            Directory.CreateDirectory(dbDirectory);
 
         // The factory is a singleton so singleton services can create short-lived contexts on
         // demand instead of holding one shared context.
