@@ -892,7 +892,7 @@ public sealed class EventProjectors : IDisposable
         // Announce the new game
         var gameStarted = new GameEvent
         {
-            Type = GameEventType.GameStateChanged,
+            Type = GameEventType.GameSessionStarted,
             SessionId = WireSessionId(e.SessionId),
             TsUnixMs = e.Timestamp.ToUnixTimeMilliseconds(),
             Metadata =
