@@ -281,7 +281,7 @@ public sealed partial class ClipGrpcService : ClipService.ClipServiceBase
                         // no shots, in a 10000 ms piece, give tags over 1000–3000, 3000–6000 and
                         // 6000–10000.
                         counters = times
-                            .Select((t, n) => t is not { } at ? null : new ReelCommands.CounterMark(at, n + 1 < times.Count && times[n + 1] is { } next ? next : pieceMs, DrawTag(outputDir, $"KILL {n + 1} / {kills.Count}", width, height, tempFiles)))
+                            .Select((t, n) => t is not { } at ? null : new ReelCommands.CounterMark(at, times.Skip(n + 1).FirstOrDefault(x => x is not null) ?? pieceMs, DrawTag(outputDir, $"KILL {n + 1} / {kills.Count}", width, height, tempFiles)))
                             .OfType<ReelCommands.CounterMark>()
                             .ToList();
                     }
@@ -954,7 +954,7 @@ public sealed partial class ClipGrpcService : ClipService.ClipServiceBase
                 {
                     var times = kills.Select(k => PieceTimeMs(k, clockStartMs, clockShots)).ToList();
                     counters = times
-                        .Select((t, n) => t is not { } at ? null : new ReelCommands.CounterMark(at, n + 1 < times.Count && times[n + 1] is { } next ? next : pieceMs, DrawTag(captionDir, $"KILL {n + 1} / {kills.Count}", frameWidth, frameHeight, tempFiles)))
+                        .Select((t, n) => t is not { } at ? null : new ReelCommands.CounterMark(at, times.Skip(n + 1).FirstOrDefault(x => x is not null) ?? pieceMs, DrawTag(captionDir, $"KILL {n + 1} / {kills.Count}", frameWidth, frameHeight, tempFiles)))
                         .OfType<ReelCommands.CounterMark>()
                         .ToList();
                 }
