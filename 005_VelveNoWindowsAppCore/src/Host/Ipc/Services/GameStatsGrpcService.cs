@@ -1462,14 +1462,14 @@ public sealed class GameStatsGrpcService : GameStatsService.GameStatsServiceBase
         {
             StartMs = dto.StartMs,
             EndMs = dto.EndMs,
-            Outcome = dto.Outcome,
+            Outcome = dto.Outcome ?? string.Empty,
             ReactionTimeMs = dto.ReactionTimeMs,
             TimeToKillMs = dto.TimeToKillMs ?? 0,
             AccuracyPct = dto.AccuracyPct,
             CenteringScore = dto.CenteringScore,
             ShotsFired = dto.BulletsFired,
             ShotsHit = dto.BulletsHit,
-            Weapon = dto.Weapon,
+            Weapon = dto.Weapon ?? string.Empty,
             Kills = kills,
             Deaths = deaths
         };
