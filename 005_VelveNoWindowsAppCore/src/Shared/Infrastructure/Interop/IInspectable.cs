@@ -7,7 +7,7 @@ namespace VelveNo.WindowsApp.Core.Shared.Infrastructure.Interop
     /// The Guid must equal the WinRT IDirect3DDevice IID; the COM query fails if it differs.
     /// </summary>
     [ComImport]
-    [Guid("af86e2e0-b12d-4c6a-9c5a-d7aa65101e90")]  
+    [Guid("A37624AB-8D5F-4650-9D3E-9EAE3D9BC670")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IDirect3DDevice : IInspectable
     {
@@ -35,7 +35,7 @@ namespace VelveNo.WindowsApp.Core.Shared.Infrastructure.Interop
     /// which must stay in this order.
     /// </summary>
     [ComImport]
-    [Guid("39bc7887-8236-49c2-b4e7-10db7a3e2e65")]
+    [Guid("AF86E2E0-B12D-4C6A-9C5A-D7AA65101E90")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     internal interface IInspectable
     {
