@@ -14,10 +14,10 @@ public class UpsertGoalRequest
     public string MetricId { get; set; } = string.Empty;
 
     /// <summary>
-    /// Range is checked as a decimal from 0 to 999999999 using the invariant culture, so a negative
+    /// Range is checked as a double from 0 to 999999999 using the invariant culture, so a negative
     /// target fails validation.
     /// </summary>
-    [Range(typeof(decimal), "0", "999999999", ConvertValueInInvariantCulture = true)]
+    [Range(typeof(double), "0", "999999999", ConvertValueInInvariantCulture = true)]
     public double TargetValue { get; set; }
 
     [Required]
