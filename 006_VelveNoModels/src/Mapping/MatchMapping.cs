@@ -47,12 +47,7 @@ public class MatchMapping
         // A fetched entity is written over in place; otherwise a new one starts with Id 0.
         match ??= new Match();
 
-        // A new entity keeps Id 0 even if the DTO carries an id. An existing one takes dto.Id, so
-        // a mismatched DTO id rewrites the entity's key.
-        if (match.Id != 0 || (dto.Id != 0 && match.Id == dto.Id))
-        {
-            match.Id = dto.Id;
-        }
+        // A new entity keeps Id 0 even if the DTO carries an id, and an existing one keeps its own key.
         match.MatchGuid = dto.MatchGuid;
         match.UserId = userId;
         match.StartTime = dto.StartTime;

@@ -23,6 +23,7 @@ public class MappingTests
 
         var back = MatchMapping.ToEntity(dto, userId: 3);
         Assert.Equal((0, 3, "raid", 1200), (back.Id, back.UserId, back.MapName, back.StartingSr));
+        Assert.Equal(9, MatchMapping.ToEntity(dto, 3, new Match { Id = 9 }).Id);
         dto.MapName = null;
         Assert.Throws<ArgumentException>(() => MatchMapping.ToEntity(dto, 3));
     }
