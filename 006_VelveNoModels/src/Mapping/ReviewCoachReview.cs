@@ -179,7 +179,8 @@ public static class ReviewCoachReview
         var startMs = Int(tape, "startMs");
         var endMs = Int(tape, "endMs");
         // The span must have positive length in the raw values, before StartMs is floored at zero.
-        if (startMs == null || endMs == null || endMs.Value <= startMs.Value)
+        // An end below zero would fall before the floored start, so the candidate is dropped.
+        if (startMs == null || endMs == null || endMs.Value <= startMs.Value || endMs.Value < 0)
         {
             return null;
         }
