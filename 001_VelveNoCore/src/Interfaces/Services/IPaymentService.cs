@@ -1,106 +1,129 @@
-namespace VelveNo.Core.Interfaces.Services
+namespace VelveNo.Core.Interfaces.Services;
+
+/// <summary>
+/// Wraps Stripe customer, subscription, payment-method and invoice calls.
+/// </summary>
+public interface IPaymentService
 {
     /// <summary>
-    /// Payment method DTO
+    /// Create or get existing Stripe customer.
+    /// knownCustomerId: a customer id already assigned to this user, reused before creating a new customer.
     /// </summary>
-    public class PaymentMethodDto
-    {
-        public string Id { get; set; } = string.Empty;
+    Task<CustomerDto> CreateOrGetCustomerAsync(int userId, string email, string firebaseUid, string? name = null, string? knownCustomerId = null);
+    
+    /// <summary>
+    /// Get customer by Stripe ID
+    /// </summary>
+    Task<CustomerDto?> GetCustomerAsync(string stripeCustomerId);
 
-        public string Type { get; set; } = string.Empty;
-
-        public string? Brand { get; set; }
-
-        /// <summary>
-        /// Only the last four digits are held; the full card number never appears in this DTO.
-        /// </summary>
-        public string? Last4 { get; set; }
-
-        public int? ExpMonth { get; set; }
-
-        /// <summary>
-        /// Null for method types without an expiry, such as non-card methods.
-        /// </summary>
-        public int? ExpYear { get; set; }
-
-        /// <summary>
-        /// True when this payment method is the customer's default for invoice payment.
-        /// </summary>
-        /// <remarks>
-        /// Read from <c>invoice_settings.default_payment_method</c> on the customer — the
-        /// single source of truth the next invoice will charge. Surfaced so the UI can mark
-        /// and prioritise the default card and reason about "which card will be charged".
-        /// </remarks>
-        public bool IsDefault { get; set; }
-
-        /// <summary>
-        /// When the PaymentMethod was created on Stripe's side.
-        /// </summary>
-        public DateTime Created { get; set; }
-
-        /// <summary>
-        /// Wallet provider identifier when the card was added via Apple Pay / Google Pay.
-        /// </summary>
-        public string? WalletType { get; set; }
-    }
+    /// <summary>Re-sync the Stripe-side customer record's email.</summary>
+    Task UpdateCustomerEmailAsync(string stripeCustomerId, string email);
 
     /// <summary>
-    /// Invoice DTO
+    /// Whether Stripe may compute tax for a Checkout Session.
     /// </summary>
-    public class InvoiceDto
-    {
-        public string Id { get; set; } = string.Empty;
-
-        public string Number { get; set; } = string.Empty;
-
-        /// <summary>
-        /// Decimal major units here, unlike the minor-unit longs on StripeSubscriptionDto.
-        /// </summary>
-        public decimal AmountDue { get; set; }
-
-        public decimal AmountPaid { get; set; }
-
-        /// <summary>
-        /// Defaults to USD only when the source sets no currency.
-        /// </summary>
-        public string Currency { get; set; } = "USD";
-
-        public string Status { get; set; } = string.Empty;
-
-        public DateTime Created { get; set; }
-
-        /// <summary>
-        /// Stays null until the invoice is paid.
-        /// </summary>
-        public DateTime? PaidAt { get; set; }
-
-        public string? InvoicePdfUrl { get; set; }
-
-        public string? HostedInvoiceUrl { get; set; }
-    }
+    bool AutomaticTaxEnabled { get; }
 
     /// <summary>
-    /// Proration preview
+    /// Writes the customer's tax location (country + postal code) on the Stripe customer.
     /// </summary>
-    public class ProrationPreview
-    {
-        /// <summary>
-        /// Amount the plan change would bill or credit for the rest of the current period.
-        /// </summary>
-        public decimal ProratedAmount { get; set; }
-
-        public int DaysRemaining { get; set; }
-
-        public DateTime EffectiveDate { get; set; }
-
-        public string Description { get; set; } = string.Empty;
-    }
+    Task<TaxLocationResult> SetCustomerTaxLocationAsync(
+        string customerId, string country, string postalCode);
 
     /// <summary>
-    /// Customer portal session DTO
+    /// Confirms the Stripe Price is the expected monthly recurring price before checkout.
     /// </summary>
-    public class CustomerPortalSessionDto
-    {
-        public string Url { get; set; } = string.Empty;
-    }
+    Task ValidateMonthlyPriceAsync(string priceId);
+
+    /// <summary>
+    /// Create subscription. paymentMethodId null defers payment to a later card confirmation.
+    /// </summary>
+    Task<StripeSubscriptionDto> CreateSubscriptionAsync(string customerId, string priceId, string? paymentMethodId = null,
+        string? idempotencyKey = null, bool automaticTax = false);
+    
+    /// <summary>
+    /// Update subscription (upgrade/downgrade).
+    /// immediate = false schedules the change for the period end.
+    /// </summary>
+    Task<StripeSubscriptionDto> UpdateSubscriptionAsync(string subscriptionId, string newPriceId, bool immediate = true);
+
+    /// <summary>
+    /// The subscription's pending plan change, or null when there is none.
+    /// </summary>
+    Task<PendingPlanChangeDto?> GetPendingPlanChangeAsync(string subscriptionId);
+
+    /// <summary>
+    /// Discards only a pending downgrade schedule.
+    /// </summary>
+    Task<bool> DiscardPendingPlanChangeAsync(string subscriptionId);
+
+    /// <summary>
+    /// Releases an active subscription schedule.
+    /// </summary>
+    Task<bool> ReleaseScheduledChangeAsync(string subscriptionId);
+
+    /// <summary>
+    /// Returns null when the subscription has no scheduled plan change.
+    /// </summary>
+    Task<ScheduledPlanChangeDto?> GetScheduledPlanChangeAsync(string subscriptionId);
+
+    /// <summary>
+    /// Cancel subscription
+    /// </summary>
+    Task<StripeSubscriptionDto> CancelSubscriptionAsync(string subscriptionId, bool immediately = false);
+
+    /// <summary>
+    /// Create complimentary subscription.
+    /// </summary>
+    Task<StripeSubscriptionDto> CreateComplimentarySubscriptionAsync(string customerId, string priceId, string grantedBy, DateTime? endsAtUtc = null, string? offer = null);
+    
+    /// <summary>
+    /// Reactivate canceled subscription
+    /// </summary>
+    Task<StripeSubscriptionDto> ReactivateSubscriptionAsync(string subscriptionId);
+    
+    /// <summary>
+    /// List subscriptions for a customer
+    /// </summary>
+    Task<List<StripeSubscriptionDto>> ListSubscriptionsForCustomerAsync(string customerId, string status = "active");
+
+    /// <summary>
+    /// Get payment methods for a customer
+    /// </summary>
+    Task<IEnumerable<PaymentMethodDto>> GetPaymentMethodsAsync(string customerId);
+    
+    /// <summary>
+    /// Attach payment method to customer
+    /// </summary>
+    Task<PaymentMethodDto> AttachPaymentMethodAsync(string customerId, string paymentMethodId);
+    
+    /// <summary>
+    /// Detach payment method
+    /// </summary>
+    Task<bool> DetachPaymentMethodAsync(string paymentMethodId);
+    
+    /// <summary>
+    /// Set default payment method
+    /// </summary>
+    Task<PaymentMethodDto> SetDefaultPaymentMethodAsync(string customerId, string paymentMethodId);
+
+    /// <summary>
+    /// Get invoices for a customer
+    /// </summary>
+    Task<IEnumerable<InvoiceDto>> GetInvoicesAsync(string customerId, int limit = 10);
+
+    /// <summary>
+    /// Preview proration for plan change
+    /// </summary>
+    Task<ProrationPreview> PreviewProrationAsync(string subscriptionId, string newPriceId);
+
+    /// <summary>
+    /// Create a customer portal session for the customer.
+    /// </summary>
+    Task<CustomerPortalSessionDto> CreateCustomerPortalSessionAsync(string customerId, string returnUrl);
+
+    /// <summary>
+    /// Get a subscription by its Stripe ID.
+    /// </summary>
+    Task<StripeSubscriptionDto> GetSubscriptionAsync(string subscriptionId);
 }
