@@ -79,8 +79,8 @@ public static class VideoProcessorHelper
                 try
                 {
                     // ── 5–7. Input view + BLT ───────────────────────────────────
-                    using var ctx1 = ctx.QueryInterfaceOrNull<ID3D11VideoContext>();
-                    if (ctx1 == null)
+                    using var videoContext = ctx.QueryInterfaceOrNull<ID3D11VideoContext>();
+                    if (videoContext == null)
                         throw new NotSupportedException("Could not retrieve ID3D11VideoContext.");
 
                     // Create input view for NV12
@@ -126,7 +126,7 @@ public static class VideoProcessorHelper
                         {
                             // Background color (black)
                             var bgColor = new VideoColor { YCbCr = new VideoColorYCbCrA { Y = 0.0f, Cb = 0.5f, Cr = 0.5f, A = 1.0f } };
-                            ctx1.VideoProcessorSetOutputBackgroundColor(processor, false, bgColor);
+                            videoContext.VideoProcessorSetOutputBackgroundColor(processor, false, bgColor);
 
                             // ── 7. Stream + VideoProcessorBlt ─────────────────────────
                             var stream = new VideoProcessorStream
@@ -141,7 +141,7 @@ public static class VideoProcessorHelper
 
                             // The BLT is only queued on the context; callers reading the result on
                             // the CPU rely on later D3D11 calls to order the copy after it.
-                            ctx1.VideoProcessorBlt(processor, vpOutputView, 0, 1, new[] { stream });
+                            videoContext.VideoProcessorBlt(processor, vpOutputView, 0, 1, new[] { stream });
                             return bgraTex;
                         }
                     }
