@@ -412,7 +412,7 @@ public sealed class BgraToNv12Converter : IDisposable
         var dstDesc = destination.Description;
         // Output views come from the enumerator built for this output size, so a differently sized
         // destination is rejected before a view is created.
-        if ((int)dstDesc.Width != _outputWidth || (int)dstDesc.Height != _outputHeight)
+        if (dstDesc.Width != _outputWidth || dstDesc.Height != _outputHeight)
             throw new InvalidOperationException(
                 $"Destination texture is {dstDesc.Width}x{dstDesc.Height} but the converter output is {_outputWidth}x{_outputHeight}.");
 
@@ -546,7 +546,7 @@ public sealed class BgraToNv12Converter : IDisposable
         // AddRef pins the COM texture for the cache entry's lifetime so its
         // address can't be reused while the view cache still resolves that pointer.
         var pinned = new ID3D11Texture2D(bgraTex.NativePointer);
-        ((SharpGen.Runtime.ComObject)pinned).AddRef();
+        pinned.AddRef();
         _inputViews[ptr] = (pinned, vpInputView);
         return vpInputView;
     }

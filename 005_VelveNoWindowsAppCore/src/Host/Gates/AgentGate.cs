@@ -163,7 +163,7 @@ public sealed class AgentGate : IAgentGate, IAuthGate, IUpdateGate, IEntitlement
     /// <inheritdoc />
     public void SetAuthStatus(bool isAuthenticated, string? userId = null, string? token = null)
     {
-        bool oldState;
+        bool wasOpeningOrClosing;
         bool newState;
 
         lock (_lock)
@@ -180,9 +180,7 @@ public sealed class AgentGate : IAgentGate, IAuthGate, IUpdateGate, IEntitlement
             _token = token;
 
             newState = _isDevelopment ? _authOk : (_updateOk && _authOk && _entitlementsOk);
-            // This flag means "the state flipped", not the previous state; newState holds the
-            // value that gets reported.
-            oldState = wasOpen != newState;
+            wasOpeningOrClosing = wasOpen != newState;
         }
 
         var modePrefix = _isDevelopment ? "[DEV] " : "";
@@ -191,10 +189,9 @@ public sealed class AgentGate : IAgentGate, IAuthGate, IUpdateGate, IEntitlement
 
         // StateChanged is raised outside the lock so that handlers reading this gate back cannot
         // deadlock.
-        if (oldState)
+        if (wasOpeningOrClosing)
         {
-            var modePrefixGate = _isDevelopment ? "[DEV] " : "";
-            _logger.LogInformation("{ModePrefix}Agent gate state changed to: {IsOpen}", modePrefixGate, newState);
+            _logger.LogInformation("{ModePrefix}Agent gate state changed to: {IsOpen}", modePrefix, newState);
             StateChanged?.Invoke(newState);
         }
     }
@@ -227,8 +224,7 @@ public sealed class AgentGate : IAgentGate, IAuthGate, IUpdateGate, IEntitlement
 
         if (wasOpeningOrClosing)
         {
-            var modePrefixGate = _isDevelopment ? "[DEV] " : "";
-            _logger.LogInformation("{ModePrefix}Agent gate state changed to: {IsOpen}", modePrefixGate, newState);
+            _logger.LogInformation("{ModePrefix}Agent gate state changed to: {IsOpen}", modePrefix, newState);
             StateChanged?.Invoke(newState);
         }
     }
@@ -258,8 +254,7 @@ public sealed class AgentGate : IAgentGate, IAuthGate, IUpdateGate, IEntitlement
 
         if (wasOpeningOrClosing)
         {
-            var modePrefixGate = _isDevelopment ? "[DEV] " : "";
-            _logger.LogInformation("{ModePrefix}Agent gate state changed to: {IsOpen}", modePrefixGate, newState);
+            _logger.LogInformation("{ModePrefix}Agent gate state changed to: {IsOpen}", modePrefix, newState);
             StateChanged?.Invoke(newState);
         }
     }

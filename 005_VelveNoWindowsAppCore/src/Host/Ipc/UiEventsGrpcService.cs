@@ -69,7 +69,7 @@ public sealed class UiEventsGrpcService : UiEventsService.UiEventsServiceBase
         if (!string.IsNullOrEmpty(request.SessionId) && Guid.TryParse(request.SessionId, out var requestedId))
         {
             var current = _gameSessionQuery.GetCurrent();
-            if (current?.SessionId == (Guid)new VelveNo.WindowsApp.Core.Shared.Domain.Identity.GameSessionId(requestedId))
+            if (current?.SessionId == requestedId)
             {
                 gameSession = current;
             }

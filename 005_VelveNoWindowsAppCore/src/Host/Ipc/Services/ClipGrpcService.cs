@@ -139,8 +139,7 @@ public sealed partial class ClipGrpcService : ClipService.ClipServiceBase
             if (request.HasSourceClipPath)
             {
                 var cleanSource = ClipFiles.OwnedClipPath(options.RootDirectory, request.SourceClipPath);
-                var savedClip = cleanSource is null ? null : ClipFiles.TryReadSidecar(cleanSource);
-                sourceRecord = savedClip;
+                sourceRecord = cleanSource is null ? null : ClipFiles.TryReadSidecar(cleanSource);
                 // A saved source must sit in its match's own folder, carry a clip sidecar for the
                 // same game and match, and belong to this reader's match, all before any of it is
                 // used.

@@ -116,8 +116,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
         // Canonical game id, used to key catalog lookups for map/mode names.
         _canonicalGameId = GameIdCanonicalizer.Canonicalize(e.GameName);
 
-        var state = BuildState();
-        _streams.Publish(state);
+        _streams.Publish(BuildState());
         return Task.CompletedTask;
     }
 
@@ -139,8 +138,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
             _modeConfidence = 0;
         }
 
-        var state = BuildState();
-        _streams.Publish(state);
+        _streams.Publish(BuildState());
         return Task.CompletedTask;
     }
 
@@ -154,8 +152,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
 
         _logger.LogInformation("Game switched from {FromGame} to {ToGame} ({DisplayName})", e.FromGameId, e.ToGameId, _gameName);
 
-        var state = BuildState();
-        _streams.Publish(state);
+        _streams.Publish(BuildState());
         return Task.CompletedTask;
     }
 
@@ -176,8 +173,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
 
         _logger.LogDebug("Match started: {GameMode} on {MapName}", e.GameMode, e.MapName ?? "unknown map");
 
-        var state = BuildState();
-        _streams.Publish(state);
+        _streams.Publish(BuildState());
     }
 
     private Task OnMatchEndedAsync(MatchEnded e, CancellationToken ct)
@@ -193,8 +189,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
 
         _logger.LogDebug("Match ended");
 
-        var state = BuildState();
-        _streams.Publish(state);
+        _streams.Publish(BuildState());
         return Task.CompletedTask;
     }
 
@@ -234,8 +229,7 @@ public sealed class GameGrpcService : GameService.GameServiceBase, IDisposable
             _logger.LogDebug("Match info updated: {GameMode} on {MapName} (map conf: {MapConf}, mode conf: {ModeConf})",
                 modeDisplay ?? e.GameMode, mapDisplay ?? e.MapName, e.MapConfidence, e.ModeConfidence);
 
-            var state = BuildState();
-            _streams.Publish(state);
+            _streams.Publish(BuildState());
         }
     }
 

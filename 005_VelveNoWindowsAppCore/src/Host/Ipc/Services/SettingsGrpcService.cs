@@ -369,7 +369,7 @@ public sealed class SettingsGrpcService : SettingsService.SettingsServiceBase
         {
             OsBuild = OsBuildProbe.GetOsBuild(),
             ProcessAudioIsolation = ProcessAudioIsolationRequirement.IsSatisfied(),
-            MinimumOsBuild = 19041,
+            MinimumOsBuild = VelveNo.WindowsApp.Core.Shared.WindowsSupport.MinimumBuild,
         };
 
         try

@@ -142,7 +142,7 @@ public sealed class StatusGrpcService : StatusService.StatusServiceBase, IDispos
     private AgentStatus BuildStatus()
     {
         var dbSnap = _databaseGate.Snapshot;
-        var agentStatus = new AgentStatus
+        return new AgentStatus
         {
             CoreEnabled = _gate.IsOpen,
             UpdateOk = _gate.UpdateOk,
@@ -158,8 +158,6 @@ public sealed class StatusGrpcService : StatusService.StatusServiceBase, IDispos
             OccurredAt = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow),
             EntitlementsSource = ResolveEntitlementsSource(),
         };
-
-        return agentStatus;
     }
 
     private EntitlementsSource ResolveEntitlementsSource()

@@ -34,9 +34,9 @@ public readonly record struct DetectionConfidence(float Value) : IComparable<Det
     /// <summary>
     /// Uses the same 0.85 as High, so High itself qualifies.
     /// </summary>
-    public bool IsHighConfidence => IsAbove(0.85f);
+    public bool IsHighConfidence => IsAbove(High);
 
-    public bool IsMediumConfidence => IsAbove(0.75f);
+    public bool IsMediumConfidence => IsAbove(Medium);
 
     /// <summary>
     /// Weight goes to the other value. For example, 0.8 blended with 0.4 at weight 0.5 gives 0.6.
