@@ -38,7 +38,7 @@ public interface ID3D11DeviceProvider
     /// <summary>
     /// Performs the <b>expensive probe</b> — reads the device-removed reason.
     /// Safe to call repeatedly; every entry point that returns a device must be
-    /// gated on it (GPU plan P2.9).
+    /// gated on it.
     /// </summary>
     /// <returns><c>true</c> if the device is healthy.</returns>
     bool Validate() => TryValidate(out _);

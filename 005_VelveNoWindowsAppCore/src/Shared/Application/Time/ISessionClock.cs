@@ -3,13 +3,13 @@ using VelveNo.WindowsApp.Core.Features.Recording;
 namespace VelveNo.WindowsApp.Core.Shared.Application.Time;
 
 /// <summary>
-/// Monotonic clock pinned to a single session origin (C5+C6).
+/// Monotonic clock pinned to a single session origin.
 ///
-/// C5 fix: the previous implementation froze its origin at *agent* start, so a
+/// The previous implementation froze its origin at *agent* start, so a
 /// long-running agent's second session timed everything against the first
 /// session's origin — offsets ~3661s-into-session on a 0s segment.
 ///
-/// C6 fix: the origin is now the first <b>captured frame's</b> QPC tick, set by
+/// The origin is now the first <b>captured frame's</b> QPC tick, set by
 /// the pipeline via <c>SetOrigin</c> (or the static <c>PinnedTo</c> factory)
 /// before any sampling. This eliminates the WGC request-to-first-frame
 /// "origin lie" that caused +4ms startup drift.
@@ -32,7 +32,7 @@ namespace VelveNo.WindowsApp.Core.Shared.Application.Time;
 public interface ISessionClock
 {
     /// <summary>
-    /// Today: <c>GetTimestampQpc</c> directly.
+    /// Today: <c>Stopwatch.GetTimestamp()</c> directly.
     /// Tomorrow: maybe <c>QueryInterruptTimePrecise()</c> if D3DKMT misses bite.
     /// </summary>
     Int64 Ticks { get; }
@@ -49,7 +49,7 @@ public interface ISessionClock
     TimeSpan Since(Int64 startTicks);
 
     /// <summary>
-    /// Converts a session-origin-relative ticks value to UTC. C6 (produce-side): the
+    /// Converts a session-origin-relative ticks value to UTC. On the produce side, the
     /// post-match-report DTO stamps <c>MatchRow.captured_at</c> with the frozen relative
     /// origin (NOT epoch UTC), so the backend's <c>MatchTemporalGuard.HasPlausibleCapturedAt</c>
     /// — epoch ms in the past, +24h future window — silently dropped every dispatch key and

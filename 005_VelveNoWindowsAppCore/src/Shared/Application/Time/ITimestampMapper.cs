@@ -1,7 +1,7 @@
 namespace VelveNo.WindowsApp.Core.Shared.Application.Time;
 
 /// <summary>
-/// Converts L3 ticks (100ns, session-relative monotonic) into a media pipeline's
+/// Converts ticks (100ns, session-relative monotonic) into a media pipeline's
 /// integer time base.
 ///
 /// This is the ONLY thing allowed to produce MF_SAMPLE_TIME. Using a float PTS

@@ -1,8 +1,8 @@
 namespace VelveNo.WindowsApp.Core.Shared.Domain.Identity;
 
 /// <summary>
-/// How a match ended, as classified by the lifecycle scope's cause mapping
-/// (eval §12 Contract B). Public and game-neutral so the IPC-side
+/// How a match ended, as classified by the lifecycle scope's cause mapping.
+/// Public and game-neutral so the IPC-side
 /// <c>LifecycleStateEvent</c> and the agent's persisted-match records share
 /// one vocabulary with the producers.
 /// </summary>
