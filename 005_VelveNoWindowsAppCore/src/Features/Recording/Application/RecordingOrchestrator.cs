@@ -281,7 +281,7 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
 
         // A second start for the same session returns the existing recording with Started = false
         // and publishes nothing. This check is not atomic with the later TryAdd, so two starts can
-        // still race past it; the TryAdd at line 611 settles that race.
+        // still race past it; the _bySession.TryAdd further down settles that race.
         if (_bySession.TryGetValue(sessionId, out var existing))
         {
             _logger.LogWarning(
@@ -437,7 +437,7 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
             "[RecordingOrchestrator] GameSpecificInputMethods dictionary has {Count} entries",
             recConfigResult.Config.GameSpecificInputMethods?.Count ?? 0);
 
-        // These entries are logged only; the selection itself happens at line 420.
+        // These entries are logged only; the selection itself happens in the gameInputMethod lookup below.
         if (recConfigResult.Config.GameSpecificInputMethods != null &&
             recConfigResult.Config.GameSpecificInputMethods.Any())
         {
@@ -657,8 +657,8 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
                 Fps: runtimeOptions.Fps);
 
             // The recording is added to _byRecording before _bySession. For a short time, status
-            // queries by id can see a recording that a losing concurrent start removes again at
-            // line 616.
+            // queries by id can see a recording that a losing concurrent start removes again when
+            // its _bySession.TryAdd fails.
             _byRecording[recordingId] = active;
 
             // Enforce single active recording per session invariant
@@ -675,10 +675,10 @@ public sealed class RecordingOrchestrator : IRecordingOrchestrator, IAsyncDispos
                 // Hand back the winning start's recording when it is still active, so the
                 // caller holds an id a later stop will match. The winner already emitted the
                 // Started event, so this branch adds none.
-                if (_bySession.TryGetValue(sessionId, out var conjurer))
+                if (_bySession.TryGetValue(sessionId, out var winner))
                 {
                     return new RecordingStartResult(
-                        conjurer.Id, false, conjurer.TempPath, conjurer.FinalPath);
+                        winner.Id, false, winner.TempPath, winner.FinalPath);
                 }
 
                 _logger.LogWarning(

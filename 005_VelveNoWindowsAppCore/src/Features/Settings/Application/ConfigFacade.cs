@@ -155,9 +155,9 @@ public sealed class ConfigFacade : IConfigFacade, IDisposable
         var clampedFields = new List<string>();
 
         // No caps for input currently, but track clamped fields if any
-        var record = recording.RecordControllerInput;
-        var excludeOwnApp = recording.RecordKeyboardMouseInput;
-        return new EffectiveInputConfig(excludeOwnApp, excludeOwnApp, record, clampedFields.ToArray());
+        var recordController = recording.RecordControllerInput;
+        var recordKeyboardMouse = recording.RecordKeyboardMouseInput;
+        return new EffectiveInputConfig(recordKeyboardMouse, recordKeyboardMouse, recordController, clampedFields.ToArray());
     }
 
     public async Task<EffectiveAudioConfig> GetAudioConfigAsync(CancellationToken cancellationToken = default)
@@ -179,9 +179,9 @@ public sealed class ConfigFacade : IConfigFacade, IDisposable
             clampedFields.Add("recording.microphoneEnabled");
         }
 
-        var micDeviceId = 20000;
+        var bitrate = 20000;
 
-        return new EffectiveAudioConfig(includeMic, recording.RecordAudio, micDeviceId, clampedFields.ToArray());
+        return new EffectiveAudioConfig(includeMic, recording.RecordAudio, bitrate, clampedFields.ToArray());
     }
 
     public async Task<EffectiveStorageConfig> GetStorageConfigAsync(CancellationToken cancellationToken = default)

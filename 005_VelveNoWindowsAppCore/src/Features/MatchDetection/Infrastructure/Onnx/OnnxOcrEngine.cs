@@ -119,9 +119,9 @@ public sealed class OnnxOcrEngine : IDisposable
 
         OnnxOcrResultRegion? Read(int i)
         {
-            if (reads.TryGetValue(i, out OnnxOcrResultRegion? crowd))
+            if (reads.TryGetValue(i, out OnnxOcrResultRegion? cached))
             {
-                return crowd;
+                return cached;
             }
 
             using Mat crop = AllowRotateDetection ? GetRotateCropImage(src, boxes[i].Rect) : GetAxisAlignedCrop(src, boxes[i].Rect);
