@@ -394,8 +394,7 @@ public sealed class OcrFrameConsumer : IDisposable
 
         // Dispose pipeline (may wait for in-flight tasks)
         _sampler?.Dispose();
-        var pipelineDisposal = _pipeline?.DisposeAsync() ?? ValueTask.CompletedTask;
-        await pipelineDisposal;
+        await (_pipeline?.DisposeAsync() ?? ValueTask.CompletedTask);
 
         _aggregator?.Dispose();
         _inference?.Dispose();

@@ -1202,7 +1202,7 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
         {
             // Callers always increment the error count first, so this is at least 1 and the
             // exponent is never negative.
-            var backoffMultiplier = Math.Min(_consecutiveErrors, 10);
+            var backoffMultiplier = Math.Min(_consecutiveErrors, MaxConsecutiveErrorsForBackoff);
             var baseBackoff = Math.Min(
                 _options.InitialBackoffMs * Math.Pow(2, (double)backoffMultiplier - 1),
                 _options.MaxBackoffMs);

@@ -1443,7 +1443,7 @@ public sealed class MatchSessionSaga
                 var padded = new byte[originalFirstLineBytesLength];
                 newFirstLineBytes.CopyTo(padded, 0);
                 // Pad with spaces before the newline to maintain exact offsets
-                padded.AsSpan((int)(newFirstLineBytes.Length), (int)originalFirstLineBytesLength - 1 - newFirstLineBytes.Length).Fill((byte)' ');
+                padded.AsSpan(newFirstLineBytes.Length, (int)originalFirstLineBytesLength - 1 - newFirstLineBytes.Length).Fill((byte)' ');
                 padded[^1] = (byte)'\n';
                 newFirstLineBytes = padded;
             }
@@ -1793,7 +1793,7 @@ public sealed class MatchSessionSaga
     }
 
     /// <summary>
-    /// F20: sets <c>game_language</c> on the recorder manifest. Readers looking
+    /// Sets <c>game_language</c> on the recorder manifest. Readers looking
     /// for an absent key treat it as "unlabeled", so the addition stays additive.
     /// </summary>
     private async Task SetManifestGameLanguageAsync(

@@ -595,13 +595,12 @@ public sealed class GameMonitorWorker : IStartupParticipant
         try
         {
             var lifetimeToken = tracked2.LifetimeToken;
-            var h = await _sessionOrchestrator.StartAsync(
+            handle = await _sessionOrchestrator.StartAsync(
                 tracked2.Definition.GameName ?? "Unknown",
                 tracked2.Hwnd!.Value,
                 StartMode.Automatic,
                 lifetimeToken);
 
-            handle = h;
             var sessionHandle = handle;
             if (sessionHandle is null)
             {

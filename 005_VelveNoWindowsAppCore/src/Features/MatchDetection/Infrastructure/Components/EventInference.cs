@@ -86,9 +86,8 @@ public sealed class EventInference : IEventInference, IDisposable
             // receives a null id.
             var roiSetId = metadata?.GetValueOrDefault("RoiSetCanonicalId")
                            ?? metadata?.GetValueOrDefault("RoiSetId");
-            var topicEventsPublished =
+            eventsPublished +=
                 await _strategy.PublishSemanticEventsAsync(sessionId, results, phase, roiSetId, ct);
-            eventsPublished += topicEventsPublished;
         }
 
         return eventsPublished;

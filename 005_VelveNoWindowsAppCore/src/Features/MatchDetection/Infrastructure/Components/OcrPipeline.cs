@@ -227,8 +227,7 @@ public sealed class OcrPipeline : IOcrPipeline, IAsyncDisposable
                     var reuse = new Dictionary<string, OcrRegionResult>();
                     if (reused is not null)
                     {
-                        var regionId1 = region.Id;
-                        reuse[regionId1] = reused;
+                        reuse[region.Id] = reused;
                     }
 
                     // A reused region finishes synchronously with zero timings, so it never shows

@@ -279,9 +279,7 @@ public sealed class PolicyBasedDetectionStrategy : IPolicyDetectionStrategy, IDi
             return OcrRegionPlan.Empty;
         }
 
-        var plan = roiSet.ToRegionPlan();
-
-        return plan;
+        return roiSet.ToRegionPlan();
     }
     
     #region Semantic Event Evaluation

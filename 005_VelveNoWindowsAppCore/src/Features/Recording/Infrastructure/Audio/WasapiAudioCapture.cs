@@ -77,7 +77,7 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
     private const int TargetChannels = 2;
     private const int BytesPerSample = 2;
 
-    private readonly long[] _latencyRing = new long[256];
+    private readonly long[] _latencyRing = new long[LatencyRingSize];
 
     private const int LatencyRingSize = 256;
     private int _latencyRingIndex;
@@ -653,7 +653,7 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
         var silenceThreshold100ns = TimeUnits.Ms100ns(120); // Inject silence after 120ms without data
         var lastWriteTime100ns = _clock.MonotonicTimestamp100ns;
 
-        // Ticket 5: Fixed cadence pacing loop with drift compensation
+        // Fixed cadence pacing loop with drift compensation
         var pacingWatch = Stopwatch.StartNew();
         var nextDeadlineTicks = pacingWatch.ElapsedTicks;
         // 20ms period expressed in Stopwatch ticks
@@ -682,7 +682,7 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
 
             while (!ct.IsCancellationRequested)
             {
-                // Ticket 2: Volatile read for pipe snapshot - prevents caching stale pipe reference
+                // Volatile read for pipe snapshot - prevents caching stale pipe reference
                 var pipeRef = Volatile.Read(ref _audioPipe);
                 if (pipeRef == null)
                 {
@@ -717,11 +717,10 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
                 {
                     // Real-time batching: drain up to 4 packets when backlogged
                     var wroteThisFrame = false;
-                    ValueTask<bool> valueTask = _packetChannel.Reader.WaitToReadAsync(ct);
                     // WaitToReadAsync waits for a packet. It returns false once the writer has
                     // completed and the channel is empty, and the code then goes to the silence
                     // branch.
-                    if (await valueTask && _packetChannel.Reader.TryRead(out var packet))
+                    if (await _packetChannel.Reader.WaitToReadAsync(ct) && _packetChannel.Reader.TryRead(out var packet))
                     {
                         packetBuffer = packet.Buffer;
                         _writeLatencyWatch.Restart();
@@ -901,7 +900,7 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
                         lastWriteTime100ns = _clock.MonotonicTimestamp100ns;
                     }
 
-                    // Ticket 5: Advance deadline and compute drift
+                    // Advance deadline and compute drift
                     frameIndex++;
                     nextDeadlineTicks += ticksPerPeriod;
 
@@ -981,14 +980,14 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
                     await Task.Delay(50, ct);
                     continue;
                 }
-                catch (ObjectDisposedException odisposed)
+                catch (ObjectDisposedException disposedEx)
                 {
                     if (packetBuffer != null) ArrayPool<byte>.Shared.Return(packetBuffer);
 
                     if (_stopping)
-                        _logger.LogDebug(odisposed, "Pipe disposed during shutdown (expected)");
+                        _logger.LogDebug(disposedEx, "Pipe disposed during shutdown (expected)");
                     else
-                        _logger.LogWarning(odisposed, "Pipe disposed during write (encoder stopped/rotated)");
+                        _logger.LogWarning(disposedEx, "Pipe disposed during write (encoder stopped/rotated)");
 
                     // Only null _audioPipe if it still points to the disposed stream
                     lock (_pipeLock)
