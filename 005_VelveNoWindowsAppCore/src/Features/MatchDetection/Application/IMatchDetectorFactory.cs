@@ -7,7 +7,7 @@ namespace VelveNo.WindowsApp.Core.Features.MatchDetection.Application;
 /// late-binding the current engine + registry instances from the native host at creation time.
 ///
 /// <para>
-/// Late-binding per Session is required for hot-swap (FR-004): creating the detector once at host
+/// Late-binding per Session is required for hot-swap: creating the detector once at host
 /// startup would keep it bound to the startup engine for the entire app lifetime and silently no-op
 /// every subsequent OCR request after SwapGameAsync replaced the engine.
 /// </para>

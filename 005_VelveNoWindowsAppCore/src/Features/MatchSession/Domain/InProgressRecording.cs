@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace VelveNo.WindowsApp.Core.Features.MatchSession.Domain;
 
 /// <summary>
-/// WO-16: local-only checkpoint describing a timeline recording that was started but not
+/// Local-only checkpoint describing a timeline recording that was started but not
 /// yet finished. Survives Track process crashes — the matching <see cref="Ports.FinalizationJournalRow"/> +
 /// this checkpoint together let the next startup finalise (Added/Failed) or park
 /// (Running/NeedsOperator) the abandoned bundle. Stored as a JSON sidecar file at

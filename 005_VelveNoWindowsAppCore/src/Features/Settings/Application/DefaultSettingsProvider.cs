@@ -7,7 +7,6 @@ namespace VelveNo.WindowsApp.Core.Features.Settings.Application;
 
 /// <summary>
 /// Default settings provider that creates baseline settings for first-run initialization
-/// Implements GAP-6 requirement for default settings creation
 /// </summary>
 public sealed class DefaultSettingsProvider : IDefaultSettingsProvider
 {
@@ -54,7 +53,7 @@ public sealed class DefaultSettingsProvider : IDefaultSettingsProvider
             GameSpecificAudioDevices = new Dictionary<string, string>(),
             MicrophoneEnabled = false,
             MicrophoneDevice = "default",
-            RecordControllerInput = true,  // GAP-12: Enabled by default
+            RecordControllerInput = true,  // Enabled by default
             RecordKeyboardMouseInput = true
         };
     }

@@ -113,7 +113,7 @@ public sealed class EffectiveSettingsProvider : IEffectiveSettingsProvider
             _logger.LogInformation("Disabled auto-delete (space pressure) due to entitlement cap");
         }
 
-        // CR-001b: deleteAfterSync is gated alongside autoDelete since it also
+        // deleteAfterSync is gated alongside autoDelete since it also
         // frees up local disk after cloud sync and uses the same gating logic
         if (user.Storage.DeleteAfterSync && !caps.AllowAutoDelete)
         {

@@ -3,7 +3,7 @@ namespace VelveNo.WindowsApp.Core.Features.Settings.Infrastructure;
 /// <summary>
 /// Centralizes "is this a valid settings path?" so a single source of truth
 /// guards every settings code path — load, save, JSON import, and UI bind.
-/// Phase 2.4 introduced this in response to drift between the
+/// It was introduced in response to drift between the
 /// <c>SettingsViewModel</c> hardcoded switch and the <c>VelveNoAppSettings</c>
 /// POCOs, which let settings round-trips silently lose values for any
 /// uncovered path.

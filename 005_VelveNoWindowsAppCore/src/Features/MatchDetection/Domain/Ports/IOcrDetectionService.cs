@@ -58,7 +58,7 @@ public sealed record OcrErrorInfo(
 /// <param name="Regions">The OCR windows to capture (ordered; text order = pixel order).</param>
 public sealed record OcrRegionPlan(string RoiSetId, IReadOnlyList<OcrRegion> Regions)
 {
-    /// <summary>Canonical-catalog identity (TEMP-2025-12-16-001 schema-v1 provenance).</summary>
+    /// <summary>Canonical-catalog identity (schema-v1 provenance).</summary>
     public string CanonicalId { get; init; } = RoiSetId;
 
     /// <summary>Gates the plan applies to.</summary>
@@ -70,7 +70,7 @@ public sealed record OcrRegionPlan(string RoiSetId, IReadOnlyList<OcrRegion> Reg
 
 /// <summary>
 /// Emitted when the effective sampling rate drops below the target for a sustained interval (distinguishable
-/// from a natural encounter gap). Written to the event log and wired to the §14 Host-Health overlay.
+/// from a natural encounter gap). Written to the event log and wired to the Host-Health overlay.
 /// </summary>
 /// <param name="IncidentId">Degradation incident id (mintable post-exit).</param>
 /// <param name="SessionId">Session id.</param>

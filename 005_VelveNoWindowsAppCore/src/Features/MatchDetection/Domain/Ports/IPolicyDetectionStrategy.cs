@@ -47,7 +47,7 @@ public interface IPolicyDetectionStrategy : IDisposable
     /// <summary>Policy-driven publish path: emits matched catalog ids as IPC events.</summary>
     Task<int> PublishSemanticEventsAsync(GameSessionId sessionId, OcrTextResults results, GamePhase phase, string roiSetId = null, CancellationToken ct = default);
 
-    /// <summary>Per-game strategy metadata for <c>GET /strategies</c> (stratum 2 — never touches the §2.2 record).</summary>
+    /// <summary>Per-game strategy metadata for <c>GET /strategies</c> (stratum 2 — never touches the record).</summary>
     IReadOnlyDictionary<string, string> GetPolicyMetadata();
 
     /// <summary>Whether the policy is frozen.</summary>
@@ -57,9 +57,9 @@ public interface IPolicyDetectionStrategy : IDisposable
     /// Policy-driven match SCOPING: whether the normalized OCR <c>text</c> matches the <c>catalog_ref</c>
     /// (external <see cref="System.Text.Json.JsonElement"/>, pattern-reuse retained). Resolves the named
     /// OCR_Catalogs section from the FROZEN policy bundle, matches text against catalog NEEDLES (EXACT contains
-    /// or fuzzy ≥ threshold — NEVER parsed as JSON: the §3.1 self-reference bug class), optionally restricted
+    /// or fuzzy ≥ threshold — NEVER parsed as JSON), optionally restricted
     /// to <paramref name="allowedIds"/> (TargetStatKeys — the catalog↔adjudication binding). Catalog id STRINGS
-    /// are scoping control vocabulary, never compared against the §2.2 record vocabularies. Strategies WITHOUT
+    /// are scoping control vocabulary, never compared against the record vocabularies. Strategies WITHOUT
     /// a loaded policy (the policy-less BAR decoder) return true (the catalog is inert — no scoping).
     /// </summary>
     bool MatchesCatalog(string text, string catalogRef, int fuzzyThreshold, IReadOnlySet<string> allowedIds = null) => true;

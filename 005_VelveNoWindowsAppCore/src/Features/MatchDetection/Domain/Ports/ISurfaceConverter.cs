@@ -38,14 +38,14 @@ public interface ISurfaceConverter : IDisposable
         CancellationToken ct = default);
 
     /// <summary>
-    /// Batch converts multiple surfaces (Arc-B3 performance optimization).
+    /// Batch converts multiple surfaces (performance optimization).
     /// </summary>
     ValueTask<IReadOnlyList<OcrSnapshot>> ConvertBatchAsync(
         IReadOnlyList<(IDirect3DSurface Surface, string? RoiSetId, IReadOnlyList<OcrRegion> Regions, long Timestamp100ns)> batch,
         CancellationToken ct = default);
 
     /// <summary>
-    /// Extracts ROI tiles without running OCR (Arc-B3 lazy OCR optimization).
+    /// Extracts ROI tiles without running OCR (lazy OCR optimization).
     /// </summary>
     ValueTask<IReadOnlyList<RoiSnapshot>> ExtractRoisAsync(
         IDirect3DSurface surface,
@@ -60,7 +60,7 @@ public interface ISurfaceConverter : IDisposable
     int RecommendedMaxConcurrency { get; }
 
     /// <summary>
-    /// Gets performance metrics for monitoring (Arc-B3).
+    /// Gets performance metrics for monitoring.
     /// </summary>
     SurfaceConverterMetrics GetMetrics();
 
@@ -175,7 +175,7 @@ public sealed record OcrSnapshot : IDisposable
     }
 
     /// <summary>
-    /// Creates a snapshot from an IMemoryOwner (Arc-B3 memory optimization).
+    /// Creates a snapshot from an IMemoryOwner (memory optimization).
     /// </summary>
     public static OcrSnapshot FromMemory(
         IMemoryOwner<byte> owner,

@@ -1,8 +1,8 @@
 namespace VelveNo.WindowsApp.Core.Features.MatchSession.Domain.Ports;
 
 /// <summary>
-/// WO-5: row shape for the local-only finalization attempt journal (WO-9 writes,
-/// WO-16 resumes on startup). RecordingJson holds the serialized <c>InProgressRecording</c>
+/// Row shape for the local-only finalization attempt journal (written during finalization,
+/// resumed on startup). RecordingJson holds the serialized <c>InProgressRecording</c>
 /// checkpoint that survives Track process crashes, so the resume logic can finalise
 /// abandoned bundles from scratch. OwnerLocalUserId keeps attempt ownership scoped to the
 /// local user, so a shared PC never runs or resumes another user's recordings.

@@ -171,10 +171,10 @@ internal sealed class AudioTimelineAssembler
         var residual = expected - FramesWritten;
         var magnitude = Math.Abs(residual);
 
-        // STRUCTURAL gaps segment the stream and are NEVER slewed: run #65 proved that
+        // STRUCTURAL gaps segment the stream and are NEVER slewed: a test run showed that
         // stretching one of these (the cull stop exchange) flings the mic timing ~7 s into
         // orbit. A flagged discontinuity gets full injection first. TimestampErrorPackets are
-        // excluded by the early return — run #66's degeneration came from placing exactly
+        // excluded by the early return — a run degenerated from placing exactly
         // those against a wild clock.
         if (discontinuity && residual != 0) DiscontinuityResyncs++;
 

@@ -164,7 +164,7 @@ internal sealed class HardwareQpcCapture : IDisposable
 
                     if (!silent && tsError)
                     {
-                        // Run #41 produced a fresh anchor at +21s AFTER a 709ms hands-on
+                        // One run produced a fresh anchor at +21s AFTER a 709ms hands-on
                         // audible burst: the device reported a corrupt QPC on its first
                         // packet, and the whole timeline was anchored there. Breaking
                         // out poisoned the session (~20s lost). Keep watching — the next
@@ -232,7 +232,7 @@ internal sealed class HardwareQpcCapture : IDisposable
 
         // Only the thread may dispose the wait handle it is blocked on — joining here is
         // not a formality: set-then-dispose raced and surfaced as a synchronous throw out
-        // of RecordingSession.StartAsync (run #39 failure log).
+        // of RecordingSession.StartAsync.
         var thread = _captureThread;
         // Joining from the capture thread itself would deadlock, so that case is skipped. The wait
         // is capped at 2 seconds.
