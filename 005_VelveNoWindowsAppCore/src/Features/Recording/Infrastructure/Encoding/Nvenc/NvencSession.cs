@@ -245,10 +245,10 @@ internal sealed class NvencSession : IDisposable
     {
         if (_session != 0) throw new InvalidOperationException("The NVENC session is already open");
         // The whole session struct is created per call and disposed after the open.
-        using var open = NvEncStruct.Create(1552, 1895890956u);
-        open.Set(4, 0);                 // deviceType: DirectX
-        open.Set(8, d3d11Device);       // device
-        open.Set(24, 16777228u);        // apiVersion
+        using var open = NvEncStruct.Create(NvEncLayout.NV_ENC_OPEN_ENCODE_SESSION_EX_PARAMS.Size, NvEncLayout.Versions.NV_ENC_OPEN_ENCODE_SESSION_EX_PARAMS_VER);
+        open.Set(NvEncLayout.NV_ENC_OPEN_ENCODE_SESSION_EX_PARAMS.deviceType, 0);                 // deviceType: DirectX
+        open.Set(NvEncLayout.NV_ENC_OPEN_ENCODE_SESSION_EX_PARAMS.device, d3d11Device);       // device
+        open.Set(NvEncLayout.NV_ENC_OPEN_ENCODE_SESSION_EX_PARAMS.apiVersion, NvEncLayout.Versions.NVENCAPI_VERSION);        // apiVersion
         NvEncStatus st = _api.OpenEncodeSessionEx(open.Pointer, out nint session);
         // No error string here: GetLastErrorString needs a session, and this one never opened.
         if (st != NvEncStatus.NV_ENC_SUCCESS) throw new NvEncException("NvEncOpenEncodeSessionEx", st, null);
@@ -293,17 +293,17 @@ internal sealed class NvencSession : IDisposable
         // A NV12 frame is width*height for luma and half that again for chroma; times two as margin.
         _maxPlausibleBitstreamBytes = (uint)Math.Max(settings.BitstreamBufferBytes, (long)settings.Width * settings.Height * 3);
 
-        _config = new NvEncStruct(3584);
-        _init = new NvEncStruct(1808);
-        using (var presetConfig = NvEncStruct.Create(5128, 4043571212u))
+        _config = new NvEncStruct(NvEncLayout.NV_ENC_CONFIG.Size);
+        _init = new NvEncStruct(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.Size);
+        using (var presetConfig = NvEncStruct.Create(NvEncLayout.NV_ENC_PRESET_CONFIG.Size, NvEncLayout.Versions.NV_ENC_PRESET_CONFIG_VER))
         {
             // The preset result is copied from offset 8, where the inner config begins, into the
             // 3584-byte config.
-            presetConfig.Set(8, 4043833356u);   // the preset config's inner struct version
+            presetConfig.Set(NvEncLayout.NV_ENC_PRESET_CONFIG.presetCfg, NvEncLayout.Versions.NV_ENC_CONFIG_VER);   // the preset config's inner struct version
             Check("NvEncGetEncodePresetConfigEx", _api.GetEncodePresetConfigEx(_session, settings.CodecGuid, settings.PresetGuid, settings.Tuning, presetConfig.Pointer));
             // Must come before Apply, which edits the preset values rather than starting from
             // zeros.
-            presetConfig.AsSpan().Slice(8, 3584).CopyTo(_config.AsSpan());
+            presetConfig.AsSpan().Slice(NvEncLayout.NV_ENC_PRESET_CONFIG.presetCfg, NvEncLayout.NV_ENC_CONFIG.Size).CopyTo(_config.AsSpan());
         }
 
         // The encoder is initialized only after the settings are applied to both structs.
@@ -315,24 +315,24 @@ internal sealed class NvencSession : IDisposable
         // is never handed a buffer that still holds a frame that has not been read out.
         int buffers = settings.BitstreamBufferCount;
         _bitstreamBuffers = new nint[buffers];
-        using (var create = NvEncStruct.Create(776, 1895890956u))
+        using (var create = NvEncStruct.Create(NvEncLayout.NV_ENC_CREATE_BITSTREAM_BUFFER.Size, NvEncLayout.Versions.NV_ENC_CREATE_BITSTREAM_BUFFER_VER))
         {
             for (int i = 0; i < buffers; i++)
             {
                 // Reset on every pass so no output from the previous buffer remains in the struct.
-                create.Clear(1895890956u);
-                create.Set(4, (uint)settings.BitstreamBufferBytes);   // size
-                create.Set(8, 0);                                      // memoryHeap
+                create.Clear(NvEncLayout.Versions.NV_ENC_CREATE_BITSTREAM_BUFFER_VER);
+                create.Set(NvEncLayout.NV_ENC_CREATE_BITSTREAM_BUFFER.size, (uint)settings.BitstreamBufferBytes);   // size
+                create.Set(NvEncLayout.NV_ENC_CREATE_BITSTREAM_BUFFER.memoryHeap, 0);                                      // memoryHeap
                 Check("NvEncCreateBitstreamBuffer", _api.CreateBitstreamBuffer(_session, create.Pointer));
-                _bitstreamBuffers[i] = create.Get<nint>(16);           // bitstreamBuffer
+                _bitstreamBuffers[i] = create.Get<nint>(NvEncLayout.NV_ENC_CREATE_BITSTREAM_BUFFER.bitstreamBuffer);           // bitstreamBuffer
                 // Every created buffer starts free; Recycle is the only path that returns one.
                 _freeBitstreams.Enqueue(_bitstreamBuffers[i]);
             }
         }
 
-        _picParams = new NvEncStruct(3360);
-        _mapParams = new NvEncStruct(1544);
-        _lockParams = new NvEncStruct(1552);
+        _picParams = new NvEncStruct(NvEncLayout.NV_ENC_PIC_PARAMS.Size);
+        _mapParams = new NvEncStruct(NvEncLayout.NV_ENC_MAP_INPUT_RESOURCE.Size);
+        _lockParams = new NvEncStruct(NvEncLayout.NV_ENC_LOCK_BITSTREAM.Size);
     }
 
     /// <summary>
@@ -357,20 +357,20 @@ internal sealed class NvencSession : IDisposable
         _slotRefs = new int[nv12Textures.Length];
         _slotMapped = new nint[nv12Textures.Length];
         _slotMapUsers = new int[nv12Textures.Length];
-        using var reg = NvEncStruct.Create(1536, 1896087564u);
+        using var reg = NvEncStruct.Create(NvEncLayout.NV_ENC_REGISTER_RESOURCE.Size, NvEncLayout.Versions.NV_ENC_REGISTER_RESOURCE_VER);
         for (int i = 0; i < nv12Textures.Length; i++)
         {
-            reg.Clear(1896087564u);
-            reg.Set(4, 0);                          // resourceType: DirectX
-            reg.Set(8, (uint)settings.Width);       // width
-            reg.Set(12, (uint)settings.Height);     // height
-            reg.Set(16, 0u);                        // pitch
-            reg.Set(20, 0u);                        // subResourceIndex
-            reg.Set(24, nv12Textures[i]);           // resourceToRegister
-            reg.Set(40, 1);                         // bufferFormat: NV12
-            reg.Set(44, 0);                         // bufferUsage: input image
+            reg.Clear(NvEncLayout.Versions.NV_ENC_REGISTER_RESOURCE_VER);
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.resourceType, 0);                          // resourceType: DirectX
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.width, (uint)settings.Width);       // width
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.height, (uint)settings.Height);     // height
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.pitch, 0u);                        // pitch
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.subResourceIndex, 0u);                        // subResourceIndex
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.resourceToRegister, nv12Textures[i]);           // resourceToRegister
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.bufferFormat, 1);                         // bufferFormat: NV12
+            reg.Set(NvEncLayout.NV_ENC_REGISTER_RESOURCE.bufferUsage, 0);                         // bufferUsage: input image
             Check("NvEncRegisterResource", _api.RegisterResource(_session, reg.Pointer));
-            registered[i] = reg.Get<nint>(32);      // registeredResource
+            registered[i] = reg.Get<nint>(NvEncLayout.NV_ENC_REGISTER_RESOURCE.registeredResource);      // registeredResource
             // A slot becomes acquirable only after its registration has succeeded.
             _freeSlots.Enqueue(i);
         }
@@ -463,8 +463,8 @@ internal sealed class NvencSession : IDisposable
         if (_slotMapUsers[slot] == 0)
         {
             var map = _mapParams;
-            map.Clear(1896087564u);
-            map.Set(16, _registered[slot]);         // registeredResource
+            map.Clear(NvEncLayout.Versions.NV_ENC_MAP_INPUT_RESOURCE_VER);
+            map.Set(NvEncLayout.NV_ENC_MAP_INPUT_RESOURCE.registeredResource, _registered[slot]);         // registeredResource
             using (Guard(DeviceLockSite.Map)) st = _api.MapInputResource(_session, map.Pointer);
             if (st != NvEncStatus.NV_ENC_SUCCESS)
             {
@@ -473,7 +473,7 @@ internal sealed class NvencSession : IDisposable
                 RaiseFault("NvEncMapInputResource", st);
                 return NvencSubmitResult.Faulted;
             }
-            _slotMapped[slot] = map.Get<nint>(24);  // mappedResource
+            _slotMapped[slot] = map.Get<nint>(NvEncLayout.NV_ENC_MAP_INPUT_RESOURCE.mappedResource);  // mappedResource
         }
         // Counted even if the encode below fails: the picture is still queued, so Recycle later
         // balances it.
@@ -485,20 +485,20 @@ internal sealed class NvencSession : IDisposable
 
         var settings = _settings!;
         var pic = _picParams;
-        pic.Clear(4043702284u);
-        pic.Set(4, (uint)settings.Width);           // inputWidth
-        pic.Set(8, (uint)settings.Height);          // inputHeight
-        pic.Set(12, 0u);                            // inputPitch
-        pic.Set(16, 0u);                            // encodePicFlags
+        pic.Clear(NvEncLayout.Versions.NV_ENC_PIC_PARAMS_VER);
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.inputWidth, (uint)settings.Width);           // inputWidth
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.inputHeight, (uint)settings.Height);          // inputHeight
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.inputPitch, 0u);                            // inputPitch
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.encodePicFlags, 0u);                            // encodePicFlags
         // The frame index is cast to 32 bits; the 64-bit timestamp keeps the full count.
-        pic.Set(20, (uint)frameIndex);              // frameIdx
-        pic.Set(24, (ulong)frameIndex);             // inputTimeStamp
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.frameIdx, (uint)frameIndex);              // frameIdx
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.inputTimeStamp, (ulong)frameIndex);             // inputTimeStamp
         // Durations come from the frame rate: one tick per frame.
-        pic.Set(32, 1ul);                           // inputDuration
-        pic.Set(40, mapped);                        // inputBuffer
-        pic.Set(48, bitstream);                     // outputBitstream
-        pic.Set(64, 1);                             // bufferFmt: NV12
-        pic.Set(68, 1);                             // pictureStruct: frame
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.inputDuration, 1ul);                           // inputDuration
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.inputBuffer, mapped);                        // inputBuffer
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.outputBitstream, bitstream);                     // outputBitstream
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.bufferFmt, 1);                             // bufferFmt: NV12
+        pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.pictureStruct, 1);                             // pictureStruct: frame
 
         using (Guard(DeviceLockSite.Encode)) st = _api.EncodePicture(_session, pic.Pointer);
 
@@ -542,9 +542,9 @@ internal sealed class NvencSession : IDisposable
         if (_fault == null)
         {
             var pic = _picParams;
-            pic.Clear(4043702284u);
+            pic.Clear(NvEncLayout.Versions.NV_ENC_PIC_PARAMS_VER);
             // Only the flag is set; the rest of the struct is zeroed by Clear.
-            pic.Set(16, 8u);                        // encodePicFlags: EOS
+            pic.Set(NvEncLayout.NV_ENC_PIC_PARAMS.encodePicFlags, 8u);                        // encodePicFlags: EOS
             NvEncStatus st = _api.EncodePicture(_session, pic.Pointer);
             if (st == NvEncStatus.NV_ENC_SUCCESS)
                 _output.Flush();
@@ -571,8 +571,8 @@ internal sealed class NvencSession : IDisposable
             // Faulted: no device calls, only return the slot and buffer.
             if (_fault != null) { Recycle(done); continue; }
 
-            lockParams.Clear(4043374604u);
-            lockParams.Set(8, done.Bitstream);      // outputBitstream
+            lockParams.Clear(NvEncLayout.Versions.NV_ENC_LOCK_BITSTREAM_VER);
+            lockParams.Set(NvEncLayout.NV_ENC_LOCK_BITSTREAM.outputBitstream, done.Bitstream);      // outputBitstream
             lockParams.SetBits(NvEncLayout.NV_ENC_LOCK_BITSTREAM.doNotWait, 0u);
             long waitStart = Stopwatch.GetTimestamp();
             // Blocks until this bitstream is complete, so the wait time is encode time still
@@ -591,9 +591,9 @@ internal sealed class NvencSession : IDisposable
                 continue;
             }
 
-            uint size = lockParams.Get<uint>(36);       // bitstreamSizeInBytes
-            nint ptr = lockParams.Get<nint>(56);        // bitstreamBufferPtr
-            ulong timeStamp = lockParams.Get<ulong>(40); // outputTimeStamp
+            uint size = lockParams.Get<uint>(NvEncLayout.NV_ENC_LOCK_BITSTREAM.bitstreamSizeInBytes);       // bitstreamSizeInBytes
+            nint ptr = lockParams.Get<nint>(NvEncLayout.NV_ENC_LOCK_BITSTREAM.bitstreamBufferPtr);        // bitstreamBufferPtr
+            ulong timeStamp = lockParams.Get<ulong>(NvEncLayout.NV_ENC_LOCK_BITSTREAM.outputTimeStamp); // outputTimeStamp
             // The ceiling is from the frame's own size (computed in Configure).
             if (size > _maxPlausibleBitstreamBytes)
                 RaiseFault("NvEncLockBitstream", new InvalidOperationException($"bitstreamSizeInBytes {size} exceeds the plausible ceiling {_maxPlausibleBitstreamBytes}"));

@@ -119,41 +119,41 @@ internal static class NvencSessionConfig
     {
         // The sizes are the blob sizes this layout expects; any other size means the offsets below
         // would land in the wrong fields.
-        if (config.Size != 3584)
+        if (config.Size != NvEncLayout.NV_ENC_CONFIG.Size)
             throw new ArgumentException("config must be an NV_ENC_CONFIG", nameof(config));
         // Checked before any write, so a wrong blob is never partly filled.
-        if (init.Size != 1808)
+        if (init.Size != NvEncLayout.NV_ENC_INITIALIZE_PARAMS.Size)
             throw new ArgumentException("init must be an NV_ENC_INITIALIZE_PARAMS", nameof(init));
 
         // ─── NV_ENC_CONFIG ──────────────────────────────────────────────────────────────────
-        config.Set(0, 0xF108000Cu);                 // version
+        config.Set(NvEncLayout.NV_ENC_CONFIG.version, NvEncLayout.Versions.NV_ENC_CONFIG_VER);                 // version
         // A GUID takes 16 bytes, so the next field starts at offset 20.
-        config.SetGuid(4, s.ProfileGuid);           // profileGUID
-        config.Set(20, (uint)s.GopLength);          // gopLength
+        config.SetGuid(NvEncLayout.NV_ENC_CONFIG.profileGUID, s.ProfileGuid);           // profileGUID
+        config.Set(NvEncLayout.NV_ENC_CONFIG.gopLength, (uint)s.GopLength);          // gopLength
         // frameIntervalP counts the P frame plus the B-frames before it: 2 B-frames give 3.
-        config.Set(24, s.BFrames + 1);              // frameIntervalP
-        config.Set(32, 1);                          // frameFieldMode = FRAME
-        config.Set(36, 3);                          // mvPrecision = QUARTER_PEL
+        config.Set(NvEncLayout.NV_ENC_CONFIG.frameIntervalP, s.BFrames + 1);              // frameIntervalP
+        config.Set(NvEncLayout.NV_ENC_CONFIG.frameFieldMode, 1);                          // frameFieldMode = FRAME
+        config.Set(NvEncLayout.NV_ENC_CONFIG.mvPrecision, 3);                          // mvPrecision = QUARTER_PEL
 
         // ─── NV_ENC_RC_PARAMS (offset 40) ───────────────────────────────────────────────────
         // VBR with a target quality and a MaxBitRate cap: quality follows the CQ value, and the
         // rate is an output bounded by the cap.
-        const int rc = 40;
+        const int rc = NvEncLayout.NV_ENC_CONFIG.rcParams;
         // The nested struct carries its own version word, separate from the outer one.
-        config.Set(rc, 0x7101000Cu);                            // version
-        config.Set(rc + 4, 1);                                  // rateControlMode = VBR
-        config.Set(rc + 20, 0u);                                // averageBitRate
+        config.Set(rc, NvEncLayout.Versions.NV_ENC_RC_PARAMS_VER);                            // version
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.rateControlMode, 1);                                  // rateControlMode = VBR
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.averageBitRate, 0u);                                // averageBitRate
         // Kbps times 1000 gives bits per second; 50000 kbps becomes 50,000,000 and stays inside a
         // uint.
-        config.Set(rc + 24, (uint)(s.MaxBitrateKbps * 1000));   // maxBitRate
-        config.Set(rc + 28, (uint)(s.VbvBufferKbits * 1000));   // vbvBufferSize
-        config.Set(rc + 32, 0u);                                // vbvInitialDelay
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.maxBitRate, (uint)(s.MaxBitrateKbps * 1000));   // maxBitRate
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.vbvBufferSize, (uint)(s.VbvBufferKbits * 1000));   // vbvBufferSize
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.vbvInitialDelay, 0u);                                // vbvInitialDelay
         // A byte write: quality values above 255 would wrap.
-        config.Set(rc + 88, (byte)s.TargetQuality);             // targetQuality
-        config.Set(rc + 89, (byte)0);                           // targetQualityLSB
-        config.Set(rc + 100, 0);                                // multiPass = disabled
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.targetQuality, (byte)s.TargetQuality);             // targetQuality
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.targetQualityLSB, (byte)0);                           // targetQualityLSB
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.multiPass, 0);                                // multiPass = disabled
         // A ushort at offset 90 sits just after the two byte-sized quality fields.
-        config.Set(rc + 90, (ushort)s.LookaheadDepth);          // lookaheadDepth
+        config.Set(rc + NvEncLayout.NV_ENC_RC_PARAMS.lookaheadDepth, (ushort)s.LookaheadDepth);          // lookaheadDepth
         SetBits(config, rc, NvEncLayout.NV_ENC_RC_PARAMS.enableAQ, s.SpatialAq ? 1u : 0u);
         SetBits(config, rc, NvEncLayout.NV_ENC_RC_PARAMS.enableTemporalAQ, s.TemporalAq ? 1u : 0u);
         // Follows the depth, so the flag can never claim lookahead without a window.
@@ -167,20 +167,20 @@ internal static class NvencSessionConfig
         SetBits(config, rc, NvEncLayout.NV_ENC_RC_PARAMS.enableMaxQP, 0u);
 
         // ─── Codec config union (offset 168) ────────────────────────────────────────────────
-        const int codecConfig = 168;
+        const int codecConfig = NvEncLayout.NV_ENC_CONFIG.encodeCodecConfig;
         // The two codec structs share offset 168 but lay out fields differently, so only one
         // branch is written.
         if (s.IsAv1)
         {
             // NV_ENC_CONFIG_AV1
-            config.Set(codecConfig + 20, (uint)s.GopLength);        // idrPeriod
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_AV1.idrPeriod, (uint)s.GopLength);        // idrPeriod
             // The same enum value is written for both codecs, at each codec struct's own offset.
-            config.Set(codecConfig + 88, (int)s.BFrameRefMode);     // useBFramesAsRef
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_AV1.useBFramesAsRef, (int)s.BFrameRefMode);     // useBFramesAsRef
             // Limited-range BT.709 colour description.
-            config.Set(codecConfig + 68, 1);                        // colorPrimaries = BT709
-            config.Set(codecConfig + 72, 1);                        // transferCharacteristics = BT709
-            config.Set(codecConfig + 76, 1);                        // matrixCoefficients = BT709
-            config.Set(codecConfig + 80, 0u);                       // colorRange = limited
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_AV1.colorPrimaries, 1);                        // colorPrimaries = BT709
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_AV1.transferCharacteristics, 1);                        // transferCharacteristics = BT709
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_AV1.matrixCoefficients, 1);                        // matrixCoefficients = BT709
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_AV1.colorRange, 0u);                       // colorRange = limited
             // 1 selects 4:2:0, matching the NV12 input format set in the init params.
             SetBits(config, codecConfig, NvEncLayout.NV_ENC_CONFIG_AV1.chromaFormatIDC, 1u);
             // Sequence headers are repeated so a clip cut from the middle still decodes.
@@ -193,12 +193,12 @@ internal static class NvencSessionConfig
         else
         {
             // NV_ENC_CONFIG_H264
-            config.Set(codecConfig + 8, (uint)s.GopLength);         // idrPeriod
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_H264.idrPeriod, (uint)s.GopLength);         // idrPeriod
             // 1 selects CABAC, which the High profile chosen in Decide permits.
-            config.Set(codecConfig + 44, 1);                        // entropyCodingMode = CABAC
-            config.Set(codecConfig + 200, (int)s.BFrameRefMode);    // useBFramesAsRef
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_H264.entropyCodingMode, 1);                        // entropyCodingMode = CABAC
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_H264.useBFramesAsRef, (int)s.BFrameRefMode);    // useBFramesAsRef
             // Matches the NV12 buffer format written into the init params.
-            config.Set(codecConfig + 192, 1u);                      // chromaFormatIDC = 4:2:0
+            config.Set(codecConfig + NvEncLayout.NV_ENC_CONFIG_H264.chromaFormatIDC, 1u);                      // chromaFormatIDC = 4:2:0
             // Repeating SPS/PPS on each IDR lets a clip start decoding from any keyframe.
             SetBits(config, codecConfig, NvEncLayout.NV_ENC_CONFIG_H264.repeatSPSPPS, 1u);
             SetBits(config, codecConfig, NvEncLayout.NV_ENC_CONFIG_H264.disableSPSPPS, 0u);
@@ -208,46 +208,46 @@ internal static class NvencSessionConfig
             SetBits(config, codecConfig, NvEncLayout.NV_ENC_CONFIG_H264.enableVFR, 0u);
 
             // VUI tells players the bytes are limited-range Rec.709 instead of leaving them to guess.
-            const int vui = codecConfig + 72;
+            const int vui = codecConfig + NvEncLayout.NV_ENC_CONFIG_H264.h264VUIParameters;
             // The VUI flags are bits in a shared word at the VUI's base offset.
             SetBits(config, vui, NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.bitstreamRestrictionFlag, 1u);
             SetBits(config, vui, NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.videoSignalTypePresentFlag, 1u);
             SetBits(config, vui, NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.videoFullRangeFlag, 0u);
             SetBits(config, vui, NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.colourDescriptionPresentFlag, 1u);
             // 5 is the videoFormat code for unspecified.
-            config.Set(vui + 12, 5);                                // videoFormat = unspecified
-            config.Set(vui + 24, 1);                                // colourPrimaries = BT709
-            config.Set(vui + 28, 1);                                // transferCharacteristics = BT709
-            config.Set(vui + 32, 1);                                // colourMatrix = BT709
+            config.Set(vui + NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.videoFormat, 5);                                // videoFormat = unspecified
+            config.Set(vui + NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.colourPrimaries, 1);                                // colourPrimaries = BT709
+            config.Set(vui + NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.transferCharacteristics, 1);                                // transferCharacteristics = BT709
+            config.Set(vui + NvEncLayout.NV_ENC_CONFIG_H264_VUI_PARAMETERS.colourMatrix, 1);                                // colourMatrix = BT709
         }
 
         // ─── NV_ENC_INITIALIZE_PARAMS ───────────────────────────────────────────────────────
-        init.Set(0, 0xF106000Cu);                   // version
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.version, NvEncLayout.Versions.NV_ENC_INITIALIZE_PARAMS_VER);                   // version
         // The encode GUID must match the codec whose union branch was written above.
-        init.SetGuid(4, s.CodecGuid);               // encodeGUID
-        init.SetGuid(20, s.PresetGuid);             // presetGUID
+        init.SetGuid(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.encodeGUID, s.CodecGuid);               // encodeGUID
+        init.SetGuid(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.presetGUID, s.PresetGuid);             // presetGUID
         // tuningInfo sits past the dimension and pointer fields at offset 136.
-        init.Set(136, (int)s.Tuning);               // tuningInfo
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.tuningInfo, (int)s.Tuning);               // tuningInfo
         // Encode dims, display aspect dims and max dims all set to the frame size.
-        init.Set(36, (uint)s.Width);                // encodeWidth
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.encodeWidth, (uint)s.Width);                // encodeWidth
         // Max dims equal the encode dims, so the session cannot be reconfigured to a larger size
         // later.
-        init.Set(40, (uint)s.Height);               // encodeHeight
-        init.Set(44, (uint)s.Width);                // darWidth
-        init.Set(48, (uint)s.Height);               // darHeight
-        init.Set(96, (uint)s.Width);                // maxEncodeWidth
-        init.Set(100, (uint)s.Height);              // maxEncodeHeight
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.encodeHeight, (uint)s.Height);               // encodeHeight
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.darWidth, (uint)s.Width);                // darWidth
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.darHeight, (uint)s.Height);               // darHeight
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.maxEncodeWidth, (uint)s.Width);                // maxEncodeWidth
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.maxEncodeHeight, (uint)s.Height);              // maxEncodeHeight
         // Frame rate as fps over 1, so only whole frame rates are expressible.
-        init.Set(52, (uint)s.Fps);                  // frameRateNum
-        init.Set(56, 1u);                           // frameRateDen
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.frameRateNum, (uint)s.Fps);                  // frameRateNum
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.frameRateDen, 1u);                           // frameRateDen
         // Synchronous mode: output is collected by the caller, not by completion events.
-        init.Set(60, 0u);                           // enableEncodeAsync
-        init.Set(64, 1u);                           // enablePTD
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.enableEncodeAsync, 0u);                           // enableEncodeAsync
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.enablePTD, 1u);                           // enablePTD
         // Stores the config blob's address, so config must stay alive and unmoved for as long as
         // init is used.
-        init.Set(88, config.Pointer);               // encodeConfig
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.encodeConfig, config.Pointer);               // encodeConfig
         // 1 selects NV12 input.
-        init.Set(140, 1);                           // bufferFormat = NV12
+        init.Set(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.bufferFormat, 1);                           // bufferFormat = NV12
         init.SetBits(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.enableOutputInVidmem, 0u);
         init.SetBits(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.enableSubFrameWrite, 0u);
         init.SetBits(NvEncLayout.NV_ENC_INITIALIZE_PARAMS.reportSliceOffsets, 0u);
