@@ -1,9 +1,9 @@
 namespace VelveNo.Core.Exceptions;
 
 /// <summary>
-/// Another account already holds the requested handle (story F.3). Constructed only by the
+/// Another account already holds the requested handle. Constructed only by the
 /// two UserService.UpdateHandleAsync implementations - the HTTP adapter of the handle PATCH
-/// (story F.4) and the same core's admin CLI - which both match "conflict" case-sensitively
+/// and the same core's admin CLI - which both match "conflict" case-sensitively
 /// to classify it; keep the exact text.
 /// </summary>
 public sealed class HandleTakenException : InvalidOperationException

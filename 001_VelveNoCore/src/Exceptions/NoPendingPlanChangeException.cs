@@ -1,7 +1,7 @@
 namespace VelveNo.Core.Exceptions;
 
 /// <summary>
-/// The subscription has no scheduled plan change to promote into a live checkout (story C.4) -
+/// The subscription has no scheduled plan change to promote into a live checkout -
 /// the hand-off link is stale, already used, or the change was removed.
 /// </summary>
 public sealed class NoPendingPlanChangeException : InvalidOperationException

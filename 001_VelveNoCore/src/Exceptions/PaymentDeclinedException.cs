@@ -1,7 +1,7 @@
 namespace VelveNo.Core.Exceptions;
 
 /// <summary>
-/// A plan change's final invoice was declined by the payment method (story G.1). The subscription
+/// A plan change's final invoice was declined by the payment method. The subscription
 /// keeps its current plan - nothing of the change is applied - so the user fixes the card
 /// (<c>request_plan_change_hand_off</c>) and retries.
 /// </summary>
@@ -10,7 +10,7 @@ namespace VelveNo.Core.Exceptions;
 public sealed class PaymentDeclinedException(string message, string code, string? declineCode, Exception? innerException = null)
     : Exception(message, innerException)
 {
-    /// <summary>The stable error code on the API's ProblemDetails body (story D.1).</summary>
+    /// <summary>The stable error code on the API's ProblemDetails body.</summary>
     public string Code { get; } = code;
 
     /// <summary>Stripe's decline code when one was given, else null.</summary>

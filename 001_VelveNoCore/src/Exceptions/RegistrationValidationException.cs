@@ -3,7 +3,7 @@ namespace VelveNo.Core.Exceptions;
 /// <summary>
 /// The registration request was well-formed but invalid as a registration (unusable email, handle failing handle
 /// validation, or a consent form missing a required flag or version); <see cref="Reason"/> is the discriminant the
-/// transport boundary (story F.4's ApiRoutes) maps to its wire error (story F.4).
+/// transport boundary (ApiRoutes) maps to its wire error.
 /// </summary>
 public sealed class RegistrationValidationException : InvalidOperationException
 {

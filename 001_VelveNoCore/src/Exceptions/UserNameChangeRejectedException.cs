@@ -4,8 +4,8 @@ namespace VelveNo.Core.Exceptions;
 
 /// <summary>
 /// A name change that can be refused on account policy - the 8-week cooldown era
-/// (story D.4's <see cref="UserNameChangeGate"/>) or the multi-account name change
-/// (story E.3's first-taker lock). The transport boundary (story F.4's ApiRoutes) maps
+/// (<see cref="UserNameChangeGate"/>) or the multi-account name change
+/// (the first-taker lock). The transport boundary (ApiRoutes) maps
 /// the typed reason to its wire error (409 for the two conflict kinds, 429 for the
 /// cooldown), not the message.
 /// </summary>
@@ -27,7 +27,7 @@ public sealed class UserNameChangeRejectedException : InvalidOperationException
     /// <summary>
     /// True when the rejection reason is an attempt to take a name that is
     /// already taken or already reserved by another account, and false for
-    /// policy refusals (story F.4 maps conflicts to 409, everything else to 429).
+    /// policy refusals (conflicts map to 409, everything else to 429).
     /// </summary>
     public bool IsConflict =>
         Reason is UserNameChangeRejection.Taken or UserNameChangeRejection.Reserved;

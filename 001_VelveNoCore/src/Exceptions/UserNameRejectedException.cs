@@ -3,7 +3,7 @@ using VelveNo.Core.Moderation;
 namespace VelveNo.Core.Exceptions;
 
 /// <summary>
-/// Raised when a registration request's chosen name is rejected by moderation (story F.4) - the transport boundary
+/// Raised when a registration request's chosen name is rejected by moderation - the transport boundary
 /// (VelveNo.Api's HTTP adapter) reads <see cref="Reason"/> to map it to its wire error
 /// (<c>ApiErrorResponseFactory.NameUnavailable</c>) rather than parsing the message.
 /// </summary>

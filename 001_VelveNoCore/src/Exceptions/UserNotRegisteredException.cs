@@ -6,12 +6,12 @@ namespace VelveNo.Core.Exceptions;
 /// registering subject is not always the current sign-in, so a problem type's instruction to
 /// route back to sign-in is wrong in the exact case the registering user himself lands here -
 /// admin impersonation, where the subject just registered but the admin's own sign-in maps to no
-/// account. The transport boundary (story F.4's ApiRoutes) maps the type to its default 401
-/// problem details (story D.6) unconditionally. Story D.3.
+/// account. The transport boundary (ApiRoutes) maps the type to its default 401
+/// problem details unconditionally.
 /// </summary>
 public sealed class UserNotRegisteredException : UnauthorizedAccessException
 {
-    /// <summary>The stable problem-type URI (story D.6).</summary>
+    /// <summary>The stable problem-type URI.</summary>
     public const string ProblemType = "https://api.example/problems/user-not-registered";
 
     /// <summary>The machine-readable code on the API's problem-details body.</summary>

@@ -18,7 +18,7 @@ namespace VelveNo.Core.Interfaces
 
         /// <summary>
         /// Returns matches for a user, unambiguously DESCRIPTOR COLUMNS ONLY
-        /// (HANDOFF_3.md §1.7, the compacted read model). The SELECT is an explicit list —
+        /// (the compacted read model). The SELECT is an explicit list —
         /// heartbeat raw_json and match_detail_raw overflow, which dominate every row that
         /// reaches this code, are neither selected nor materialized. Callers that read MatchData,
         /// JsonPayload, or EngagementsAvailable off the returned entities are structurally
@@ -44,7 +44,7 @@ namespace VelveNo.Core.Interfaces
         /// the last 10 minutes) are additionally pinned above the rest: the library's display order places
         /// them by their <i>current</i> rank — submission ratio, role, skill mean — rather than the immutable
         /// CreatedAtUtc key, because CreatedAtUtc is the overload start while the row is first inserted only
-        /// at the first settled heartbeat, which can be up to 5 minutes into the capture (HANDOFF_3.md §1.7.2).
+        /// at the first settled heartbeat, which can be up to 5 minutes into the capture.
         /// The re-projection applies the same pin per row (<c>MatchRules.IsCaptureLive</c>), matching the
         /// dashboard's <c>active-capture</c> salvaging rule exactly.</para></summary>
         Task<IEnumerable<Match>> GetLibraryPageForUser(int userId, DateTime? updatedSince, int page = 1, int pageSize = 10);
@@ -62,7 +62,7 @@ namespace VelveNo.Core.Interfaces
         /// The descriptor-only library count: total rows, or — when <c>updatedSince</c> is
         /// set — the unambiguous upsert count in the refreshed window (<c>LastUpdatedAtUtc &gt;=</c>,
         /// matching the descriptor SELECT's candidate filter). This is the denominator
-        /// <c>ChildCountCaps.TotalMatches</c> reasons over (§8: the Total Count Rule).
+        /// <c>ChildCountCaps.TotalMatches</c> reasons over (the Total Count Rule).
         /// </summary>
         Task<int> GetTotalMatchesForUser(int userId, DateTime? updatedSince);
 

@@ -3,7 +3,7 @@ using VelveNo.Models.Generated;
 namespace VelveNo.Core.Interfaces;
 
 /// <summary>
-/// The responsibility §18.1 names: replace the upload API's in-memory byte ledger with a
+/// Replaces the upload API's in-memory byte ledger with a
 /// durable one. Persistence only — the byte arithmetic stays in the service.
 /// </summary>
 public interface IUploadReservationRepository

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace VelveNo.Models.DTO;
 
 /// <summary>
-/// One precondition read, for any group (taxonomy §4). The string values are the public
+/// One precondition read, for any group. The string values are the public
 /// reason-code contract — they are intentionally identical to the CLI's
 /// InsightAvailabilityReasonCode wire values, so server-reported and client-computed entries
 /// may be merged and displayed without translation.

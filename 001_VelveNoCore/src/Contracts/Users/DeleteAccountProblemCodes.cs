@@ -1,7 +1,7 @@
 namespace VelveNo.Core.Contracts.Users;
 
 /// <summary>
-/// Problem+json <c>code</c> values for the staged account-deletion flow (Phase 18.4.B). The frontend
+/// Problem+json <c>code</c> values for the staged account-deletion flow. The frontend
 /// keys off these rather than the HTTP status — the reauth gate legitimately answers 401, which the
 /// API client otherwise treats as a stale session. The strings match the already-shipped
 /// <see cref="AccountSecurityProblemCodes"/> gate, now named once so a new delete surface cannot drift.

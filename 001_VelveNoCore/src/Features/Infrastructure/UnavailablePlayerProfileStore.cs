@@ -4,9 +4,9 @@ using VelveNo.Core.Features.Analysis.Services;
 namespace VelveNo.Core.Features.Infrastructure;
 
 /// <summary>
-/// The resolver fallback when no player-profile store is configured for this host (story
-/// E.7). The store's only production consumer is the account-delete attestation (story
-/// E.5), which runs in the VelveNo.Api host - the one host wired to the configured media
+/// The resolver fallback when no player-profile store is configured for this host.
+/// The store's only production consumer is the account-delete attestation,
+/// which runs in the VelveNo.Api host - the one host wired to the configured media
 /// bucket and the server-held benchmark salt. Any other in-process account-delete driver
 /// (desktop Tools subcommand, test) resolves this no-op instead, so a blob that would be
 /// missed by the hosted attestation fails LOUDLY rather than deleting silently: the

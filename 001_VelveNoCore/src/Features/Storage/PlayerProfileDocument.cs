@@ -6,7 +6,7 @@ namespace VelveNo.Core.Features.Storage;
 
 /// <summary>
 /// Pure rules on the player profile document the desktop caches per game - view and
-/// validate it, story E.2 of desktop/improvements/player-profile-cache-plan.md. The
+/// validate it. The
 /// desktop stores the profile on every successful analysis (same policies as the
 /// match cache: per account per game, bounded) so the local benchmarking engine runs
 /// user-context-free; the record content stays the backend's (VelveNo.Logic.Profile.

@@ -5,7 +5,7 @@ namespace VelveNo.Core.Interfaces.Coaching;
 /// <summary>
 /// One ladder match for one user. <see cref="IsCorpus" /> is true when this match feeds the corpus
 /// (a tracked authed upload, not edited, not legacy rank data) rather than belonging to the user's
-/// own personal position (legal-policies.md §5.2). <see cref="AssignedTierId" /> is the match's
+/// own personal position. <see cref="AssignedTierId" /> is the match's
 /// frozen tier, used for the per-loss held attribution.
 /// </summary>
 public sealed record UserMatchLite(int UserId, MatchLite Match)

@@ -1,7 +1,7 @@
 namespace VelveNo.Core.Interfaces.Services;
 
 /// <summary>
-/// The deep-link schemes the shipped desktop app owns, one per release lane (1.7.3, GH #159/#168).
+/// The deep-link schemes the shipped desktop app owns, one per release lane.
 /// <para>
 /// Kept apart per lane so a lane's OAuth handoff and MagicLink install verification reach ITS OWN
 /// build rather than whichever lane happens to own a shared <c>velveno://</c> handler. The three sibling

@@ -2,8 +2,8 @@
 namespace VelveNo.Core.Interfaces.Services;
 
 /// <summary>
-/// One row per GameShare that anyone has reported as suspicious (legal-policies.md
-/// §13.1). Carries already-decrypted demo/rank share titles and the attacker-supplied
+/// One row per GameShare that anyone has reported as suspicious.
+/// Carries already-decrypted demo/rank share titles and the attacker-supplied
 /// reasons and notes — this is admin-only data, never returned to the owner.
 /// </summary>
 public sealed record ShareReportSummary(

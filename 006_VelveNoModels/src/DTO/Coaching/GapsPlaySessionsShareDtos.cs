@@ -11,7 +11,7 @@ public class PickAMatchRowDto : IGradeStatusCarrier
     public int? SrDelta { get; set; }
     public string? Grade { get; set; }
 
-    // ADR-100: not-graded semantics.
+    // Not-graded semantics.
     public string? GradeStatus { get; set; }
     public string? NotGradedReason { get; set; }
     public string? NotGradedMode { get; set; }
@@ -75,7 +75,7 @@ public class SessionMatchDto : IGradeStatusCarrier
     public string? Grade { get; set; }
     public string Score { get; set; } = string.Empty;
 
-    // ADR-100: not-graded semantics.
+    // Not-graded semantics.
     public string? GradeStatus { get; set; }
     public string? NotGradedReason { get; set; }
     public string? NotGradedMode { get; set; }

@@ -2,7 +2,7 @@ namespace VelveNo.Models.DTO.Coaching;
 
 /// <summary>
 /// Reviewed playbook row for WOTC. Authored lines live in supplier tables and are resolved
-/// server-side (ADR-098 §5).
+/// server-side.
 /// </summary>
 public class PlaybookEntryDto
 {

@@ -1,6 +1,6 @@
 namespace VelveNo.Models.DTO.Coaching;
 
-// Held-tier aggregate baseline (ADR-093): both fields null when no card met its sample floor.
+// Held-tier aggregate baseline: both fields null when no card met its sample floor.
 public class SnapshotMetricDto
 {
     public string MetricId { get; set; } = string.Empty;

@@ -115,7 +115,7 @@ public interface IAnalysisEnqueueService
 
     /// <summary>
     /// The roles an <c>AwaitingUpload</c> hold is still waiting on — the reserved jobs past
-    /// <c>Queued</c>, i.e. not yet claimed by the Worker (§1.6d).
+    /// <c>Queued</c>, i.e. not yet claimed by the Worker.
     /// </summary>
     /// <remarks>
     /// Lets the read epilogue present a waiting hold as the wait it actually is, rather than

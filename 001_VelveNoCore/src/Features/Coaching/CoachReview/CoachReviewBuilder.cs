@@ -12,7 +12,7 @@ namespace VelveNo.Core.Features.Coaching.CoachReview;
 /// and whether a line prints at all is the engine's baseline gate, not this
 /// builder's.
 ///
-/// Extracted out of CoachingService in W-1.6: the shareable card and the advanced
+/// Extracted out of CoachingService: the shareable card and the advanced
 /// tab read the same decided set, and neither surface can turn a decided moment
 /// into a recommendation. The engine passes the two by-route enrichments in as
 /// closures (the player's own nodes and ranked <baseline, theme, fights> for

@@ -28,8 +28,8 @@ public static class CoachingLobby
     public const string ScopeMultiplayer = "multiplayer";
 
     /// <summary>Scope id for COMPETITIVE lobbies — ranked + competitive-class private
-    /// (Plan 08 Phase A8) — the honest pool for the A1 SR progress curve and the
-    /// A6 Summary KPI scope menu.</summary>
+    /// — the honest pool for the SR progress curve and the
+    /// Summary KPI scope menu.</summary>
     public const string ScopeCompetitive = "competitive";
 
     /// <summary>Maps a raw lobbyType wire value to the known id, else null.</summary>

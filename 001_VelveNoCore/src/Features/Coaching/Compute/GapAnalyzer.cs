@@ -5,8 +5,7 @@ namespace VelveNo.Core.Features.Coaching.Compute;
 
 /// <summary>
 /// One canonical sample point — the division value at invocation
-/// time (story 19.7 decision 3; 19.10's materialized value supersedes
-/// this once 19.5 resolves the cycle). The lobby type resolved there
+/// time. The lobby type resolved there
 /// is the lobby's canonical_lobby_type; the whole point is serialized
 /// for client markers that click through to the match.
 /// </summary>
@@ -26,8 +25,7 @@ public sealed record MetricPoint(
 /// <summary>
 /// One analyzed gap metric. YourValue (peak_0), TargetValue (peak_11)
 /// and the baseline trend (oldest analyzed match → current value) are
-/// all retained — the exact distance math is 19.5's call (story 19.4
-/// delta). Rungs and their direction flags stay instrumentation-visible.
+/// all retained. Rungs and their direction flags stay instrumentation-visible.
 /// </summary>
 public sealed record GapItem(
     string MetricId,
@@ -50,7 +48,7 @@ public sealed record GapItem(
     /// <summary>"unadjusted" or "adjusted_to_pro" (provisional only).
     /// Null for non-metric starting targets.</summary>
     public string? BaselineSource { get; init; }
-    /// <summary>Story 19.10 per-mode gap: the registry product mode
+    /// <summary>Per-mode gap: the registry product mode
     /// this metric was resolved in, the in-modes eligibility flag, the
     /// coach-mirror reference (lifetime P50 or per-mode P90 per policy)
     /// and the pooled n behind it. Null on the empty (unmeasurable)
@@ -73,7 +71,7 @@ public sealed record GapItem(
     /// unset keeps it null rather than zero, which keeps "no pool" apart from an empty pool.
     /// </summary>
     public int? PooledN { get; init; }
-    /// <summary>Story 19.11 onboarding starting target, attached by
+    /// <summary>Onboarding starting target, attached by
     /// the snapshot builder (policy-computed, not AI). Null until the
     /// builder runs or when no valid point is computable.</summary>
     public StartingTarget? Starting { get; init; }
@@ -81,13 +79,13 @@ public sealed record GapItem(
 
 /// <summary>
 /// The gap snapshot contract, the single shared data pool for both
-/// overview cards and goal suggestions (story 19.4, AC 1). Built on
+/// overview cards and goal suggestions. Built on
 /// the same reader boundary as /coaching/snapshot (parity resolver +
 /// MatchSnapshotReader on the seam) and the canonical extraction:
 /// MatchStatsProvider.GetFlatStat, GetMetricValue and
 /// GetEventDerivedMetricValue.
 ///
-/// Attribution — rounds (19.3) and the trend comparison are
+/// Attribution — rounds and the trend comparison are
 /// single-user scoped. NOT single-user scoped: the eligibility query
 /// reads whole matches by match_guid; players never see each other's
 /// snapshots (the payloads here are the same data the player's own
@@ -95,14 +93,14 @@ public sealed record GapItem(
 /// "<metricId>:outcome" tags with no data_owner_guid and no
 /// user-controlled metric:lobby composite.
 ///
-/// F17 (no reload): the measurable list is anchored on the lobby's
+/// No reload: the measurable list is anchored on the lobby's
 /// latest 150 analyzed matches (resolution + 150 most recent + Decimate,
 /// the same read/anchor the ladder provider uses), and the healthy
 /// goal-state search goes backward through that same in-memory window
 /// (100 before peak_11 plus 50 before runner_up_peak after the match
 /// cap) — no second database read.
 ///
-/// Story 19.10 ships the per-mode gap (measurable on its resolved mode
+/// It provides the per-mode gap (measurable on its resolved mode
 /// lobby — n ≥ 5 in the mode — with mode-level ladder, healthy-state
 /// search and top-3 lists), the pooled coach mirror (lifetime P50
 /// downward / per-mode P90 upward), the aggressive direction list, and
@@ -124,7 +122,7 @@ public sealed record GapSnapshot(
     public string RankState { get; init; } = "unranked";
     /// <summary>The attempt's MatchSnapshot — carries the rotation
     /// context, the coach-mirror sample and per-metric non_projected
-    /// keys that the character profile rank-state engine (story 19.8)
+    /// keys that the character profile rank-state engine
     /// reads.</summary>
     public MatchSnapshot? Snapshot { get; init; }
 }

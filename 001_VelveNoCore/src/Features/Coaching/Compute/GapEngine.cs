@@ -3,13 +3,13 @@ using VelveNo.Models;
 namespace VelveNo.Core.Features.Coaching.Compute;
 
 /// <summary>
-/// Phase 1 comparison ladder and gap calculation (design §5.5, §6.2).
+/// Comparison ladder and gap calculation.
 ///
 /// Deterministic: same inputs produce the same snapshot and item order. The ladder and
 /// baseline rules live here — Supabase is never consulted, so the web app's advice
-/// component cannot drift (design §10 F1).
+/// component cannot drift.
 /// </summary>
-// snapshot row width and the Spanish-resident boundary are fixed by design §5.5/§6.6 -
+// snapshot row width and the Spanish-resident boundary are fixed by the design -
 // naming a constant here would restate the same decision.
 #pragma warning disable RKMAGIC004
 /// <summary>Deterministic gap calculator and ladder production over prepared compute inputs.</summary>
@@ -40,7 +40,7 @@ public static class GapEngine
     public const string EmptyInsufficientMatches = "insufficient_matches";
     /// <summary>No valid fallback rung is available within the current window.</summary>
     public const string EmptyThinCohort = "thin_cohort";
-    /// <summary>Reserved by the design contract; current Phase 1 empty states never use it.</summary>
+    /// <summary>Reserved by the design contract; current empty states never use it.</summary>
     public const string EmptyNotComputed = "not_computed";
 
     /// <summary>
@@ -84,7 +84,7 @@ public static class GapEngine
         bool hasRankedData = input.Rank?.EffectiveBandId is not null && input.Matches.Any(m => m.IsRanked);
 
         // Profile and visible ranks choose rank-specific cohorts/ladders. Otherwise placements
-        // wait; a genuinely unranked player can still compare against Ranked Average (Stage 6.2).
+        // wait; a genuinely unranked player can still compare against Ranked Average.
         string rankState = hasRankedData ? RankStateRanked : input.Matches.Any(m => m.IsRanked)
             ? RankStatePlacements : RankStateUnranked;
         // Only ranked players get a tier; with yourTier null the next-tier and cohort lookups
@@ -429,7 +429,7 @@ public static class GapEngine
 
     /// <summary>
     /// Aggregates one stored prefix without silently truncating it. Minimum history is a caller
-    /// policy: 10 for current-season detail rows, 1 for old-season headline rows (§6.2).
+    /// policy: 10 for current-season detail rows, 1 for old-season headline rows.
     /// </summary>
     public static double Aggregate(string aggregation, IReadOnlyList<double> chronologicalValues)
     {
@@ -513,7 +513,7 @@ public static class GapEngine
     private static Dictionary<(string MetricId, string BandId, string ModeGroup), BenchmarkCell> TierCells(IReadOnlyList<BenchmarkCell> cells)
     {
         Dictionary<(string MetricId, string BandId, string ModeGroup), BenchmarkCell> lookup = [];
-        // Match-only are exact-band counts (design §B.2b/§5.5). Ranked stays NULL here: its
+        // Match-only are exact-band counts. Ranked stays NULL here: its
         // symmetric 'all'/'global' fan-in is counted once without changing a deterministic
         // first-row-wins lookup; inventing a 'global' mode would widen that selection.
         foreach (BenchmarkCell cell in cells.Where(c => c.CohortLevel == "tier" && c.LobbyType == "ranked_play" && c.MapName is null))
@@ -526,7 +526,7 @@ public static class GapEngine
     }
 
     /// <summary>
-    /// The game-wide (<c>cohort_level = game</c>) Ranked Average cell per metric (design §B.2a).
+    /// The game-wide (<c>cohort_level = game</c>) Ranked Average cell per metric.
     /// The snapshot's metrics must appear in every consumer's scorecard, placed or not —
     /// unranked players and corpus-managed games have no rank ladder, where the tier
     /// cells never exist.

@@ -4,7 +4,7 @@ using VelveNo.Models.Mapping;
 namespace VelveNo.Core.Features.Coaching.Compute;
 
 /// <summary>
-/// Domain (design §4.3.3) – the narrow view of a Match row + its analysed metrics that
+/// Domain – the narrow view of a Match row + its analysed metrics that
 /// coaching aggregation needs, stripped of EF so it tests offline. Built from a Match +
 /// its MatchMetric rows at the read/API boundary (<see cref="FromEntity"/>).
 /// </summary>
@@ -33,23 +33,23 @@ public sealed record MatchLite(
     /// <summary>Provenance for cutoff filtering: the row's PipelineVersion; null outside analysed rows (tests).</summary>
     public string? PipelineVersion { get; init; }
 
-    /// <summary>Plan 06 – the metric → recorded PipelineVersion map; null outside analysed rows.</summary>
+    /// <summary>The metric → recorded PipelineVersion map; null outside analysed rows.</summary>
     public IReadOnlyDictionary<string, string>? MetricPipelineVersions { get; init; }
 
-    /// <summary>Plan 05 §4.3 – the per-metric sample count N (denominator behind each value)
+    /// <summary>The per-metric sample count N (denominator behind each value)
     /// for the sample-weighted mean across matches; null → unit weight (a match-level value).</summary>
     public IReadOnlyDictionary<string, int?>? MetricSampleCounts { get; init; }
 
-    /// <summary>Plan 05 §7 – the metric ids flagged as degraded so sample-weighted consumers
+    /// <summary>The metric ids flagged as degraded so sample-weighted consumers
     /// can exclude a degraded day from a range mean; null outside analysed rows.</summary>
     public IReadOnlySet<string>? TaintedMetricIds { get; init; }
 
-    /// <summary>Plan 06 – the analysed match's per-objective opportunity counts (n) in the
+    /// <summary>The analysed match's per-objective opportunity counts (n) in the
     /// metric-id key space, for the n/opportunities goal denominator; null outside analysed
     /// rows (or when the summary carries no detection counts).</summary>
     public IReadOnlyDictionary<string, int?>? GoalOpportunities { get; init; }
 
-    /// <summary>The descriptive score reason (Plan 08) that decides which matches count
+    /// <summary>The descriptive score reason that decides which matches count
     /// toward aggregates; null until MatchAnalysis completes.</summary>
     public string? MatchEndReason { get; init; }
 
@@ -60,25 +60,25 @@ public sealed record MatchLite(
     /// null on non-custom matches.</summary>
     public string? PrivateMatchClass { get; init; }
 
-    /// <summary>The wager's player count (Plan 08 Phase A3).</summary>
+    /// <summary>The wager's player count.</summary>
     public int? WagerPlayers { get; init; }
 
-    /// <summary>Plan 08 Phase A5 — Practice/Skirmish (free-for-all, NOT ranked);
+    /// <summary>Practice/Skirmish (free-for-all, NOT ranked);
     /// presentation-only, never binds into a stake.</summary>
     public bool IsPracticePrivate => PrivateMatchClasses.IsPractice(LobbyType, PrivateMatchClass);
 
-    /// <summary>Plan 08 Phase A8 — Competitive: ranked + competitive-class
+    /// <summary>Competitive: ranked + competitive-class
     /// private; the honest SR-progress set.</summary>
     public bool IsCompetitive => PrivateMatchClasses.IsCompetitiveLobby(LobbyType, PrivateMatchClass);
 
     /// <summary>True when the match's mode variant is hardcore.</summary>
     public bool IsHardcore { get; init; }
 
-    /// <summary>Plan 08 — the final score reason (out-of-game vote) decides
+    /// <summary>The final score reason (out-of-game vote) decides
     /// aggregate membership.</summary>
     public bool IsComplete => MatchEndReasons.IsComplete(MatchEndReason);
 
-    /// <summary>Plan 08 — whether the match feeds aggregates (ranks, trends, cards, SR);
+    /// <summary>Whether the match feeds aggregates (ranks, trends, cards, SR);
     /// decided in one place by CombinedNumbers, never by an inline test.</summary>
     public bool CountsTowardAggregates =>
         CombinedNumbers.Counts(LobbyType, PrivateMatchClass, IsHardcore, MatchEndReason);
@@ -89,26 +89,26 @@ public sealed record MatchLite(
     public double SampleWeight(string metricId) => Pooling.WeightOf(this.SampleCount(metricId));
 
     /// <summary>
-    /// Plan 06 — a metric's value weighted in ONE place: the value, its sample weight and
+    /// A metric's value weighted in ONE place: the value, its sample weight and
     /// the match's goal opportunities, combined by <see cref="CountRatios"/>.
     /// </summary>
     public WeightedValue Weighted(string metricId) =>
         CountRatios.Weighted(metricId, Metrics[metricId], this.SampleWeight(metricId), GoalOpportunities);
 
     /// <summary>
-    /// Plan 05 §4.3.3 — the raw sample count N (null = unknown: a plain metric, or a row
-    /// from before N recording) for goal progress (momentum-window(N), design §5.10), distinct
+    /// The raw sample count N (null = unknown: a plain metric, or a row
+    /// from before N recording) for goal progress (momentum-window(N)), distinct
     /// from <see cref="SampleWeight"/>'s weight-floor.
     /// </summary>
     public int? SampleCount(string metricId) =>
         MetricSampleCounts is not null && MetricSampleCounts.TryGetValue(metricId, out var n) ? n : null;
 
-    /// <summary>Plan 06 — throwaway mock-cohort (ML) rows; excluded from goal aggregates.</summary>
+    /// <summary>Throwaway mock-cohort (ML) rows; excluded from goal aggregates.</summary>
     public bool IsMockCohort => Synthetic.IsMockCohort(PipelineVersion);
 
     /// <summary>
     /// A metric's value iff it has a LIVE value AND, when cutoffs are given, the cutoffs
-    /// admit its computedAtUtc (design §11 #9).
+    /// admit its computedAtUtc.
     /// </summary>
     public bool TryGetMetric(string metricId, MetricCutoffs? cutoffs, out double value)
     {
@@ -181,13 +181,13 @@ public sealed record MatchLite(
             // Unlike MetricComputedAtUtc, these two maps stay empty rather than null when there
             // are no metric rows.
             pipelines[m.MetricId] = m.PipelineVersion;
-            sampleCounts[m.MetricId] = m.N;   // Plan 05 §9.3 — null on pre-guard rows
+            sampleCounts[m.MetricId] = m.N;   // null on pre-guard rows
         }
 
         // only a Succeeded analysis counts
         var isAnalyzed = analysis?.Status == "Succeeded";
 
-        // Plan 06 — the summary's per-objective opportunity counts; null when the match
+        // The summary's per-objective opportunity counts; null when the match
         // has no analysis summary.
         var opportunities = match.MatchAnalysisSummary is { } s
             ? GoalEvaluator.Opportunities(s.Deaths, s.Kills, s.EngagementCount)

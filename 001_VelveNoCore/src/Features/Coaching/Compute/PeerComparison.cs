@@ -4,7 +4,7 @@ namespace VelveNo.Core.Features.Coaching.Compute;
 
 /// <summary>
 /// Where the player's (<c>game</c>, <c>mode</c>) level sits against players on the reference
-/// ladder (ADR-0081).
+/// ladder.
 /// <para>
 /// The corpus-model path computes a placement index, a linear model over the player's pooled
 /// features; a feature that is absent in this window contributes no term. The ladder group
@@ -13,14 +13,14 @@ namespace VelveNo.Core.Features.Coaching.Compute;
 /// mode mix.
 /// </para>
 /// <para>
-/// The user-percentile path (ADR-0091) scores the player against the population lines of each
+/// The user-percentile path scores the player against the population lines of each
 /// feature, places the score in one of the population's quartile bands, and reads that band's
 /// cells for the compared metric, again weighted by the player's mode mix.
 /// </para>
 /// </summary>
 public static class PeerComparison
     {
-        /// <summary><c>provenance.source</c> of the corpus-model reference (ADR-0091).</summary>
+        /// <summary><c>provenance.source</c> of the corpus-model reference.</summary>
         public const string ProvenancePeerGroup = "peer_group";
 
         /// <summary><c>rung.id</c> of the corpus-model reference.</summary>
@@ -32,7 +32,7 @@ public static class PeerComparison
         /// <summary><c>PeerReference.Source</c> of the corpus-model path.</summary>
         public const string SourceCorpusModel = "corpus_model";
 
-        /// <summary>The user's band — a per-user placement (ADR-0091).</summary>
+        /// <summary>The user's band — a per-user placement.</summary>
         public const string SourceUserPercentile = "user_percentile";
 
         /// <summary><c>peer_benchmarks.cohort_level</c> an addressed population line carries.</summary>
@@ -132,7 +132,7 @@ public static class PeerComparison
         }
 
         /// <summary>
-        /// ADR-0081 over the corpus model: the level the player's own mix allocates to, read off
+        /// Over the corpus model: the level the player's own mix allocates to, read off
         /// the ladder group nearest the placement index. <c>null</c> where the window cannot place
         /// them — no modeled mode, or too thin.
         /// </summary>
@@ -250,7 +250,7 @@ public static class PeerComparison
              + (score > scoreCell.P75 ? 1 : 0);
 
         /// <summary>
-        /// ADR-0081 over its user-percentile revision (ADR-0091): the user's score places them in
+        /// Over the user-percentile revision: the user's score places them in
         /// a band of their own population, and that band's cells give the reference value.
         /// <c>valueMatches</c> are the matches carrying the compared metric, exactly as over the
         /// corpus model.

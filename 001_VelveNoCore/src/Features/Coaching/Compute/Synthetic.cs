@@ -1,7 +1,7 @@
 namespace VelveNo.Core.Features.Coaching.Compute;
 
 /// <summary>
-/// The synthetic-row definition shared by compute and overlay jobs (fix-7c #11):
+/// The synthetic-row definition shared by compute and overlay jobs:
 /// a row is synthetic when its provider is the fixture uploader or its analysis
 /// carries the fixture PipelineVersion prefix. MatchLite already carries both signals,
 /// so every consumer reads ONE definition instead of a provider-only check.
@@ -23,7 +23,7 @@ public static class Synthetic
         || (pipelineVersion is not null
             && pipelineVersion.StartsWith(FixturePipelinePrefix, StringComparison.Ordinal));
 
-    /// <summary>Plan 06 — the ML team's synchronous-mock DEMO cohort proper (?force=mock); excluded from goal aggregates (recompute skips on read).</summary>
+    /// <summary>The ML team's synchronous-mock DEMO cohort proper (?force=mock); excluded from goal aggregates (recompute skips on read).</summary>
     public static bool IsMockCohort(string? pipelineVersion) =>
         pipelineVersion is not null
         && pipelineVersion.StartsWith(MockCohortPipelinePrefix, StringComparison.OrdinalIgnoreCase);
