@@ -58,7 +58,7 @@ public sealed class PositionsEvent
         && cs is not null
         && MatchPositionsDocument.SpotKinds.All.Contains(ck)
         && !string.IsNullOrWhiteSpace(cs)
-        && cs.Length <= 64
+        && cs.Length <= MatchPositionsDocument.MaxSpotNameLength
         && !cs.Any(char.IsControl)
             ? Spot
             : null;

@@ -38,10 +38,10 @@ public sealed class CoachingComputations : ICoachingComputations
         => PersonalBests.Compute(matches, lobbyScope, cutoffs);
 
     /// <summary>
-    /// The worst-map result is limited to five entries, and when no cutoffs are given they are
+    /// Uses the default depth gate of WorstMapMode.DefaultMinMatches matches, and when no cutoffs are given they are
     /// built from the config's metrics alone.
     /// </summary>
     public WorstMapModeResult ComputeWorstMapMode(
         IEnumerable<MatchLite> matches, CoachingConfig config, string? lobbyScope, MetricCutoffs? cutoffs = null)
-        => WorstMapMode.Compute(matches, config.Metrics, lobbyScope, 5, cutoffs ?? MetricCutoffs.From(config.Metrics, null));
+        => WorstMapMode.Compute(matches, config.Metrics, lobbyScope, WorstMapMode.DefaultMinMatches, cutoffs ?? MetricCutoffs.From(config.Metrics, null));
 }
