@@ -183,10 +183,10 @@ public static class UserNameModerationRules
     {
         // NFKC folds fullwidth and compatibility forms, so "ｓｈｉｔ" becomes "shit" and "ﬁ" becomes
         // "fi", before the homoglyph map is consulted.
-        var formC = raw.Normalize(NormalizationForm.FormKC);
+        var formKC = raw.Normalize(NormalizationForm.FormKC);
 
-        var sb = new StringBuilder(formC.Length);
-        foreach (var ch in formC)
+        var sb = new StringBuilder(formKC.Length);
+        foreach (var ch in formKC)
         {
             // Format characters such as zero-width joiners are dropped, so they can't be hidden
             // inside a term to split it.

@@ -187,7 +187,7 @@ public static class ReviewCoachReview
 
         // The window is read before the fight check because a fightless candidate is accepted only
         // when it has a readable window.
-        var circumstance = c.TryGetProperty("window", out var windowElement) && windowElement.ValueKind == JsonValueKind.Object
+        var window = c.TryGetProperty("window", out var windowElement) && windowElement.ValueKind == JsonValueKind.Object
             ? ReadWindow(windowElement)
             : null;
 
@@ -200,7 +200,7 @@ public static class ReviewCoachReview
         // the fight key was absent or null and a readable window exists. With a fight, it is kept
         // only when the index is non-negative. For example, "fight": "2" counts as present, reads
         // as null and drops the candidate even if a window is given.
-        if (fight == null ? (fightPresent || circumstance == null) : fight.Value < 0)
+        if (fight == null ? (fightPresent || window == null) : fight.Value < 0)
         {
             return null;
         }
@@ -222,7 +222,7 @@ public static class ReviewCoachReview
             EndMs = endMs.Value,
             KeyMs = Math.Clamp(keyMs, Math.Max(0, startMs.Value), endMs.Value),
             SyncMs = Int(tape, "syncMs"),
-            Window = circumstance
+            Window = window
         };
 
         if (c.TryGetProperty("score", out var score) && score.ValueKind == JsonValueKind.Object)

@@ -65,8 +65,8 @@ public sealed class CoachingConfig
     /// </summary>
     public static string ModeGroupIdOf(string? baselineGroup)
     {
-        var parent = Wagers.PlayersOfGroup(baselineGroup);
-        return parent == null
+        var wagerSize = Wagers.PlayersOfGroup(baselineGroup);
+        return wagerSize == null
             ? baselineGroup!
             : "snd";
     }

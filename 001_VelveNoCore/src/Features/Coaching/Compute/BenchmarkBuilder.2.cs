@@ -79,10 +79,10 @@ public static class BenchmarkBuilder
             // A corpus row with no assigned tier, or built without a ladder, gets a null order and
             // is excluded as an invalid tier.
             var tierOrder = row.AssignedTierId is null || ladder is null
-                ? (int?)null : ladder.TierOrder(row.AssignedTierId);
+                ? null : ladder.TierOrder(row.AssignedTierId);
             if (tierOrder is null) return ExcludedCorpusInvalidTier;
             var floorOrder = corpusFloorTierId is null || ladder is null
-                ? (int?)null : ladder.TierOrder(corpusFloorTierId);
+                ? null : ladder.TierOrder(corpusFloorTierId);
             // When there is no floor tier, or it is not on the ladder, the floor check is skipped
             // and the row qualifies.
             return floorOrder is not null && tierOrder.Value < floorOrder.Value
@@ -190,7 +190,7 @@ public static class BenchmarkBuilder
                     continue;
                 }
                 // An observation is weighted by its sample, so a short match carries less than a long one.
-                double w = Pooling.WeightOf(row.MetricSampleCounts is not null && row.MetricSampleCounts.TryGetValue(metricId, out var rows) ? rows : null);
+                double w = Pooling.WeightOf(row.MetricSampleCounts is not null && row.MetricSampleCounts.TryGetValue(metricId, out var sampleCount) ? sampleCount : null);
                 // Rows are also skipped silently when the weight is zero or negative, for example
                 // when there is no sample count.
                 if (w <= 0d) continue;              // no sample, no cell

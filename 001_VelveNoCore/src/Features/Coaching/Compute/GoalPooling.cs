@@ -62,13 +62,13 @@ namespace VelveNo.Core.Features.Coaching.Compute
 
                 // Matches whose weight is zero or negative are skipped and count toward neither
                 // threshold, though they still use up the maxMatches budget.
-                var compare = match.SampleWeight(metric.MetricId);
-                if (compare <= 0)
+                var weight = match.SampleWeight(metric.MetricId);
+                if (weight <= 0)
                 {
                     continue;
                 }
 
-                accepted.Add(CountRatios.Weighted(metric.MetricId, value, compare, match.GoalOpportunities));
+                accepted.Add(CountRatios.Weighted(metric.MetricId, value, weight, match.GoalOpportunities));
                 // A missing or negative sample count adds nothing, so a sample threshold may never
                 // be met even after many matches are accepted.
                 totalSamples += Math.Max(0, match.SampleCount(metric.MetricId) ?? 0);

@@ -268,7 +268,7 @@ public static class PeerComparison
             // Same floor of at least one match as the corpus path, which keeps total above zero.
             if (valueMatches.Count < Math.Max(1, rules.MinMatches)) return null;
 
-            var file = rules.UserPercentile;
+            var percentileRules = rules.UserPercentile;
             var g = cells.Where(c => string.Equals(c.Game, game, StringComparison.OrdinalIgnoreCase)).ToList();
             // Where a metric and band id repeat, the first cell wins. This key compares band ids
             // with the default ordinal comparer, unlike the case-insensitive band dictionary
@@ -279,8 +279,8 @@ public static class PeerComparison
 
             // The all-modes score line must exist and have enough players to fill every band at
             // the per-band minimum; e.g. 4 bands × 50 requires at least 200 players.
-            if (!population.TryGetValue((ScoreMetricId, AllModes), out var pin)
-                || pin.NPlayers < file.Bands * file.MinUsersPerBand)
+            if (!population.TryGetValue((ScoreMetricId, AllModes), out var scoreCell)
+                || scoreCell.NPlayers < percentileRules.Bands * percentileRules.MinUsersPerBand)
                 return null;
 
             // The population's own lines score the user's features; the unclipped weighted sum
@@ -290,7 +290,7 @@ public static class PeerComparison
             if (score is null) return null;
 
             // Boundaries are strict: a score exactly at P50 falls in band 2, not band 3.
-            var band = Band(score.Value, pin);
+            var band = Band(score.Value, scoreCell);
             var bands = g.Where(c => c.CohortLevel == LevelBand && c.MetricId == metricId)
                 .GroupBy(c => c.CohortBandId, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(gr => gr.Key, gr => gr.First(), StringComparer.OrdinalIgnoreCase);
@@ -304,8 +304,8 @@ public static class PeerComparison
                 // A single mode whose band cell is missing or below either floor rejects the whole
                 // reference, so a mix is never partly reweighted.
                 if (!bands.TryGetValue(BandCellId(band, modeId), out var cell)
-                    || cell.NPlayers < file.MinUsersPerBand
-                    || cell.N < file.MinMatchesPerBandCell)
+                    || cell.NPlayers < percentileRules.MinUsersPerBand
+                    || cell.N < percentileRules.MinMatchesPerBandCell)
                     return null;
 
                 value += cell.P50 * matches / total;

@@ -29,7 +29,7 @@ public static class PeerPercentileBuilder
         var rules = config.Rules.PeerComparison;
         if (rules == null || rules.MetricIds.Count == 0)
             return Array.Empty<BenchmarkCell>();
-        var user = rules.UserPercentile;
+        var percentileRules = rules.UserPercentile;
         // The same lookback coaching judges a person by; < 1 is clamped rather
         // than trusted.
         int window = Math.Max(1, config.Rules.GapWindowMatches);
@@ -49,7 +49,7 @@ public static class PeerPercentileBuilder
                             .Take(window).ToList();
             // One metric's formula failing must drop that metric, not the user.
             if (bag.Count(m => rules.MetricIds.Any(id => m.HasMetric(id, cutoffs)))
-                < Math.Max(1, user.MinMatchesPerUser)) continue;
+                < Math.Max(1, percentileRules.MinMatchesPerUser)) continue;
             usable.Add((person.Key, bag));
         }
 
@@ -73,7 +73,7 @@ public static class PeerPercentileBuilder
             foreach (var mode in modes)
             {
                 var values = new List<double>();
-                int users = 0;
+                int matchCount = 0;
                 foreach (var u in usable)
                 {
                     // Mode values were lowercased when listed, so matching here ignores case to
@@ -87,11 +87,11 @@ public static class PeerPercentileBuilder
                     values.Add(v.Value);
                     // This tallies matches that carry the metric, not people; it becomes the
                     // cell's MatchCount while UserCount comes from values.Count.
-                    users += subset.Count(m => m.HasMetric(feature.MetricId, cutoffs));
+                    matchCount += subset.Count(m => m.HasMetric(feature.MetricId, cutoffs));
                 }
                 if (values.Count == 0) continue;
-                var cell = Cell(game, feature.MetricId, "peer_population", mode, values, users,
-                                provisional: values.Count < user.Bands * user.MinUsersPerBand);
+                var cell = Cell(game, feature.MetricId, "peer_population", mode, values, matchCount,
+                                provisional: values.Count < percentileRules.Bands * percentileRules.MinUsersPerBand);
                 population[(feature.MetricId, mode)] = cell;
                 cells.Add(cell);
             }
@@ -110,10 +110,10 @@ public static class PeerPercentileBuilder
 
         var scoreCell = Cell(game, "peer.score", "peer_population", "all",
             scored.Select(s => s.Score).ToList(), scored.Sum(s => s.Bag.Count),
-            provisional: scored.Count < user.Bands * user.MinUsersPerBand);
+            provisional: scored.Count < percentileRules.Bands * percentileRules.MinUsersPerBand);
         cells.Add(scoreCell);
 
-        foreach (int band in Enumerable.Range(1, user.Bands))
+        foreach (int band in Enumerable.Range(1, percentileRules.Bands))
         {
             // Bands are cut from the score cell just built, so each user's band depends on where
             // they sit in the whole population.
@@ -128,19 +128,19 @@ public static class PeerPercentileBuilder
                              .Where(m => m.Length > 0).Distinct().OrderBy(m => m, StringComparer.Ordinal))
                 {
                     var values = new List<double>();
-                    int users = 0;
+                    int matchCount = 0;
                     foreach (var u in inBand)
                     {
                         var subset = u.Bag.Where(m => string.Equals(m.ModeId, mode, StringComparison.OrdinalIgnoreCase)).ToList();
                         var v = PeerComparison.Pooled(subset, metricId, null, aggregation, cutoffs);
                         if (v == null) continue;
                         values.Add(v.Value);
-                        users += subset.Count(m => m.HasMetric(metricId, cutoffs));
+                        matchCount += subset.Count(m => m.HasMetric(metricId, cutoffs));
                     }
                     if (values.Count == 0) continue;
                     cells.Add(Cell(game, metricId, "peer_band",
-                        PeerComparison.BandCellId(band, mode), values, users,
-                        provisional: values.Count < user.MinUsersPerBand || users < user.MinMatchesPerBandCell));
+                        PeerComparison.BandCellId(band, mode), values, matchCount,
+                        provisional: values.Count < percentileRules.MinUsersPerBand || matchCount < percentileRules.MinMatchesPerBandCell));
                 }
             }
         }

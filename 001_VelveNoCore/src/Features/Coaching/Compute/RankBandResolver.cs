@@ -128,7 +128,7 @@ public static class RankBandResolver
 
         // Null means no in-season ranked matches at all; false means some were played but fewer
         // than the placement count, for example 3 played against 5 required.
-        var latest = seasonRanked.Count == 0 ? (bool?)null : seasonRanked.Count >= season.PlacementMatches;
+        var placementsComplete = seasonRanked.Count == 0 ? (bool?)null : seasonRanked.Count >= season.PlacementMatches;
 
         // Points keep the season order, so the last point is the most recent match with a known
         // SR, even when newer matches lack one.
@@ -150,7 +150,7 @@ public static class RankBandResolver
             displayBandId = null; // broken data (SR below the lowest floor) → omit the band
             // A band can be missing even after placements are done, when the SR falls below the
             // lowest floor; that case is reported as no ranked data.
-            reason = seasonRanked.Count > 0 && latest == false ? ReasonPlacementsIncomplete : ReasonNoRankedData;
+            reason = seasonRanked.Count > 0 && placementsComplete == false ? ReasonPlacementsIncomplete : ReasonNoRankedData;
             if (reason == ReasonPlacementsIncomplete)
                 nudge = NudgeFinishPlacements; // an honest shortfall → name the fix, never echo "no data"
             else
@@ -167,7 +167,7 @@ public static class RankBandResolver
             displayBandId = carryForward ? prevBand!.BandId : currentBand.BandId;
             reason = carryForward ? ReasonCarryForward : ReasonSettled;
         }
-        else if (latest != true)
+        else if (placementsComplete != true)
         {
             displayBandId = null;
             reason = ReasonPlacementsIncomplete;
@@ -180,7 +180,7 @@ public static class RankBandResolver
         }
 
         return new RankProgress(game, season.SeasonId, currentBand?.BandId, displayBandId, reason,
-            latestSr, peakSr, nextBand?.BandId, srToNext, seasonRanked.Count, latest, season.SettleThreshold,
+            latestSr, peakSr, nextBand?.BandId, srToNext, seasonRanked.Count, placementsComplete, season.SettleThreshold,
             points, nudge)
         {
             EffectiveNextBandId = NextBand(season.Bands, displayBandId)?.BandId,
