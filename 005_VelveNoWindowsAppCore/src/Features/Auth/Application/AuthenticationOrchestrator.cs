@@ -148,7 +148,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Application
             // Check if token needs refresh (within 2 minutes of expiry)
             if (user.ShouldRefreshToken(_clock, 120)) {
                 // This is the same refresh that RefreshTokenAsync performs, so on success
-                // _currentUser already holds the new token when line 146 reads it.
+                // _currentUser already holds the new token when it is read again below.
                 var refreshResult = await RefreshTokenAsync(cancellationToken);
                 user = _currentUser;
                 if (user == null) {

@@ -249,7 +249,7 @@ public sealed class UserPersistenceEventHandler : IStartupParticipant, IDisposab
                     localUser.LastOnlineAuthAtUtc = _clock.UtcNow;
 
                     // Opaque Firebase broker id — NOT a credential. Retained solely so the
-                    // next launch's silent re-auth can find its Firebase session (B-01).
+                    // next launch's silent re-auth can find its Firebase session.
                     if (!string.IsNullOrEmpty(evt.HomeAccountId))
                     {
                         localUser.HomeAccountId = evt.HomeAccountId;

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace VelveNo.WindowsApp.Core.Features.Clips.Application;
 
-/// <summary>Names clips a player will recognise, and holds the sidecar (#117).</summary>
+/// <summary>Names clips a player will recognise, and holds the sidecar.</summary>
 public static partial class ClipFiles
 {
     private const int MaxNameLength = 60;
@@ -50,7 +50,7 @@ public static partial class ClipFiles
     public static string CleanSourcePath(string visible)
         => Path.Combine(Path.GetDirectoryName(visible)!, ".share-sources", Path.GetFileName(visible));
 
-    /// <summary>What to upload for an exported clip (#114): the visible clip, or for version 1 sidecars the clean copy
+    /// <summary>What to upload for an exported clip: the visible clip, or for version 1 sidecars the clean copy
     /// beside it; nothing for newer versions or when the file is missing.</summary>
     public static string? ShareSourcePath(string visible)
     {
@@ -118,7 +118,7 @@ public static partial class ClipFiles
         }
     }
 
-    /// <summary>ffmpeg reports the rendered clip's Duration — the truth, not the marks the player drew (#60).</summary>
+    /// <summary>ffmpeg reports the rendered clip's Duration — the truth, not the marks the player drew.</summary>
     public static int? ParseDurationMs(string ffmpegReport)
     {
         var match = DurationLine().Match(ffmpegReport);

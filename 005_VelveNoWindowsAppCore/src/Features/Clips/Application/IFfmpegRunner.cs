@@ -1,7 +1,7 @@
 namespace VelveNo.WindowsApp.Core.Features.Clips.Application;
 
 /// <summary>
-/// Port for the FFmpeg/ffprobe CLI wrappers used by clip export.
+/// Port for the FFmpeg CLI wrapper used by clip export.
 /// </summary>
 /// <remarks>
 /// Lifetime: singleton. Each method spawns a fresh process; concurrency is bounded by the
@@ -18,7 +18,7 @@ public interface IFfmpegRunner
     Task<string> RunAsync(string arguments, CancellationToken ct, Action<TimeSpan>? progress = null);
 
     /// <summary>
-    /// Returns the media duration of the given file via <c>ffprobe -show_format</c>.
+    /// Returns ffmpeg's report on the given file (Duration, streams) from <c>ffmpeg -hide_banner -i</c>.
     /// </summary>
     Task<string> ProbeAsync(string path, CancellationToken ct);
 

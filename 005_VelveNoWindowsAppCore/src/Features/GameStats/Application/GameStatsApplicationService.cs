@@ -319,8 +319,8 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
             gameId.All(c => c is >= 'a' and <= 'z' or >= '0' and <= '9' or '-');
 
         /// <summary>
-        /// GETs a server URL, returning null without any request when the session is a Tier-2
-        /// offline session - the caller then answers from local data only, which is the spec's
+        /// GETs a server URL, returning null without any request when the session is an
+        /// offline session - the caller then answers from local data only, which keeps the
         /// "no server requests" guarantee. Online sessions pass through unchanged.
         /// </summary>
         private async Task<HttpResponseMessage?> GetUnlessOfflineAsync(string url, CancellationToken ct)
@@ -1255,7 +1255,7 @@ namespace VelveNo.WindowsApp.Core.Features.GameStats.Application
 
             var canonicalGame = GameIdCanonicalizer.Canonicalize(gameId);
             // A limit of zero or below falls back to 200 items.
-            var take = limit > 0 ? limit : 200;
+            var take = limit > 0 ? limit : LocalMatchList.DefaultLimit;
 
             var unsynced = (await _matchRepository.GetMetadataUnsyncedAsync(owner, ct))
                 .Where(m => IsSameGame(m.Game, canonicalGame))

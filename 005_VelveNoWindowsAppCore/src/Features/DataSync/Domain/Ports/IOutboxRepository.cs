@@ -13,7 +13,7 @@ public enum OutboxFailureKind
     Retryable,
     /// <summary>A transient outcome such as unauthorized — does not count.</summary>
     Transient,
-    /// <summary>The user is logged out or there is no usable session (spec 822) — release, never tombstone.</summary>
+    /// <summary>The user is logged out or there is no usable session — release, never tombstone.</summary>
     AuthRequired,
     /// <summary>The server canonically rejected the data (4xx/409); retrying the same bytes cannot succeed.</summary>
     Rejected,

@@ -24,7 +24,7 @@ public enum FinalizationRetryOutcome
 /// Domain port for owner-initiated finalization retry: re-check a single verified
 /// match, enqueue remaining work, and distinguish retryable from terminal outcomes.
 /// Deliberately matchGuid-only so the caller can only select historical match metadata
-/// — it can never supply a path or filename (Req 3.12, 3.14, 12.3).
+/// — it can never supply a path or filename.
 /// </summary>
 public interface IFinalizationRetryPort
 {
