@@ -56,7 +56,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
         // a check that STARTED under an older epoch must not repopulate the cache with its
         // (stale) result. Without this, a 404 for logout->login X returning AFTER
         // NotifyUserRegistrationCompleted(X) would re-cache the stale failure and keep the
-        // registration gate spuriously closed until the TTL expires (issue #37).
+        // registration gate spuriously closed until the TTL expires.
         private long _registrationInvalidationEpoch;
 
         // How close to expiry an access token must be before it is treated as expired.
@@ -102,9 +102,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                 return _clock.UtcNow.AddHours(1);
             }
 
-            var localExpiry = DateTimeOffset.FromUnixTimeSeconds(expUnix);
-
-            return localExpiry;
+            return DateTimeOffset.FromUnixTimeSeconds(expUnix);
         }
 
         public Task<Result<AuthenticatedUser>> TryAuthenticateSilentlyAsync(CancellationToken cancellationToken = default)
@@ -471,7 +469,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                 lock (_registrationCheckLock)
                 {
                     // Cache only a not-registered result, and only when no invalidation happened since
-                    // this check started (issue #37: a stale 404 from an old logout->login cycle must not
+                    // this check started (a stale 404 from an old logout->login cycle must not
                     // re-close the registration gate for a fresh login).
                     var stillCurrent = _registrationInvalidationEpoch == epochAtStart;
                     // Only a not-registered result is cached, and only if no

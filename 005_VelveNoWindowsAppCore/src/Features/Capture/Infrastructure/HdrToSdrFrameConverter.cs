@@ -329,7 +329,7 @@ float4 PSMain(float4 pos : SV_Position) : SV_Target
         // scRGB 1.0 is 80 nits, so scale = 80 / SDR white; e.g. a 240-nit white gives 0.333,
         // mapping 240 nits to 1.0. The floor of 1 nit avoids dividing by zero or a negative when
         // the query yields nothing.
-        _whiteScale = 80f / Math.Max(sdrWhiteNits, 1f);
+        _whiteScale = HdrDisplayInfo.ScRgbReferenceNits / Math.Max(sdrWhiteNits, 1f);
         _whiteLevelStale = false;
         _logger.LogInformation(
             "HDR->SDR tone mapper ready (SDR white {Nits} nits, scale {Scale:F3})",

@@ -1,7 +1,7 @@
 using System.Globalization;
 
 namespace VelveNo.WindowsApp.Core.Features.Clips.Application;
-/// <summary>The post-cut render: one overlay pass with audio stream copy and faststart on the finished clip (#59).</summary>
+/// <summary>The post-cut render: one overlay pass with audio stream copy and faststart on the finished clip.</summary>
 public static class ClipWatermarkCommands
 {
     public static string RenderArgs(
@@ -13,7 +13,7 @@ public static class ClipWatermarkCommands
         var scale = Scale(width, height);
         // Reels end the mark one second early. At 15000 ms the overlay is shown while t < 14 s.
         // Durations of 1000 ms or less clamp to 0, which means no mark at all.
-        var endS = (Math.Max(0, durationMs - (reel ? 1000 : 0)) / 1000.0)
+        var endS = (Math.Max(0, durationMs - (reel ? ReelCommands.EndCardMs : 0)) / 1000.0)
             .ToString("0.###", CultureInfo.InvariantCulture);
         var enable = $"enable='lt(t,{endS})'";
         // The QSV encoder is handed nv12 frames; the other encoders take yuv420p.

@@ -255,7 +255,7 @@ public static partial class ReelCommands
 
     /// <summary>Total milliseconds of the output the shots add up to.</summary>
     public static int ShotsDurationMs(IReadOnlyList<Shot> shots) =>
-        (int)Math.Round(shots.Sum(s => (s.EndMs - s.StartMs) / (double)s.Rate));
+        (int)Math.Round(shots.Sum(s => (s.EndMs - s.StartMs) / s.Rate));
 
     /// <summary>
     /// Wraps in double quotes without escaping, so a value that itself contains a quote is passed

@@ -147,8 +147,7 @@ public class PhaseTransitionService : IDisposable
 
         try
         {
-            var sessionIdStr = evt.SessionId;
-            if (!Guid.TryParse(sessionIdStr, out var guid))
+            if (!Guid.TryParse(evt.SessionId, out var guid))
             {
                 _logger.LogWarning("Invalid session ID format: {SessionId}", evt.SessionId);
                 return;

@@ -328,8 +328,7 @@ internal static class PolicyEventAdapters
 
             // Telemetry is passed out even when no match is found, so callers can log rejected
             // attempts.
-            var fuzzyMatch = _catalogIntegration.ResolveFuzzy(input, catalogRef, threshold, out var tel, allowedIds);
-            telemetry = tel;
+            var fuzzyMatch = _catalogIntegration.ResolveFuzzy(input, catalogRef, threshold, out telemetry, allowedIds);
             if (fuzzyMatch != null)
             {
                 resolvedId = fuzzyMatch.EntityId;

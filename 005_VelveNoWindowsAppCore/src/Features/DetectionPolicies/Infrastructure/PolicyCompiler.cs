@@ -1262,7 +1262,7 @@ public sealed class PolicyCompiler
             _logger.LogDebug("ROI region {Id}: X={X}, Y={Y}, W={Width}, H={Height}", r.Id, r.X, r.Y, r.Width, r.Height);
         }
 
-        var region = new OcrRegion(
+        return new OcrRegion(
             r.Id,
             Math.Clamp(r.X, 0f, 1f),
             Math.Clamp(r.Y, 0f, 1f),
@@ -1308,7 +1308,6 @@ public sealed class PolicyCompiler
                 }
                 : null,
         };
-        return region;
     }
 
     #endregion

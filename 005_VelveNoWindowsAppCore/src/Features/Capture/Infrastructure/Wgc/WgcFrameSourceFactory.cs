@@ -62,7 +62,7 @@ public sealed class WgcFrameSourceFactory : ICaptureFrameSourceFactory
         var converter = new HdrToSdrFrameConverter(_deviceProvider, _loggerFactory.CreateLogger<HdrToSdrFrameConverter>(), hwnd);
         // The ring has six slots. The bus is given ring.Release, so a frame whose last reference
         // is dropped hands its slot back to this same ring.
-        var ring = new OwnedFrameRing(_deviceProvider, _loggerFactory.CreateLogger<OwnedFrameRing>(), 6, converter);
+        var ring = new OwnedFrameRing(_deviceProvider, _loggerFactory.CreateLogger<OwnedFrameRing>(), OwnedFrameRing.DefaultSlotCount, converter);
         var bus = new FrameBus(_loggerFactory.CreateLogger<FrameBus>(), ring.Release);
 
         return new WgcFrameSource(wgcManager, sessionClock, logger, _loggerFactory, bus, ring, hwnd, processId, gameName, _stallWatchdog, _clock);

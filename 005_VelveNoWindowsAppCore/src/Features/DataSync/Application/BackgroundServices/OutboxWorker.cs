@@ -332,8 +332,8 @@ public sealed class OutboxWorker : IStartupParticipant
             // One entry per query, so the gate, owner and scan-hold checks above run again before
             // each further claim. The pass is therefore capped at MaxEntriesPerPass queries, e.g.
             // 10 round trips for 10 entries.
-            var filtered = await outboxRepository.GetPendingAsync(1, includeFileUploads, owner.LocalUserId, ct);
-            if (filtered.Count == 0)
+            var batch = await outboxRepository.GetPendingAsync(1, includeFileUploads, owner.LocalUserId, ct);
+            if (batch.Count == 0)
             {
                 // The drain log is only written when uploads were included, because an empty
                 // result without uploads says nothing about held uploads.
@@ -344,7 +344,6 @@ public sealed class OutboxWorker : IStartupParticipant
                 break;
             }
 
-            var batch = filtered;
             var handoffMidBatch = false;
 
             // Sequential on purpose: each entry is awaited in full before the next one is dispatched.

@@ -327,8 +327,8 @@ public sealed partial class S3MultipartUploadAdapter : IBlobStorage
             // hash starts from part 1.
             if (_partMemory?.TakeHash(record.UploadId, record.FileTag) is { } parked)
             {
-                sha256 = parked.Item1;
-                hashedThrough = parked.Item2;
+                sha256 = parked.Hash;
+                hashedThrough = parked.HashedThrough;
             }
             else
             {
@@ -455,7 +455,7 @@ public sealed partial class S3MultipartUploadAdapter : IBlobStorage
             // The hash is read only after every part was appended in order. A parked-and-resumed
             // digest gives the same result as a single pass.
             var hash = knownSha256 ?? Convert.ToHexString(sha256!.GetHashAndReset()).ToLowerInvariant();
-            var uploaded = parts.Skip(1).Select(p => p).ToList();
+            var uploaded = parts.Skip(1).ToList();
             var completion = await _api.CompleteUploadAsync(
                 record.MatchGuid,
                 record.UploadId,
