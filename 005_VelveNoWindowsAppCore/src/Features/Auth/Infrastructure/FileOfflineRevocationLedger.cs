@@ -79,12 +79,12 @@ public sealed class FileOfflineRevocationLedger : IOfflineRevocationLedger
                     continue;
                 }
 
-                var signedOutToday = snapshot.Any(r =>
+                var signedOutSinceLastOnline = snapshot.Any(r =>
                     (r.FirebaseUid is null
                         || string.Equals(r.FirebaseUid, user.FirebaseUid, System.StringComparison.Ordinal))
                     && lastOnline <= r.SignedOutAtUtc);
 
-                if (signedOutToday)
+                if (signedOutSinceLastOnline)
                 {
                     user.LastOnlineAuthAtUtc = null;
                     await users.AddOrUpdateAsync(user, ct).ConfigureAwait(false);

@@ -195,8 +195,8 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                     }
 
                     // Extract user info with proper guard
-                    var (username, email, userGuid) = _tokenValidator.ExtractUserInfo(principal);
-                    if (string.IsNullOrEmpty(userGuid))
+                    var (username, email, firebaseUid) = _tokenValidator.ExtractUserInfo(principal);
+                    if (string.IsNullOrEmpty(firebaseUid))
                     {
                         _logger.LogError("Token missing user ID claim - cannot authenticate");
                         _loginCompletionSource?.TrySetException(new UnauthorizedAccessException("Token missing required user ID claim"));
@@ -206,25 +206,25 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
 
                     // The derived GUID is only logged when the API returns no profile; the gate
                     // and events use the raw user ID from the token.
-                    var derivedUserGuid = GenerateGuidFromFirebaseUid(userGuid).ToString();
+                    var derivedUserGuid = GenerateGuidFromFirebaseUid(firebaseUid).ToString();
 
                     // Check if this is just a token refresh for an already-authenticated user
                     // If so, we don't need to re-register or re-trigger the persistence flow
                     bool isTokenRefresh = !string.IsNullOrEmpty(_currentAuthenticatedUid) &&
-                                         userGuid == _currentAuthenticatedUid;
+                                         firebaseUid == _currentAuthenticatedUid;
 
                     if (isTokenRefresh)
                     {
-                        _logger.LogDebug("Token refresh for already-authenticated user {UserId}, updating gate only", userGuid);
+                        _logger.LogDebug("Token refresh for already-authenticated user {UserId}, updating gate only", firebaseUid);
 
                         // Notify Platform of gate change (auth gate opens immediately for token refresh)
                         var refreshedExpiresAtUtc = LocalExpiry(principal, accessTokenExpiresAtUtc);
                         // Only the gate token is swapped here; the registration cache and the
                         // login completion source are not involved.
-                        _agentGate.SetAuthStatus(true, userGuid, accessToken);
+                        _agentGate.SetAuthStatus(true, firebaseUid, accessToken);
 
                         // Still need to notify about token refresh event
-                        AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(true, userGuid, accessToken, refreshToken, refreshedExpiresAtUtc));
+                        AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(true, firebaseUid, accessToken, refreshToken, refreshedExpiresAtUtc));
 
                         return AuthStatusUpdateOutcome.Authenticated;
                     }
@@ -240,7 +240,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                         // until Electron pushes a status with a refreshed token.
                         _logger.LogWarning(
                             "Access token for user {UserId} expired at {ExpiresAtUtc:O} - registration not checked; waiting for a fresh token (degraded)",
-                            userGuid, expiresAtUtc);
+                            firebaseUid, expiresAtUtc);
 
                         _loginCompletionSource?.TrySetException(new InvalidOperationException("Access token expired before registration could be verified"));
                         _agentGate.SetAuthStatus(false, null, null);
@@ -251,15 +251,15 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
 
                     // Authentication successful - NOW open the gates AFTER registration verification
                     // This ensures sync operations don't start until we've confirmed the user exists in API
-                    var user = AuthenticatedUser.Create(userGuid, username, email, accessToken, refreshToken, expiresAtUtc, _clock);
+                    var user = AuthenticatedUser.Create(firebaseUid, username, email, accessToken, refreshToken, expiresAtUtc, _clock);
 
-                    _logger.LogInformation("Authentication successful for user userId={UserId}", userGuid);
-                    _logger.LogDebug("Authentication successful for user userId={UserId} ({Username})", userGuid, PiiMask.MaskUserName(username));
+                    _logger.LogInformation("Authentication successful for user userId={UserId}", firebaseUid);
+                    _logger.LogDebug("Authentication successful for user userId={UserId} ({Username})", firebaseUid, PiiMask.MaskUserName(username));
                     _logger.LogInformation("Verifying user registration and syncing data from API before opening auth gate...");
 
                     // FIRST: Verify user registration in API and sync user data
                     // This MUST complete BEFORE we open the auth gate or complete login
-                    var registrationResult = await EnsureUserRegisteredThrottledAsync(email, username, userGuid, accessToken);
+                    var registrationResult = await EnsureUserRegisteredThrottledAsync(email, username, firebaseUid, accessToken);
                     // NotRegistered leaves the gate as it was and does not close it, unlike
                     // TokenRejected, Degraded and Failed below, which all close it explicitly.
                     if (registrationResult.Outcome == UserRegistrationOutcome.NotRegistered)
@@ -277,7 +277,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                     {
                         // 401: the token reached the API and was refused. The gate stays closed until
                         // Electron pushes a refreshed token.
-                        _logger.LogWarning("API rejected the access token for {UserId} (401) - auth gate stays closed until Electron pushes a refreshed token", userGuid);
+                        _logger.LogWarning("API rejected the access token for {UserId} (401) - auth gate stays closed until Electron pushes a refreshed token", firebaseUid);
                         _loginCompletionSource?.TrySetException(new UnauthorizedAccessException("Access token rejected by the API"));
                         _agentGate.SetAuthStatus(false, null, null);
                         // isDegraded marks that the user may still be valid and only
@@ -319,7 +319,7 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                     }
                     else
                     {
-                        _logger.LogWarning("API did not return a user profile for {UserId} (derived UserGuid {DerivedUserGuid})", userGuid, derivedUserGuid);
+                        _logger.LogWarning("API did not return a user profile for {UserId} (derived UserGuid {DerivedUserGuid})", firebaseUid, derivedUserGuid);
                     }
 
                     _logger.LogInformation("User registration verified and data synced from API successfully");
@@ -329,17 +329,17 @@ namespace VelveNo.WindowsApp.Core.Features.Auth.Infrastructure
                     _logger.LogDebug("User persistence will be handled by UserPersistenceEventHandler after gate opens");
 
                     // NOW open the gates - registration is complete and data is synced
-                    _agentGate.SetAuthStatus(true, userGuid, accessToken);
+                    _agentGate.SetAuthStatus(true, firebaseUid, accessToken);
 
                     // Track this user as authenticated for future token refresh detection
-                    _currentAuthenticatedUid = userGuid;
+                    _currentAuthenticatedUid = firebaseUid;
 
                     // TrySetResult runs before the event, so a waiting LoginInteractiveAsync
                     // completes even if an event handler throws.
                     _loginCompletionSource?.TrySetResult(user);
                     AuthenticationStatusChanged?.Invoke(this, new AuthenticationStatusChangedEventArgs(
                         true,
-                        userGuid,
+                        firebaseUid,
                         accessToken,
                         refreshToken,
                         expiresAtUtc,

@@ -72,13 +72,13 @@ public static class ClipTextImages
         int fontPx = CaptionFontPx(frameWidth, frameHeight);
         while (true)
         {
-            using var path0 = new System.Drawing.Drawing2D.GraphicsPath();
+            using var textPath = new System.Drawing.Drawing2D.GraphicsPath();
             using var format = (System.Drawing.StringFormat)System.Drawing.StringFormat.GenericTypographic.Clone();
             // Lines are stacked 1.05 × the font size apart.
             for (var i = 0; i < lines.Length; i++)
-                path0.AddString(lines[i], CaptionFamily, 0, fontPx, new System.Drawing.PointF(0, i * fontPx * 1.05f), format);
+                textPath.AddString(lines[i], CaptionFamily, 0, fontPx, new System.Drawing.PointF(0, i * fontPx * 1.05f), format);
 
-            var bounds = path0.GetBounds();
+            var bounds = textPath.GetBounds();
             var tagWidth = bounds.Width + 2 * pad;
             // The height floor of half the font size keeps a tag a sensible size even when the
             // caption is empty or has only low glyphs.
@@ -110,9 +110,9 @@ public static class ClipTextImages
                     // The path is moved so its ink bounds start at the padding, cancelling the
                     // font's side bearing and ascent gap.
                     placement.Translate(pad - bounds.X, topPad - bounds.Y);
-                    path0.Transform(placement);
+                    textPath.Transform(placement);
                     using var ink = new System.Drawing.SolidBrush(TagInk);
-                    gfx.FillPath(ink, path0);
+                    gfx.FillPath(ink, textPath);
                 }
             }
             bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
@@ -141,13 +141,13 @@ public static class ClipTextImages
         // comes out 21 px tall.
         var logoHeight = Math.Max(2, (int)Math.Round(logoWidth * 90d / 520d));
 
-        using var path0 = new System.Drawing.Drawing2D.GraphicsPath();
+        using var handlePath = new System.Drawing.Drawing2D.GraphicsPath();
         var handleBounds = System.Drawing.RectangleF.Empty;
         if (handle is not null)
         {
-            path0.AddString(handle, CaptionFamily, 0, handlePx, System.Drawing.PointF.Empty,
+            handlePath.AddString(handle, CaptionFamily, 0, handlePx, System.Drawing.PointF.Empty,
                             System.Drawing.StringFormat.GenericTypographic);
-            handleBounds = path0.GetBounds();
+            handleBounds = handlePath.GetBounds();
         }
         var gap = handle is null ? 0 : Math.Max(3, (int)Math.Round(5d * scale));
         var contentWidth = Math.Max(logoWidth, (int)Math.Ceiling(handleBounds.Width));
@@ -178,8 +178,8 @@ public static class ClipTextImages
                 // The handle is right-aligned under the logo, with its own ink offset cancelled.
                 placement.Translate(padding + contentWidth - handleBounds.Width - handleBounds.X,
                                     padding + logoHeight + gap - handleBounds.Y);
-                path0.Transform(placement);
-                graphics.FillPath(System.Drawing.Brushes.White, path0);
+                handlePath.Transform(placement);
+                graphics.FillPath(System.Drawing.Brushes.White, handlePath);
             }
         }
         // The returned Inset is this padding, which lets the caller position the visible mark

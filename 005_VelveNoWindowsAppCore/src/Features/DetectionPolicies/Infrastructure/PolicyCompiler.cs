@@ -438,20 +438,20 @@ public sealed class PolicyCompiler
                  // Phase keys in mutable are the policy's phase strings lowercased. A trigger
                  // phase spelled differently from the ROI set key, but mapping to the same phase,
                  // is not found here and is skipped.
-                 var declaredPhasesRef = normalizedEventPhases.Where(mutable.ContainsKey).ToList();
-                 if (declaredPhasesRef.Count == 0) continue;
+                 var declaredPhases = normalizedEventPhases.Where(mutable.ContainsKey).ToList();
+                 if (declaredPhases.Count == 0) continue;
 
                 // Regions this trigger and its event's extractions read. Null means
                 // the evidence names no text region: merging is then unconstrained.
                 var readSets = RegionsReadBy(trigger, eventDef);
 
-                var declaredPhasesHashSet = declaredPhasesRef.Select(p => mutable[p].RoiSetId).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                var hostSetIds = declaredPhases.Select(p => mutable[p].RoiSetId).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
                 var matchedReferenced = false;
                 foreach (var refId in trigger.RoiSets)
                 {
                     var refSet = setsById[refId];
-                    if (declaredPhasesHashSet.Contains(refSet.RoiSetId))
+                    if (hostSetIds.Contains(refSet.RoiSetId))
                     {
                         matchedReferenced = true;
                         break;
@@ -469,31 +469,31 @@ public sealed class PolicyCompiler
                     .ToList();
                 if (refRegions.Count == 0) continue;
 
-                foreach (var phase in declaredPhasesRef)
+                foreach (var phase in declaredPhases)
                 {
-                    var cs = mutable[phase];
-                    var existingIds = cs.Regions.Select(r => r.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                    var hostSet = mutable[phase];
+                    var existingIds = hostSet.Regions.Select(r => r.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
                     // Regions whose id already exists in the host set are never added again, so
                     // repeated triggers cannot grow a set twice.
                     var toMerge = refRegions.Where(r => !existingIds.Contains(r.Id)).ToList();
                     if (toMerge.Count == 0) continue;
 
                     mutable[phase] = new CompiledRoiSet(
-                        cs.RoiSetId,
-                        cs.Regions.Concat(toMerge),
-                        cs.Phase,
-                        cs.PhaseEnum);
+                        hostSet.RoiSetId,
+                        hostSet.Regions.Concat(toMerge),
+                        hostSet.Phase,
+                        hostSet.PhaseEnum);
 
                     // Logged per merge so there is a record of which set acquired extra regions.
                     _logger.LogInformation(
                         "Trigger {Index} of '{EventId}' references roi_sets [{Refs}] never scanned in phase '{Phase}'; merged {Count} region(s) into its '{HostSet}' plan so the trigger can fire",
-                        idx, eventDef.EventId, string.Join(",", trigger.RoiSets), phase, toMerge.Count, cs.RoiSetId);
+                        idx, eventDef.EventId, string.Join(",", trigger.RoiSets), phase, toMerge.Count, hostSet.RoiSetId);
                 }
 
                 // Extras are the host set ids of the trigger's declared phases. They are recorded
                 // even when every region already existed and nothing was merged.
                 // CompileEventTrigger later appends them to the trigger's own roi_sets.
-                extras[(eventDef.EventId, idx)] = declaredPhasesHashSet.ToList();
+                extras[(eventDef.EventId, idx)] = hostSetIds.ToList();
             }
         }
 
@@ -750,7 +750,7 @@ public sealed class PolicyCompiler
 
         // Phases that parse are normalized to the lowercase GamePhase name. Others are kept as
         // written. Duplicates are removed ignoring case.
-        var phasesSorted = trigger.Phases
+        var normalizedPhases = trigger.Phases
             ?.Select(p => PolicyPhaseMapper.TryParse(p, out var tp) ? tp.ToString().ToLowerInvariant() : p)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
@@ -760,7 +760,7 @@ public sealed class PolicyCompiler
             triggerIndex: triggerIndex,
             predicate: rulePredicate,
             roiSets: effectiveRoiSets,
-            phases: phasesSorted,
+            phases: normalizedPhases,
             cooldown: TimeSpan.FromMilliseconds(trigger.CooldownMs),
             sameFrame: trigger.SameFrame,
             timeWindow: TimeSpan.FromMilliseconds(trigger.TimeWindowMs),
@@ -1095,17 +1095,17 @@ public sealed class PolicyCompiler
         return condition.Type switch
         {
             ConditionType.Always => _ => true,
-            ConditionType.Time => ctx => CompileTimeCondition(condition, ctx),
-            ConditionType.Count => ctx => CompileCountCondition(condition, ctx),
-            ConditionType.Data => ctx => CompileDataCondition(condition, ctx),
-            ConditionType.And => ctx => CompileAndCondition(condition, ctx),
-            ConditionType.Or => ctx => CompileOrCondition(condition, ctx),
-            ConditionType.Not => ctx => CompileNotCondition(condition, ctx),
+            ConditionType.Time => ctx => EvaluateTimeCondition(condition, ctx),
+            ConditionType.Count => ctx => EvaluateCountCondition(condition, ctx),
+            ConditionType.Data => ctx => EvaluateDataCondition(condition, ctx),
+            ConditionType.And => ctx => EvaluateAndCondition(condition, ctx),
+            ConditionType.Or => ctx => EvaluateOrCondition(condition, ctx),
+            ConditionType.Not => ctx => EvaluateNotCondition(condition, ctx),
             _ => _ => false
         };
     }
 
-    private bool CompileTimeCondition(TransitionCondition condition, IStateContext context)
+    private bool EvaluateTimeCondition(TransitionCondition condition, IStateContext context)
     {
         if (int.TryParse(condition.Value, out var ms))
         {
@@ -1125,7 +1125,7 @@ public sealed class PolicyCompiler
         return false;
     }
 
-    private bool CompileCountCondition(TransitionCondition condition, IStateContext context)
+    private bool EvaluateCountCondition(TransitionCondition condition, IStateContext context)
     {
         if (int.TryParse(condition.Value, out var count))
         {
@@ -1144,7 +1144,7 @@ public sealed class PolicyCompiler
         return false;
     }
 
-    private bool CompileDataCondition(TransitionCondition condition, IStateContext context)
+    private bool EvaluateDataCondition(TransitionCondition condition, IStateContext context)
     {
         // Check if data field exists and matches condition
         if (string.IsNullOrEmpty(condition.Field))
@@ -1160,7 +1160,7 @@ public sealed class PolicyCompiler
         return condition.Value is null || string.Equals(data.ToString(), condition.Value, StringComparison.OrdinalIgnoreCase);
     }
 
-    private bool CompileAndCondition(TransitionCondition condition, IStateContext context)
+    private bool EvaluateAndCondition(TransitionCondition condition, IStateContext context)
     {
         // An And with no list is true, and an Or with no list is false. An empty list gives the
         // same results through All and Any.
@@ -1168,13 +1168,13 @@ public sealed class PolicyCompiler
         return condition.Conditions.All(c => CompileTransitionCondition(c)(context));
     }
 
-    private bool CompileOrCondition(TransitionCondition condition, IStateContext context)
+    private bool EvaluateOrCondition(TransitionCondition condition, IStateContext context)
     {
         if (condition.Conditions is null) return false;
         return condition.Conditions.Any(c => CompileTransitionCondition(c)(context));
     }
 
-    private bool CompileNotCondition(TransitionCondition condition, IStateContext context)
+    private bool EvaluateNotCondition(TransitionCondition condition, IStateContext context)
     {
         // Not with no children is true. Only the first child is negated, and any others are
         // ignored.

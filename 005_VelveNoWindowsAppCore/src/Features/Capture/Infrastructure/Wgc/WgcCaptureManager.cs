@@ -666,7 +666,7 @@ public sealed partial class WgcCaptureManager : IWgcCaptureManager, IDisposable
 
     public CaptureCounters SnapshotCounters()
     {
-        var (tmin, tmax, p50, p95) = _arrivalGaps.Snapshot();
+        var (gap1, gap2, gap3, gap4Plus) = _arrivalGaps.Snapshot();
 
         return new CaptureCounters(
             Interlocked.Read(ref _totalFramesCaptured),
@@ -676,10 +676,10 @@ public sealed partial class WgcCaptureManager : IWgcCaptureManager, IDisposable
             0,
             MinUpdateIntervalFor(RequiredFramesPerSecond).TotalMilliseconds,
             _arrivalGaps.PeriodHz,
-            tmin,
-            tmax,
-            p50,
-            p95,
+            gap1,
+            gap2,
+            gap3,
+            gap4Plus,
             Volatile.Read(ref _captureStarts));
     }
 

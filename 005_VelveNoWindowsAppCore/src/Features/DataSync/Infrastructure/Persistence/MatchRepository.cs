@@ -514,7 +514,7 @@ public sealed class MatchRepository : IMatchRepository
         // Mode variant is only overwritten when the cloud said something about it, either a
         // variant or a hardcore flag; when both are absent the stored variant stays, even if
         // FromDto would map that to a value.
-        var says = cloudMatch.ModeVariant != null || cloudMatch.IsHardcore.HasValue;
+        var cloudSetsVariant = cloudMatch.ModeVariant != null || cloudMatch.IsHardcore.HasValue;
         var modeVariant = MatchModeVariants.FromDto(cloudMatch.ModeVariant, cloudMatch.IsHardcore);
         var externalMatchId = cloudMatch.ExternalMatchId;
         var firstFrameWgc = cloudMatch.FirstFrameTimestampWgc;
@@ -536,7 +536,7 @@ public sealed class MatchRepository : IMatchRepository
                 .SetProperty(m => m.GameMode, gameMode)
                 .SetProperty(m => m.MatchResult, matchResult)
                 .SetProperty(m => m.ModeId, m => modeId ?? m.ModeId)
-                .SetProperty(m => m.ModeVariant, m => says ? modeVariant : m.ModeVariant)
+                .SetProperty(m => m.ModeVariant, m => cloudSetsVariant ? modeVariant : m.ModeVariant)
                 .SetProperty(m => m.ExternalMatchId, m => externalMatchId ?? m.ExternalMatchId)
                 .SetProperty(m => m.FirstFrameTimestampWgc, m => firstFrameWgc ?? m.FirstFrameTimestampWgc)
                 .SetProperty(m => m.FirstFrameTimestampController, m => firstFrameController ?? m.FirstFrameTimestampController)
