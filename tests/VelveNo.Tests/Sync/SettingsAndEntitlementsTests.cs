@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.Json;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
+using VelveNo.WindowsApp.Core.Features.Settings.Application;
 using VelveNo.WindowsApp.Core.Features.Settings.Domain.Ports;
 using VelveNo.WindowsApp.Core.Host.Gates;
 using VelveNo.WindowsApp.Core.Host.Ipc.Contracts;
@@ -49,6 +50,7 @@ public class SettingsAndEntitlementsTests
         all.Recording.Resolution = "1440p";
         all.Recording.Framerate = 120;
         await store.SaveAllAsync(User, all);
+        await agent.Get<SettingsChangePublisher>().PublishSettingChangedAsync("recording", "framerate", "30", "120");
         var snapshot = await settings.GetConfigSnapshotAsync(new GetAllSettingsRequest { UserId = User });
         var effective = JsonDocument.Parse(snapshot.EffectiveSettingsJson).RootElement.GetProperty("recording");
         Assert.Equal("1080p", effective.GetProperty("resolution").GetString());
