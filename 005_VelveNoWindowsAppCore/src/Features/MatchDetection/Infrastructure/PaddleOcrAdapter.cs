@@ -58,6 +58,10 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
     /// such a region is promoted to the long wait. The byte value is not used.
     /// </summary>
     private readonly ConcurrentDictionary<string, byte> _skippedRegions = new(StringComparer.Ordinal);
+    /// <summary>
+    /// Holds, per engine, the reads that timed out and still run on it.
+    /// </summary>
+    private readonly ConcurrentDictionary<OnnxOcrEngine, Task> _timedOutReads = new();
     private readonly OcrPerformanceSummary? _summary;
     private readonly Stopwatch _uptimeStopwatch = Stopwatch.StartNew();
     private volatile bool _initialized;
@@ -488,8 +492,12 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
         finally
         {
             // The engine goes back to the same pool it came from. Getting this wrong would move
-            // engines between the standard and rotation pools.
-            selectedPool.Return(engine);
+            // engines between the standard and rotation pools. An engine with a timed-out read
+            // still running goes back when that read ends, so it is not freed while in use.
+            if (_timedOutReads.TryRemove(engine, out var stillReading))
+                _ = stillReading.ContinueWith(_ => selectedPool.Return(engine), TaskScheduler.Default);
+            else
+                selectedPool.Return(engine);
         }
     }
 
@@ -512,6 +520,7 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
     private async Task<OcrDetectionResult> DetectInternalAsync(OnnxOcrEngine engine, OcrSnapshot snapshot, IReadOnlyList<OcrRegion> regions, CancellationToken ct)
     {
         var totalSw = Stopwatch.StartNew();
+        var errorsBefore = Interlocked.Read(ref _totalErrors);
         var regionResults = new Dictionary<string, OcrRegionResult>();
         var errors = new List<string>();
         var timingMetrics = new Dictionary<string, double>();
@@ -609,9 +618,11 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
                 timingMetrics["ocr_regions_ms"] = ocrSw.ElapsedMilliseconds;
             }
 
-            // A run where every region failed still counts as a success here and clears backoff.
-            // Only an exception that escapes does not.
-            UpdateMetricsSuccess(totalSw.ElapsedMilliseconds);
+            // A run where every region failed still counts as a success here and clears backoff,
+            // unless an error was counted while it ran, as a region timeout does when it starts
+            // backoff.
+            if (Interlocked.Read(ref _totalErrors) == errorsBefore)
+                UpdateMetricsSuccess(totalSw.ElapsedMilliseconds);
 
             timingMetrics["total_ms"] = totalSw.ElapsedMilliseconds;
             var timingStr = string.Join(", ", timingMetrics.Select(kv => $"{kv.Key}:{kv.Value:F1}"));
@@ -977,12 +988,15 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
             }
 
             // The timeout only stops the wait. The inference keeps running on the engine after a
-            // timeout result has been returned.
+            // timeout result has been returned, so it reads its own copy of the image and releases
+            // it when it ends.
+            var ocrInput = inputToOcr.Clone();
             var ocrTask = Task.Run(() =>
             {
-                return region.TallestLine
-                    ? engine.RunTallestLine(inputToOcr, box => KeepsBox(box, region))
-                    : engine.Run(inputToOcr);
+                using (ocrInput)
+                    return region.TallestLine
+                        ? engine.RunTallestLine(ocrInput, box => KeepsBox(box, region))
+                        : engine.Run(ocrInput);
             });
 
             var timeoutTask = Task.Delay(_options.DetectionTimeout, ct);
@@ -992,6 +1006,7 @@ public sealed class PaddleOcrAdapter : IOcrDetectionPort, IDisposable
             if (completedTask != ocrTask)
             {
                 _logger.LogWarning("OCR timeout for region {RegionId} after {TimeoutMs}ms", region.Id, _options.DetectionTimeout.TotalMilliseconds);
+                _timedOutReads.AddOrUpdate(engine, ocrTask, (_, earlier) => Task.WhenAll(earlier, ocrTask));
                 UpdateMetricsError();
                 ApplyBackoff();
                 // A timeout returns an empty result, counts as an error and starts backoff, even
