@@ -310,6 +310,8 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
             // Completing the writer lets a pending WaitToReadAsync return false instead of waiting
             // forever.
             _packetChannel?.Writer.Complete();
+            // Completing the chunk channel ends a ReadAllAsync enumeration once it has drained.
+            _audioChannel?.Writer.TryComplete();
 
             var pendingTasks = new List<Task>();
             if (_writerTask != null)
@@ -435,10 +437,11 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
             // Phase-aware downmix: track fractional position across OnDataAvailable calls
             // to prevent 44.1kHz→48kHz drift from silently padding/dropping samples at seams.
             var resampleRatio = (double)TargetSampleRate / _deviceSampleRate;
-            // Output frames are truncated from the ratio. For example, 441 frames at 44100 Hz
+            // Output frames are rounded up from the ratio, so the buffer can hold every frame
+            // whose source position falls in this buffer. For example, 441 frames at 44100 Hz
             // gives a ratio of about 1.0884 and 441 * 1.0884 = 480 frames, so maxSamples is 480 *
             // 2 * 2 = 1920 bytes.
-            var expectedFrames = (int)(deviceSampleCount * resampleRatio);
+            var expectedFrames = (int)Math.Ceiling(deviceSampleCount * resampleRatio);
             var maxSamples = expectedFrames * TargetChannels * BytesPerSample;
             // The rented array can be larger than requested; only the first maxSamples bytes are
             // used, and it is returned in the finally block.
@@ -506,8 +509,8 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
                     writeIndex++;
                 }
 
-                // Keep fractional part for next callback
-                _resamplePhase -= Math.Floor(_resamplePhase);
+                // Carry the position past this buffer into the next callback
+                _resamplePhase -= deviceSampleCount;
 
                 var outputBytes = writeIndex * TargetChannels * BytesPerSample;
                 if (outputBytes > 0)
@@ -1060,16 +1063,16 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
                 _logger.LogInformation("[audio] Audio pipe ready after {DelayMs}ms (video already started), priming with {PrimingMs}ms to compensate", delayMs, primingMs);
             }
 
-            // Publish the pipe reference before priming
-            lock (_pipeLock)
-            {
-                // The consumer can start writing as soon as this reference is set, which may be
-                // before priming finishes.
-                _audioPipe = pipeStream;
-            }
-
             // Prime the pipe with silence to create breathing room for muxer processing
             await PrimeAudioPipeAsync(pipeStream, primingMs);
+
+            // Publish the pipe reference after priming
+            lock (_pipeLock)
+            {
+                // The consumer starts writing as soon as this reference is set, so no packet is
+                // written while priming still writes to the same stream.
+                _audioPipe = pipeStream;
+            }
 
             _logger.LogInformation("[audio] Pipe primed and ready for real-time audio");
         }
@@ -1240,6 +1243,7 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
             }
 
             _capture = new WasapiLoopbackCapture(device);
+            UseDeviceFormat(_capture.WaveFormat);
             // A new buffered provider replaces the old one, so audio still buffered from the
             // previous device is not carried over.
             _pcm16Provider = BuildProcessingChain(_capture.WaveFormat);
@@ -1323,6 +1327,7 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
             }
 
             _capture = new WasapiLoopbackCapture(device);
+            UseDeviceFormat(_capture.WaveFormat);
             _pcm16Provider = BuildProcessingChain(_capture.WaveFormat);
             _capture.DataAvailable += OnDataAvailableLegacy;
 
@@ -1335,6 +1340,23 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
         }
     }
 
+    /// <summary>
+    /// Takes up the rate, channel count, sample format and stereo pair of a device opened outside
+    /// StartAsync, the same way StartAsync does, so OnDataAvailable converts that device's data.
+    /// </summary>
+    private void UseDeviceFormat(WaveFormat deviceFormat)
+    {
+        _deviceChannels = deviceFormat.Channels;
+        _deviceSampleRate = deviceFormat.SampleRate;
+        _deviceBitsPerSample = deviceFormat.BitsPerSample;
+        _isFloatFormat = deviceFormat.Encoding == WaveFormatEncoding.IeeeFloat;
+        _channelMask = deviceFormat is WaveFormatExtensible extensible
+            && typeof(WaveFormatExtensible).GetField("dwChannelMask", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)?.GetValue(extensible) is int mask and not 0
+            ? (uint)mask
+            : _deviceChannels switch { 1 => 0x00000004, 2 => 0x00000003, 6 => 0x0000003F, 8 => 0x0000063F, _ => 0x00000003 };
+        (_flChannelIndex, _frChannelIndex) = AudioHelpers.PickStereoFromMask(_channelMask, _deviceChannels);
+    }
+
     private void OnDataAvailableLegacy(object? sender, WaveInEventArgs e)
     {
         try
@@ -1343,13 +1365,15 @@ public sealed class WasapiAudioCapture : IAudioCapture, IAsyncDisposable, IDispo
 
             if (e.BytesRecorded > 0 && _bufferedProvider != null)
             {
-                // Raw device bytes go straight into the 48 kHz stereo 16-bit buffer here, with no
-                // conversion.
-                _bufferedProvider.AddSamples(e.Buffer, 0, e.BytesRecorded);
+                // The device data is converted into the 48 kHz stereo 16-bit buffer, as in the
+                // pipe path.
+                OnDataAvailable(sender, e);
 
                 if (_pcm16Provider != null)
                 {
-                    var tempBuffer = new byte[4096];
+                    // Only what is buffered is read, since the buffer pads a longer read with
+                    // silence.
+                    var tempBuffer = new byte[_bufferedProvider.BufferedBytes];
                     var bytesRead = _pcm16Provider.Read(tempBuffer, 0, tempBuffer.Length);
 
                     if (bytesRead > 0)
