@@ -51,7 +51,9 @@ public class SettingsAndEntitlementsTests
         all.Recording.Framerate = 120;
         await store.SaveAllAsync(User, all);
         await agent.Get<SettingsChangePublisher>().PublishSettingChangedAsync("recording", "framerate", "30", "120");
-        var snapshot = await settings.GetConfigSnapshotAsync(new GetAllSettingsRequest { UserId = User });
+        // The change is taken up by the facade's debounced recompute, after any recompute already under way.
+        var snapshot = await SignInTests.Eventually(async () => await settings.GetConfigSnapshotAsync(new GetAllSettingsRequest { UserId = User }),
+            s => JsonDocument.Parse(s.UserSettingsJson).RootElement.GetProperty("recording").GetProperty("framerate").GetInt32() == 120);
         var effective = JsonDocument.Parse(snapshot.EffectiveSettingsJson).RootElement.GetProperty("recording");
         Assert.Equal("1080p", effective.GetProperty("resolution").GetString());
         Assert.Equal(60, effective.GetProperty("framerate").GetInt32());
